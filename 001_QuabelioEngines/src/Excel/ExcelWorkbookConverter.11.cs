@@ -1,0 +1,5 @@
+namespace Quabelio.Engines.Excel;
+
+public static partial class ExcelWorkbookConverter
+{
+}

@@ -1,0 +1,7 @@
+using Avalonia;
+
+namespace Quabelio.Desktop;
+
+public sealed partial class App : Application
+{
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Quabelio.Desktop.Pages;
+
+public sealed partial class PagesView : UserControl
+{
+}

@@ -1,0 +1,21 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Quabelio.Desktop.Controls;
+using Quabelio.Desktop.Themes;
+
+namespace Quabelio.Desktop;
+
+/// <summary>
+/// A design-time gallery that shows the theme's tokens.
+/// </summary>
+public sealed partial class TokenGalleryWindow : Window
+{
+    public TokenGalleryWindow()
+    {
+        // InitializeComponent builds the window's tree from its XAML, so it must run before any
+        // named element is used.
+        InitializeComponent();
+    }
+}
