@@ -119,11 +119,11 @@ public sealed class LicenceClient
       return description;
     }
 
-    // A key is only kept when it reads as Current or SoonRunningOut here. The account is saved
+    // A key is only kept when it reads as Valid or Grace here. The account is saved
     // with its notice cleared before the throw, and the exception carries 200 because the service
     // itself accepted the request.
     var status = answer.Licence is { } key ? Licence.Keep(key) : null;
-    if (status?.State is not (LicenceState.Current or LicenceState.SoonRunningOut))
+    if (status?.State is not (LicenceState.Valid or LicenceState.Grace))
     {
       (account with { Notice = null }).Save();
       throw new LicenceRefusal(
@@ -137,7 +137,7 @@ public sealed class LicenceClient
   static CheckResult Keep(string licence, LicenceAccount account)
   {
     var status = Licence.Keep(licence);
-    if (status.State is not (LicenceState.Current or LicenceState.SoonRunningOut))
+    if (status.State is not (LicenceState.Valid or LicenceState.Grace))
       return new(CheckOutcome.Offline,
         "The licence from getsudex.example didn’t check out on this computer: " + status.Line,
         status);

@@ -33,7 +33,7 @@ public static class LicenceReminders
         // Invariant culture keeps month names in English whatever the machine locale.
         string OnDate(DateOnly value) => value.ToString("d MMMM", CultureInfo.InvariantCulture);
 
-        if (status.State == LicenceState.SignedOut)
+        if (status.State == LicenceState.None)
         {
             return new LicenceReminder(
                 "Not signed in",

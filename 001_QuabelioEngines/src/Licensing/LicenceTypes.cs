@@ -4,16 +4,6 @@ using Quabelio.Domain;
 
 namespace Quabelio.Engines.Licensing;
 
-/// <summary>What one licence check came to.</summary>
-public enum CheckOutcome
-{
-	Verified,
-	Lite,
-	GraceClock,
-	Greyed,
-	TrustRootRefused
-}
-
 /// <summary>One licence check's answer.</summary>
 /// <param name="Outcome">What the check came to.</param>
 /// <param name="Line">The line printed for this outcome.</param>
@@ -24,27 +14,6 @@ public sealed record CheckResult(
 	string Line,
 	LicenceStatus? Status = null,
 	AccountAnswer? Account = null);
-
-/// <summary>The states an account can be in.</summary>
-public enum AccountState
-{
-	Licensed,
-	CanTrial,
-	/// <summary>
-	/// A null or empty Owner falls back to "your firm’s" in the waiting sentence.
-	/// </summary>
-	Waiting,
-	/// <summary>
-	/// An Ended of null or "trial" prints the trial sentence. Any other value prints the licence
-	/// sentence.
-	/// </summary>
-	Ended,
-	/// <summary>
-	/// Line's switch has no arm for this state. Its default arm prints the computers-full sentence,
-	/// so any value not named above also gets that sentence.
-	/// </summary>
-	ComputersFull
-}
 
 /// <summary>
 /// One plan: its kind, the day it is paid up through, and how it stands.

@@ -284,13 +284,13 @@ public sealed class SettingsViewModel : Observable
     public string LicenceLine => _licence.Line;
     public string LicencePill => _licence.State switch
     {
-        LicenceState.NotLicensed => "Not signed in",
-        LicenceState.Active => _licence.Details?.Plan == "trial" ? "Free trial" : "Licensed",
-        LicenceState.Refreshing => _licence.Details?.NeedsCheckIn == true ? "Go online" : "Renew soon",
+        LicenceState.None => "Not signed in",
+        LicenceState.Valid => _licence.Details?.Plan == "trial" ? "Free trial" : "Licensed",
+        LicenceState.Grace => _licence.Details?.NeedsCheckIn == true ? "Go online" : "Renew soon",
         LicenceState.Expired => "Ended",
         _ => "Not readable",
     };
-    public bool HasLicence => _licence.State != LicenceState.NotLicensed;
+    public bool HasLicence => _licence.State != LicenceState.None;
 
     /// <summary>The signed-in account, if there is one</summary>
     private static LicenceAccount? Account => LicenceAccount.Load();
