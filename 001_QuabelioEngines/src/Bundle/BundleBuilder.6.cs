@@ -232,7 +232,7 @@ public sealed partial class BundleBuilder
                 SpreadsheetSettings = options.SpreadsheetSettings, SpreadsheetPolicy = options.SpreadsheetPolicy },
             null, cancellationToken).ConfigureAwait(false);
         var email = result.Items[0];
-        if (email.Disposition != InputDisposition.Converted || email.OutputPaths.Count == 0)
+        if (email.Disposition != InputDisposition.Produced || email.OutputPaths.Count == 0)
         {
             // The first issue at ContinuedWithLimits or worse supplies the rule and explanation.
             // If there is none, a generic email failure is reported.

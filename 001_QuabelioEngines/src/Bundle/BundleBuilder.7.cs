@@ -40,7 +40,7 @@ public sealed partial class BundleBuilder {
                 // build.
                 findings.Add(retraction.Trim().Length == 0
                     ? new PreflightFinding("BND-WITHDRAWN-REASON", IssueSeverity.Error, item.Order, $"{name}: a withdrawn document needs a reason, because the bundle records it.")
-                    : new PreflightFinding("BND-WITHDRAWN", IssueSeverity.Info, item.Order, $"{name}: withdrawn — it keeps its place, struck through in the index, with one page saying why: {retraction}"));
+                    : new PreflightFinding("BND-WITHDRAWN", IssueSeverity.Information, item.Order, $"{name}: withdrawn — it keeps its place, struck through in the index, with one page saying why: {retraction}"));
                 continue;
             }
             string? note = item.Item.Placeholder;
@@ -51,12 +51,12 @@ public sealed partial class BundleBuilder {
                 } else {
                     placeholders++;
                     pages++;
-                    findings.Add(new PreflightFinding("BND-PLACEHOLDER-CHOSEN", IssueSeverity.Info, item.Order, $"{name}: a placeholder page goes in its place, as you chose: {note.Trim()}"));
+                    findings.Add(new PreflightFinding("BND-PLACEHOLDER-CHOSEN", IssueSeverity.Information, item.Order, $"{name}: a placeholder page goes in its place, as you chose: {note.Trim()}"));
                 }
             } else if (item.IsReady) {
                 items++;
                 pages += item.Pages;
-                findings.AddRange(item.Notes.Select(note => new PreflightFinding("BND-NOTE", IssueSeverity.Info, item.Order, $"{name}: {note}")));
+                findings.AddRange(item.Notes.Select(note => new PreflightFinding("BND-NOTE", IssueSeverity.Information, item.Order, $"{name}: {note}")));
             } else {
                 // Decisions are looked up only for items that are not ready; a decision for a
                 // ready item has no effect.
@@ -93,9 +93,9 @@ public sealed partial class BundleBuilder {
                 // MakeRoomForNumbers is checked before WhiteBehindNumbers, so when both are on the
                 // message describes shrinking.
                 findings.Add(options.MakeRoomForNumbers
-                    ? new PreflightFinding("BND-NUMBER-OVER-TEXT", IssueSeverity.Info, item.Order, $"{name}: {whichPages} text where the page numbers go{which}. Those pages are shrunk slightly so the numbers sit clear of it.")
+                    ? new PreflightFinding("BND-NUMBER-OVER-TEXT", IssueSeverity.Information, item.Order, $"{name}: {whichPages} text where the page numbers go{which}. Those pages are shrunk slightly so the numbers sit clear of it.")
                     : options.WhiteBehindNumbers
-                    ? new PreflightFinding("BND-NUMBER-OVER-TEXT", IssueSeverity.Info, item.Order, $"{name}: {whichPages} text where the page numbers go{which}. The white box behind the numbers will cover it on those pages.")
+                    ? new PreflightFinding("BND-NUMBER-OVER-TEXT", IssueSeverity.Information, item.Order, $"{name}: {whichPages} text where the page numbers go{which}. The white box behind the numbers will cover it on those pages.")
                     : new PreflightFinding("BND-NUMBER-OVER-TEXT", IssueSeverity.Warning, item.Order, $"{name}: {whichPages} text where the page numbers go{which}, perhaps its own page numbers. The new numbers would print over it. Turn on the white box behind the numbers, or put the numbers somewhere else."));
             }
         // Naming by first page needs page numbers, so with numbering off the files fall back to
@@ -214,7 +214,7 @@ public sealed partial class BundleBuilder {
             var newSince = prepared.Items.Where(item => !kept.Tabs.ContainsKey(item.Item.IdentityKey)).Select(Describe).ToList();
             findings.Add(unchanged == 0
                 ? new PreflightFinding("BND-KEEP-NONE", IssueSeverity.Warning, message: "None of these documents are in the edition of " + kept.Edition + " whose numbers are being kept, so every page would be lettered. Number the bundle afresh instead.")
-                : new PreflightFinding("BND-KEEP", IssueSeverity.Info, message: "Keeping the numbers of the edition of " + kept.Edition + (newSince.Count == 0
+                : new PreflightFinding("BND-KEEP", IssueSeverity.Information, message: "Keeping the numbers of the edition of " + kept.Edition + (newSince.Count == 0
                     ? ": every document is where it was."
                     : ". New since then, so lettered: " + string.Join("; ", newSince.Take(6)) + (newSince.Count > 6 ? $" and {newSince.Count - 6} more" : string.Empty) + ".")));
         }

@@ -22,7 +22,7 @@ namespace Quabelio.Engines.Email
             // Only processed emails whose first output file still exists are included, and only
             // that first file goes in.
             List<BundleItem> items = emails
-                .Where(email => email.Disposition == InputDisposition.Processed
+                .Where(email => email.Disposition == InputDisposition.Produced
                     && email.OutputPaths.Count > 0
                     && File.Exists(email.OutputPaths[0]))
                 .OrderBy(email => email.Sent is null ? 1 : 0)

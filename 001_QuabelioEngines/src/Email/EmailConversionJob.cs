@@ -54,7 +54,7 @@ public sealed class EmailConversionJob
                         SourcePath = email,
                         Disposition = InputDisposition.Cancelled,
                         SourceVerifiedUnchanged = false,
-                        Issues = new[] { new OperationIssue("EML-CANCELLED", IssueSeverity.Info, "'" + name + "' was not converted because the job was stopped.", null) },
+                        Issues = new[] { new OperationIssue("EML-CANCELLED", IssueSeverity.Information, "'" + name + "' was not converted because the job was stopped.", null) },
                     };
                 }
                 else
@@ -77,7 +77,7 @@ public sealed class EmailConversionJob
                             SourcePath = email,
                             Disposition = InputDisposition.Cancelled,
                             SourceVerifiedUnchanged = false,
-                            Issues = new[] { new OperationIssue("EML-CANCELLED", IssueSeverity.Info, "'" + name + "' was not converted because the job was stopped.", null) },
+                            Issues = new[] { new OperationIssue("EML-CANCELLED", IssueSeverity.Information, "'" + name + "' was not converted because the job was stopped.", null) },
                         };
                     }
                 }
@@ -85,7 +85,7 @@ public sealed class EmailConversionJob
                 // The result ID comes from the source path, so rerunning the same file gives the
                 // same ID. Output paths are reported only for converted emails.
                 results.Add(new OperationInputResult(DeterministicId(email), outcome.Disposition,
-                    outcome.Disposition == InputDisposition.Converted ? outcome.OutputPaths : null,
+                    outcome.Disposition == InputDisposition.Produced ? outcome.OutputPaths : null,
                     outcome.Issues, null));
             }
         }
@@ -227,14 +227,14 @@ public sealed class EmailConversionJob
         // but the outputs are still kept.
         if (!verified)
         {
-            issues.Add(new OperationIssue("EML-SOURCE-CHANGED", IssueSeverity.Critical,
+            issues.Add(new OperationIssue("EML-SOURCE-CHANGED", IssueSeverity.Blocking,
                 "'" + name + "' changed while it was being converted. Something else is writing to it; the PDF may not match the file as it is now.", null));
         }
 
         return new EmailItemOutcome
         {
             SourcePath = email,
-            Disposition = InputDisposition.Converted,
+            Disposition = InputDisposition.Produced,
             OutputPaths = outputs,
             Pages = firstPages,
             Subject = rendered.Subject,
@@ -268,7 +268,7 @@ public sealed class EmailConversionJob
             OpenInPlace = true,
         }, cancellationToken).ConfigureAwait(false);
 
-        if (emailRun.Disposition != InputDisposition.Converted || emailRun.OutputPaths.Count == 0)
+        if (emailRun.Disposition != InputDisposition.Produced || emailRun.OutputPaths.Count == 0)
         {
             // The message given is the explanation of the first issue at Error level or above.
             // When there is none, a fixed reason is used.
@@ -393,7 +393,7 @@ public sealed class EmailConversionJob
                     .Select(issue => new OperationIssue(issue.RuleId, issue.Severity == IssueSeverity.Error ? IssueSeverity.Warning : issue.Severity,
                         $"Attachment {number} ({attachment.OriginalName}): {issue.Explanation}", issue.Remediation)));
 
-                if (run.Disposition == InputDisposition.Converted && run.OutputPaths.Count > 0)
+                if (run.Disposition == InputDisposition.Produced && run.OutputPaths.Count > 0)
                 {
                     return (new MergePart(run.OutputPaths[0], title, Array.Empty<MergePart>(), 0), Outcomed("Converted"));
                 }

@@ -295,7 +295,7 @@ public static class EmailReader
         }
 
         if (blocked > 0)
-            issues.Add(new SerialisableIssue("EML-REMOTE-CONTENT-BLOCKED", IssueSeverity.Info,
+            issues.Add(new SerialisableIssue("EML-REMOTE-CONTENT-BLOCKED", IssueSeverity.Information,
                 $"'{name}' asked to load {blocked} picture(s) or style(s) from the internet. They were not loaded, so opening it could not tell the sender it had been read. Their place on the page is marked."));
 
         string htmlPath = Path.Combine(workingFolder, "email.htm");

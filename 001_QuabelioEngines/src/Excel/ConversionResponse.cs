@@ -21,13 +21,13 @@ public sealed record ConversionResponse
     public int PageCount { get; init; }
 
     /// <summary>
-    /// Every failure built here reports the input as quarantined malformed input, whatever the rule
+    /// Every failure built here reports the input as failed, whatever the rule
     /// that failed.
     /// </summary>
     public static ConversionResponse Failure(string ruleId, string explanation, string? remediation = null) => new()
     {
         Succeeded = false,
-        Disposition = InputDisposition.QuarantinedMalformedInput,
+        Disposition = InputDisposition.Failed,
         Issues = [new SerialisableIssue(ruleId, IssueSeverity.Error, explanation, remediation)],
     };
 }

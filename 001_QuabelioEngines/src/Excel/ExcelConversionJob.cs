@@ -71,7 +71,7 @@ public sealed class ExcelConversionJob(IsolatedExcelRunner runner)
                         Disposition = InputDisposition.Cancelled,
                         Issues =
                         [
-                            new SerialisableIssue("XL-CANCELLED", IssueSeverity.Info,
+                            new SerialisableIssue("XL-CANCELLED", IssueSeverity.Information,
                                 $"'{name}' was not converted because the job was cancelled.")
                         ]
                     };
@@ -94,7 +94,7 @@ public sealed class ExcelConversionJob(IsolatedExcelRunner runner)
                 // A conversion that did not fail must have produced a PDF. If the
                 // service disagrees, say so plainly rather than reporting a file that is
                 // not there.
-                if (response.Disposition is InputDisposition.Converted && response.OutputPaths.Count == 0)
+                if (response.Disposition is InputDisposition.Produced && response.OutputPaths.Count == 0)
                 {
                     // The success flag and disposition are both overwritten, so later steps see an
                     // ordinary failure that already carries a blocker.
@@ -103,7 +103,7 @@ public sealed class ExcelConversionJob(IsolatedExcelRunner runner)
                         Succeeded = false,
                         Disposition = InputDisposition.Failed,
                         Issues = [.. response.Issues,
-                            new SerialisableIssue("XL-NO-OUTPUT-PRODUCED", IssueSeverity.Blocker,
+                            new SerialisableIssue("XL-NO-OUTPUT-PRODUCED", IssueSeverity.Blocking,
                                 $"'{name}' reported success but produced no PDF.")]
                     };
                 }
@@ -122,7 +122,7 @@ public sealed class ExcelConversionJob(IsolatedExcelRunner runner)
                         && string.Equals(response.Inspection.Sha256, response.SourceSha256After, StringComparison.Ordinal),
                 });
                 evidence.Add(new OperationInputResult(id, response.Disposition,
-                    response.Disposition == InputDisposition.Converted ? response.OutputPaths : null, issues));
+                    response.Disposition == InputDisposition.Produced ? response.OutputPaths : null, issues));
             }
         }
         finally
@@ -149,10 +149,10 @@ public sealed class ExcelConversionJob(IsolatedExcelRunner runner)
         List<OperationIssue> issues = [.. response.Issues.Select(issue => issue.ToOperationIssue())];
         // Info issues do not count as a reason, so a failure carrying only Info issues still gets
         // the blocker below.
-        bool hasReason = issues.Any(issue => issue.Severity is IssueSeverity.Warning or IssueSeverity.Blocker);
+        bool hasReason = issues.Any(issue => issue.Severity is IssueSeverity.Warning or IssueSeverity.Blocking);
         if (response.Disposition == InputDisposition.Failed && !hasReason)
         {
-            issues.Add(new OperationIssue("XL-FAILED-WITHOUT-REASON", IssueSeverity.Blocker,
+            issues.Add(new OperationIssue("XL-FAILED-WITHOUT-REASON", IssueSeverity.Blocking,
                 $"'{name}' could not be converted, and the converter gave no reason.",
                 "Please report this; a failure without an explanation is a defect."));
         }

@@ -36,7 +36,7 @@ public static partial class ExcelWorkbookConverter
         if ((long)target.RowCount * target.ColumnCount > 250_000L)
         {
             issues.Add(new SerialisableIssue(
-                "XL-FORMULAS-UNCHECKED", IssueSeverity.Info,
+                "XL-FORMULAS-UNCHECKED", IssueSeverity.Information,
                 $"'{target.Name}' is too large to check for formulas with no saved result.",
                 "If a column of figures prints blank, open the workbook in Excel and save it with the results."));
             return;

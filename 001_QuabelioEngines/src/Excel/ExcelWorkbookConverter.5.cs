@@ -123,7 +123,7 @@ public static partial class ExcelWorkbookConverter
 
         if (unified > 0)
             issues.Add(new SerialisableIssue("XL-COLUMNS-WRAPPED-TO-MATCH",
-                IssueSeverity.Notice,
+                IssueSeverity.Information,
                 $"{unified} column(s) on '{target.Name}' had some cells wrapped and some not. The rest were " +
                 "wrapped to match, because unwrapped text in such a column runs across its neighbours and is " +
                 "cut off at the edge of the page.",
@@ -136,7 +136,7 @@ public static partial class ExcelWorkbookConverter
 
         if (wrapped > 0)
             issues.Add(new SerialisableIssue("XL-COLUMNS-WRAPPED",
-                IssueSeverity.Notice,
+                IssueSeverity.Information,
                 $"{wrapped} column(s) on '{target.Name}' held more than " +
                 $"{settings.MaximumColumnWidthCharacters:0} characters, so their text was wrapped " +
                 "rather than widening the sheet further.",
@@ -144,7 +144,7 @@ public static partial class ExcelWorkbookConverter
 
         if (widened > 0)
             issues.Add(new SerialisableIssue("XL-COLUMNS-WIDENED",
-                IssueSeverity.Notice,
+                IssueSeverity.Information,
                 $"{widened} column(s) on '{target.Name}' were widened so their contents are not cut off."));
 
         return widened + wrapped + unified > 0;

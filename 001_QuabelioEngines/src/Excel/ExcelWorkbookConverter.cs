@@ -48,7 +48,7 @@ public static partial class ExcelWorkbookConverter
         {
             issues.Add(new SerialisableIssue(
                 Code: "XL-NON-WORKSHEET-SHEETS",
-                Severity: IssueSeverity.Limitation,
+                Severity: IssueSeverity.Warning,
                 Message: $"This workbook contains {sheetCount - worksheetCount} chart or macro sheet(s), which this version does not convert.",
                 RecommendedAction: "Convert those sheets from Excel directly if they are needed."));
         }
@@ -67,7 +67,7 @@ public static partial class ExcelWorkbookConverter
         {
             issues.Add(new SerialisableIssue(
                 Code: "XL-MACROS-DISABLED",
-                Severity: IssueSeverity.Advisory,
+                Severity: IssueSeverity.Warning,
                 Message: "This workbook contains macros. They were disabled before it was opened and did not run.",
                 RecommendedAction: null));
         }
@@ -76,7 +76,7 @@ public static partial class ExcelWorkbookConverter
         {
             issues.Add(new SerialisableIssue(
                 Code: "XL-EXTERNAL-LINKS-NOT-REFRESHED",
-                Severity: IssueSeverity.Limitation,
+                Severity: IssueSeverity.Warning,
                 Message: "This workbook links to other files. Those links were not refreshed, so the PDF shows the values as last saved.",
                 RecommendedAction: "That is usually what you want for evidence. Refresh in Excel first if you need current values."));
             notes.Add("External links were left unrefreshed.");

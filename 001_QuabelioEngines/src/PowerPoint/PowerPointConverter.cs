@@ -64,7 +64,7 @@ public static class PowerPointConverter
         // itself wrote is not someone else's document; the original is still left marked.
         if (ExcelInterop.RemoveMarkOfTheWeb(working))
             issues.Add(new SerialisableIssue("PPT-MARK-OF-THE-WEB-CLEARED",
-                IssueSeverity.Info,
+                IssueSeverity.Information,
                 $"'{name}' was marked as coming from the internet. The marker was removed " +
                 $"from the temporary copy so PowerPoint would not open it in Protected View. " +
                 $"The original was not changed, and macros were disabled throughout."));
@@ -82,7 +82,7 @@ public static class PowerPointConverter
                 session = PowerPointInterop.Create(warnings);
                 issues.AddRange(warnings.Select(warning => new SerialisableIssue(
                     "PPT-AUTOMATION-POLICY",
-                    IssueSeverity.Info, warning)));
+                    IssueSeverity.Information, warning)));
             }
             else
             {
@@ -161,7 +161,7 @@ public static class PowerPointConverter
             return new ConversionResponse
             {
                 Succeeded = true,
-                Disposition = InputDisposition.Processed,
+                Disposition = InputDisposition.Produced,
                 OutputPaths = [first],
                 PageCount = pages,
                 SourceSha256Before = hashBefore,
@@ -220,14 +220,14 @@ public static class PowerPointConverter
     }
 
     /// <summary>
-    /// Any failure after the working copy exists is reported as partially converted, with the
+    /// Any failure after the working copy exists is reported as failed, with the
     /// issues gathered so far kept ahead of the error.
     /// </summary>
     private static ConversionResponse Failed(List<SerialisableIssue> issues, string hashBefore,
         string sourcePath, string rule, string explanation) => new()
         {
             Succeeded = false,
-            Disposition = InputDisposition.PartiallyConverted,
+            Disposition = InputDisposition.Failed,
             SourceSha256Before = hashBefore,
             SourceSha256After = SafeHash(sourcePath),
             Issues = [.. issues, new SerialisableIssue(rule, IssueSeverity.Error, explanation)]
@@ -243,7 +243,7 @@ public static class PowerPointConverter
         return new ConversionResponse
         {
             Succeeded = false,
-            Disposition = InputDisposition.PartiallyConverted,
+            Disposition = InputDisposition.Failed,
             SourceSha256Before = hashBefore,
             SourceSha256After = SafeHash(sourcePath),
             Issues = [.. issues, needsPassword

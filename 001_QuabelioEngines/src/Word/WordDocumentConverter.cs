@@ -58,7 +58,7 @@ public static class WordDocumentConverter
             {
                 issues.Add(new SerialisableIssue(
                     "DOC-MARK-OF-THE-WEB-CLEARED",
-                    IssueSeverity.Info,
+                    IssueSeverity.Information,
                     $"'{fileName}' was marked as coming from the internet. The marker was removed from the temporary copy so Word would not open it in Protected View. The original was not changed, and macros were disabled throughout."));
             }
         }
@@ -77,7 +77,7 @@ public static class WordDocumentConverter
                 word = WordInterop.Create();
                 WordInterop.ApplySafetyPolicy(word, policyWarnings);
                 issues.AddRange(policyWarnings.Select(warning => new SerialisableIssue(
-                    "DOC-AUTOMATION-POLICY", IssueSeverity.Info, warning)));
+                    "DOC-AUTOMATION-POLICY", IssueSeverity.Information, warning)));
             }
             else
             {
@@ -128,7 +128,7 @@ public static class WordDocumentConverter
                 var failureResponse = new ConversionResponse
                 {
                     Succeeded = false,
-                    Disposition = InputDisposition.Rejected,
+                    Disposition = InputDisposition.Failed,
                     SourceSha256Before = hashBefore,
                     SourceSha256After = FileHash.Sha256(request.SourcePath),
                 };
@@ -145,7 +145,7 @@ public static class WordDocumentConverter
             return new ConversionResponse
             {
                 Succeeded = true,
-                Disposition = InputDisposition.Converted,
+                Disposition = InputDisposition.Produced,
                 OutputPaths = [pdfPath],
                 PageCount = pageCount,
                 SourceSha256Before = hashBefore,
@@ -232,7 +232,7 @@ public static class WordDocumentConverter
         var response = new ConversionResponse
         {
             Succeeded = false,
-            Disposition = InputDisposition.Rejected,
+            Disposition = InputDisposition.Failed,
             SourceSha256Before = hashBefore,
             SourceSha256After = SafeHash(sourcePath),
         };

@@ -157,7 +157,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
         foreach (var issue in notes)
         {
             // Informational notes from the engine are never listed.
-            if (issue.Severity == IssueSeverity.Informational) continue;
+            if (issue.Severity == IssueSeverity.Information) continue;
             // These are worked out again from the live rules above.
             if (RecomputedLive.Any(prefix => issue.RuleId.StartsWith(prefix, StringComparison.Ordinal))) continue;
             var flag = issue.RuleId == "XL-EXTERNAL-LINKS-NOT-REFRESHED"
@@ -670,7 +670,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
     {
         ResultRows.Clear();
         var items = report.Items;
-        var converted = items.Count(item => item.Disposition == InputDisposition.Completed);
+        var converted = items.Count(item => item.Disposition == InputDisposition.Produced);
         var stopped = items.Count(item => item.Disposition == InputDisposition.Cancelled);
         // Everything that is neither completed nor cancelled counts as failed.
         var failed = items.Count - converted - stopped;
@@ -687,7 +687,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
         {
             var name = FileName(item.SourcePath);
             var detail = new List<ResultLine>();
-            if (item.Disposition == InputDisposition.Completed)
+            if (item.Disposition == InputDisposition.Produced)
             {
                 var count = CountPages(item.OutputPaths, rulesUsed.Output);
                 pages += count;
@@ -745,7 +745,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
         ResultDetail = $"{Words.Plural(pages, "page")} from {Words.Plural(sheets, "sheet")}. {Words.Plural(adjusted, "sheet")} {(adjusted == 1 ? "was" : "were")} adjusted to keep their text readable, {belowFloor.ToString(Culture)} could not get there.{check}";
         HasFine = fine > 0;
         FineLine = Words.Plural(fine, "other file") + " converted without incident";
-        MadeFiles = [.. items.Where(item => item.Disposition == InputDisposition.Completed)
+        MadeFiles = [.. items.Where(item => item.Disposition == InputDisposition.Produced)
             .SelectMany(item => rulesUsed.Output == OutputShape.Both ? item.OutputPaths.Take(1) : item.OutputPaths)];
         RunFinished?.Invoke(new JobRun(DateTimeOffset.Now, $"{converted} of {total} converted, {Words.Plural(pages, "page")}", _outputFolderPath, failed == 0 && stopped == 0));
         foreach (var key in new[] { nameof(ResultHeadline), nameof(ResultDetail), nameof(HasResultRows), nameof(FineLine), nameof(HasFine), nameof(MadeFiles), nameof(HasOneMade) })

@@ -1320,7 +1320,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
             ShowResults(report);
 
             // The date-order PDF is only attempted when at least one email was converted.
-            if (_chronology && report.Items.Any(item => item.Disposition == InputDisposition.Converted))
+            if (_chronology && report.Items.Any(item => item.Disposition == InputDisposition.Produced))
             {
                 await ChronologyAsync(report, token);
             }
@@ -1350,7 +1350,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
     {
         // A stopped run is treated as incomplete, so no date-order PDF is made from a partial set
         // of emails.
-        if (token.IsCancellationRequested || report.Items.Any(item => item.Disposition == InputDisposition.Stopped))
+        if (token.IsCancellationRequested || report.Items.Any(item => item.Disposition == InputDisposition.Cancelled))
         {
             ResultDetail += " Emails in date order was not made, because the job was stopped.";
             Raise(nameof(ResultDetail));
@@ -1376,7 +1376,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
                 MadeFiles = [.. MadeFiles, result.OutputPath];
                 // Recomputed with the date-order path, which MainPdf prefers over any single
                 // email's PDF.
-                _mainPdf = MainPdf(report.Items.Where(item => item.Disposition == InputDisposition.Converted)
+                _mainPdf = MainPdf(report.Items.Where(item => item.Disposition == InputDisposition.Produced)
                     .Select(item => item.OutputPaths).ToList(), result.OutputPath);
                 Raise(nameof(MadeFiles));
                 Raise(nameof(HasMainPdf));
@@ -1442,8 +1442,8 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
 
         ResultRows.Clear();
 
-        int converted = report.Items.Count(item => item.Disposition == InputDisposition.Converted);
-        int stopped = report.Items.Count(item => item.Disposition == InputDisposition.Stopped);
+        int converted = report.Items.Count(item => item.Disposition == InputDisposition.Produced);
+        int stopped = report.Items.Count(item => item.Disposition == InputDisposition.Cancelled);
         // Everything neither converted nor stopped counts as could not be, including any other
         // disposition.
         int not = report.Items.Count - converted - stopped;
@@ -1461,7 +1461,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
             string name = Words.FileName(item.SourcePath);
             var body = new List<ResultLine>();
 
-            if (item.Disposition == InputDisposition.Converted)
+            if (item.Disposition == InputDisposition.Produced)
             {
                 body.Add(new ResultLine($"Saved as {string.Join(", ", item.OutputPaths.Take(3).Select(Words.FileName))}{(item.OutputPaths.Count > 3 ? $" and {item.OutputPaths.Count - 3} more" : string.Empty)} · {Words.Plural(item.Pages, "page")}", Secondary));
 
@@ -1499,7 +1499,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
 
                 ResultRows.Add(new ResultRow("Flagged", Tone.Warn, Title(item, name), body));
             }
-            else if (item.Disposition == InputDisposition.Stopped)
+            else if (item.Disposition == InputDisposition.Cancelled)
             {
                 ResultRows.Add(new ResultRow("Stopped", Tone.Info, name, [new ResultLine("Not converted, because the job was stopped before it got there.", Secondary)]));
             }
@@ -1536,10 +1536,10 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
         FineLine = Words.Plural(fine, "other email") + " converted with every attachment";
 
         var produced = new List<string>();
-        produced.AddRange(report.Items.Where(item => item.Disposition == InputDisposition.Converted).SelectMany(item => item.OutputPaths));
+        produced.AddRange(report.Items.Where(item => item.Disposition == InputDisposition.Produced).SelectMany(item => item.OutputPaths));
         MadeFiles = produced;
         // Passing null here; ChronologyAsync recomputes this once the date-order PDF exists.
-        _mainPdf = MainPdf(report.Items.Where(item => item.Disposition == InputDisposition.Converted)
+        _mainPdf = MainPdf(report.Items.Where(item => item.Disposition == InputDisposition.Produced)
             .Select(item => item.OutputPaths).ToList(),
             null);
 
