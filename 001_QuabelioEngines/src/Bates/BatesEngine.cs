@@ -1,8 +1,6 @@
 using System.Globalization;
 using Quabelio.Domain;
-using Quabelio.Engines.Log;
 using Quabelio.Engines.Pdf;
-using Quabelio.Foundation.Contracts;
 
 namespace Quabelio.Engines.Bates;
 
@@ -164,7 +162,7 @@ public sealed record BatesOptions
     public double Margin { get; init; } = 22;
 
     /// <summary>What the stamped output is named after.</summary>
-    public StampedNaming Naming { get; init; } = StampedNaming.NumberAndName;
+    public StampedNaming Naming { get; init; } = StampedNaming.PerDocumentNumber;
 
     /// <summary>
     /// Whether the batch is written as one combined output.

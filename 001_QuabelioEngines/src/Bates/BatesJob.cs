@@ -161,7 +161,7 @@ public sealed class BatesJob(IOfficeRunner office)
         ArgumentNullException.ThrowIfNull(options);
         var covered = new List<StampClash>();
         // Only boxed stamps placed where needed can cover words.
-        if (options.Placement != StampPlacement.ShrinkWhereNeeded || options.Stamps.All(stamp => stamp.Box == StampBox.None)) { return covered; }
+        if (options.Placement != StampPlacement.MarginWhereNeeded || options.Stamps.All(stamp => stamp.Box == StampBox.None)) { return covered; }
         foreach (var document in planned.Where(document => document.CanStamp))
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -239,7 +239,7 @@ public sealed class BatesJob(IOfficeRunner office)
         string StampAt(IReadOnlyList<string> texts) => numbering is int at ? texts.ElementAtOrDefault(at) ?? string.Empty : string.Empty;
 
         // Boxed stamps placed where needed may cover words, so the pages they cover are found.
-        var unify = options.Placement == StampPlacement.ShrinkWhereNeeded && options.Stamps.Any(stamp => stamp.Box != StampBox.None);
+        var unify = options.Placement == StampPlacement.MarginWhereNeeded && options.Stamps.Any(stamp => stamp.Box != StampBox.None);
 
         foreach (var document in planned)
         {
@@ -266,7 +266,7 @@ public sealed class BatesJob(IOfficeRunner office)
             try
             {
                 // Read before anything is drawn, so the stamps on each page are arranged around its content.
-                var contents = options.Placement == StampPlacement.ShrinkWhereNeeded ? BatesStamper.Content(item.PdfPath!) : null;
+                var contents = options.Placement == StampPlacement.MarginWhereNeeded ? BatesStamper.Content(item.PdfPath!) : null;
                 var covered = unify ? BatesStamper.CoveredPages(options, document.Texts, BatesStamper.Read(item.PdfPath!)) : [];
                 // Stamped on a working copy, so the prepared file is left as it was.
                 var stamping = Path.Combine(prepared.WorkFolder, $"stamping-{document.Order:D4}.pdf");
@@ -356,7 +356,7 @@ public sealed class BatesJob(IOfficeRunner office)
             try
             {
                 // The stamped documents in bundle order, each bookmarked by its first number or document id and its title.
-                PdfMerge.Merge([.. produced.Select(result => new MergePart(result.OutputPath, BookmarkTitle(result)))], path);
+                PdfMerge.Merge([.. produced.Select(result => new MergePart(result.OutputPath, BookmarkTitle(result), []))], path);
                 int pages;
                 // The combined file is opened again from disk, so the page count reported is the
                 // one actually saved.
@@ -538,9 +538,9 @@ public sealed class BatesJob(IOfficeRunner office)
         var name = options.Naming switch
         {
             StampedNaming.Original => original,
-            StampedNaming.Range => UsesBates(options) ? document.Pages == 1 ? document.FirstNumber : document.FirstNumber + "-" + document.LastNumber : document.Document.DocumentId.Trim().Length > 0 ? document.Document.DocumentId.Trim() : original,
+            StampedNaming.NumberRange => UsesBates(options) ? document.Pages == 1 ? document.FirstNumber : document.FirstNumber + "-" + document.LastNumber : document.Document.DocumentId.Trim().Length > 0 ? document.Document.DocumentId.Trim() : original,
             StampedNaming.DocumentId => document.Document.DocumentId.Trim().Length > 0 ? document.Document.DocumentId.Trim() : original,
-            StampedNaming.Number => UsesBates(options) ? document.FirstNumber : document.Document.DocumentId.Trim().Length > 0 ? document.Document.DocumentId.Trim() : original,
+            StampedNaming.FirstNumber => UsesBates(options) ? document.FirstNumber : document.Document.DocumentId.Trim().Length > 0 ? document.Document.DocumentId.Trim() : original,
             _ => UsesBates(options) ? document.FirstNumber + " " + original : document.Document.DocumentId.Trim().Length > 0 ? document.Document.DocumentId.Trim() : original,
         };
         // The name is made safe and cut to 150 characters. OutputFiles.Unique at the call site

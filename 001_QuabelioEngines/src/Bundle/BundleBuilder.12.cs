@@ -2,8 +2,6 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Quabelio.Domain;
 using Quabelio.Engines.Excel;
-using Quabelio.Engines.Files;
-using Quabelio.Engines.Jobs;
 using Quabelio.Engines.Ocr;
 using Quabelio.Engines.Pdf;
 

@@ -1,3 +1,4 @@
+using Quabelio.Domain;
 using Quabelio.Engines.Pdf;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Content;
@@ -25,7 +26,7 @@ public sealed partial class BundleBuilder
 
     // Options are matched against the prepared items' tabs and titles before preflight. Preflight
     // and planning then both see the same kept numbering.
-    options = MatchKept(options, prepared.Items.Select(item => (item.Source.Tab, item.Source.Title)));
+    options = MatchKept(options, prepared.Items.Select(item => (item.Item.IdentityKey, item.Content)));
     // Every blocking finding is gathered into one message, so all problems are reported together
     // rather than only the first.
     var preflight = Preflight(prepared, decisions, options);
@@ -34,20 +35,20 @@ public sealed partial class BundleBuilder
       throw new InvalidOperationException(
           "The bundle cannot be built yet: "
           + string.Join(" ", preflight.Findings
-              .Where(finding => finding.Blocks)
-              .Select(finding => finding.Message)));
+              .Where(finding => finding.Severity >= IssueSeverity.Error)
+              .Select(finding => finding.Text)));
     }
 
     PdfFonts.EnsureConfigured();
     Directory.CreateDirectory(outputDirectory);
 
-    // Only items with a decision, marked IncludeMain, and with a main file take part. An item
-    // missing from decisions is silently left out, not treated as an error.
+    // A ready item goes in as it is, and so does a withdrawn one; a placeholder chosen in the list
+    // or decided on for an item that cannot go in takes a page with its reason. An item left out
+    // takes no part.
     var goings = Choose(
-        prepared.Items.Where(item => decisions.TryGetValue(item.Source.Order, out var decision)
-                              && decision.IncludeMain
-                              && item.MainPath is not null)
-            .Select(item => (item, Decision: decisions[item.Source.Order].Main)),
+        prepared.Items.Where(item => item.IsReady || item.Item.Withdrawn is not null || item.Item.Placeholder is not null
+                              || decisions.TryGetValue(item.Order, out var decision) && decision.Kind == DecisionKind.Placeholder)
+            .Select(item => (item, Decision: item.IsReady || item.Item.Withdrawn is not null ? null : item.Item.Placeholder ?? decisions[item.Order].Reason)),
         options,
         prepared.WorkFolder);
     var frontPages = CopyExtras(options.FrontPages, prepared.WorkFolder, "front");
@@ -103,7 +104,7 @@ public sealed partial class BundleBuilder
       {
         warnings.Add(
             "Your own index has no line starting with the tab or title of: "
-            + string.Join("; ", without.Take(8).Select(going => "“" + going.Number + "” " + going.Title))
+            + string.Join("; ", without.Take(8).Select(going => "“" + going.Tab + "” " + going.Item.Item.Title))
             + (without.Count > 8 ? " and " + (without.Count - 8).ToString(Culture) + " more" : string.Empty)
             + ". " + (without.Count == 1 ? "It is" : "They are") + " not linked from it: check your index lists "
             + (without.Count == 1 ? "it" : "them") + ".");
@@ -118,10 +119,10 @@ public sealed partial class BundleBuilder
     // order, up to 10 by name. Every earlier tab is then either present or flagged.
     if (options.KeepNumbers is { } kept)
     {
-      var present = goings.Select(going => going.Number).ToHashSet(StringComparer.Ordinal);
+      var present = goings.Select(going => going.Tab).ToHashSet(StringComparer.Ordinal);
       var withdrawn = kept.Tabs
-          .Where(entry => !present.Contains(entry.Key))
-          .Select(entry => entry.Key)
+          .Where(entry => !present.Contains(entry.Value))
+          .Select(entry => entry.Value)
           .Order(NaturalOrder.Instance)
           .ToList();
       if (withdrawn.Count > 0)
@@ -165,10 +166,10 @@ public sealed partial class BundleBuilder
         // Each volume is checked against the pages, links and notes WriteVolume reports it drew.
         // Failure and pass messages are prefixed with the volume number only when there is more
         // than one volume.
-        var checks = BundleValidator.Check(partial, labels[volume - 1], drawn.Pages, drawn.Links, drawn.Notes, options);
+        var checks = BundleValidator.Check(partial, labels[volume - 1], drawn.Bookmarks, drawn.InternalLinks, drawn.OtherVolumeLinks, options);
         var prefix = labelCount > 1 ? "Volume " + volume + ": " : string.Empty;
-        failures.AddRange(checks.Failures.Select(message => prefix + message));
-        passes.AddRange(checks.Passes.Select(message => prefix + message));
+        failures.AddRange(checks.failures.Select(message => prefix + message));
+        passes.AddRange(checks.confirmed.Select(message => prefix + message));
       }
 
       cancellationToken.ThrowIfCancellationRequested();
@@ -184,7 +185,7 @@ public sealed partial class BundleBuilder
     // Entries are built after writing, so a source file that changed during the build is detected
     // and becomes a failure.
     var entries = Entries(prepared, decisions, goings, volumes, labels, options);
-    foreach (var entry in entries.Where(entry => entry.SourceChanged))
+    foreach (var entry in entries.Where(entry => !entry.SourceUnchanged))
     {
       failures.Add(entry.Order + ". " + entry.Title + ": the original changed while the bundle was being built. Rebuild from the file as it is now.");
     }
@@ -272,28 +273,28 @@ public sealed partial class BundleBuilder
 
     // A bundle that did not pass its checks is not handed to a court as one: no
     // copies, no index beside it.
-    if (failures.Count == 0 && options.SaveSeparately != SeparateMode.Off)
+    if (failures.Count == 0 && options.SaveSeparately != SeparateParts.None)
     {
       var saved = SaveSeparately(written, volumes, labels, goings, frontPages, backPages,
           letterOf, subLetter, options, outputDirectory, stem);
       result = result with
       {
         SeparateFolder = saved.Folder,
-        SeparateFiles = saved.Files,
-        SeparateProblems = saved.Problems,
+        SeparateFiles = saved.Made,
+        SeparateProblems = saved.Warnings,
       };
-      if (saved.Problems.Count == 0)
+      if (saved.Warnings.Count == 0)
       {
         result = result with
         {
           Checks = result.Checks
               .Concat(new[]
               {
-                saved.Files.ToString(Culture)
-                    + " separate PDF" + (saved.Files == 1 ? string.Empty : "s")
+                saved.Made.ToString(Culture)
+                    + " separate PDF" + (saved.Made == 1 ? string.Empty : "s")
                     + " saved in “" + Path.GetFileName(saved.Folder!) + "”, each read back with the pages planned for it.",
               })
-              .Concat(saved.Passes)
+              .Concat(saved.Skipped)
               .ToList(),
         };
       }
@@ -306,7 +307,7 @@ public sealed partial class BundleBuilder
       result.Numbering.Save(numbers);
       result = result with { NumberingPath = numbers };
     }
-    if (failures.Count == 0 && options.IndexFiles != IndexFileKind.Off)
+    if (failures.Count == 0 && options.IndexFiles != IndexFiles.None)
     {
       // The eTrial index goes beside the separate copies when they exist, and otherwise into the
       // output folder.
@@ -347,11 +348,11 @@ public sealed partial class BundleBuilder
       if (options.Chronology)
       {
         var chronology = WriteChronology(result, options, written, outputDirectory, stem);
-        extras.AddRange(chronology.Files);
+        extras.AddRange(chronology.Outputs);
         result = result with
         {
           Checks = result.Checks.Concat(chronology.Notes).ToList(),
-          Warnings = result.Warnings.Concat(chronology.Warnings).ToList(),
+          Warnings = result.Warnings.Concat(chronology.Issues).ToList(),
         };
       }
 

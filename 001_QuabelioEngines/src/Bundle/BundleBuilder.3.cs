@@ -1,5 +1,3 @@
-using Quabelio.Domain.Bundles;
-using Quabelio.Domain.Cases;
 using Quabelio.Engines.Pdf;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -172,6 +170,40 @@ public sealed partial class BundleBuilder
             OutOfOrder = outOfOrder,
             OwnIndex = ownIndex
         };
+
+        // A section's letter from its place among the sections that have documents; a
+        // sub-section's is its section's letter, a dot and its number under it: B.1, B.2.
+        string SectionLetter(string name) => BundleBuilder.SectionLetter(sectionNames.IndexOf(name));
+        string SubsectionLetter(string name, string sub) => SectionLetter(name) + "."
+            + (subNames.Where(pair => pair.Section == name).Select(pair => pair.SubSection).ToList().IndexOf(sub) + 1).ToString(Culture);
+        static int PagesOf(List<List<PlannedPage>> block) => block.Sum(pages => pages.Count);
+        // The dividers are allowed for in the room a volume has, so a block weighs its document.
+        long BytesOf(int block) => going[block].PdfBytes;
+        // Printing on both sides, everything starts on a right-hand page: a blank back goes in first where needed.
+        void AddPages(IEnumerable<PlannedPage> pages, ref List<PlannedPage> into)
+        {
+            if (options.DoubleSided && into.Count % 2 == 1)
+                into.Add(new PlannedPage("blank", null, into[^1].Section, -1, 0, into[^1].IsFrontMatter, into[^1].Sub));
+            into.AddRange(pages);
+        }
+        void AddExtras(List<Extra> extras, string kind, ref List<PlannedPage> into)
+        {
+            for (int e = 0; e < extras.Count; e++)
+                AddPages(Enumerable.Range(0, extras[e].Pages).Select(page => new PlannedPage(kind, null, string.Empty, e, page, false, "", page)).ToList(), ref into);
+        }
+        string SamplePageOf(int order) => pageSample;
+        string SampleRangeOf(int order) => rangeSample;
+        int SampleVolumeOf(int order) => volumeOfBlock[blockOf[order]];
+        // Where a document's pages run and carry which labels, and where its tab starts.
+        string PageOf(int order) => spans.TryGetValue(order, out var span) ? labels[span.volume - 1][span.from] ?? string.Empty : string.Empty;
+        string RangeOf(int order)
+        {
+            if (!spans.TryGetValue(order, out var span)) return string.Empty;
+            var (first, last) = (labels[span.volume - 1][span.from] ?? string.Empty, labels[span.volume - 1][span.to] ?? string.Empty);
+            return first == last ? first : first + "–" + last;
+        }
+        int VolumeOf(int order) => starts.TryGetValue(order, out var start) ? start.volume : 0;
+        int StartOf(int order) => starts.TryGetValue(order, out var start) ? start.index : 0;
     }
 
     static string Megabytes(long bytes) => (bytes / 1024.0 / 1024.0).ToString("0.0", Culture) + " MB";
@@ -219,8 +251,7 @@ public sealed partial class BundleBuilder
             return options;
 
         // The options are copied first so the caller's own instance is not changed.
-        BundleOptions matched = options with { };
-        matched.KeepNumbers = kept.MatchedTo([.. documents]);
+        BundleOptions matched = options with { KeepNumbers = kept.MatchedTo([.. documents]) };
         return matched;
     }
 

@@ -116,18 +116,19 @@ public sealed partial class BundleBuilder
                         sectionStart = output.PageCount;
                         dividerFor = planned.Section;
                         BundlePages.DrawSectionDivider(BundlePages.AddPage(output, options.Paper),
-                            options.SectionDividerLabel, letter(planned.Section!), planned.Section!, isSub: false);
+                            options.SectionDividerLabel, letter(planned.Section!), planned.Section!, sub: false);
                         break;
 
                     case "subsection":
                         subStart = output.PageCount;
                         subDividerFor = (planned.Section!, planned.Sub!);
                         BundlePages.DrawSectionDivider(BundlePages.AddPage(output, options.Paper),
-                            string.Empty, subLetter(planned.Section!, planned.Sub!), planned.Sub!, isSub: true);
+                            string.Empty, subLetter(planned.Section!, planned.Sub!), planned.Sub!, sub: true);
                         break;
 
                     case "tab":
                         var document = byOrder[planned.Order!.Value];
+                        tabStart = output.PageCount;
                         Begin(document);
                         var item = document.Item.Item;
                         BundlePages.DrawTabDivider(BundlePages.AddPage(output, options.Paper),
@@ -136,6 +137,8 @@ public sealed partial class BundleBuilder
 
                     case "first":
                         var first = byOrder[planned.Order!.Value];
+                        // A document with no tab divider starts at its own first page.
+                        if (!begun.Contains(first.Order)) tabStart = output.PageCount;
                         Begin(first);
                         var firstPage = output.PageCount;
                         PdfMerge.Append(output, first.PdfPath);
@@ -150,7 +153,10 @@ public sealed partial class BundleBuilder
                         }
 
                         // The outline: section, then subsection, then the tab, and under the tab
-                        // the document's own bookmarks.
+                        // the document's own bookmarks. A new section or subsection starts a new
+                        // node, at its divider or, with none, at the tab.
+                        if (first.Section != lastSection) { lastSection = first.Section; sectionOutline = null; lastSub = null; if (dividerFor != first.Section) sectionStart = tabStart; }
+                        if (first.SubSection != lastSub) { lastSub = first.SubSection; subOutline = null; if (subDividerFor != (first.Section, first.SubSection)) subStart = tabStart; }
                         if (sectionOutline is null && first.Section.Length > 0)
                         {
                             var title = $"{letter(first.Section)}. {first.Section}";
@@ -166,8 +172,7 @@ public sealed partial class BundleBuilder
                         var titleText = BookmarkTitle(options.BookmarkTitles, first.Tab,
                             first.Item.Item.Title + (first.IsWithdrawn ? " (withdrawn)" : string.Empty), labels[firstPage]);
                         var outline = (subOutline ?? sectionOutline)?.Outlines ?? output.Outlines;
-                        // The tab node points at tabStart, which nothing in this method sets after
-                        // its -1 start, so this relies on a divider having set it earlier.
+                        // The tab node points at tabStart: the tab divider, or the document's first page.
                         var node = outline.Add(titleText, output.Pages[tabStart], false);
                         // Depth counts the outline levels above the tab: 0 with neither section
                         // nor subsection, up to 2 with both; the returned bookmarks keep the same
@@ -306,6 +311,7 @@ public sealed partial class BundleBuilder
 
         void Bookmark(string title, int pageIndex, int level = 0)
         {
+            output.Outlines.Add(title, output.Pages[pageIndex], false);
             bookmarks.Add((title, pageIndex + 1, level));
         }
 

@@ -6,8 +6,6 @@ namespace Quabelio.Engines.Bundle;
 
 public sealed partial class BundleBuilder
 {
-    public BundleBuilder(IOfficeRunner? office) => boh = office;
-
     /// <summary>
     /// One row of the index: a section heading, or a document with its
     /// tab and its bundle page. A heading row carries nothing else.

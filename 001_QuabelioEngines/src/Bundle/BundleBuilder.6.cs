@@ -84,7 +84,7 @@ public sealed partial class BundleBuilder
                 if (prepared.IsReady && options.MakeSearchable && Ocr is not null)
                 {
                     progress?.Report("Reading the scanned pages of " + Path.GetFileName(item.SourcePath));
-                    prepared = await SearchableAsync(prepared, cancellationToken).ConfigureAwait(false);
+                    prepared = await Searchable(prepared, cancellationToken).ConfigureAwait(false);
                 }
                 items.Add(prepared);
             }
@@ -225,7 +225,7 @@ public sealed partial class BundleBuilder
     /// </summary>
     private async Task<Converted> ConvertEmailAsync(string source, string folder, BundleOptions options, string hash, string settings, CancellationToken cancellationToken)
     {
-        var job = new EmailConversionJob(boh);
+        var job = new EmailConversionJob(office);
         var result = await job.RunAsync(
             [source], folder,
             new EmailJobOptions { CombineAttachments = true, PlaceholderPages = true, KeepOriginalAttachments = false,
@@ -234,9 +234,9 @@ public sealed partial class BundleBuilder
         var email = result.Items[0];
         if (email.Disposition != InputDisposition.Produced || email.OutputPaths.Count == 0)
         {
-            // The first issue at ContinuedWithLimits or worse supplies the rule and explanation.
+            // The first issue at Warning or worse supplies the rule and explanation.
             // If there is none, a generic email failure is reported.
-            var issue = email.Issues.FirstOrDefault(issue => issue.Severity >= OperationSeverity.ContinuedWithLimits);
+            var issue = email.Issues.FirstOrDefault(issue => issue.Severity >= IssueSeverity.Warning);
             return new(string.Empty, [], [], issue?.RuleId ?? "BND-EMAIL-FAILED", issue?.Explanation ?? "The email could not be converted.");
         }
 

@@ -7,8 +7,6 @@ using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Quabelio.Domain;
-using Quabelio.Domain.Numbering;
-using Quabelio.Domain.Rules;
 using Quabelio.Engines.Pdf;
 using Quabelio.Engines.Email;
 
@@ -65,8 +63,8 @@ public sealed partial class BundleBuilder {
                 } else if (decision.Reason.Trim().Length == 0) {
                     // A blank reason is rejected before the kind is acted on, so neither a
                     // placeholder nor an exclusion is counted for it.
-                    findings.Add(new PreflightFinding("BND-DECISION-REASON", IssueSeverity.Error, item.Order, $"{name}: a {(decision.Kind == ItemDecisionKind.Placeholder ? "placeholder" : "document left out")} needs a reason, because the bundle records it."));
-                } else if (decision.Kind == ItemDecisionKind.Placeholder) {
+                    findings.Add(new PreflightFinding("BND-DECISION-REASON", IssueSeverity.Error, item.Order, $"{name}: a {(decision.Kind == DecisionKind.Placeholder ? "placeholder" : "document left out")} needs a reason, because the bundle records it."));
+                } else if (decision.Kind == DecisionKind.Placeholder) {
                     placeholders++;
                     pages++;
                     findings.Add(new PreflightFinding("BND-PLACEHOLDER", IssueSeverity.Warning, item.Order, $"{name}: a placeholder page goes in its place — {decision.Reason}"));

@@ -1,7 +1,6 @@
 using System.Globalization;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using Quabelio.Engines.Export;
 
 namespace Quabelio.Engines.Bundle;
 
@@ -21,7 +20,7 @@ public sealed partial class BundleBuilder
         // first page gets neither a row nor a link.
         var entries = result.Entries.Where(entry => entry.FirstPage >= 1).ToList();
         // Dated entries sort by parsed date, and entries sharing a date keep their filed order.
-        var dated = entries.Select(entry => (entry, date: WorkText.ParseDate(entry.Date)))
+        var dated = entries.Select(entry => (entry, date: DocumentDetails.FindDate(entry.Date)))
             .Where(pair => pair.date is not null)
             .OrderBy(pair => pair.date)
             .ThenBy(pair => pair.entry.Order)
@@ -34,25 +33,25 @@ public sealed partial class BundleBuilder
         if (entries.Count == 0) return ([], notes, issues);
 
         // Index rows: the dated documents, a band, then the undated documents.
-        var indexRows = dated.Select(Row).ToList();
+        var indexRows = dated.Select(IndexRowOf).ToList();
         if (undated.Count > 0)
         {
             // The band row is not linked; the zeros mark it as having no target volume or page.
             indexRows.Add(new IndexRow(true, string.Empty, string.Empty, "Undated",
                 string.Empty, string.Empty, string.Empty, 0, 0));
-            indexRows.AddRange(undated.Select(Row));
+            indexRows.AddRange(undated.Select(IndexRowOf));
         }
 
         var indexOptions = options with
         {
             IndexLabels = options.IndexLabels with { Heading = "CHRONOLOGY", Subheading = options.Title },
-            IndexColumns = IndexColumns.Tab | IndexColumns.Document | (options.NumberPages ? IndexColumns.Pages : IndexColumns.Locator),
+            IndexColumns = IndexColumns.Tab | IndexColumns.Document | (options.NumberPages ? IndexColumns.PageRange : IndexColumns.Page),
             CustomColumns = [],
         };
         // The widest non-band row is measured once and passed for both width arguments of the
         // layout.
-        var longest = indexRows.Where(row => !row.IsBand).Select(LongestLine).OrderByDescending(text => text.Length).First();
-        var layout = BundlePages.LayoutIndex(indexRows, indexOptions, volumes.Count, longest, longest, numberedFirst: true);
+        var longest = indexRows.Where(row => !row.IsSection).Select(LongestLine).OrderByDescending(text => text.Length).First();
+        var layout = BundlePages.LayoutIndex(indexRows, indexOptions, volumes.Count, longest, longest, dateFirst: true);
         var path = OutputFiles.Unique(folder, $"{stem} - chronology.pdf");
 
         var targets = new List<(int PageIndex, string Volume, int FirstPage)>();
@@ -63,7 +62,7 @@ public sealed partial class BundleBuilder
             for (var page = 0; page < layout.PageCount; page++)
             {
                 var pdfPage = BundlePages.AddPage(index, options.Paper);
-                foreach (var drawn in BundlePages.DrawIndexPage(pdfPage, layout, page, indexOptions).Where(drawn => !drawn.Row.IsBand))
+                foreach (var drawn in BundlePages.DrawIndexPage(pdfPage, layout, page, indexOptions).Where(drawn => !drawn.Row.IsSection))
                 {
                     // PDF coordinates rise from the page bottom while the drawn area is measured
                     // from the top, so each edge is flipped against the page height.
@@ -123,6 +122,12 @@ public sealed partial class BundleBuilder
         ]);
         outputs.Add(path); outputs.Add(workbook);
         return ([.. outputs], notes, issues);
+
+        // The widest page text of a row, to size the page column by.
+        static string LongestLine(IndexRow row) => row.PageRange.Length > row.Page.Length ? row.PageRange : row.Page;
+        // The pages as the bundle numbers them, or how many there are when it does not.
+        static object PagesOf(BundleEntry entry, BundleOptions options) => !options.NumberPages ? entry.Pages
+            : entry.FirstLabel == entry.LastLabel ? Number(entry.FirstLabel) : entry.FirstLabel + "–" + entry.LastLabel;
     }
 
     static object Number(string text) => int.TryParse(text, NumberStyles.None, Culture, out var value) ? value : text;

@@ -33,7 +33,11 @@ public sealed partial class BundleBuilder
             // The documents are ranked by their Order before choosing. Every position-based lookup
             // below, including the index area mapping, relies on this bundle order.
             var going = Choose(
-                documents.OrderBy(document => document.Order).Select(document => (document.Item, document.Sha256)),
+                documents.OrderBy(document => document.Order).Select(document => (new PreparedItem
+                {
+                    Order = document.Order, Section = document.Section, SubSection = document.SubSection, Item = document.Item,
+                    PdfPath = document.PdfPath, Pages = document.Pages, Bytes = document.Bytes, Sha256 = document.Sha256,
+                }, document.PlaceholderReason)),
                 options, scratch);
             var front = PreviewExtras(options.FrontPages, warnings);
             var back = PreviewExtras(options.BackPages, warnings);
@@ -49,6 +53,12 @@ public sealed partial class BundleBuilder
             var pages = new List<PreviewPage>();
             var opened = new Dictionary<string, PdfDocument>(StringComparer.Ordinal);
             var byOrder = going.ToDictionary(entry => entry.Order);
+            // Each file is opened once for the whole preview.
+            PdfDocument Source(string path)
+            {
+                var state = new tn { opened = opened };
+                return Opened(path, ref state);
+            }
             try
             {
                 for (var volume = 1; volume <= plan.VolumeCount; volume++)
@@ -60,6 +70,13 @@ public sealed partial class BundleBuilder
                     // A single-volume bundle gets an empty volume line, so its cover heading reads
                     // just "Cover".
                     var volumeLine = plan.VolumeCount == 1 ? string.Empty : $"Volume {volume} of {plan.VolumeCount}";
+                    // The entry for a page just added to the preview, with the label it will carry.
+                    PreviewPage Stamp(PdfPage page, int at, PreviewPageKind kind, int? order, string caption) =>
+                        new(kind, volume, order, caption, labels[at], output.PageCount - 1)
+                        {
+                            WidthPoints = page.Width.Point,
+                            HeightPoints = page.Height.Point,
+                        };
                     for (var i = 0; i < planned.Count; i++)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
@@ -276,6 +293,25 @@ public sealed partial class BundleBuilder
         // pages.
         var firstLabels = new Dictionary<int, string>();
         var indexSeen = false;
+        // The file a page goes to: one per folder, name and volume, made when first wanted.
+        Part PartFor(string folder, string name, int volume)
+        {
+            var part = groups.FirstOrDefault(group => group.Folder == folder && group.Name == name && group.Volume == volume);
+            if (part is null)
+                groups.Add(part = new Part(folder, name, volume));
+            return part;
+        }
+        // A section's folder, and a sub-section's folder inside it; none without a section.
+        string Folder(string section, string sub) => section.Length == 0 ? string.Empty
+            : Path.Combine(OutputFiles.SafeStem(letter(section) + " " + section),
+                sub.Length == 0 ? string.Empty : OutputFiles.SafeStem(subLetter(section, sub) + " " + sub));
+        // A document named by the number on its first page: every page of it takes that name.
+        string TitlePageHeading(int order, string kind, string label)
+        {
+            if (kind == "first")
+                firstLabels[order] = label ?? string.Empty;
+            return firstLabels.GetValueOrDefault(order) ?? string.Empty;
+        }
         for (var volume = 0; volume < volumes.Count; volume++)
         {
             var indexHere = false;
@@ -431,7 +467,7 @@ public sealed partial class BundleBuilder
             // into zero-based pages.
             var destination = (action as UglyToad.PdfPig.Actions.GoToAction)?.Destination is { } local
                 ? (index.Volume, local.PageNumber - 1)
-                : (action as UglyToad.PdfPig.Actions.GoToRAction)?.Destination is { } pdf && documents.IndexOf(pdf.Filename) is { } file and >= 0
+                : action is UglyToad.PdfPig.Actions.GoToRAction { Destination: { } pdf } remote && documents.IndexOf(remote.Filename) is { } file and >= 0
                     ? (file, pdf.PageNumber - 1)
                     : ((int Volume, int Page)?) null;
             // Links whose target cannot be resolved, or whose page belongs to no saved part, are

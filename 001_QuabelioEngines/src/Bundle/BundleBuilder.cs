@@ -1,12 +1,11 @@
 using Quabelio.Domain;
-using Quabelio.Engines.Documents;
 using Quabelio.Engines.Excel;
 using Quabelio.Engines.Pdf;
 
 namespace Quabelio.Engines.Bundle;
 
 /// <summary>Builds a printable bundle, a tabbed PDF and the bundle manifest, from a committee's items.</summary>
-public sealed partial class BundleBuilder(IOfficeRunner office)
+public sealed partial class BundleBuilder(IOfficeRunner? office)
 {
     /// <summary>
     /// Gives each item its tab and the PDF to print for it. A withdrawn item gets a cover page, and an item

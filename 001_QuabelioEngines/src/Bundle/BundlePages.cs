@@ -4,6 +4,7 @@ using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using PdfDocument = PdfSharp.Pdf.PdfDocument;
 
 namespace Quabelio.Engines.Bundle;
 
@@ -221,7 +222,7 @@ internal static class BundlePages
                 CoverLineKind.Detail => Laid(bottom[index], CoverFont(options, 9.5 * scale), Grey, y) + 2 * scale,
                 CoverLineKind.Role => Laid(bottom[index], CoverFont(options, 10 * scale, italic: true), Grey, y) + 10 * scale,
                 CoverLineKind.Join => Laid(bottom[index], CoverFont(options, 10 * scale), Grey, y) + 8 * scale,
-                CoverLineKind.Party => Laid(bottom[index], CoverFont(options, 12.5 * scale, bold: true), Ink, y) + 2 * scale,
+                CoverLineKind.Name => Laid(bottom[index], CoverFont(options, 12.5 * scale, bold: true), Ink, y) + 2 * scale,
                 _ => Laid(bottom[index], CoverFont(options, 11.5 * scale), Ink, y) + 2 * scale,
             };
         }

@@ -18,7 +18,11 @@ public sealed record ItemDecision(DecisionKind Kind, string Reason);
 /// <param name="Severity">Shared with the rest of the system.</param>
 /// <param name="Order">Which item it concerns, or null for a claim about the submission as a whole.</param>
 /// <param name="Text">A coordinator reads this aloud at a hearing, unprepared.</param>
-public sealed record PreflightFinding(string Rule, IssueSeverity Severity, int? Order, string Text);
+public sealed record PreflightFinding(string Rule, IssueSeverity Severity, int? Order, string Text)
+{
+	/// <summary>A finding about the submission as a whole.</summary>
+	public PreflightFinding(string rule, IssueSeverity severity, string message) : this(rule, severity, null, message) { }
+}
 
 /// <summary>The result of checking an applied listing before anything is written: what the run will do,
 /// where it will stop, and what a coordinator needs to be called about first.</summary>

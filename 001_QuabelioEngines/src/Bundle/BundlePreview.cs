@@ -1,5 +1,3 @@
-using Quabelio.Domain.Identifiers;
-using Quabelio.Domain.Proceedings;
 
 namespace Quabelio.Engines.Bundle;
 

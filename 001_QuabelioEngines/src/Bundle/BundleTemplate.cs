@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json.Serialization;
 using Quabelio.Engines.Workspace;
-using Quabelio.Models;
 
 namespace Quabelio.Engines.Bundle;
 

@@ -225,7 +225,7 @@ public static partial class EditionCompare
     {
         IReadOnlyList<string>? labels = Quabelio.Engines.Pdf.PageLabels.Read(path);
         using PdfDocument document = PdfDocument.Open(path);
-        if (document.TryGetBookmarks(out Bookmarks bookmarks, false)
+        if (document.TryGetBookmarks(out UglyToad.PdfPig.Outline.Bookmarks bookmarks, false)
             && bookmarks.Roots.Any())
         {
             // Bookmarks whose titles carry a Tab number are the documents, wherever they sit in the
@@ -306,7 +306,7 @@ public static partial class EditionCompare
     public static bool HasDocumentBookmarks(string path) => Reading(path, () =>
     {
         using PdfDocument document = PdfDocument.Open(path);
-        return document.TryGetBookmarks(out Bookmarks bookmarks, false)
+        return document.TryGetBookmarks(out UglyToad.PdfPig.Outline.Bookmarks bookmarks, false)
             && Tree(bookmarks.Roots).OfType<DocumentBookmarkNode>()
                 .Any(node => node.PageNumber >= 1 && node.PageNumber <= document.NumberOfPages);
 
@@ -404,7 +404,7 @@ public static partial class EditionCompare
         // same stamp. Digits are then removed from every word that is kept, so numbers never count
         // as wording.
         string stamped = new string(label.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
-        foreach (Word raw in page.GetWords())
+        foreach (UglyToad.PdfPig.Content.Word raw in page.GetWords())
         {
             string marked = new string(raw.Text.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
             if (marked.Length == 0 || (stamped.Length > 0 && marked == stamped))

@@ -31,7 +31,7 @@ public sealed record EditionComparison
     ///     renumbering with nothing here was made silently, and saying so is
     ///     exactly as true as the renumbering itself.
     /// </summary>
-    public IReadOnlyList<(string Page, string Text)> Pages { get; init; } =
+    public IReadOnlyList<(string Before, string Now)> Pages { get; init; } =
         Array.Empty<(string, string)>();
 
     /// <summary>

@@ -2,7 +2,6 @@ using System.Text;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
-using Quabelio.Domain.Enums;
 
 namespace Quabelio.Engines.Bundle;
 

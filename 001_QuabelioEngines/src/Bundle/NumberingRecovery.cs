@@ -1,6 +1,5 @@
 namespace Quabelio.Engines.Bundle;
 
-using Models;
 using System.Globalization;
 
 /// <summary>
@@ -159,7 +158,7 @@ public static class NumberingRecovery
             previous = document;
         }
 
-        if (!numbered && options.NumberPages && options.NumberFrom != NumberStyle.None)
+        if (!numbered && options.NumberPages && options.NumberFrom != NumberFrom.Documents)
         {
             notRecovered.Add("The numbers on the cover and the index are not in the index file, so they are numbered as new pages.");
         }

@@ -118,8 +118,7 @@ public sealed class TemplateStore
         if (IsBuiltin(clean)) throw new InvalidOperationException($"“{clean}” is built in and cannot be replaced. Choose another name.");
         // IsBuiltin is checked first so the message says "built in" rather than naming the firm.
         if (IsLocked(clean)) throw new InvalidOperationException($"“{clean}” is one of your firm's templates and can only be changed in the firm's templates folder. Choose another name.");
-        var saved = new BundleTemplate { Name = clean, Description = description.Trim(), Options = BundleTemplate.Portable(options) };
-        saved.Sections = sections ?? Array.Empty<string>();
+        var saved = new BundleTemplate { Name = clean, Description = description.Trim(), Options = BundleTemplate.Portable(options), Sections = sections ?? Array.Empty<string>() };
         saved.Write(PathFor(clean));
         // The file is already written; clearing the cache makes the next All() read it back from
         // disk.

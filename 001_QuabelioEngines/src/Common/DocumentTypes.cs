@@ -4,7 +4,7 @@ namespace Quabelio.Engines;
 public static class DocumentTypes
 {
     public static IReadOnlyList<string> PdfExtensions { get; } = [".pdf"];
-    public static IReadOnlyList<string> WordExtensions { get; } = [".doc", ".docx", ".docm", ".dot", ".dotx", ".dotm", ".rtf", ".odt"];
+    public static IReadOnlyList<string> WordExtensions { get; } = [".doc", ".docx", ".docm", ".dot", ".dotx", ".dotm", ".rtf", ".odt", ".txt", ".htm", ".html"];
     public static IReadOnlyList<string> ExcelExtensions { get; } = [".xls", ".xlsx", ".xlsm", ".xlsb", ".xlt", ".xltx", ".xltm", ".csv", ".ods"];
     public static IReadOnlyList<string> PowerPointExtensions { get; } = [".ppt", ".pptx", ".pptm", ".pps", ".ppsx", ".odp"];
     public static IReadOnlyList<string> EmailExtensions { get; } = [".eml", ".msg", ".mbox"];

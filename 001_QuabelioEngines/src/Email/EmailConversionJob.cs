@@ -139,7 +139,7 @@ public sealed class EmailConversionJob
         }
 
         // What the finished PDF is called.
-        var outputBase = options.FileNames == EmailFileNames.DateSenderSubject
+        var outputBase = options.FileNames == EmailFileNames.ByDateSenderAndSubject
             ? EmailNaming.DateSenderSubject(rendered.Sent, rendered.Sender, rendered.RawSubject, maximumLength: 100)
             : OutputFiles.SafeStem(Path.GetFileNameWithoutExtension(email), 120);
 
@@ -316,7 +316,7 @@ public sealed class EmailConversionJob
         var folder = Path.Combine(work, "pdf", "attachment-" + number);
         Directory.CreateDirectory(folder);
 
-        AttachmentOutcome Outcomed(string result, string? reason, IReadOnlyList<AttachmentOutcome>? children = null) => new()
+        AttachmentOutcome Outcomed(string result, string? reason = null, IReadOnlyList<AttachmentOutcome>? children = null) => new()
         {
             Number = number,
             Name = attachment.OriginalName,

@@ -114,7 +114,7 @@ public static partial class EmailHtml
                     return;
                 }
                 // A picture from outside the file is not downloaded.
-                if (context.TagId == HtmlTagId.Img)
+                if (context.TagId == HtmlTagId.Image)
                 {
                     // A missing src reads as empty, which fails the allow-list, so an img with no
                     // source is removed and counted as blocked.
@@ -154,7 +154,7 @@ public static partial class EmailHtml
                     if (attribute.Name.StartsWith("on", StringComparison.OrdinalIgnoreCase))
                         continue;
                     // A cid: reference points at an inline part saved beside the file.
-                    if (context.TagId == HtmlTagId.Img
+                    if (context.TagId == HtmlTagId.Image
                         && attribute.Id == HtmlAttributeId.Src
                         && value.StartsWith("cid:", StringComparison.OrdinalIgnoreCase))
                     {
@@ -181,7 +181,7 @@ public static partial class EmailHtml
                     if (!IsSafe(attribute.Name, value))
                     {
                         blocked++;
-                        if (context.TagId == HtmlTagId.Img && attribute.Id == HtmlAttributeId.Src)
+                        if (context.TagId == HtmlTagId.Image && attribute.Id == HtmlAttributeId.Src)
                             writer.WriteAttribute("alt", "[picture from the internet — not loaded]");
                         continue;
                     }

@@ -214,7 +214,7 @@ public static class EmailReader
                     && part is MimePart picture)
                 {
                     string picturesName = UniqueName(OutputFiles.SafeStem(
-                        picture.FileName ?? "inline-picture" + ExtensionFor(picture), maximumLength: 120), usedNames);
+                        picture.FileName ?? "inline-picture" + ExtensionFor(picture), 120), usedNames);
                     string picturesPath = Path.Combine(workingFolder, picturesName);
                     // The running total includes every earlier picture and attachment, so Save
                     // throws as soon as this part takes the total past the limit.
@@ -360,7 +360,7 @@ public static class EmailReader
         // The stem is made safe and cut to 120 characters before the extension is added back, so
         // the extension survives the cut.
         string onDisk = UniqueName(OutputFiles.SafeStem(Path.GetFileNameWithoutExtension(fileName),
-            maximumLength: 120) + extension, usedNames);
+            120) + extension, usedNames);
         string path = Path.Combine(folder, onDisk);
 
         if (part is MessagePart { Message: { } forwarded })

@@ -102,9 +102,9 @@ public sealed record ConversionPolicy
         // below regardless.
         if (MaximumPagesAcross > 10)
             problems.Add("More than 10 pages side by side is not a document anyone can read.");
-        // Unknown is checked first because it has no ladder position: IndexOf would return -1 and
+        // Source is checked first because it has no ladder position: IndexOf would return -1 and
         // the order comparison would mean nothing.
-        if (StartingPaper == PaperChoice.Unknown || LargestPaper == PaperChoice.Unknown)
+        if (StartingPaper == PaperChoice.Source || LargestPaper == PaperChoice.Source)
             problems.Add("A policy needs a definite paper size to start from and to stop at.");
         else if (Allows(LadderRung.BiggerPaper) &&
                  PaperLadder.IndexOf(LargestPaper) < PaperLadder.IndexOf(StartingPaper))

@@ -149,7 +149,7 @@ public sealed class ExcelConversionJob(IsolatedExcelRunner runner)
         List<OperationIssue> issues = [.. response.Issues.Select(issue => issue.ToOperationIssue())];
         // Info issues do not count as a reason, so a failure carrying only Info issues still gets
         // the blocker below.
-        bool hasReason = issues.Any(issue => issue.Severity is IssueSeverity.Warning or IssueSeverity.Blocking);
+        bool hasReason = issues.Any(issue => issue.Severity is IssueSeverity.Warning or IssueSeverity.Error or IssueSeverity.Blocking);
         if (response.Disposition == InputDisposition.Failed && !hasReason)
         {
             issues.Add(new OperationIssue("XL-FAILED-WITHOUT-REASON", IssueSeverity.Blocking,

@@ -6,18 +6,18 @@ public sealed record ExcelConversionSettings
     public SheetScope SheetScope { get; init; } = SheetScope.VisibleSheetsOnly;
     public IReadOnlyList<string> SheetNames { get; init; } = [];
 
-    public HiddenContentPolicy HiddenRows { get; init; } = HiddenContentPolicy.Omit;
-    public HiddenContentPolicy HiddenColumns { get; init; } = HiddenContentPolicy.Omit;
+    public HiddenContentPolicy HiddenRows { get; init; } = HiddenContentPolicy.Preserve;
+    public HiddenContentPolicy HiddenColumns { get; init; } = HiddenContentPolicy.Preserve;
 
     // Sizing
-    public ColumnWidthPolicy ColumnWidths { get; init; } = ColumnWidthPolicy.OriginalWhereSafe;
+    public ColumnWidthPolicy ColumnWidths { get; init; } = ColumnWidthPolicy.WidenOverflowingNumbers;
     public double MaximumColumnWidthCharacters { get; init; } = 60d;
-    public RowHeightPolicy RowHeights { get; init; } = RowHeightPolicy.OriginalUpToPage;
+    public RowHeightPolicy RowHeights { get; init; } = RowHeightPolicy.Source;
     public bool WrapAllText { get; init; }
 
     // Page setup
-    public OrientationChoice Orientation { get; init; } = OrientationChoice.AsAuthored;
-    public PaperChoice Paper { get; init; } = PaperChoice.AsAuthored;
+    public OrientationChoice Orientation { get; init; } = OrientationChoice.Source;
+    public PaperChoice Paper { get; init; } = PaperChoice.Source;
 
     // Scaling
     public ScalingMode Scaling { get; init; } = ScalingMode.Zoom;
@@ -41,10 +41,10 @@ public sealed record ExcelConversionSettings
     public TriState RowAndColumnHeadings { get; init; } = TriState.Off;
     public TriState CentreHorizontally { get; init; } = TriState.Off;
     public ColourMode Colour { get; init; } = ColourMode.Colour;
-    public PageOrderChoice PageOrder { get; init; } = PageOrderChoice.DownThenAcross;
+    public PageOrderChoice PageOrder { get; init; } = PageOrderChoice.DownThenOver;
 
     // Print area
-    public PrintAreaPolicy PrintArea { get; init; } = PrintAreaPolicy.ExistingPrintAreaWhenPresentElseUsedRange;
+    public PrintAreaPolicy PrintArea { get; init; } = PrintAreaPolicy.Source;
 
     // Headers and footers
     public string LeftHeader { get; init; } = string.Empty;
@@ -55,7 +55,7 @@ public sealed record ExcelConversionSettings
     public string RightFooter { get; init; } = string.Empty;
 
     // Output
-    public OutputShape Output { get; init; } = OutputShape.OnePdf;
+    public OutputShape Output { get; init; } = OutputShape.Combined;
 
     // Fidelity measurements
     public double MinimumLegiblePointSize { get; init; } = 7d;

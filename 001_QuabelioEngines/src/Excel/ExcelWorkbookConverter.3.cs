@@ -74,7 +74,7 @@ public static partial class ExcelWorkbookConverter
 
                     // All page setup writes are grouped in one paused block so Excel applies them
                     // together rather than one by one.
-                    PrintCommunication.Paused(application, () =>
+                    PrintCommunication.Paused((object)application, () =>
                     {
                         if (orientationLandscape is not null)
                         {

@@ -20,9 +20,9 @@ public static partial class ExcelWorkbookConverter
             ? FindHashedColumns(sheet, target)
             : [];
 
-        // AsSaved changes nothing; it only reports hashed columns as an error and returns false so
+        // LeaveAlone changes nothing; it only reports hashed columns as an error and returns false so
         // the caller sees no change.
-        if (settings.ColumnWidths == ColumnWidthPolicy.AsSaved)
+        if (settings.ColumnWidths == ColumnWidthPolicy.LeaveAlone)
         {
             if (hashed.Count > 0)
                 issues.Add(new SerialisableIssue("XL-NUMBERS-SHOWN-AS-HASHES",
@@ -89,7 +89,7 @@ public static partial class ExcelWorkbookConverter
                     // wrapped column is set to the capped width.
                     TrySet(() => column.ColumnWidth = widthToSet);
 
-                    if (decision.Action is ColumnAction.Wrapped or ColumnAction.WrappedToMatch)
+                    if (decision.Action is ColumnAction.WidenedAndWrapped or ColumnAction.WrappedToMatch)
                     {
                         TrySet(() => column.WrapText = true);
                         if (decision.Action == ColumnAction.WrappedToMatch) unified++;

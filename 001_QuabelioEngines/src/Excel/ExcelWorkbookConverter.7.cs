@@ -148,11 +148,11 @@ public static partial class ExcelWorkbookConverter
     private static int? PaperCode(PaperChoice paper) => paper switch
     {
         PaperChoice.Source => null,
-        PaperChoice.Letter => ExcelConstants.xlPaperLetter,
-        PaperChoice.Legal => ExcelConstants.xlPaperLegal,
-        PaperChoice.A3 => ExcelConstants.xlPaperA3,
-        PaperChoice.A5 => ExcelConstants.xlPaperA5,
-        _ => ExcelConstants.xlPaperA4
+        PaperChoice.Letter => ExcelComConstants.XlPaperLetter,
+        PaperChoice.Legal => ExcelComConstants.XlPaperLegal,
+        PaperChoice.A3 => ExcelComConstants.XlPaperA3,
+        PaperChoice.A5 => ExcelComConstants.XlPaperA5,
+        _ => ExcelComConstants.XlPaperA4
     };
 
     private static void CheckPaper(dynamic setup, int code, bool assigned, SheetInspection target, List<SerialisableIssue> issues)
@@ -172,11 +172,11 @@ public static partial class ExcelWorkbookConverter
 
     private static string DescribePaper(int? code) => code switch
     {
-        ExcelConstants.xlPaperA4 => "A4",
-        ExcelConstants.xlPaperA3 => "A3",
-        ExcelConstants.xlPaperA5 => "A5",
-        ExcelConstants.xlPaperLetter => "US Letter",
-        ExcelConstants.xlPaperLegal => "US Legal",
+        ExcelComConstants.XlPaperA4 => "A4",
+        ExcelComConstants.XlPaperA3 => "A3",
+        ExcelComConstants.XlPaperA5 => "A5",
+        ExcelComConstants.XlPaperLetter => "US Letter",
+        ExcelComConstants.XlPaperLegal => "US Legal",
         null => "an unreadable size",
         _ => $"paper size {code}"
     };

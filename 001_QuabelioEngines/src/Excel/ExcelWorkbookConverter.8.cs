@@ -10,7 +10,7 @@ public static partial class ExcelWorkbookConverter
         ExcelConversionSettings settings,
         PageMargins margins)
     {
-        if (settings.Margins == MarginMode.Normal)
+        if (settings.Margins == MarginPreset.Normal)
         {
             return;
         }

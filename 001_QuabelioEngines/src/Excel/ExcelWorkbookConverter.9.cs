@@ -19,8 +19,8 @@ public static partial class ExcelWorkbookConverter
     {
         var written = new List<string>();
         var baseName = Path.GetFileNameWithoutExtension(request.SourcePath);
-        var emitCombined = request.Settings.Output is OutputShape.CombinedOnly or OutputShape.CombinedAndPerSheet;
-        var emitSeparate = request.Settings.Output is OutputShape.SeparatePerSheet or OutputShape.CombinedAndPerSheet;
+        var emitCombined = request.Settings.Output is OutputShape.Combined or OutputShape.CombinedAndPerSheet;
+        var emitSeparate = request.Settings.Output is OutputShape.PerSheet or OutputShape.CombinedAndPerSheet;
         var worksheets = workbook.Worksheets;
         try
         {
@@ -73,9 +73,9 @@ public static partial class ExcelWorkbookConverter
     /// </summary>
     private static void VerifyPaperInOutput(string path, IReadOnlyCollection<PaperChoice> expected, List<SerialisableIssue> issues)
     {
-        // KeepSourcePageSize has no fixed size to compare against, so it is dropped; if it was the
+        // Source has no fixed size to compare against, so it is dropped; if it was the
         // only choice, nothing is checked.
-        var wanted = expected.Where(paper => paper != PaperChoice.KeepSourcePageSize)
+        var wanted = expected.Where(paper => paper != PaperChoice.Source)
                              .Select(paper => PageGeometry.FromChoice(paper, PageGeometry.A4)).ToArray();
         if (wanted.Length == 0)
             return;
@@ -92,14 +92,14 @@ public static partial class ExcelWorkbookConverter
         // A page matches if it is within 3 points of a wanted size in either orientation, so a
         // landscape A4 page (842 x 595) still matches A4 (595 x 842).
         var wrong = measured.Where(page => !wanted.Any(paper =>
-            (Math.Abs(page.WidthPoints - paper.WidthPoints) <= 3 && Math.Abs(page.HeightPoints - paper.HeightPoints) <= 3) ||
-            (Math.Abs(page.WidthPoints - paper.HeightPoints) <= 3 && Math.Abs(page.HeightPoints - paper.WidthPoints) <= 3))).ToArray();
+            (Math.Abs(page.Width - paper.WidthPoints) <= 3 && Math.Abs(page.Height - paper.HeightPoints) <= 3) ||
+            (Math.Abs(page.Width - paper.HeightPoints) <= 3 && Math.Abs(page.Height - paper.WidthPoints) <= 3))).ToArray();
         if (wrong.Length == 0)
             return;
         // Lists only the chosen papers, once each, so two sheets on A4 give "A4" rather than "A4
         // or A4".
-        var want = string.Join(" or ", expected.Where(paper => paper != PaperChoice.KeepSourcePageSize).Distinct());
-        var got = string.Join(", ", wrong.Select(page => $"{page.WidthPoints:0} x {page.HeightPoints:0} pt"));
+        var want = string.Join(" or ", expected.Where(paper => paper != PaperChoice.Source).Distinct());
+        var got = string.Join(", ", wrong.Select(page => $"{page.Width:0} x {page.Height:0} pt"));
         issues.Add(new SerialisableIssue("XL-PAPER-NOT-IN-OUTPUT", IssueSeverity.Warning,
             $"'{Path.GetFileName(path)}' was laid out for {want}, but it contains pages measuring {got}.",
             "Excel substituted the paper size. Check the machine's default printer and its default paper, and Excel's 'scale content for A4 or 8.5x11 paper sizes' option."));

@@ -34,17 +34,17 @@ public static partial class ExcelWorkbookConverter
 
     private static void ApplyAppearance(dynamic setup, ExcelConversionSettings settings)
     {
-        if (settings.Gridlines != TriState.Unspecified)
+        if (settings.Gridlines != TriState.Source)
         {
             TrySet(() => setup.PrintGridlines = settings.Gridlines == TriState.On);
         }
 
-        if (settings.RowAndColumnHeadings != TriState.Unspecified)
+        if (settings.RowAndColumnHeadings != TriState.Source)
         {
             TrySet(() => setup.PrintHeadings = settings.RowAndColumnHeadings == TriState.On);
         }
 
-        if (settings.CentreHorizontally != TriState.Unspecified)
+        if (settings.CentreHorizontally != TriState.Source)
         {
             TrySet(() => setup.CenterHorizontally = settings.CentreHorizontally == TriState.On);
         }
@@ -54,7 +54,7 @@ public static partial class ExcelWorkbookConverter
             TrySet(() => setup.BlackAndWhite = settings.Colour == ColourMode.BlackAndWhite);
         }
 
-        if (settings.PageOrder != PageOrderChoice.Unspecified)
+        if (settings.PageOrder != PageOrderChoice.Source)
         {
             // Excel's page order values are 1 for down-then-over and 2 for over-then-down, so any
             // setting other than DownThenOver prints across first.

@@ -1,6 +1,5 @@
 using System.Runtime.Versioning;
-using Quabelio.Domain.Contracts;
-using Quabelio.Domain.Models;
+using Quabelio.Domain;
 
 namespace Quabelio.Engines.Excel;
 

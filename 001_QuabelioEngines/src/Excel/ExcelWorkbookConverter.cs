@@ -47,10 +47,10 @@ public static partial class ExcelWorkbookConverter
         if (sheetCount > worksheetCount)
         {
             issues.Add(new SerialisableIssue(
-                Code: "XL-NON-WORKSHEET-SHEETS",
+                RuleId: "XL-NON-WORKSHEET-SHEETS",
                 Severity: IssueSeverity.Warning,
-                Message: $"This workbook contains {sheetCount - worksheetCount} chart or macro sheet(s), which this version does not convert.",
-                RecommendedAction: "Convert those sheets from Excel directly if they are needed."));
+                Explanation: $"This workbook contains {sheetCount - worksheetCount} chart or macro sheet(s), which this version does not convert.",
+                Remediation: "Convert those sheets from Excel directly if they are needed."));
         }
 
         // Reads that fail are treated as false, so an unreadable property never raises a notice.
@@ -66,19 +66,19 @@ public static partial class ExcelWorkbookConverter
         if (hasMacros)
         {
             issues.Add(new SerialisableIssue(
-                Code: "XL-MACROS-DISABLED",
+                RuleId: "XL-MACROS-DISABLED",
                 Severity: IssueSeverity.Warning,
-                Message: "This workbook contains macros. They were disabled before it was opened and did not run.",
-                RecommendedAction: null));
+                Explanation: "This workbook contains macros. They were disabled before it was opened and did not run.",
+                Remediation: null));
         }
 
         if (hasExternalLinks)
         {
             issues.Add(new SerialisableIssue(
-                Code: "XL-EXTERNAL-LINKS-NOT-REFRESHED",
+                RuleId: "XL-EXTERNAL-LINKS-NOT-REFRESHED",
                 Severity: IssueSeverity.Warning,
-                Message: "This workbook links to other files. Those links were not refreshed, so the PDF shows the values as last saved.",
-                RecommendedAction: "That is usually what you want for evidence. Refresh in Excel first if you need current values."));
+                Explanation: "This workbook links to other files. Those links were not refreshed, so the PDF shows the values as last saved.",
+                Remediation: "That is usually what you want for evidence. Refresh in Excel first if you need current values."));
             notes.Add("External links were left unrefreshed.");
         }
 

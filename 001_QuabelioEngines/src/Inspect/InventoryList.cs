@@ -163,7 +163,7 @@ public sealed class InventoryList
         {
             InventoryFilter.WorthALook => file.Flags.Count > 0,
             InventoryFilter.Duplicates => file.DuplicateGroup > 0,
-            InventoryFilter.NoText => file.Searchable is Searchable.PartialText or Searchable.NoText,
+            InventoryFilter.NoText => file.Searchable is Searchable.Partly or Searchable.No,
             InventoryFilter.Drafting => file.HasDrafting,
             InventoryFilter.CannotOpen => file.Locked || file.Problem is not null,
             InventoryFilter.OverLimit => file.OverSize || file.OverPages,
@@ -264,12 +264,12 @@ public sealed class InventoryList
         Pages += sign * (file.Kind == FileKind.Pdf ? file.Pages ?? 0 : 0);
         Bytes += sign * file.Bytes;
         Flagged += sign * (file.Flags.Count > 0 ? 1 : 0);
-        NoText += sign * (file.Searchable is Searchable.PartialText or Searchable.NoText ? 1 : 0);
+        NoText += sign * (file.Searchable is Searchable.Partly or Searchable.No ? 1 : 0);
         CannotOpen += sign * (file.Locked || file.Problem is not null ? 1 : 0);
         // Cleanable also asks the cleaner whether it takes this path, so a file worth cleaning in
         // a format it does not handle is left out.
         Cleanable += sign * (file.WorthCleaning && Clean.WordCleaner.CanClean(file.Path) ? 1 : 0);
         // Scans leaves out PDFs that are locked or failed to open, so it can be lower than NoText.
-        Scans += sign * (file.Kind == FileKind.Pdf && file.Problem is null && !file.Locked && file.Searchable is Searchable.PartialText or Searchable.NoText ? 1 : 0);
+        Scans += sign * (file.Kind == FileKind.Pdf && file.Problem is null && !file.Locked && file.Searchable is Searchable.Partly or Searchable.No ? 1 : 0);
     }
 }

@@ -1,4 +1,4 @@
-using ExcelLinker;
+using Area = Quabelio.Engines.Links.ExcelLinker.Area;
 
 namespace Quabelio.Engines.Links;
 

@@ -259,7 +259,7 @@ internal static partial class ExcelLinker
                 var found = matcher.Find(text).ToList();
                 // The same ID said twice in a cell counts once.
                 var identifiers = found
-                    .Select(match => match.Identifier)
+                    .Select(match => match.Text)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
                 // A cell inside an existing link is only noted: no strays, finds or link are
@@ -271,7 +271,7 @@ internal static partial class ExcelLinker
                     foreach (var stray in matcher.Strays(text))
                         scan.Stray(stray, where);
                     foreach (var match in found)
-                        scan.Found(match.Identifier, where, text[match.Start..(match.Start + match.Length)]);
+                        scan.Found(match.Text, where, text[match.Index..(match.Index + match.Length)]);
 
                     // One link is the most a cell holds, so where the text names
                     // several, the first one that has a file makes it.
@@ -280,7 +280,7 @@ internal static partial class ExcelLinker
                     if (link is not null && makeId is not null && found.Count > 0)
                         foreach (var match in found)
                         {
-                            var file = link(match.Identifier);
+                            var file = link(match.Text);
                             if (file is null)
                                 continue;
                             // The id comes from the sheet part's own relationships, so it must be
@@ -296,7 +296,7 @@ internal static partial class ExcelLinker
                                 LinkLook(cell, styles.Root, styleMap, fontMap);
                             // Which worksheet each link is in, for the check
                             // afterwards to find each document again by.
-                            written?.Add((match.Identifier, where, guid, sheet.Part));
+                            written?.Add((match.Text, where, guid, sheet.Part));
                             break; // one link is the most a cell holds
                         }
                 }

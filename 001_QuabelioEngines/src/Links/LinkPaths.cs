@@ -10,7 +10,7 @@ public static class LinkPaths
 {
     /// <summary>
     /// The target of a link: the file's path relative to the output folder when
-    /// the style is <see cref="LinkStyle.RelativeToOutput"/> and such a path
+    /// the style is <see cref="LinkStyle.Relative"/> and such a path
     /// exists, otherwise an absolute file URI. <paramref name="fellBack"/> is
     /// true when a relative target was asked for but no relative path could be
     /// made, so an absolute one was written instead.
@@ -22,7 +22,7 @@ public static class LinkPaths
 
         fellBack = false;
         string absolute = Path.GetFullPath(file);
-        if (style == LinkStyle.RelativeToOutput)
+        if (style == LinkStyle.Relative)
         {
             string relative = Path.GetRelativePath(Path.GetFullPath(outputFolder), absolute);
             // GetRelativePath gives back the absolute path when no relative one exists, as across

@@ -12,13 +12,13 @@ public sealed record LinkResult
     public string? OutputPath { get; init; }
 
     /// <summary>Every link written, in order of file and position.</summary>
-    public required IReadOnlyList<WrittenLink> Links { get; init; } = [];
+    public IReadOnlyList<WrittenLink> Links { get; init; } = [];
 
     /// <summary>Notes for what isn't linked: repeated ID, several files, place clipped.</summary>
-    public required IReadOnlyList<string> Skipped { get; init; } = [];
+    public IReadOnlyList<string> Skipped { get; init; } = [];
 
     /// <summary>Notes for what came and went, folder by folder.</summary>
-    public required IReadOnlyList<string> Checks { get; init; } = [];
+    public IReadOnlyList<string> Checks { get; init; } = [];
 
     /// <summary>The validation failures; non-empty means the output isn't delivered.</summary>
     public required IReadOnlyList<string> Failures { get; init; } = [];

@@ -2,7 +2,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Xml;
 using System.Xml.Linq;
-using Quabelio.Engines.Redactions;
+using Quabelio.Engines.Redact;
 
 namespace Quabelio.Engines.Links;
 
@@ -243,7 +243,7 @@ public static class Linker
 
             lines.Add(new IdLine(
                 group.Key,
-                resolved is not null ? IdStatus.Found : IdStatus.Ambiguous,
+                resolved is not null ? IdStatus.Ready : IdStatus.SeveralFiles,
                 files,
                 resolved,
                 sheets));

@@ -1,4 +1,3 @@
-using Quabelio.Domain.Abstractions;
 using Quabelio.Engines.Pdf;
 using Quabelio.Engines.Workspace;
 using System.Globalization;
@@ -287,7 +286,7 @@ public static class SearchablePdf
             // What the original is checked against afterwards. When the pages were made from
             // another file first, that other file is the original.
             original = string.Equals(readFrom, source, StringComparison.OrdinalIgnoreCase)
-                ? Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant()
+                ? Convert.ToHexString(SHA256.HashData(bytes))
                 : FileHash.Sha256(readFrom);
 
             using var document = PdfDocument.Open(bytes);

@@ -27,13 +27,13 @@ public sealed record OcrPage(int Width, int Height, IReadOnlyList<OcrLine> Lines
 public sealed record OcrBatch
 {
     /// <summary>
-    /// Every member defaults to an empty value rather than null, so readers can use them without
+    /// Pages and Language default to empty values rather than null, so readers can use them without
     /// null checks.
     /// </summary>
     public IReadOnlyList<OcrPage> Pages { get; init; } = [];
     /// <summary>
-    /// Set when reading failed. Pages may then stay empty.
+    /// Set when reading failed, null otherwise. Pages may then stay empty.
     /// </summary>
-    public string Problem { get; init; } = "";
+    public string? Problem { get; init; }
     public string Language { get; init; } = "";
 }

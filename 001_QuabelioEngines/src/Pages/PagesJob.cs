@@ -4,7 +4,6 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using UglyToad.PdfPig.Core;
-using Quabelio.Domain.Records;
 using Quabelio.Engines.Bookmarks;
 using Quabelio.Engines.Bundle;
 using Quabelio.Engines.Excel;
@@ -490,7 +489,7 @@ public static class PagesJob
 
                     switch (options.Fit)
                     {
-                        case PaperFit.Original:
+                        case PaperFit.None:
                         {
                             // Copied through FormCarrier so the page's form fields go with it and
                             // are joined when the file is finished.
@@ -582,7 +581,7 @@ public static class PagesJob
                 formOutcome = fields.Finish(index => sources[index].Title);
                 kept += formOutcome.Kept;
                 renamed.AddRange(formOutcome.Renamed.Select(each =>
-                    each.Original + ": " + string.Join(", ", each.Now)));
+                    each.Name + ": " + string.Join(", ", each.Skipped)));
 
                 // Bookmarks are written for the pages just placed, before the file is saved.
                 outline = Outline(part, documents, sources, options);
@@ -857,7 +856,7 @@ public static class PagesJob
         // The sheet is fitted to what the crop leaves, in the orientation the page is shown in.
         double scale = 1;
         (double width, double height) = (reducedWidth, reducedHeight);
-        if (options.Fit != PaperFit.Original)
+        if (options.Fit != PaperFit.None)
         {
             (width, height) = options.Fit == PaperFit.A4 ? A4 : Letter;
             if (reducedWidth > reducedHeight)
@@ -1020,7 +1019,7 @@ public static class PagesJob
         {
             return [];
         }
-        int found = PdfFormFields.Read(path).Count(field => field.Pages > 0);
+        int found = PdfFormFields.Read(path).Count(field => field.Page > 0);
         return found == kept ? [] : [$"its form has {found.ToString(Culture)} fields that can be filled in, where {kept.ToString(Culture)} were kept."];
     }
 
@@ -1135,7 +1134,7 @@ public static class PagesJob
     private static (double Width, double Height) BlankSize(PdfPage? previous, PlannedPart part,
         PartPage entry, IReadOnlyList<PagesSource> sources, PagesOptions options)
     {
-        if (options.Fit != PaperFit.Original)
+        if (options.Fit != PaperFit.None)
         {
             (double width, double height) = options.Fit == PaperFit.A4 ? A4 : Letter;
             bool landscape = previous is not null

@@ -1,5 +1,3 @@
-using Quabelio.Engines.Pdfs;
-
 namespace Quabelio.Engines.Pages;
 
 /// <summary>A sheet as it sits inside a built part.</summary>

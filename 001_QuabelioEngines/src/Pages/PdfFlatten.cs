@@ -4,6 +4,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.Annotations;
 using PdfSharp.Pdf.IO;
+using Quabelio.Engines.Pdf;
 
 namespace Quabelio.Engines.Pages;
 

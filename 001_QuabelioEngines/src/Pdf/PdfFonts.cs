@@ -23,6 +23,9 @@ public static class PdfFonts
         }
     }
 
+    /// <summary>The families a stamp can be set in.</summary>
+    public static IReadOnlyList<string> StampFamilies { get; } = ["Arial", "Times New Roman", "Courier New"];
+
     public static XFont Make(string family, double size, XFontStyleEx style)
     {
         EnsureConfigured();

@@ -45,6 +45,71 @@ public static class PdfRenderer
         return drawn;
     }
 
+    /// <summary>
+    /// The pictures stored in the PDF (not a page drawing), each once, keyed by the upper-case hex
+    /// SHA-256 of its stored stream. Each picture <paramref name="offer"/> takes is decoded (with
+    /// PdfPig, and stb_image for JPEG) to 8-bit grey or RGB samples and handed to
+    /// <paramref name="make"/>; what it makes, when not null, is kept under the picture's key.
+    /// </summary>
+    public static (IReadOnlyList<PdfPicture> Pictures, IReadOnlyDictionary<string, T> Made) Pictures<T>(
+        byte[] pdf, Func<PdfPicture, bool> offer, Func<PdfPicture, PictureSamples, T?> make) where T : class
+    {
+        ArgumentNullException.ThrowIfNull(pdf);
+        // Each stored picture, with the image PdfPig read it as, at the fewest dots per inch it is drawn at.
+        var found = new Dictionary<string, (UglyToad.PdfPig.Content.IPdfImage Image, double DotsPerInch)>();
+        using (var document = UglyToad.PdfPig.PdfDocument.Open(pdf))
+        {
+            foreach (var page in document.GetPages())
+                foreach (var image in page.GetImages().Where(image => !image.IsInlineImage && !image.IsImageMask))
+                {
+                    if (image.BoundingBox.Width <= 0 || image.BoundingBox.Height <= 0) continue;
+                    var key = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(image.RawMemory.Span));
+                    var dotsPerInch = Math.Min(image.WidthInSamples * 72 / image.BoundingBox.Width, image.HeightInSamples * 72 / image.BoundingBox.Height);
+                    found[key] = found.TryGetValue(key, out var seen) && seen.DotsPerInch < dotsPerInch ? seen : (image, dotsPerInch);
+                }
+        }
+
+        var pictures = new List<PdfPicture>();
+        var made = new Dictionary<string, T>();
+        foreach (var (key, (image, dotsPerInch)) in found)
+        {
+            var filter = image.ImageDictionary.TryGet(UglyToad.PdfPig.Tokens.NameToken.Filter, out var token) ? token switch
+            {
+                UglyToad.PdfPig.Tokens.NameToken name => name.Data,
+                UglyToad.PdfPig.Tokens.ArrayToken array => string.Join(" ", array.Data.OfType<UglyToad.PdfPig.Tokens.NameToken>().Select(name => name.Data)),
+                _ => string.Empty,
+            } : string.Empty;
+            var components = image.ColorSpaceDetails?.NumberOfColorComponents ?? 1;
+            var picture = new PdfPicture(key, image.RawMemory.Length, image.WidthInSamples, image.HeightInSamples,
+                dotsPerInch, image.BitsPerComponent * components, filter);
+            pictures.Add(picture);
+            if (!offer(picture) || Samples(image, filter) is not { } samples) continue;
+            if (make(picture, samples) is { } result) made[key] = result;
+        }
+        return (pictures, made);
+    }
+
+    /// <summary>A picture's samples, or null when it cannot be decoded here.</summary>
+    private static PictureSamples? Samples(UglyToad.PdfPig.Content.IPdfImage image, string filter)
+    {
+        // A JPEG is decoded as it is stored; anything else PdfPig can turn into a PNG first.
+        byte[]? encoded = filter == "DCTDecode" ? image.RawMemory.ToArray() : image.TryGetPng(out var png) ? png : null;
+        if (encoded is null) return null;
+        try
+        {
+            var info = StbImageSharp.ImageInfo.FromStream(new MemoryStream(encoded));
+            var grey = info?.ColorComponents is StbImageSharp.ColorComponents.Grey or StbImageSharp.ColorComponents.GreyAlpha;
+            var decoded = StbImageSharp.ImageResult.FromMemory(encoded,
+                grey ? StbImageSharp.ColorComponents.Grey : StbImageSharp.ColorComponents.RedGreenBlue);
+            return new PictureSamples(decoded.Width, decoded.Height, grey ? 1 : 3, decoded.Data);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            // stb_image refuses what it cannot read (a CMYK JPEG, say) with an exception.
+            return null;
+        }
+    }
+
     /// <summary>One open PDF; each scale asked for gets its own reader.</summary>
     public sealed class PdfPages : IDisposable
     {

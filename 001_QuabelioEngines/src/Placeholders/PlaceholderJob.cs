@@ -3,7 +3,6 @@ using System.Globalization;
 using Quabelio.Engines.Bates;
 using Quabelio.Engines.Bundle;
 using Quabelio.Engines.Pdf;
-using Quabelio.Engines.Presentation;
 
 namespace Quabelio.Engines.Placeholders;
 
@@ -366,7 +365,7 @@ public static class PlaceholderJob
 
         if (entries.Count == 0)
         {
-            return new PlaceholderResult { Failures = new[] { "There are no placeholders to make." } };
+            return new PlaceholderResult { Files = [], Made = [], Failures = new[] { "There are no placeholders to make." } };
         }
 
         // Every entry is checked before anything is written, so one bad row stops the whole run
@@ -378,6 +377,8 @@ public static class PlaceholderJob
         {
             return new PlaceholderResult
             {
+                Files = [],
+                Made = [],
                 Failures = blocked.Select(pair => $"Row {(pair.Index + 1).ToString(Culture)}: {pair.Problem}").ToList()
             };
         }

@@ -120,7 +120,7 @@ public static class RedactJob
         var search = await RedactFinder.FindAsync(bytes, options, ocr, cancellationToken)
             .ConfigureAwait(false);
 
-        if (search.Problem is { } cannotRead)
+        if (search.Problem is { Length: > 0 } cannotRead)
         {
             return new RedactResult { Source = source, Problem = cannotRead };
         }
@@ -267,17 +267,17 @@ public static class RedactJob
                     if (pictures.TryGet(number, out var saved))
                     {
                         PdfPage page = copy.AddPage();
-                        page.Width = XUnit.FromPoint(saved.WidthPoints);
-                        page.Height = XUnit.FromPoint(saved.HeightPoints);
+                        page.Width = XUnit.FromPoint(saved.Width);
+                        page.Height = XUnit.FromPoint(saved.Height);
 
                         using XGraphics graphics = XGraphics.FromPdfPage(page);
                         using XImage image = XImage.FromFile(saved.Path);
-                        graphics.DrawImage(image, 0, 0, saved.WidthPoints, saved.HeightPoints);
+                        graphics.DrawImage(image, 0, 0, saved.Width, saved.Height);
 
                         foreach (RedactBox box in boxes.Where(box => box.Page == number))
                         {
                             // A box's own label comes before the label given for the whole run.
-                            DrawLabel(graphics, box, saved.HeightPoints, box.Label ?? options.Label);
+                            DrawLabel(graphics, box, saved.Height, box.Label ?? options.Label);
                         }
                     }
                     else
@@ -285,7 +285,7 @@ public static class RedactJob
                         // Nothing on it is asked to be covered: it stays text, without its
                         // comments and links.
                         var sheet = copy.AddPage(original.Pages[number - 1]);
-                        ((PdfDictionary)sheet).Elements.Remove(PdfPage.Keys.Annots);
+                        ((PdfDictionary)sheet).Elements.Remove("/Annots");
                     }
                 }
 
@@ -742,7 +742,7 @@ public static class RedactJob
             // title and XMP. A non-empty author, subject or keywords fails the check in any case.
             bool amountsStillInDetails = RedactFinder.Patterns(
                     options with { Patterns = RedactPatterns.None })
-                .Any(pattern => pattern.Pattern.IsMatch(title) || pattern.Pattern.IsMatch(xmp));
+                .Any(pattern => pattern.Expression.IsMatch(title) || pattern.Expression.IsMatch(xmp));
 
             if (amountsStillInDetails
                 || (verified.Information.Author ?? string.Empty).Length > 0

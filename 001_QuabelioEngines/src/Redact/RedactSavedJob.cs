@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Quabelio.Engines.Common.Documents;
 using Quabelio.Engines.Workspace;
 
 namespace Quabelio.Engines.Redact;

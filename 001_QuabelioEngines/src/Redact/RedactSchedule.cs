@@ -1,4 +1,3 @@
-using Quabelio.Engines.Common.Documents;
 using Quabelio.Engines.Workspace;
 
 namespace Quabelio.Engines.Redact;

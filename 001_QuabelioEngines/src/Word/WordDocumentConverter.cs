@@ -131,13 +131,12 @@ public static class WordDocumentConverter
                     Disposition = InputDisposition.Failed,
                     SourceSha256Before = hashBefore,
                     SourceSha256After = FileHash.Sha256(request.SourcePath),
+                    Issues =
+                    [
+                        .. issues,
+                        new SerialisableIssue("DOC-NO-VALID-PDF", IssueSeverity.Error, error.Message)
+                    ],
                 };
-
-                failureResponse.Issues =
-                [
-                    .. issues,
-                    new SerialisableIssue("DOC-NO-VALID-PDF", IssueSeverity.Error, error.Message)
-                ];
 
                 return failureResponse;
             }
@@ -235,13 +234,12 @@ public static class WordDocumentConverter
             Disposition = InputDisposition.Failed,
             SourceSha256Before = hashBefore,
             SourceSha256After = SafeHash(sourcePath),
+            Issues =
+            [
+                .. issues,
+                new SerialisableIssue(code, IssueSeverity.Error, text, advice)
+            ],
         };
-
-        response.Issues =
-        [
-            .. issues,
-            new SerialisableIssue(code, IssueSeverity.Error, text, advice)
-        ];
 
         return response;
     }

@@ -105,11 +105,11 @@ public sealed partial class BatesViewModel : Observable, IJobTool, IToolFiles
 
         Slots =
         [
-            new SlotModel(this, StampSlot.Top, string.Empty),
-            new SlotModel(this, StampSlot.TopMiddle, string.Empty),
+            new SlotModel(this, StampSlot.TopLeft, string.Empty),
+            new SlotModel(this, StampSlot.TopCentre, string.Empty),
             new SlotModel(this, StampSlot.TopRight, string.Empty),
             new SlotModel(this, StampSlot.BottomLeft, string.Empty),
-            new SlotModel(this, StampSlot.Bottom, string.Empty),
+            new SlotModel(this, StampSlot.BottomCentre, string.Empty),
             new SlotModel(this, StampSlot.BottomRight, string.Empty),
         ];
         // Slots[5] is BottomRight, the slot picked when the tool opens. The Slots order here is
@@ -521,7 +521,7 @@ public sealed partial class BatesViewModel : Observable, IJobTool, IToolFiles
                     dialogs.ShowAsync(new OutcomesDialog(
                         Words.Plural(leftOut.Count, "file") + " not added",
                         "Each file left out of the list, and why. Nothing was changed.",
-                        leftOut)).Forget();
+                        leftOut, null)).Forget();
                 }, ignored.Count > 0 ? Tone.Warn : Tone.Info, seconds: 12);
             }
             else
@@ -947,6 +947,19 @@ public sealed partial class BatesViewModel : Observable, IJobTool, IToolFiles
     public bool CanAddStamp => Slots.Any(slot => !slot.IsOn && !slot.IsEditing);
     public bool ShowKindCards => NoStamps;
     public IReadOnlyList<StampKindCard> KindCards { get; }
+
+    /// <summary>A card chosen from the stamp library: the first free slot becomes a stamp of its kind, open to edit.</summary>
+    private void AddStampOf(StampKind kind)
+    {
+        if (Slots.FirstOrDefault(slot => !slot.IsOn && !slot.IsEditing) is not { } slot)
+        {
+            return;
+        }
+
+        slot.Become(kind);
+        Edit(slot);
+        Changed();
+    }
 
     public void Edit(SlotModel slot)
     {
@@ -1496,7 +1509,7 @@ public sealed partial class BatesViewModel : Observable, IJobTool, IToolFiles
                 "Number every document afresh?",
                 Words.Plural(IdCount, "document") + " already " + (IdCount == 1 ? "has an ID" : "have IDs")
                 + ". They will be replaced by " + IdExample + " in the order of the list.",
-                "Replace the IDs", destructive: false))
+                "Replace the IDs", danger: false))
         {
             return;
         }
@@ -1606,12 +1619,12 @@ public sealed partial class BatesViewModel : Observable, IJobTool, IToolFiles
             return;
         }
 
-        if (result.IdColumn.Length == 0)
+        if (result.Problem is { } problem)
         {
             if (Dialogs is { } needed)
             {
-                await needed.ConfirmAsync("This spreadsheet has no document ID column",
-                    "The first worksheet needs a column heading such as ID, Bates or Document ID. " + result.Summary, "OK", false);
+                await needed.ConfirmAsync("This spreadsheet has nothing to take",
+                    "The first worksheet needs column headings such as File, ID, Bates or Confidentiality. " + problem, "OK", false);
             }
 
             return;
@@ -1626,23 +1639,19 @@ public sealed partial class BatesViewModel : Observable, IJobTool, IToolFiles
 
         _applying = true;
 
-        foreach (var document in result.Documents)
+        foreach (var (index, document) in result.Values)
         {
-            if (document.DocumentId.Length == 0)
-            {
-                continue;
-            }
+            // The index is the row's, as given in its key.
+            var row = Rows[index];
 
-            // Order is 1-based, matching the position given in each key.
-            var row = Rows[document.Order - 1];
-
-            if (document.Match == DocumentKey.MatchName)
+            // The import gives an ID only where it matched by file name.
+            if (document.DocumentId is { } id)
             {
                 // An ID that was typed and differs from the spreadsheet is kept and only counted
                 // as mismatched.
-                if (row.DocumentId.Trim().Length == 0 || row.DocumentId == document.DocumentId)
+                if (row.DocumentId.Trim().Length == 0 || row.DocumentId == id)
                 {
-                    row.DocumentId = document.DocumentId;
+                    row.DocumentId = id;
                     applied++;
                 }
                 else
@@ -1653,16 +1662,16 @@ public sealed partial class BatesViewModel : Observable, IJobTool, IToolFiles
 
             // The confidentiality marking is always overwritten, even with an empty one. Box and
             // folder are changed only when the spreadsheet gives them.
-            row.Confidentiality = document.Confidentiality;
+            row.Confidentiality = document.Confidentiality ?? string.Empty;
 
-            if (document.Box.Length > 0)
+            if (document.Box is { } box)
             {
-                row.Box = document.Box;
+                row.Box = box;
             }
 
-            if (document.Folder.Length > 0)
+            if (document.Folder is { } folder)
             {
-                row.Folder = document.Folder;
+                row.Folder = folder;
             }
         }
 
@@ -1679,7 +1688,7 @@ public sealed partial class BatesViewModel : Observable, IJobTool, IToolFiles
         {
             // The top-middle slot is preferred. Otherwise the first free slot is used. With no
             // free slot, no stamp is added.
-            var slot = Slots.FirstOrDefault(candidate => candidate.Slot == StampSlot.TopMiddle && !candidate.IsOn && !candidate.IsEditing)
+            var slot = Slots.FirstOrDefault(candidate => candidate.Slot == StampSlot.TopCentre && !candidate.IsOn && !candidate.IsEditing)
                        ?? Slots.FirstOrDefault(candidate => !candidate.IsOn && !candidate.IsEditing);
 
             if (slot is not null)
@@ -1693,7 +1702,8 @@ public sealed partial class BatesViewModel : Observable, IJobTool, IToolFiles
 
         List<string> notes =
         [
-            result.Summary, $"{applied} of {Rows.Count} documents have their ID.",
+            $"Took {Words.JoinWords(result.Taken)} for {Words.Plural(result.Values.Count, "document")}; {Words.Plural(result.UnmatchedRows.Count, "row")} matched none.",
+            $"{applied} of {Rows.Count} documents have their ID.",
         ];
 
         if (mismatched > 0)
@@ -2804,7 +2814,7 @@ public sealed partial class BatesViewModel : Observable, IJobTool, IToolFiles
             if (!await notify.ConfirmAsync("The same ID is on more than one document",
                     detail + ", so the log and the production list would show them as one. Worth checking first lists them."
                     + Environment.NewLine + Environment.NewLine
-                    + "Stamp anyway, with the IDs as they are?", "Stamp anyway", destructive: false))
+                    + "Stamp anyway, with the IDs as they are?", "Stamp anyway", danger: false))
             {
                 DrawerOpen = true;
 
@@ -2824,7 +2834,7 @@ public sealed partial class BatesViewModel : Observable, IJobTool, IToolFiles
                     + ". Stamping into it again would mix two sets, with a number added to each name already taken."
                     + Environment.NewLine + Environment.NewLine
                     + "Stamp into a new folder, " + Words.FileName(fresh) + ", instead? To add them beside the earlier set, choose Add beside them under The stamped copies.",
-                    "Use a new folder", destructive: false))
+                    "Use a new folder", danger: false))
             {
                 RaiseEarlier();
                 return;
@@ -2855,7 +2865,7 @@ public sealed partial class BatesViewModel : Observable, IJobTool, IToolFiles
                     + Environment.NewLine + Environment.NewLine
                     + "Stamp anyway? The pages are listed in the log, under Covered by the stamp’s box."
                     + " Or go back and choose Make room where needed, or take the box away.",
-                    "Stamp anyway", destructive: false))
+                    "Stamp anyway", danger: false))
             {
                 DrawerOpen = true;
 

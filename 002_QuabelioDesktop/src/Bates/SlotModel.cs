@@ -322,7 +322,7 @@ public sealed class SlotModel : Observable
     public string BoxName => _box switch
     {
         StampBox.White => "White box",
-        StampBox.Framed => "Framed",
+        StampBox.FramedWhite => "Framed",
         _ => "Nothing"
     };
     /// <summary>Open, or still showing the stamp as it will print — one editor at a time.</summary>
@@ -337,7 +337,7 @@ public sealed class SlotModel : Observable
     public HorizontalAlignment DotAcross => Slot switch
     {
         StampSlot.TopLeft or StampSlot.BottomLeft => HorizontalAlignment.Left,
-        StampSlot.TopCenter or StampSlot.BottomCenter => HorizontalAlignment.Center,
+        StampSlot.TopCentre or StampSlot.BottomCentre => HorizontalAlignment.Center,
         _ => HorizontalAlignment.Right
     };
     /// <summary>Top edge or bottom edge.</summary>

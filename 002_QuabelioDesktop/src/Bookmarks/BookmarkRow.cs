@@ -75,7 +75,7 @@ public sealed class BookmarkRow : Observable
 
     public bool HasIssue => _issue is not null;
 
-    public Flag? Flag => _issue is null ? null : new Flag(Glyph.Warn, _blocks ? Tone.Bad : Tone.Protected, _issue);
+    public Flag? Flag => _issue is null ? null : new Flag(Glyph.Warn, _blocks ? Tone.Err : Tone.Warn, _issue);
 
     public void SetIssue(string? issue, bool blocks)
     {

@@ -116,7 +116,7 @@ public sealed class BookmarksViewModel : Observable, IJobTool, IToolFiles
             PdfName + " changed since the job was saved, so its pages may not be where they were. " +
             "Its own bookmarks are shown; the " + Words.Plural(planned.Count, "bookmark") + " you had planned are kept aside.",
             actionLabel: "Use them anyway",
-            onAction: () =>
+            action: () =>
             {
                 // The planned bookmarks are applied only when asked for, and with a note, because
                 // their page numbers may now point at other pages.
@@ -175,7 +175,7 @@ public sealed class BookmarksViewModel : Observable, IJobTool, IToolFiles
             !await Dialogs.ConfirmAsync(
                 "Work on " + Words.FileName(paths[0]) + " instead?",
                 "The bookmarks planned for " + Words.FileName(_source.Path) + " are put away. Nothing has been saved into it, and it is not changed.",
-                "Use the new PDF", cancelLabel: false))
+                "Use the new PDF", danger: false))
         {
             return;
         }
@@ -267,7 +267,7 @@ public sealed class BookmarksViewModel : Observable, IJobTool, IToolFiles
 
         if (message is not null)
         {
-            Toast.Show(message, actionLabel: "Undo", onAction: () =>
+            Toast.Show(message, actionLabel: "Undo", action: () =>
             {
                 Fill(before, chosen);
                 WorkChanged?.Invoke();
@@ -465,7 +465,7 @@ public sealed class BookmarksViewModel : Observable, IJobTool, IToolFiles
             !await Dialogs.ConfirmAsync(
                 "Replace the bookmarks listed?",
                 $"The {Words.Plural(Rows.Count, "bookmark")} listed now are replaced by the {Words.Plural(import.Items.Count, "bookmark")} in {Words.FileName(picked[0])}. You can undo this.",
-                "Replace them", cancelLabel: false))
+                "Replace them", danger: false))
         {
             return;
         }
@@ -501,7 +501,7 @@ public sealed class BookmarksViewModel : Observable, IJobTool, IToolFiles
         {
             var made = await Task.Run(() => BookmarkJob.ExportCsv(items, folder, name));
             Toast.Show("Saved the list as " + Words.FileName(made) + ". Edit it in Excel and import it again.",
-                actionLabel: "Open the folder", onAction: () => OpenFolder.Execute(null), tone: Tone.Ok, seconds: 8);
+                actionLabel: "Open the folder", action: () => OpenFolder.Execute(null), tone: Tone.Ok, seconds: 8);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {

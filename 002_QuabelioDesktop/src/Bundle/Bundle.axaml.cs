@@ -32,7 +32,7 @@ public sealed partial class BundleViewModel : Conversion.Observable, Shell.IJobT
                 "A1, A2 … B1",
                 () =>
                 {
-                    _style = NumberStyle.Sectioned;
+                    _style = NumberStyle.BySection;
                     Refresh();
                 }
             )
@@ -167,7 +167,7 @@ public sealed partial class BundleViewModel : Conversion.Observable, Shell.IJobT
         );
 
         // Each choice sets where the stamped numbering begins. "Every page" maps to
-        // NumberFrom.Cover, so the cover and any front pages are counted as well.
+        // NumberFrom.Everything, so the cover and any front pages are counted as well.
         NumberFromOptions =
         [
             new(
@@ -197,7 +197,7 @@ public sealed partial class BundleViewModel : Conversion.Observable, Shell.IJobT
                 "Every page",
                 () =>
                 {
-                    _numberFrom = NumberFrom.Cover;
+                    _numberFrom = NumberFrom.Everything;
                     Refresh();
                 }
             )
@@ -659,7 +659,7 @@ public sealed partial class BundleViewModel : Conversion.Observable, Shell.IJobT
                 "01. Statement of claim",
                 () =>
                 {
-                    _bookmarkTitles = BookmarkTitles.NumberAndTitle;
+                    _bookmarkTitles = BookmarkTitles.NumberedTitle;
                     Refresh();
                 }
             )
@@ -681,7 +681,7 @@ public sealed partial class BundleViewModel : Conversion.Observable, Shell.IJobT
                 "Statement of claim (page 12)",
                 () =>
                 {
-                    _bookmarkTitles = BookmarkTitles.TitleWithPage;
+                    _bookmarkTitles = BookmarkTitles.TitleAndPage;
                     Refresh();
                 }
             )
@@ -705,8 +705,8 @@ public sealed partial class BundleViewModel : Conversion.Observable, Shell.IJobT
         // exists, since resetting the columns may touch them.
         ResetColumns(
             IndexColumns.Tab
-                | IndexColumns.Description
-                | IndexColumns.Pages
+                | IndexColumns.Document
+                | IndexColumns.PageRange
         );
     }
 

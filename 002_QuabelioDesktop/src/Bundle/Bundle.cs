@@ -2,9 +2,7 @@ using Avalonia.Media.Imaging;
 using Quabelio.Desktop.Conversion;
 using Quabelio.Desktop.Shell;
 using Quabelio.Desktop.Tools;
-using Quabelio.Desktop.Updates;
 using Quabelio.Engines.Bundle;
-using Quabelio.Engines.Shared;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -12,7 +10,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Windows.Input;
 using Avalonia;
 namespace Quabelio.Desktop.Bundle;public sealed record ValueTarget(string Key,string Label){public override string ToString()=>Label;}
@@ -43,7 +40,7 @@ public sealed class ValuesDialog:DialogModel{
  public string MatchLine{get;private set;}=string.Empty;
  public IReadOnlyList<string> Unmatched{get;private set;}=Array.Empty<string>();
  public ValuesDialog(BundleViewModel owner,string file,ValueTable table){_owner=owner;File=file;Table=table;var guess=BundleValues.Guess(table);_matchColumn=guess.Column;_matchBy=guess.By;var columns=new List<ValueTarget>();columns.AddRange(table.Headings.Select((h,i)=>new ValueTarget(i.ToString(CultureInfo.InvariantCulture),h)));MatchColumns=columns;
-  MatchOptions=[new Choice("File name",()=>MatchBy=MatchBy.FileName),new Choice("Document ID",()=>MatchBy=MatchBy.DocumentId),new Choice("Tab",()=>MatchBy=MatchBy.Tab),new Choice("Description",()=>MatchBy=MatchBy.Title)];
+  MatchOptions=[new Choice("File name",()=>MatchBy=MatchBy.FileName),new Choice("Document ID",()=>MatchBy=MatchBy.DocumentId),new Choice("Tab",()=>MatchBy=MatchBy.Tab),new Choice("Description",()=>MatchBy=MatchBy.Description)];
   BlankOptions=[new Choice("Replace what’s there",()=>OnlyBlanks=false),new Choice("Only fill blanks",()=>OnlyBlanks=true)];BuildMappings();Recount();}
  public string File{get;}public ValueTable Table{get;}
  public string TableLine=>Words.Plural(Table.Rows.Count,"row")+" · "+Words.Plural(Table.Headings.Count,"column");

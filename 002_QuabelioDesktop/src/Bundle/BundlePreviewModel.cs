@@ -435,7 +435,7 @@ public sealed class BundlePreviewModel : Observable
                 if (_selectedOrder is { } selected)
                 {
                     items.AddRange(pages
-                        .Where(page => page.Order == selected && page.Kind is not (PreviewPageKind.Section or PreviewPageKind.TabCard))
+                        .Where(page => page.Order == selected && page.Kind is not (PreviewPageKind.SectionDivider or PreviewPageKind.SubsectionDivider))
                         .Select(Item));
                 }
 
@@ -445,7 +445,7 @@ public sealed class BundlePreviewModel : Observable
 
                 // Everything placed before the index.
                 items.AddRange(pages
-                    .Where(page => page.Kind is PreviewPageKind.FrontMatter or PreviewPageKind.Text)
+                    .Where(page => page.Kind is PreviewPageKind.Cover or PreviewPageKind.Front)
                     .Select(Item));
                 break;
 
@@ -455,7 +455,7 @@ public sealed class BundlePreviewModel : Observable
 
             case PreviewTopic.Dividers:
                 items.AddRange(pages
-                    .Where(page => page.Kind is PreviewPageKind.Section or PreviewPageKind.Tab or PreviewPageKind.TabCard)
+                    .Where(page => page.Kind is PreviewPageKind.SectionDivider or PreviewPageKind.TabDivider or PreviewPageKind.SubsectionDivider)
                     .Select(Item));
                 break;
 
@@ -553,7 +553,7 @@ public sealed class BundlePreviewModel : Observable
             PdfIndex = page.PdfIndex,
             Order = order,
             Caption = page.Caption,
-            Label = page.Kind == PreviewPageKind.Sample ? Range(page) : page.Label ?? "Not numbered",
+            Label = page.Kind == PreviewPageKind.Document ? Range(page) : page.Label ?? "Not numbered",
             IsCurrent = order is not null && order == selected,
             Areas = page.Areas,
             Open = order is { } target ? new Act(() => _select(target)) : null,

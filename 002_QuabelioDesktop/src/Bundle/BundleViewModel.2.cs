@@ -11,7 +11,6 @@ using System.Windows.Input;
 using Quabelio.Desktop.Conversion;
 using Quabelio.Engines;
 using Quabelio.Engines.Bundle;
-using Quabelio.Engines.Extractors;
 using Act = Quabelio.Desktop.Conversion.Act;
 using Quabelio.Engines.Workspace;
 using Words = Quabelio.Desktop.Tools.Words;

@@ -11,17 +11,9 @@ using System.Xml.Linq;
 using Avalonia.Controls;
 using Avalonia.Input.Platform;
 using Quabelio.Desktop.Conversion;
-using Quabelio.Desktop.Rows;
 using Quabelio.Desktop.Shell;
 using Quabelio.Desktop.Tools;
-using Quabelio.Domain.Evidence;
-using Quabelio.Desktop.Editor;
-using Quabelio.Engines.Attachments;
 using Quabelio.Engines.Bundle;
-using Quabelio.Engines.Conversion;
-using Quabelio.Engines.Documents;
-using Quabelio.Engines.Exhibits;
-using Quabelio.Engines.Naming;
 
 namespace Quabelio.Desktop.Bundle;
 
@@ -511,13 +503,13 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
                 // Only the first contact line gets the 18-point gap, which sets the contact block
                 // apart from what comes before it; gapTaken keeps later contact lines at no extra
                 // gap.
-                if (kinds[index] == CoverLineKind.Contact && !gapTaken) { gapTaken = true; gap = 18; }
+                if (kinds[index] == CoverLineKind.Detail && !gapTaken) { gapTaken = true; gap = 18; }
                 result.Add(kinds[index] switch
                 {
-                    CoverLineKind.Heading => CoverLine.Bold(lines[index], 12.5, gap + 2),
-                    CoverLineKind.Label => CoverLine.Quiet(lines[index], 10, gap, indent: true, trailingGap: 8),
-                    CoverLineKind.Value => CoverLine.Quiet(lines[index], 10, gap, trailingGap: 6),
-                    CoverLineKind.Contact => CoverLine.Quiet(lines[index], 9.5, gap),
+                    CoverLineKind.Name => CoverLine.Bold(lines[index], 12.5, gap + 2),
+                    CoverLineKind.Role => CoverLine.Quiet(lines[index], 10, gap, indent: true, trailingGap: 8),
+                    CoverLineKind.Join => CoverLine.Quiet(lines[index], 10, gap, trailingGap: 6),
+                    CoverLineKind.Detail => CoverLine.Quiet(lines[index], 9.5, gap),
                     _ => CoverLine.Regular(lines[index], 11.5, gap + 2),
                 });
             }

@@ -57,12 +57,12 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         ? "Off: the pages are not numbered"
         : $"{NumberSample} · {PositionName(_position).ToLowerInvariant()} · {_numberSize.ToString(CultureInfo.InvariantCulture)} pt";
 
-    public string FormatChip => _style == NumberStyle.Sectioned ? "A1, A2 … B1" : "1, 2, 3 …";
+    public string FormatChip => _style == NumberStyle.BySection ? "A1, A2 … B1" : "1, 2, 3 …";
 
     public string FromChip => _numberFrom switch
     {
-        NumberFrom.IndexOnward => "Index onward",
-        NumberFrom.EveryPage => "Every page",
+        NumberFrom.Index => "Index onward",
+        NumberFrom.Everything => "Every page",
         _ => "Documents"
     };
 
@@ -78,7 +78,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             // A bad start is shown as 1 so the preview never throws. For example, a prefix "P",
             // separator "-", sectioned style and start "7" give "P-A7".
             var first = StartIsBad ? 1 : int.Parse(_start, CultureInfo.InvariantCulture);
-            var letter = _style == NumberStyle.Sectioned ? "A" : string.Empty;
+            var letter = _style == NumberStyle.BySection ? "A" : string.Empty;
             var prefix = _prefix.Length > 0 ? _prefix + _separator : string.Empty;
             return $"{prefix}{letter}{first}";
         }
@@ -89,7 +89,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         get
         {
             var first = StartIsBad ? 1 : int.Parse(_start, CultureInfo.InvariantCulture);
-            var letter = _style == NumberStyle.Sectioned ? "A" : string.Empty;
+            var letter = _style == NumberStyle.BySection ? "A" : string.Empty;
             var prefix = _prefix.Length > 0 ? _prefix + _separator : string.Empty;
             // With the same settings this gives "P-A7, P-A8, P-A9 …". The letter stays "A" because
             // only the first section is shown.
@@ -366,8 +366,8 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
 
     private void Refresh()
     {
-        StyleOptions[0].IsSelected = _style == NumberStyle.Numbers;
-        StyleOptions[1].IsSelected = _style == NumberStyle.Sectioned;
+        StyleOptions[0].IsSelected = _style == NumberStyle.Continuous;
+        StyleOptions[1].IsSelected = _style == NumberStyle.BySection;
         // This order must match the order of PositionSpots.
         var spots = new[] { NumberPosition.TopLeft, NumberPosition.TopCentre, NumberPosition.TopRight, NumberPosition.BottomLeft, NumberPosition.BottomCentre, NumberPosition.BottomRight };
         for (var index = 0; index < spots.Length; index++)
@@ -400,9 +400,9 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             NumberFromOptions[index].IsSelected = (int)_numberFrom == index;
         }
 
-        FrontOptions[0].IsSelected = _frontAt == FrontPlacement.Start;
-        FrontOptions[1].IsSelected = _frontAt == FrontPlacement.Normal;
-        FrontOptions[2].IsSelected = _frontAt == FrontPlacement.End;
+        FrontOptions[0].IsSelected = _frontAt == FrontPlacement.BeforeCover;
+        FrontOptions[1].IsSelected = _frontAt == FrontPlacement.AfterCover;
+        FrontOptions[2].IsSelected = _frontAt == FrontPlacement.AfterIndex;
         // This order must match SeparateSwitches.
         var parts = new[] { SeparateParts.Documents, SeparateParts.Index, SeparateParts.Cover, SeparateParts.Dividers };
         for (var index = 0; index < parts.Length; index++)
@@ -421,7 +421,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         PageLabelsSwitch.IsSelected = _pageLabels;
         RomanSwitch.IsSelected = _romanFront;
         RestartSwitch.IsSelected = _restartVolumes;
-        MarginOptions[0].IsSelected = _marginLetters == MarginLetters.Off;
+        MarginOptions[0].IsSelected = _marginLetters == MarginLetters.None;
         MarginOptions[1].IsSelected = _marginLetters == MarginLetters.Left;
         MarginOptions[2].IsSelected = _marginLetters == MarginLetters.Right;
         // Any spacing of zero or less counts as the first option.
@@ -438,16 +438,16 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         ChronologySwitch.IsSelected = _chronology;
         SpinesSwitch.IsSelected = _spines;
         TabSheetsSwitch.IsSelected = _tabSheets;
-        CoverStyleChoices[0].IsSelected = _coverStyle == CoverStyle.Boxed;
-        CoverStyleChoices[1].IsSelected = _coverStyle == CoverStyle.Underlined;
+        CoverStyleChoices[0].IsSelected = _coverStyle == CoverStyle.Modern;
+        CoverStyleChoices[1].IsSelected = _coverStyle == CoverStyle.Traditional;
         // Watermark strength falls into three bands: below 0.15, 0.15 up to below 0.3, and 0.3 or
         // more, so exactly one choice is selected.
         StrengthChoices[0].IsSelected = _watermarkStrength < 0.15;
         StrengthChoices[1].IsSelected = _watermarkStrength is >= 0.15 and < 0.3;
         StrengthChoices[2].IsSelected = _watermarkStrength >= 0.3;
         SearchableSwitch.IsSelected = _searchable;
-        WordMarkupOptions[0].IsSelected = _wordMarkup == WordMarkup.None;
-        WordMarkupOptions[1].IsSelected = _wordMarkup == WordMarkup.Shown;
+        WordMarkupOptions[0].IsSelected = _wordMarkup == WordMarkup.Shown;
+        WordMarkupOptions[1].IsSelected = _wordMarkup == WordMarkup.FinalVersion;
         NoteChangesSwitch.IsSelected = _noteChanges;
         PaperOptions[0].IsSelected = _paper == GeneratedPaper.A4;
         PaperOptions[1].IsSelected = _paper == GeneratedPaper.Letter;
@@ -495,7 +495,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         var preflight = BundleBuilder.Preflight(_prepared, Decisions(Documents.ToList()), Options());
         _findings = preflight.Findings;
         // Only findings at Blocking severity or above are collected as blocking texts.
-        _blocking = preflight.Findings.Where(finding => finding.Severity >= PreflightSeverity.Blocking).Select(finding => finding.Text).ToList();
+        _blocking = preflight.Findings.Where(finding => finding.Severity >= Quabelio.Domain.IssueSeverity.Blocking).Select(finding => finding.Text).ToList();
         RebuildIssues();
     }
 

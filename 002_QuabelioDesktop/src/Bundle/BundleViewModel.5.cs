@@ -28,11 +28,11 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         bool Shown(string key) => Columns.FirstOrDefault(column => column.Key == key)?.Show ?? false;
 
         var columns = IndexColumns.None;
-        if (Shown("tab")) columns |= IndexColumns.TabNumber;
+        if (Shown("tab")) columns |= IndexColumns.Tab;
         if (Shown("id")) columns |= IndexColumns.DocumentId;
         if (Shown("date")) columns |= IndexColumns.Date;
-        if (Shown("page")) columns |= IndexColumns.From;
-        if (Shown("range")) columns |= IndexColumns.Pages;
+        if (Shown("page")) columns |= IndexColumns.Page;
+        if (Shown("range")) columns |= IndexColumns.PageRange;
 
         // Blank title, index heading and objection note fall back to fixed wording; a blank
         // subheading becomes null.
@@ -73,8 +73,8 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             Watermark = _watermark.Trim(), SubsectionDividers = _subDividers,
             MaximumMegabytesPerVolume = _bySize && !VolumeMegabytesBad ? double.Parse(_volumeMegabytes, CultureInfo.InvariantCulture) : 0,
             LinkSeparateFiles = _linkFiles, SeparateByDocumentId = _byId, SeparateByFirstPage = _byFirstPage,
-            IndexFiles = (_indexExcel ? IndexFiles.ExcelSpreadsheet : IndexFiles.None) | (_indexWord ? IndexFiles.WordOutline : IndexFiles.None),
-            IndexFileStyle = _etrial ? IndexFileStyle.EtrialCsv : IndexFileStyle.Generic,
+            IndexFiles = (_indexExcel ? IndexFiles.Excel : IndexFiles.None) | (_indexWord ? IndexFiles.Word : IndexFiles.None),
+            IndexFileStyle = _etrial ? IndexFileStyle.QueenslandETrial : IndexFileStyle.Generic,
             Chronology = _chronology, SpineLabels = _spines,
             TabSheets = _tabSheets,
             CoverStyle = _coverStyle,
@@ -143,9 +143,9 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             ? options.MaximumMegabytesPerVolume.ToString("0.#", CultureInfo.InvariantCulture) : "30";
         _linkFiles = options.LinkSeparateFiles;
         _byId = options.SeparateByDocumentId; _byFirstPage = options.SeparateByFirstPage;
-        _indexExcel = options.IndexFiles.HasFlag(IndexFiles.ExcelSpreadsheet);
-        _indexWord = options.IndexFiles.HasFlag(IndexFiles.WordOutline);
-        _etrial = options.IndexFileStyle == IndexFileStyle.EtrialCsv;
+        _indexExcel = options.IndexFiles.HasFlag(IndexFiles.Excel);
+        _indexWord = options.IndexFiles.HasFlag(IndexFiles.Word);
+        _etrial = options.IndexFileStyle == IndexFileStyle.QueenslandETrial;
         _chronology = options.Chronology; _spines = options.SpineLabels;
         _tabSheets = options.TabSheets;
         _coverStyle = options.CoverStyle;
@@ -247,10 +247,10 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
                 // A merged document keeps its number but gets no preview entry, so preview numbers
                 // can skip; for example, if the second of three is merged, the preview shows 1 and
                 // 3.
-                if (decision is { Kind: DecisionKind.Merge }) continue;
+                if (decision is { Kind: DecisionKind.Exclude }) continue;
                 var ready = row.Prepared is { IsReady: true } prepared ? prepared : null;
                 var fallback = row.ToItem();
-                var reason = fallback.Placeholder ?? (decision is { Kind: DecisionKind.Reject } ? decision.Reason : null);
+                var reason = fallback.Placeholder ?? (decision is { Kind: DecisionKind.Placeholder } ? decision.Reason : null);
 
                 documents.Add(new PreviewDocument(
                     at,
@@ -328,9 +328,9 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
     public string PickedName => Picked?.Name ?? string.Empty;
 
     /// <summary>The line above the title: who keeps it, or its jurisdiction.</summary>
-    public string PickedWhere => Picked?.Source == TemplateSource.Firms
+    public string PickedWhere => Picked?.Source == TemplateSource.Firm
         ? "Your firm’s template, from its templates folder"
-        : Picked?.Source == TemplateSource.Yours ? "Saved on this computer"
+        : Picked?.Source == TemplateSource.Saved ? "Saved on this computer"
         : string.Join(" · ", new[]
           {
               Picked?.Court ?? string.Empty,
@@ -340,8 +340,8 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
     public string PickedDescription => Picked?.Description ?? string.Empty;
 
     /// <summary>Whose template it is, or where it applies.</summary>
-    public string PickedKicker => Picked?.Source == TemplateSource.Yours ? "Your template"
-        : Picked?.Source == TemplateSource.Firms ? "Your firm’s template"
+    public string PickedKicker => Picked?.Source == TemplateSource.Saved ? "Your template"
+        : Picked?.Source == TemplateSource.Firm ? "Your firm’s template"
         : Picked?.Country is "General" ? "For any court"
         : Picked?.Region is { Length: > 0 } region && Picked?.Country != region
             ? Picked?.Country + " · " + region : Picked?.Country ?? string.Empty;
@@ -379,8 +379,8 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
     public ICommand ClearTemplateSearch => new Act(() => TemplateSearch = string.Empty);
 
     // The templates under one heading of the picker: yours, your firm's, or one country's built-in ones.
-    private static bool IsYours(BundleTemplate template) => template.Source == TemplateSource.Yours;
-    private static bool IsFirms(BundleTemplate template) => template.Source == TemplateSource.Firms;
+    private static bool IsYours(BundleTemplate template) => template.Source == TemplateSource.Saved;
+    private static bool IsFirms(BundleTemplate template) => template.Source == TemplateSource.Firm;
 
     /// <summary>
     /// Any group name other than the two fixed ones is read as a country, and only built-in
@@ -390,6 +390,6 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
     {
         YoursGroup => _allTemplates.Where(IsYours),
         FirmGroup => _allTemplates.Where(IsFirms),
-        _ => _allTemplates.Where(template => template.Source == TemplateSource.BuiltIn && template.Country == group),
+        _ => _allTemplates.Where(template => template.Source == TemplateSource.Builtin && template.Country == group),
     };
 }

@@ -7,7 +7,6 @@ using Quabelio.Desktop.Shell;
 using Quabelio.Domain;
 using Quabelio.Engines;
 using Quabelio.Engines.Bundle;
-using Quabelio.Engines.Compare;
 using Quabelio.Engines.Workspace;
 
 namespace Quabelio.Desktop.Bundle;
@@ -436,7 +435,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             {
                 // A document taken out of the bundle has no place in it to have a number: whatever number it would have run on from
                 // belongs to the document that did not go.
-                if (document.Decision is DecisionKind.Leave && document.IsDecided && !document.IsWithdrawn
+                if (document.Decision is DecisionKind.Exclude && document.IsDecided && !document.IsWithdrawn
                     && !document.IsPlaceholder)
                 {
                     // A left-out row does not advance running, so the next row takes the number

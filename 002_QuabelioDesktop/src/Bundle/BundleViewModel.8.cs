@@ -10,7 +10,6 @@ using Quabelio.Engines.Bundle;
 using Quabelio.Engines.Excel;
 using Quabelio.Engines.Ocr;
 using Quabelio.Engines.Workspace;
-using Quabelio.Domain.Documents;
 
 /// <summary>
 /// Assembles a bundle: the documents in sequence, checked before anything is written, with an
@@ -144,7 +143,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             _findings = result.Findings;
             // Only findings of Error severity or worse go into the list BuildAsync shows when the
             // check fails. Warnings stay among the findings.
-            _blocking = [.. result.Findings.Where(finding => finding.Severity >= PreflightSeverity.Error).Select(finding => finding.Text)];
+            _blocking = [.. result.Findings.Where(finding => finding.Severity >= Quabelio.Domain.IssueSeverity.Error).Select(finding => finding.Text)];
             StatusLine = result.CanBuild
                 ? $"Checked: {result.Included.Plural("document")} ready, {result.DocumentPages.ToString(CultureInfo.InvariantCulture)} pages of documents."
                 : UndecidedCount.Plural("document")
@@ -338,7 +337,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         Succeeded = result.Valid;
         var included = result.Entries.Count(entry => entry.Disposition == EntryDisposition.Included);
         var placeholders = result.Entries.Count(entry => entry.Disposition == EntryDisposition.Placeholder);
-        var omitted = result.Entries.Count(entry => entry.Disposition == EntryDisposition.Omitted);
+        var omitted = result.Entries.Count(entry => entry.Disposition == EntryDisposition.Excluded);
         var withdrawn = result.Entries.Count(entry => entry.Disposition == EntryDisposition.Withdrawn);
         ResultHeadline = !result.Valid
             ? "The bundle was written but failed its own checks, so it was not given its final name."
@@ -380,7 +379,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             var lines = new List<ResultLine>();
             if (entry.Disposition == EntryDisposition.Placeholder)
                 lines.Add(new ResultLine("A placeholder page at " + entry.FirstLabel + " says why it is not there: " + entry.Reason, Palette.Text(Tone.Warn)));
-            else if (entry.Disposition == EntryDisposition.Omitted)
+            else if (entry.Disposition == EntryDisposition.Excluded)
                 lines.Add(new ResultLine("Left out: " + entry.Reason, Secondary));
             if (!entry.SourceUnchanged)
                 lines.Add(new ResultLine("The original changed while the bundle was being built.", Palette.Text(Tone.Err)));
@@ -388,10 +387,10 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
                 entry.Disposition switch
                 {
                     EntryDisposition.Placeholder => "Placeholder",
-                    EntryDisposition.Omitted => "Left out",
+                    EntryDisposition.Excluded => "Left out",
                     _ => "Changed"
                 },
-                entry.Disposition == EntryDisposition.Omitted ? Tone.Warn : Tone.Info,
+                entry.Disposition == EntryDisposition.Excluded ? Tone.Warn : Tone.Info,
                 entry.Tab is null ? entry.Title : "Tab " + entry.Tab + ": " + entry.Title,
                 lines));
         }

@@ -18,7 +18,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
     {
         // Ignores changes raised while the tab is being set up or input is being restored.
         if (_tabInit || _restoringInput || name is null) return;
-        if (_templates.All.FirstOrDefault(x => x.Name == name)?.Kind != TemplateKind.Yours) return;
+        if (_templates.All.FirstOrDefault(x => x.Name == name)?.Source != TemplateSource.Saved) return;
         // Once the saving question has been answered, it is not asked again.
         if (Preferences.Shared.Read(BundleViewModel.AskedDefaultSaving) == "1") return;
 

@@ -141,7 +141,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
     /// Sorts one section's documents by the chosen criterion, and by nothing else: documents
     /// the order cannot place go at the end, where the message says they are, rather than guessing.
     /// </summary>
-    public void SortSection(SectionRow section, DocumentOrder order = DocumentOrder.ByName)
+    public void SortSection(SectionRow section, DocumentOrder order = DocumentOrder.Folder)
     {
         // With no documents, or just one, there is nothing to reorder. No toast and no undo entry
         // is made.
@@ -208,7 +208,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         // The trailing sentence appears only when something went unplaced. It is singular or
         // plural by count: 1 "stays", 2 "stay".
         string end = unplaced == 0 ? string.Empty
-            : order != DocumentOrder.ById
+            : order != DocumentOrder.DocumentId
                 ? $" {Words.Plural(unplaced, "document")} without a date Quabelio can read {(unplaced == 1 ? "stays" : "stay")} at the end."
                 : $" {Words.Plural(unplaced, "document")} without an ID {(unplaced == 1 ? "stays" : "stay")} at the end.";
 
@@ -234,19 +234,19 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
 
     private static string OrderWords(DocumentOrder order) => order switch
     {
-        DocumentOrder.ByFile => "file name order",
-        DocumentOrder.ById => "document ID order",
-        DocumentOrder.ByDate => "date order, oldest first",
+        DocumentOrder.FileName => "file name order",
+        DocumentOrder.DocumentId => "document ID order",
+        DocumentOrder.Date => "date order, oldest first",
         _ => "alphabetical order",
     };
 
     /// <summary>Which order a Go menu entry reaches, from its word; unknown words are alphabetical.</summary>
     public static DocumentOrder OrderFrom(string word) => word switch
     {
-        "name" => DocumentOrder.ByFile,
-        "id" => DocumentOrder.ById,
-        "date" => DocumentOrder.ByDate,
-        _ => DocumentOrder.ByName,
+        "name" => DocumentOrder.FileName,
+        "id" => DocumentOrder.DocumentId,
+        "date" => DocumentOrder.Date,
+        _ => DocumentOrder.Folder,
     };
 
     public System.Windows.Input.ICommand SortEverySection => new ActOf<string>(word => SortAll(OrderFrom(word)));
@@ -430,7 +430,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             }, Tone.Ok);
     });
     /// <inheritdoc />
-    public JobTool Kind => JobTool.BundleDocuments;
+    public JobTool Kind => JobTool.Bundle;
 
     /// <summary>The title the project's heading gives it when someone has not given one, else its name.</summary>
     public string SuggestedJobName => _title.Trim() is { Length: > 0 } t && t is not ("Bundle" or "Court Book")
@@ -544,8 +544,8 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             // group for file templates, then the firm's group for bundled ones, then the store's
             // own country.
             _pickerCountry = current is {Country.Length: > 0} && current.Country != "General" ? current.Country
-                : current?.Source == TemplateSource.File ? YoursGroup
-                : current?.Source == TemplateSource.Bundled ? FirmGroup
+                : current?.Source == TemplateSource.Saved ? YoursGroup
+                : current?.Source == TemplateSource.Firm ? FirmGroup
                 : _templates.Country;
         }
         _pickerOpenedOnce = true;
@@ -843,7 +843,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             return;
         }
 
-        if (!await Dialogs.ConfirmAsync("Delete “" + _templateName + "”?", "The template is removed from this computer. Bundles already built, and the settings on screen now, are not affected.", "Delete template", destructive: true))
+        if (!await Dialogs.ConfirmAsync("Delete “" + _templateName + "”?", "The template is removed from this computer. Bundles already built, and the settings on screen now, are not affected.", "Delete template", danger: true))
         {
             return;
         }

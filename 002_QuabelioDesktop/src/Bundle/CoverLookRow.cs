@@ -21,24 +21,24 @@ public sealed class CoverLookRow
         // of them, none otherwise.
         Looks =
         [
-            new Choice("Bold", () => choose(text, CoverLineKind.Bold))
+            new Choice("Bold", () => choose(text, CoverLineKind.Name))
             {
-                IsSelected = kind is CoverLineKind.Bold,
+                IsSelected = kind is CoverLineKind.Name,
                 Tip = "A party’s name: bold",
             },
-            new Choice("Plain", () => choose(text, CoverLineKind.Plain))
+            new Choice("Plain", () => choose(text, CoverLineKind.NotCovered))
             {
-                IsSelected = kind is CoverLineKind.Plain,
+                IsSelected = kind is CoverLineKind.NotCovered,
                 Tip = "Regular, full size",
             },
-            new Choice("Italic", () => choose(text, CoverLineKind.Italic))
+            new Choice("Italic", () => choose(text, CoverLineKind.Role))
             {
-                IsSelected = kind is CoverLineKind.Italic,
+                IsSelected = kind is CoverLineKind.Role,
                 Tip = "A party’s part: small italic, under the name",
             },
-            new Choice("Small", () => choose(text, CoverLineKind.Small))
+            new Choice("Small", () => choose(text, CoverLineKind.Detail))
             {
-                IsSelected = kind is CoverLineKind.Small,
+                IsSelected = kind is CoverLineKind.Detail,
                 Tip = "“and”, “v”: small, between the parties",
             },
             new Choice("Detail", () => choose(text, CoverLineKind.Detail))

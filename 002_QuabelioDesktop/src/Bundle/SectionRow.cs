@@ -101,7 +101,7 @@ public sealed class SectionRow : Observable
     public void RaiseCanRemove() => Raise(nameof(CanRemove));
 
     /// <summary>Sorts the section's documents by name.</summary>
-    public ICommand SortAz => new Act(() => Owner.SortSection(this, DocumentOrder.NameAz));
+    public ICommand SortAz => new Act(() => Owner.SortSection(this, DocumentOrder.Folder));
 
     /// <summary>The same sorts as for the whole bundle, here applied within this
     /// section alone. Takes which one, since one command can only hold one argument.</summary>

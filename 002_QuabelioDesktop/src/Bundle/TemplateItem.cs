@@ -36,7 +36,7 @@ public sealed class TemplateItem(BundleTemplate template, string subline, bool i
     /// <summary>
     /// Firm templates are exactly those whose source is UserRegex.
     /// </summary>
-    public bool IsFirm => Template.Source == TemplateSource.UserRegex;
+    public bool IsFirm => Template.Source == TemplateSource.Firm;
     public string Description => Template.Description;
 
     public ICommand Select => new Act(select);

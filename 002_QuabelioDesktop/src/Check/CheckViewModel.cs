@@ -68,14 +68,14 @@ public sealed class CheckViewModel : Observable, IJobTool, IToolFiles, IInventor
 
         Filters =
         [
-            new Choice("All", () => Filter = InventoryFilter.Any),
-            new Choice("Worth a look", () => Filter = InventoryFilter.Flagged),
+            new Choice("All", () => Filter = InventoryFilter.All),
+            new Choice("Worth a look", () => Filter = InventoryFilter.WorthALook),
             new Choice("Duplicates", () => Filter = InventoryFilter.Duplicates),
             new Choice("No text", () => Filter = InventoryFilter.NoText)
                 { Tip = "PDFs with pages that have no searchable text: scans, most likely" },
-            new Choice("Changes & hidden", () => Filter = InventoryFilter.RedFlags)
+            new Choice("Changes & hidden", () => Filter = InventoryFilter.Drafting)
                 { Tip = "Tracked changes and comments; hidden text, sheets, rows and columns; speaker notes; comments on PDF pages" },
-            new Choice("Cannot open", () => Filter = InventoryFilter.CantOpen)
+            new Choice("Cannot open", () => Filter = InventoryFilter.CannotOpen)
                 { Tip = "Files that need a password or are damaged" },
             new Choice("Over a limit", () => Filter = InventoryFilter.OverLimit),
         ];
@@ -459,7 +459,7 @@ public sealed class CheckViewModel : Observable, IJobTool, IToolFiles, IInventor
     }
 
     public string ShowingLine =>
-        _filter == InventoryFilter.Any
+        _filter == InventoryFilter.All
             ? Words.Plural(Rows.Count, "file")
             : Words.Plural(Rows.Count, "file") + " of " + _list.Count.ToString(Words.Culture);
 
@@ -681,13 +681,13 @@ public sealed class CheckViewModel : Observable, IJobTool, IToolFiles, IInventor
         if (Dialogs is not null)
         {
             var dialog = new TextDialog(
-                Title: (files.Count == 1
+                title: (files.Count == 1
                     ? "Make a clean copy of " + Words.FileName(files[0].Path) + "?"
                     : "Make clean copies of " + Words.Plural(files.Count, "Word file") + "?"),
-                Body: "Before you do: for discovery or a subpoena, a document may have to be produced as it is kept, with its tracked changes, comments and properties. A clean copy is not the document as kept. Check that a clean copy is what you need. Each copy goes in a “Clean copies” folder; your files are not changed. This is what each copy will have taken out:",
+                text: "Before you do: for discovery or a subpoena, a document may have to be produced as it is kept, with its tracked changes, comments and properties. A clean copy is not the document as kept. Check that a clean copy is what you need. Each copy goes in a “Clean copies” folder; your files are not changed. This is what each copy will have taken out:",
                 // One line per document: its name and what its copy will have taken out.
-                Receipt: string.Join(Environment.NewLine, files.Select(WhatChanges)),
-                Confirm: files.Count == 1 ? "Make the clean copy" : "Make the clean copies");
+                body: string.Join(Environment.NewLine, files.Select(WhatChanges)),
+                confirm: files.Count == 1 ? "Make the clean copy" : "Make the clean copies");
             await Dialogs.ShowAsync(dialog);
             if (!dialog.Confirmed) return;
         }
@@ -743,9 +743,9 @@ public sealed class CheckViewModel : Observable, IJobTool, IToolFiles, IInventor
             else if (Dialogs is not null)
             {
                 await Dialogs.ShowAsync(new OutcomesDialog(
-                    Ink: good.ToString(Words.Culture) + " of " + Words.Plural(files.Count, "clean copy", "clean copies") + " made",
-                    Line: "Each Word file and what happened to it. Your files were not changed.",
-                    Outcomes:
+                    title: good.ToString(Words.Culture) + " of " + Words.Plural(files.Count, "clean copy", "clean copies") + " made",
+                    text: "Each Word file and what happened to it. Your files were not changed.",
+                    rows:
                     [
                         .. results.Select(result =>
                         {
@@ -753,16 +753,16 @@ public sealed class CheckViewModel : Observable, IJobTool, IToolFiles, IInventor
                             var outcome = !result.Cleaned || !result.SourceUnchanged
                                 ? result.Problem ?? string.Join("; ", result.Failures)
                                 : "Made, and checked: nothing tracked, no comments, no authors’ names.";
-                            return new OutcomeRow(name, outcome, Bad: !result.Cleaned || !result.SourceUnchanged);
+                            return new OutcomeRow(name, outcome, IsProblem: !result.Cleaned || !result.SourceUnchanged);
                         }),
                         .. files.Skip(results.Count).Select(file => new OutcomeRow(
                             Words.FileName(file.Path),
                             token.IsCancellationRequested
                                 ? "Not cleaned: stopped before it was reached."
                                 : "Not cleaned: the job stopped after the problem saving above.",
-                            Bad: true)),
+                            IsProblem: true)),
                     ],
-                    OnOpen: () => _host?.OpenFolderAsync(folder)));
+                    openFolder: () => _host?.OpenFolderAsync(folder)));
             }
 
             RunFinished?.Invoke(new JobRun(
@@ -786,7 +786,7 @@ public sealed class CheckViewModel : Observable, IJobTool, IToolFiles, IInventor
         file.Kind == FileKind.Pdf
         && file.Problem is null
         && !file.Locked
-        && file.Searchable is Searchable.Uncertain or Searchable.No)];
+        && file.Searchable is Searchable.Partly or Searchable.No)];
 
     public int ScanCount => _list.Scans;
     public bool HasScans => ScanCount > 0;
@@ -800,7 +800,7 @@ public sealed class CheckViewModel : Observable, IJobTool, IToolFiles, IInventor
            && file.Kind == FileKind.Pdf
            && file.Problem is null
            && !file.Locked
-           && file.Searchable is Searchable.Uncertain or Searchable.No;
+           && file.Searchable is Searchable.Partly or Searchable.No;
 
     public ICommand ReadSelected => new Act(async () =>
     {
@@ -896,9 +896,9 @@ public sealed class CheckViewModel : Observable, IJobTool, IToolFiles, IInventor
             else if (Dialogs is not null)
             {
                 await Dialogs.ShowAsync(new OutcomesDialog(
-                    Ink: good.ToString(Words.Culture) + " of " + Words.Plural(files.Count, "searchable copy", "searchable copies") + " made",
-                    Line: "Each PDF and what happened to it. Your files were not changed.",
-                    Outcomes:
+                    title: good.ToString(Words.Culture) + " of " + Words.Plural(files.Count, "searchable copy", "searchable copies") + " made",
+                    text: "Each PDF and what happened to it. Your files were not changed.",
+                    rows:
                     [
                         .. results
                             .Select(result =>
@@ -908,16 +908,16 @@ public sealed class CheckViewModel : Observable, IJobTool, IToolFiles, IInventor
                                     ? "Made, and checked to look exactly as its scan: " +
                                       Words.Plural(result.WordsByPage.Values.Sum(), "word") + " read."
                                     : result.Problem ?? string.Join(" ", result.Failures);
-                                return new OutcomeRow(name, outcome, Bad: !result.Valid);
+                                return new OutcomeRow(name, outcome, IsProblem: !result.Valid);
                             }),
                         .. files.Skip(results.Count).Select(file => new OutcomeRow(
                                 Words.FileName(file.Path),
                                 token.IsCancellationRequested
                                     ? "Not made: stopped before it was finished."
                                     : "Not made: text recognition stopped working on this computer before it was reached.",
-                                Bad: true)),
+                                IsProblem: true)),
                     ],
-                    OnOpen: () => _host?.OpenFolderAsync(folder)));
+                    openFolder: () => _host?.OpenFolderAsync(folder)));
             }
 
             RunFinished?.Invoke(new JobRun(
@@ -990,14 +990,14 @@ public sealed class CheckViewModel : Observable, IJobTool, IToolFiles, IInventor
             "size" => InventorySort.Size,
             "modified" => InventorySort.Modified,
             "flags" => InventorySort.Flags,
-            _ => InventorySort.Path,
+            _ => InventorySort.None,
         };
 
         // Each click on the same column steps through three states: rising, then falling, then
         // back to the path order rising. A click on a different column always starts rising.
         if (_sort != column) { _sort = column; _sortDown = false; }
         else if (!_sortDown) _sortDown = true;
-        else { _sort = InventorySort.Path; _sortDown = false; }
+        else { _sort = InventorySort.None; _sortDown = false; }
 
         Refill();
 

@@ -51,7 +51,7 @@ public sealed class FileRow : Observable
             // One chip for each flag, in the order the flags come, with the tone read from the
             // flag's wording.
             chips.AddRange(Facts.Flags.Select(flag => new Chip(flag, ToneOf(flag))));
-            return new AllAtOnce<Chip>(chips);
+            return chips;
         }
     }
 
@@ -121,7 +121,7 @@ public sealed class FileRow : Observable
                 lines.Add(new("Hidden columns", Facts.HiddenColumns == 0 ? "None" : Facts.HiddenColumns.ToString(Words.Culture)));
                 lines.Add(new("Comments", Facts.Comments == 0 ? "None" : Facts.Comments.ToString(Words.Culture)));
             }
-            if (Facts.Kind == FileKind.Powerpoint)
+            if (Facts.Kind == FileKind.PowerPoint)
             {
                 lines.Add(new("Comments", Facts.Comments == 0 ? "None" : Facts.Comments.ToString(Words.Culture)));
                 lines.Add(new("Speaker notes", Facts.SpeakerNotes == 0 ? "None" : "On " + Words.Plural(Facts.SpeakerNotes, "slide")));
@@ -158,7 +158,7 @@ public sealed class FileRow : Observable
             // Lines with no value are dropped here. That is why fields that don't apply are added
             // as "" above instead of being left out.
             known.AddRange(lines.Where(line => line.HasValue));
-            return new AllAtOnce<FactLine>(known);
+            return known;
         }
     }
 

@@ -204,7 +204,7 @@ public sealed class CompareViewModel : Observable, IJobTool, IToolFiles
                 : Plural(Rows.Count, comparison.ByPage ? "changed page" : "change") + " found; the workbook has them all, with where every page is now.";
             // A warning from the comparison takes the place of the summary in the toast and turns
             // its tone to Warning. The run is still recorded as finished.
-            Toast.Show(comparison.Warning ?? summary, "Open the folder", () => { _ = _host?.OpenFolderAsync(folder) ?? Task.CompletedTask; }, comparison.Warning is null ? Tone.Success : Tone.Warning, 6);
+            Toast.Show(comparison.Warning ?? summary, "Open the folder", () => { _ = _host?.OpenFolderAsync(folder) ?? Task.CompletedTask; }, comparison.Warning is null ? Tone.Ok : Tone.Warn, 6);
             RunFinished?.Invoke(new JobRun(DateTimeOffset.Now, summary, folder, true));
         }
         catch (OperationCanceledException) { _result = null; Rows.Clear(); Toast.Show("Stopped. Nothing was saved, and neither edition was changed.", null, null, Tone.Info, 6); }
@@ -232,7 +232,7 @@ public sealed class CompareViewModel : Observable, IJobTool, IToolFiles
         // Nothing is handed on until a run has produced a workbook.
         var path = _result?.WorkbookPath;
         if (path is null) return;
-        if (HandOff.Send is { } send) await send(JobTool.CrossReferences, [path]);
+        if (HandOff.Send is { } send) await send(JobTool.CrossRefs, [path]);
     });
 
     public string WarningLine => _result?.Warning ?? string.Empty;
@@ -255,21 +255,21 @@ public sealed class CompareViewModel : Observable, IJobTool, IToolFiles
     public int Added => _result?.Count(EditionChange.Added) ?? 0;
     public int Removed => _result?.Count(EditionChange.Removed) ?? 0;
     public int Replaced => _result?.Count(EditionChange.Replaced) ?? 0;
-    public int Withdrawn => _result?.Count(EditionChange.Withdrawn) ?? 0;
+    public int Withdrawn => _result?.Count(EditionChange.Status) ?? 0;
     public int Moved => _result?.Count(EditionChange.Moved) ?? 0;
     public int Unchanged => _result?.Count(EditionChange.Unchanged) ?? 0;
     public string WrittenLine => _result is null ? string.Empty : $"{(_result.ByPage ? "Compared page by page, as a PDF has no bookmarks to tell its documents apart: each change is a page. " : string.Empty)}Saved in {Path.GetFileName(OutputFolderPath)}: {Path.GetFileName(_result.WorkbookPath)} and a short report.";
     public string Problem { get => _problem; private set { if (Set(ref _problem, value)) Raise(nameof(HasProblem)); } }
     public bool HasProblem => _problem.Length > 0;
 
-    public JobTool Kind => JobTool.CompareEditions;
+    public JobTool Kind => JobTool.Compare;
     /// <summary>
     /// The later edition's bundle name is used, with the volume part and any " - index" suffix
     /// removed.
     /// </summary>
     public string SuggestedJobName => !CanCompare ? "Compare editions" : "Changes to " + CrossReferences.WithoutVolume(_later[0]).Replace(" - index", string.Empty, StringComparison.OrdinalIgnoreCase);
     public string JobSummary => !CanCompare ? "Nothing chosen" : "Two editions";
-    public string JobLine => CanCompare ? Named(_earlier) + " → " + Named(_later) : ToolCopy.Header(JobTool.CompareEditions);
+    public string JobLine => CanCompare ? Named(_earlier) + " → " + Named(_later) : ToolCopy.Header(JobTool.Compare);
     public int JobFileCount => _earlier.Count + _later.Count;
     public bool HasWork => _earlier.Count > 0 || _later.Count > 0;
 

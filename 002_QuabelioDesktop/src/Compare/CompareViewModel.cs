@@ -57,7 +57,7 @@ public sealed class ChangeRow
     private static Tone ToneOf(EditionChange change) => change switch
     {
         EditionChange.Added => Tone.Ok,
-        EditionChange.Renamed or EditionChange.ContentChanged => Tone.Warn,
+        EditionChange.Status or EditionChange.Replaced => Tone.Warn,
         EditionChange.Removed or EditionChange.Moved => Tone.Err,
         _ => Tone.Info,
     };
@@ -65,7 +65,7 @@ public sealed class ChangeRow
     /// <summary>
     /// Whether there is anything to say beneath the change.
     /// </summary>
-    public bool HasNote => ext.Note.Length > 0 && ext.Change is not (EditionChange.Added or EditionChange.Removed or EditionChange.ContentChanged);
+    public bool HasNote => ext.Note.Length > 0 && ext.Change is not (EditionChange.Added or EditionChange.Removed or EditionChange.Replaced);
     public IBrush Foreground { get; }
     public IBrush Background { get; }
 }

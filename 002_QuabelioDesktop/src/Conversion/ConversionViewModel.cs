@@ -206,7 +206,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
         ScopeOptions.Add(new Option { Label = "Only the sheet I’m looking at", Apply = _ => { }, Owner = this, SelectedWhen = _ => _scopeOne });
 
         FloorModeOptions.Add(Make("% of normal size", rules => rules.FloorKind = FloorKind.Percent, rules => rules.FloorKind == FloorKind.Percent));
-        FloorModeOptions.Add(Make("pt type size", rules => rules.FloorKind = FloorKind.Point, rules => rules.FloorKind == FloorKind.Point));
+        FloorModeOptions.Add(Make("pt type size", rules => rules.FloorKind = FloorKind.PointSize, rules => rules.FloorKind == FloorKind.PointSize));
 
         // ── Page ──
         (string Label, OrientationChoice Value)[] orientations =
@@ -225,7 +225,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
         MonoSwitch = Switch("Black and white", rules => rules.BlackAndWhite, (rules, on) => rules.BlackAndWhite = on);
 
         (string Label, RepeatHeadings Value)[] repeats =
-            [("Find it", RepeatHeadings.Rows), ("No", RepeatHeadings.None), ("As saved", RepeatHeadings.Ladder)];
+            [("Find it", RepeatHeadings.Auto), ("No", RepeatHeadings.None), ("As saved", RepeatHeadings.Source)];
         foreach (var (label, value) in repeats)
             RepeatOptions.Add(Make(label, rules => rules.RepeatRows = value, rules => rules.RepeatRows == value));
 
@@ -234,15 +234,15 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
         AcrossMore = Make("+", rules => rules.MaximumPagesAcross = Math.Min(10, rules.MaximumPagesAcross + 1), _ => false);
 
         // ── order ──
-        OrderOptions.Add(Make("Down, then across", rules => rules.PageOrder = PageOrderChoice.DownThenAcross, rules => rules.PageOrder == PageOrderChoice.DownThenAcross));
-        OrderOptions.Add(Make("Across, then down", rules => rules.PageOrder = PageOrderChoice.AcrossThenDown, rules => rules.PageOrder == PageOrderChoice.AcrossThenDown));
+        OrderOptions.Add(Make("Down, then across", rules => rules.PageOrder = PageOrderChoice.DownThenOver, rules => rules.PageOrder == PageOrderChoice.DownThenOver));
+        OrderOptions.Add(Make("Across, then down", rules => rules.PageOrder = PageOrderChoice.OverThenDown, rules => rules.PageOrder == PageOrderChoice.OverThenDown));
 
         StuckOptions.Add(Make("Convert and flag", rules => rules.WhenItCannotFit = ShortfallFallback.ConvertAndFlag, rules => rules.WhenItCannotFit == ShortfallFallback.ConvertAndFlag));
-        StuckOptions.Add(Make("Leave it out", rules => rules.WhenItCannotFit = ShortfallFallback.LeaveOut, rules => rules.WhenItCannotFit == ShortfallFallback.LeaveOut));
+        StuckOptions.Add(Make("Leave it out", rules => rules.WhenItCannotFit = ShortfallFallback.SkipAndReport, rules => rules.WhenItCannotFit == ShortfallFallback.SkipAndReport));
 
         // ── columns ──
         (string Label, ColumnWidthPolicy Value)[] widths =
-            [("Fit to contents", ColumnWidthPolicy.FitContents), ("Fix #### only", ColumnWidthPolicy.FixHashes), ("As saved", ColumnWidthPolicy.WorkbookDefault)];
+            [("Fit to contents", ColumnWidthPolicy.WidenToFit), ("Fix #### only", ColumnWidthPolicy.WidenOverflowingNumbers), ("As saved", ColumnWidthPolicy.LeaveAlone)];
         foreach (var (label, value) in widths)
             ColumnWidthOptions.Add(Make(label, rules => rules.ColumnWidths = value, rules => rules.ColumnWidths == value));
 
@@ -259,7 +259,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
         HiddenColumnsSwitch = Switch("Show hidden columns", rules => rules.ShowHiddenColumns, (rules, on) => rules.ShowHiddenColumns = on);
 
         (string Label, OutputShape Value)[] shapes =
-            [("One PDF per file", OutputShape.OnePerFile), ("One per sheet", OutputShape.OnePerSheet), ("Both", OutputShape.Both)];
+            [("One PDF per file", OutputShape.Combined), ("One per sheet", OutputShape.PerSheet), ("Both", OutputShape.CombinedAndPerSheet)];
         foreach (var (label, value) in shapes)
             OutputOptions.Add(Make(label, rules => rules.Output = value, rules => rules.Output == value));
 
@@ -364,7 +364,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
             var rung = _rules.Ladder[index];
             var (label, note) = rung.Kind switch
             {
-                LadderRung.TightenMargins => ("Trim the margins one step", "Wide → Normal → Narrow"),
+                LadderRung.TrimMargins => ("Trim the margins one step", "Wide → Normal → Narrow"),
                 LadderRung.SpreadAcross => ($"Spread over pages side by side (up to {_rules.MaximumPagesAcross.ToString(Culture)})", "Cuts the sheet into columns of pages"),
                 _ => ("Use a bigger sheet", "A5 → A4 → A3")
             };
@@ -535,7 +535,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
             try
             {
                 var report = await new ExcelConversionJob(runner).RunAsync(fresh, scratch, ConversionPresets.CreateCourtBook(),
-                    inspectionOnly: true, progress, token);
+                    inspectOnly: true, progress, token);
                 Append(report);
             }
             finally { Scratch.TryDelete(scratch); }
@@ -594,7 +594,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
             var byHand = converted.Where(sheet => _rules.Overrides.ContainsKey(sheet))
                 .ToDictionary(sheet => sheet.Name, sheet => _rules.Overrides[sheet], StringComparer.OrdinalIgnoreCase);
             inputs.Add(new JobInput(book.SourcePath,
-                settings with { SheetScope = SheetScope.SelectedSheets, SheetNames = [.. converted.Select(sheet => sheet.Name)] },
+                settings with { SheetScope = SheetScope.NamedSheets, SheetNames = [.. converted.Select(sheet => sheet.Name)] },
                 policy with { ByHand = byHand }));
         }
         return (inputs, leftOut);
@@ -746,7 +746,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
         HasFine = fine > 0;
         FineLine = Words.Plural(fine, "other file") + " converted without incident";
         MadeFiles = [.. items.Where(item => item.Disposition == InputDisposition.Produced)
-            .SelectMany(item => rulesUsed.Output == OutputShape.Both ? item.OutputPaths.Take(1) : item.OutputPaths)];
+            .SelectMany(item => rulesUsed.Output == OutputShape.CombinedAndPerSheet ? item.OutputPaths.Take(1) : item.OutputPaths)];
         RunFinished?.Invoke(new JobRun(DateTimeOffset.Now, $"{converted} of {total} converted, {Words.Plural(pages, "page")}", _outputFolderPath, failed == 0 && stopped == 0));
         foreach (var key in new[] { nameof(ResultHeadline), nameof(ResultDetail), nameof(HasResultRows), nameof(FineLine), nameof(HasFine), nameof(MadeFiles), nameof(HasOneMade) })
             Raise(key);
@@ -764,7 +764,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
             if (outputs.Count == 0) return 0;
             // For one PDF per sheet the pages are added up over every file; otherwise only the
             // first file is counted, since in "Both" it holds the whole workbook.
-            return shape == OutputShape.OnePerSheet
+            return shape == OutputShape.PerSheet
                 ? outputs.Sum(PdfFacts.CountPages)
                 : PdfFacts.CountPages(outputs[0]);
         }
@@ -1437,7 +1437,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
             Gridlines = shown.Gridlines,
             Headings = shown.RowAndColumnHeadings,
             BlackAndWhite = shown.BlackAndWhite,
-            RepeatHeader = shown.RepeatRows == RepeatHeadings.Rows,
+            RepeatHeader = shown.RepeatRows == RepeatHeadings.Auto,
             Header = [.. shown.Header.Select(code => Sample(code, row, 1, pages))],
             Footer = [.. shown.Footer.Select(code => Sample(code, row, 1, pages))]
         };
@@ -1509,7 +1509,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
                 // Page numbers follow the print order: across-then-down counts along each row,
                 // down-then-across counts down each column. E.g. for 3 across and 2 down, the cell
                 // in row 1, column 0 is page 4 across-first or page 2 down-first.
-                var page = order == PageOrderChoice.AcrossThenDown ? r * across + c + 1 : c * down + r + 1;
+                var page = order == PageOrderChoice.OverThenDown ? r * across + c + 1 : c * down + r + 1;
                 map.Add(new PageCell(numbered ? page.ToString(Culture) : string.Empty, page == 1, false));
             }
         // A row of dots stands for pages below the fifth row that are not drawn.

@@ -15,7 +15,7 @@ public sealed record ExcelSettingsRecord
 
     public double FloorPoint { get; init; } = 7;
 
-    public OrientationChoice Orientation { get; init; } = OrientationChoice.Automatic;
+    public OrientationChoice Orientation { get; init; } = OrientationChoice.Auto;
 
     public PaperChoice Paper { get; init; } = PaperChoice.Letter;
 
@@ -27,7 +27,7 @@ public sealed record ExcelSettingsRecord
 
     public bool BlackAndWhite { get; init; }
 
-    public RepeatHeadings RepeatRows { get; init; } = RepeatHeadings.FirstRow;
+    public RepeatHeadings RepeatRows { get; init; } = RepeatHeadings.Auto;
 
     /// <summary>
     /// Empty by default, which ApplyTo rejects, so the engine's own ladder stands until three
@@ -37,11 +37,11 @@ public sealed record ExcelSettingsRecord
 
     public int MaximumPagesAcross { get; init; } = 2;
 
-    public PageOrderChoice PageOrder { get; init; } = PageOrderChoice.DownThenAcross;
+    public PageOrderChoice PageOrder { get; init; } = PageOrderChoice.DownThenOver;
 
     public ShortfallFallback WhenItCannotFit { get; init; }
 
-    public ColumnWidthPolicy ColumnWidths { get; init; } = ColumnWidthPolicy.FitEveryPage;
+    public ColumnWidthPolicy ColumnWidths { get; init; } = ColumnWidthPolicy.WidenToFit;
 
     public bool FitRows { get; init; } = true;
 

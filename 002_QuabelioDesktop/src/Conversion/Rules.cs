@@ -131,7 +131,7 @@ public sealed class Rules
             MinimumPointSize = FloorPoint,
             Orientation = Orientation,
             StartingPaper = Paper,
-            LargestPaper = PaperChoice.Ledger,
+            LargestPaper = PaperChoice.A3,
             StartingMargins = Margins,
             MaximumPagesAcross = MaximumPagesAcross,
             WhenItCannotFit = WhenItCannotFit,
@@ -139,9 +139,8 @@ public sealed class Rules
 
         // Only rungs that are on reach the policy, in the order the user set; an empty ladder, or
         // one with every rung off, gives the policy an empty list.
-        policy.Ladder = new List<LadderRung>(
-            Ladder.Where(rung => rung.IsOn).Select(rung => rung.Kind));
-        return policy;
+        return policy with { Ladder = new List<LadderRung>(
+            Ladder.Where(rung => rung.IsOn).Select(rung => rung.Kind)) };
     }
 
     /// <summary>How the conversion arranges the page.</summary>
@@ -158,10 +157,10 @@ public sealed class Rules
             RepeatRows = RepeatRows,
             PageOrder = PageOrder,
             ColumnWidths = ColumnWidths,
-            RowHeights = FitRows ? RowHeightPolicy.FitLines : RowHeightPolicy.Keep,
+            RowHeights = FitRows ? RowHeightPolicy.FitToContents : RowHeightPolicy.Source,
             WrapAllText = WrapAllText,
-            HiddenRows = ShowHiddenRows ? HiddenContentPolicy.Show : HiddenContentPolicy.Hide,
-            HiddenColumns = ShowHiddenColumns ? HiddenContentPolicy.Show : HiddenContentPolicy.Hide,
+            HiddenRows = ShowHiddenRows ? HiddenContentPolicy.Reveal : HiddenContentPolicy.Preserve,
+            HiddenColumns = ShowHiddenColumns ? HiddenContentPolicy.Reveal : HiddenContentPolicy.Preserve,
             LeftHeader = Header[0],
             CentreHeader = Header[1],
             RightHeader = Header[2],

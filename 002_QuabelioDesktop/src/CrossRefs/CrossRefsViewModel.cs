@@ -221,7 +221,7 @@ public sealed class CrossRefsViewModel : FileToolViewModel<CrossRefSettings>, IT
         {
             return;
         }
-        var chosen = await _bookPicker.PickAsync("the changes workbook Compare saved", ["*.xlsx", "*.csv"], multiple: false);
+        var chosen = await _bookPicker.PickAsync("the changes workbook Compare saved", ["*.xlsx", "*.csv"], many: false);
         if (chosen.Count > 0)
         {
             await UseConcordanceAsync(chosen[0]);

@@ -869,7 +869,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
                             left.Count.ToString(Words.Culture) + " files left out",
                             "Mail takes .msg and .eml emails, and .mbox mailboxes. These were not added; nothing was changed.",
                             left.Select(file => new OutcomeRow(Words.FileName(file),
-                                "Not added: not an email or a mailbox Mail can open.", Ok: true)).ToList())));
+                                "Not added: not an email or a mailbox Mail can open.", IsProblem: false)).ToList(), null)));
                     }, Tone.Warn);
             }
             else
@@ -1102,7 +1102,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
             int cannotShow = 0;
             // Word is always needed, since every email's own pages are made by it, whatever its
             // attachments are.
-            var needs = new HashSet<ConversionKind> { ConversionKind.Word };
+            var needs = new HashSet<ConversionKind> { ConversionKind.Document };
 
             (attachments, cannotShow) = Describe(email, parts, prefix: string.Empty, depth: 0, scratch, needs);
 
@@ -1159,7 +1159,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
 
             // Outlook’s wrapping layer is an attachment the person never put on the email, so
             // it goes on the same list only to be opened and listed in its place.
-            if (attachment.Kind != Engines.Email.AttachmentKind.OutlookPackage)
+            if (attachment.Kind != Engines.Email.AttachmentKind.Package)
             {
                 attachments++;
             }
@@ -1199,7 +1199,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
                     parts.Add(new PartRow(number, attachment.OriginalName, "An email nested too deep to open; it is kept and listed", Tone.Warn, depth));
                     break;
 
-                case Engines.Email.AttachmentKind.OutlookPackage:
+                case Engines.Email.AttachmentKind.Package:
                     parts.Add(new PartRow(number, attachment.OriginalName,
                         attachment.Inside.Count == 0
                             ? "Outlook’s packaging, opened: there are no files inside it"
@@ -1223,10 +1223,10 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
                     ConversionKind? program = attachment.Kind switch
                     {
                         Engines.Email.AttachmentKind.Pdf => null,
-                        Engines.Email.AttachmentKind.Spreadsheet => ConversionKind.Excel,
-                        Engines.Email.AttachmentKind.Document => ConversionKind.Word,
-                        Engines.Email.AttachmentKind.CalendarItem => ConversionKind.Word,
-                        Engines.Email.AttachmentKind.Presentation => ConversionKind.PowerPoint,
+                        Engines.Email.AttachmentKind.Spreadsheet => ConversionKind.Workbook,
+                        Engines.Email.AttachmentKind.Document => ConversionKind.Document,
+                        Engines.Email.AttachmentKind.Calendar => ConversionKind.Document,
+                        Engines.Email.AttachmentKind.Presentation => ConversionKind.Presentation,
                         _ => null
                     };
                     if (program is { } needed)
@@ -1240,7 +1240,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
                         Engines.Email.AttachmentKind.Spreadsheet => "Spreadsheet · " + size + " · by Excel, as set for spreadsheets below",
                         Engines.Email.AttachmentKind.Document => "Document · " + size + " · by Word",
                         Engines.Email.AttachmentKind.Presentation => "Presentation · " + size + " · by PowerPoint, a page for each slide",
-                        Engines.Email.AttachmentKind.CalendarItem => "Calendar item · its meeting’s details set out on a page",
+                        Engines.Email.AttachmentKind.Calendar => "Calendar item · its meeting’s details set out on a page",
                         _ => "Picture · " + size + " · on a page of its own, never enlarged"
                     }, Tone.Ok, depth));
                     break;
@@ -1451,7 +1451,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
         int pages = report.Items.Sum(item => item.Pages);
         // Packaging layers are left out of the total, matching how attachments are counted when
         // the list is read.
-        int attachments = report.Items.Sum(item => Flatten(item.Attachments).Count(a => a.Kind != Engines.Email.AttachmentKind.OutlookPackage));
+        int attachments = report.Items.Sum(item => Flatten(item.Attachments).Count(a => a.Kind != Engines.Email.AttachmentKind.Package));
         int shown = report.Items.Sum(item => Flatten(item.Attachments).Count(NotShownIn));
 
         int fine = 0;
@@ -1665,7 +1665,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
             return;
         }
 
-        if (!OfficePrograms.IsInstalled(ConversionKind.Word))
+        if (!OfficePrograms.IsInstalled(ConversionKind.Document))
         {
             Issues.Add(new IssueRow(new Flag(Glyph.Warn, Tone.Err, "Word not found"),
                 "Microsoft Word wasn’t found on this computer. Mail uses it to make each email’s pages, so these emails cannot be converted here.",
@@ -1677,8 +1677,8 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
 
         foreach ((ConversionKind program, string attached) in new[]
         {
-            (ConversionKind.Excel, "spreadsheets"),
-            (ConversionKind.PowerPoint, "presentations")
+            (ConversionKind.Workbook, "spreadsheets"),
+            (ConversionKind.Presentation, "presentations")
         })
         {
             // Counted per email, not per attachment, so an email with three spreadsheets counts

@@ -27,18 +27,18 @@ public sealed class LinkLine
         Choices = choices;
         (Tag, Tone) = line.Status switch
         {
-            Quabelio.Engines.Links.IdStatus.Linked => ("Links", Tone.Ok),
-            Quabelio.Engines.Links.IdStatus.Ambiguous => ("Choose", Tone.Warn),
-            Quabelio.Engines.Links.IdStatus.Missing => ("No file", Tone.Err),
+            Quabelio.Engines.Links.IdStatus.Ready => ("Links", Tone.Ok),
+            Quabelio.Engines.Links.IdStatus.SeveralFiles => ("Choose", Tone.Warn),
+            Quabelio.Engines.Links.IdStatus.NoFile => ("No file", Tone.Err),
             _ => ("Unused", Tone.Info)
         };
-        // Only Spare IDs are absent from the document. Every other status has at least one place,
+        // Only NotInDocument IDs are absent from the document. Every other status has at least one place,
         // which LeftMeta reads at index 0.
-        InDocument = line.Status != Quabelio.Engines.Links.IdStatus.Spare;
+        InDocument = line.Status != Quabelio.Engines.Links.IdStatus.NotInDocument;
         LeftMeta = InDocument
             ? line.Places.Count == 1 ? Place(line.Places[0]) : Place(line.Places[0]) + " and " + Words.Plural(line.Places.Count - 1, "more place")
             : "Not mentioned in the document";
-        if (line.Status == Quabelio.Engines.Links.IdStatus.Missing)
+        if (line.Status == Quabelio.Engines.Links.IdStatus.NoFile)
         {
             RightTitle = "No file";
             RightMeta = "Nothing named " + line.Id + " in the files added";
@@ -78,11 +78,11 @@ public sealed class LinkLine
     public string LeftMeta { get; }
     public string RightTitle { get; }
     public string RightMeta { get; }
-    public bool HasFile => Status == Quabelio.Engines.Links.IdStatus.Linked;
-    public bool Unused => Status == Quabelio.Engines.Links.IdStatus.Spare;
-    public bool NoFile => Status == Quabelio.Engines.Links.IdStatus.Missing;
-    public bool NeedsChoice => Status == Quabelio.Engines.Links.IdStatus.Ambiguous;
-    public bool NeedsLook => Status is Quabelio.Engines.Links.IdStatus.Missing or Quabelio.Engines.Links.IdStatus.Ambiguous;
+    public bool HasFile => Status == Quabelio.Engines.Links.IdStatus.Ready;
+    public bool Unused => Status == Quabelio.Engines.Links.IdStatus.NotInDocument;
+    public bool NoFile => Status == Quabelio.Engines.Links.IdStatus.NoFile;
+    public bool NeedsChoice => Status == Quabelio.Engines.Links.IdStatus.SeveralFiles;
+    public bool NeedsLook => Status is Quabelio.Engines.Links.IdStatus.NoFile or Quabelio.Engines.Links.IdStatus.SeveralFiles;
     public bool HasChooser { get; }
     public string PlacesTip { get; }
 

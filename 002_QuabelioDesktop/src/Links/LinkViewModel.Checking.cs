@@ -170,11 +170,11 @@ public sealed partial class LinkViewModel
     void RaiseChoices()
     {
         StyleOptions[0].IsSelected = _style == LinkStyle.Relative;
-        StyleOptions[1].IsSelected = _style == LinkStyle.FullPath;
+        StyleOptions[1].IsSelected = _style == LinkStyle.Absolute;
         PackageSwitch.IsSelected = _package;
         PageInLinksSwitch.IsSelected = _pageInLinks;
         IdRuleOptions[0].IsSelected = _idRule == IdRule.Automatic;
-        IdRuleOptions[1].IsSelected = _idRule == IdRule.Whole;
+        IdRuleOptions[1].IsSelected = _idRule == IdRule.WholeName;
         IdRuleOptions[2].IsSelected = _idRule == IdRule.FirstWord;
         ScopeOptions[0].IsSelected = _scope == SheetScope.All;
         ScopeOptions[1].IsSelected = _scope == SheetScope.Chosen;
@@ -258,8 +258,8 @@ public sealed partial class LinkViewModel
             {
                 var status = line.Status switch
                 {
-                    IdStatus.Found => "Will link",
-                    IdStatus.Several => "Several files — none chosen",
+                    IdStatus.Ready => "Will link",
+                    IdStatus.SeveralFiles => "Several files — none chosen",
                     IdStatus.NoFile => "No file",
                     _ => "File not mentioned in the document",
                 };
@@ -483,7 +483,7 @@ public sealed partial class LinkViewModel
 
         // Only lines left without a link appear; they come from the last check, the one the run
         // followed.
-        foreach (var line in _all.Where(line => line.Status is IdStatus.Several or IdStatus.NoFile))
+        foreach (var line in _all.Where(line => line.Status is IdStatus.SeveralFiles or IdStatus.NoFile))
         {
             var note = line.Status == IdStatus.NoFile
                 ? $"No file is named {line.Id}. Mentioned at {Words.JoinWords([.. line.Places.Take(4)])}{(line.Places.Count > 4 ? " and more" : string.Empty)}."

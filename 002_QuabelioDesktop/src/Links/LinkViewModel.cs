@@ -102,7 +102,7 @@ public sealed partial class LinkViewModel : Observable, IJobTool, IToolFiles
             {
                 Tip = "From the linked copy’s folder, so the copy and the documents can be moved together — to a USB stick, a share, the court.",
             },
-            new Choice("Full path", () => Style = LinkStyle.FullPath)
+            new Choice("Full path", () => Style = LinkStyle.Absolute)
             {
                 Tip = "The whole path to each file. Works wherever the copy goes, as long as the documents stay where they are.",
             },
@@ -113,7 +113,7 @@ public sealed partial class LinkViewModel : Observable, IJobTool, IToolFiles
             {
                 Tip = "HGL.001.0001.pdf and HGL.001.0001 Invoice.pdf are both found as HGL.001.0001; so are P1.001.0001, abc-000123 and SMI.001.002.0003 at the start of a name",
             },
-            new Choice("Whole name", () => IdRule = IdRule.Whole) { Tip = "HGL.001.0001.pdf is found as HGL.001.0001" },
+            new Choice("Whole name", () => IdRule = IdRule.WholeName) { Tip = "HGL.001.0001.pdf is found as HGL.001.0001" },
             new Choice("First word", () => IdRule = IdRule.FirstWord) { Tip = "HGL.001.0001 Statement of claim.pdf is found as HGL.001.0001" },
         ];
         ScopeOptions =
@@ -150,10 +150,10 @@ public sealed partial class LinkViewModel : Observable, IJobTool, IToolFiles
         Filters =
         [
             new LineFilter("All", Tone.Info, null, Filter),
-            new LineFilter("Will link", Tone.Ok, IdStatus.Found, Filter),
-            new LineFilter("Choose a file", Tone.Warn, IdStatus.Several, Filter),
+            new LineFilter("Will link", Tone.Ok, IdStatus.Ready, Filter),
+            new LineFilter("Choose a file", Tone.Warn, IdStatus.SeveralFiles, Filter),
             new LineFilter("No file", Tone.Err, IdStatus.NoFile, Filter),
-            new LineFilter("Files not mentioned", Tone.Info, IdStatus.Unused, Filter),
+            new LineFilter("Files not mentioned", Tone.Info, IdStatus.NotInDocument, Filter),
         ];
         // The first filter, All, starts selected so the list shows every line.
         _filter = Filters[0];
@@ -195,8 +195,8 @@ public sealed partial class LinkViewModel : Observable, IJobTool, IToolFiles
     public bool IsWorkbook => HasDocument && Linker.IsWorkbook(_document);
     public bool IsWord => HasDocument && !Linker.IsWorkbook(_document);
     public string DocumentBadge => Path.GetExtension(_document).TrimStart('.').ToUpperInvariant();
-    public IBrush DocumentBadgeBackground => ToolLook.Tint(IsWorkbook ? JobTool.Compare : JobTool.Read);
-    public IBrush DocumentBadgeForeground => ToolLook.Ink(IsWorkbook ? JobTool.Compare : JobTool.Read);
+    public IBrush DocumentBadgeBackground => ToolLook.Tint(IsWorkbook ? JobTool.Compare : JobTool.Searchable);
+    public IBrush DocumentBadgeForeground => ToolLook.Ink(IsWorkbook ? JobTool.Compare : JobTool.Searchable);
     /// <summary>
     /// A problem with the document takes the place of the usual line; the inner IsWorkbook tests
     /// always agree with the outer one.
@@ -506,7 +506,7 @@ public sealed partial class LinkViewModel : Observable, IJobTool, IToolFiles
 
     public string IdRuleExample => _idRule switch
     {
-        IdRule.Whole => "HGL.001.0001.pdf is found where the document says HGL.001.0001",
+        IdRule.WholeName => "HGL.001.0001.pdf is found where the document says HGL.001.0001",
         IdRule.FirstWord => "HGL.001.0001 Statement of claim.pdf is found where it says HGL.001.0001",
         _ => "HGL.001.0001.pdf and HGL.001.0001 Invoice.pdf are both found where it says HGL.001.0001. IDs such as P1.001.0001, abc-000123 and SMI.001.002.0003 are read from the start of a name too",
     };
@@ -530,7 +530,7 @@ public sealed partial class LinkViewModel : Observable, IJobTool, IToolFiles
         {
             // Uses the first line that will link as a live example; with none, or no output yet, a
             // fixed sample is shown.
-            var example = _all.FirstOrDefault(line => line.Status == IdStatus.Found)?.Line.Chosen;
+            var example = _all.FirstOrDefault(line => line.Status == IdStatus.Ready)?.Line.Chosen;
             var base_ = _outputPath.Length > 0 ? Words.ParentOf(_outputPath) : string.Empty;
             if (example is null || base_.Length == 0)
                 return _style == LinkStyle.Relative ? "e.g. Documents/HGL.001.0001.pdf" : "e.g. C:\\Matter\\Documents\\HGL.001.0001.pdf";
@@ -573,7 +573,7 @@ public sealed partial class LinkViewModel : Observable, IJobTool, IToolFiles
     public Choice MatchCaseSwitch { get; }
 
     public string StyleChip => _style == LinkStyle.Relative ? "Travel with the files" : "Fixed to where they are";
-    public string MatchingChip => (_idRule switch { IdRule.Whole => "The whole file name", IdRule.FirstWord => "The first word of it", _ => "Worked out from each name" })
+    public string MatchingChip => (_idRule switch { IdRule.WholeName => "The whole file name", IdRule.FirstWord => "The first word of it", _ => "Worked out from each name" })
         + (_matchCase ? " · exact case" : string.Empty);
     public string WhereChip => HasDocument ? IsWorkbook ? ScopeChip : _headers ? "Body, headers, footers" : "Body only" : "Once the document is added";
     public string ScopeChip => _scope switch
@@ -785,10 +785,10 @@ public sealed partial class LinkViewModel : Observable, IJobTool, IToolFiles
     /// </summary>
     public string EmptyLine => (_filter.Status, _search.Length > 0, IdsInDocument, _check is not null) switch
     {
-        (IdStatus.Several, _, _, _) => "No ID has more than one file.",
+        (IdStatus.SeveralFiles, _, _, _) => "No ID has more than one file.",
         (IdStatus.NoFile, _, _, _) => "Every ID in the document has a file.",
-        (IdStatus.Unused, _, _, _) => "Every file is mentioned in the document.",
-        (IdStatus.Found, _, _, _) => "Nothing will link yet.",
+        (IdStatus.NotInDocument, _, _, _) => "Every file is mentioned in the document.",
+        (IdStatus.Ready, _, _, _) => "Nothing will link yet.",
         (_, true, _, _) => $"Nothing matches “{_search}”.",
         (_, _, 0, true) => "No document IDs were found in the document. Check the files are named by ID, and how the ID is taken from the name.",
         _ => string.Empty,

@@ -5,7 +5,6 @@ using Quabelio.Desktop.Tools;
 using Quabelio.Engines;
 using Quabelio.Engines.Ocr;
 using Quabelio.Engines.Pages;
-using Quabelio.Engines.Storage;
 using Quabelio.Engines.Workspace;
 
 namespace Quabelio.Desktop.MakeSearchable;
@@ -153,7 +152,7 @@ public sealed class SearchableViewModel : FileToolViewModel<SearchableSettings>,
         ? $"Make {RowCount} searchable"
         : "Make searchable";
 
-    protected override (string Label, Tone Tone)? Describe(string path)
+    protected override (string Text, Tone Tone)? Describe(string path)
     {
         if (IsPicture(path)) return ("A picture to read", Tone.Warn);
         // Checked before counting pages, since a locked PDF cannot be opened to look for text.
@@ -176,7 +175,7 @@ public sealed class SearchableViewModel : FileToolViewModel<SearchableSettings>,
         // between adding the file and running.
         if (!OperatingSystem.IsWindows() || WindowsOcrEngine.FindHelper() is not { } helper)
             return new FileOutcome("Not here", Tone.Err,
-                [("Reading scans uses the text recognition built into Windows, which this computer cannot run.", Tone.Err)]);
+                [("Reading scans uses the text recognition built into Windows, which this computer cannot run.", Tone.Err)], []);
 
         // With no folder chosen, the copy goes beside the source in "Searchable copies". A path
         // with no directory falls back to the current folder.
@@ -197,9 +196,9 @@ public sealed class SearchableViewModel : FileToolViewModel<SearchableSettings>,
         // already searchable, not as failed.
         if (made.NothingToDo)
             return new FileOutcome("Already searchable", Tone.Info,
-                [("Every page already has text, so nothing needed reading. No copy was made. To read the pages again anyway, turn on “Read every page again”.", Tone.Info)]);
+                [("Every page already has text, so nothing needed reading. No copy was made. To read the pages again anyway, turn on “Read every page again”.", Tone.Info)], []);
         if (made.Problem is { } problem)
-            return new FileOutcome("Could not", Tone.Err, [(problem, Tone.Err)]);
+            return new FileOutcome("Could not", Tone.Err, [(problem, Tone.Err)], []);
 
         var checks = new List<(string Line, Tone Tone)>();
         // Pages where no words were read are left out of both the page count and the word total.

@@ -110,6 +110,9 @@ public sealed class CropDialog : DialogModel
         }
     }
 
+    /// <summary>Every edge is a measure that can be cut.</summary>
+    public bool CanConfirm => Margins is not null;
+
     public System.Windows.Input.ICommand Confirm => new Conversion.Act(() => { if (CanConfirm) Close(true); });
 
     /// <summary>

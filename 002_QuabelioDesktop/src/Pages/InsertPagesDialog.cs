@@ -99,6 +99,9 @@ public sealed class InsertPagesDialog : DialogModel
         }
     }
 
+    /// <summary>The pages name pages of the other document, and the place is a page of this one.</summary>
+    public bool CanConfirm => ChosenPages is not null && AfterPage is not null;
+
     public System.Windows.Input.ICommand Confirm => new Conversion.Act(() => { if (CanConfirm) Close(true); });
 
     private void Place(int place)

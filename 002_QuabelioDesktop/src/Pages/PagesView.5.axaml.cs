@@ -151,4 +151,4 @@ public static class PageConverters
     public static readonly IValueConverter Turn = new FuncValueConverter<double, ITransform>(degrees => new RotateTransform(degrees));
 }
 
-public sealed record PagesDefaults(bool Combine = false, PaperFit Fit = PaperFit.Actual, bool Enlarge = false, bool EvenPages = false, bool Flatten = false, bool RemoveMetadata = false);
+public sealed record PagesDefaults(bool Combine = false, PaperFit Fit = PaperFit.None, bool Enlarge = false, bool EvenPages = false, bool Flatten = false, bool RemoveMetadata = false);

@@ -234,7 +234,7 @@ public sealed class PagesViewModel : Observable, IJobTool, IToolFiles
         var before = CurrentSettings;
         // With no remembered settings, the settings the program comes with are used.
         ApplySettings(DefaultSettings.Load<PagesDefaults>("pages")
-                      ?? new PagesDefaults(false, PaperFit.AsIs, false, false, false, false));
+                      ?? new PagesDefaults(false, PaperFit.None, false, false, false, false));
         Toast.Show("Settings put back to your defaults.", "Undo", () => ApplySettings(before));
     });
 
@@ -242,7 +242,7 @@ public sealed class PagesViewModel : Observable, IJobTool, IToolFiles
     public ICommand UseOriginalDefaults => new Act(() =>
     {
         var before = CurrentSettings;
-        ApplySettings(new PagesDefaults(false, PaperFit.AsIs, false, false, false, false));
+        ApplySettings(new PagesDefaults(false, PaperFit.None, false, false, false, false));
         Toast.Show("Settings put back to how the program came.", "Undo", () => ApplySettings(before));
     });
 
@@ -1664,7 +1664,7 @@ public sealed class PagesViewModel : Observable, IJobTool, IToolFiles
         }
     }
 
-    public bool Fitting => _fit != PaperFit.AsIs;
+    public bool Fitting => _fit != PaperFit.None;
 
     public bool Enlarge
     {
@@ -1689,7 +1689,7 @@ public sealed class PagesViewModel : Observable, IJobTool, IToolFiles
     }
 
     bool _combine;
-    PaperFit _fit = PaperFit.AsIs;
+    PaperFit _fit = PaperFit.None;
     bool _enlarge;
     bool _even;
     bool _flatten;
@@ -1884,7 +1884,7 @@ public sealed class PagesViewModel : Observable, IJobTool, IToolFiles
 
         PaperOptions =
         [
-            new Choice("As they are", () => Fit = PaperFit.AsIs) { Tip = "Every page keeps its own size." },
+            new Choice("As they are", () => Fit = PaperFit.None) { Tip = "Every page keeps its own size." },
             new Choice("A4", () => Fit = PaperFit.A4)
             { Tip = "Every page is fitted onto A4, the right way round for it. Nothing is cut off." },
             new Choice("Letter", () => Fit = PaperFit.Letter)
@@ -2056,7 +2056,7 @@ public sealed class PagesViewModel : Observable, IJobTool, IToolFiles
                 "No file is saved for it. Put pages back if that is not what you meant."));
         // Only pages that come from a file and carry annotations are counted, since fitting to a
         // paper size is what loses them; pages past the end of their file count as none.
-        if (_fit is not PaperFit.AsIs)
+        if (_fit is not PaperFit.None)
         {
             // A page fitted to a paper size is drawn onto a new page, which loses its links, and its
             // comments and form fields unless they are painted in.

@@ -10,7 +10,7 @@ public sealed record WrittenLine(string Name, string Detail, bool Passed)
     /// Passed picks both tag colours from one tone, so background and text always match: green-ish
     /// success or danger.
     /// </summary>
-    public IBrush TagBackground => Palette.Surface(Passed ? Tone.Success : Tone.Danger);
-    public IBrush TagForeground => Palette.Text(Passed ? Tone.Success : Tone.Danger);
+    public IBrush TagBackground => Palette.Surface(Passed ? Tone.Ok : Tone.Err);
+    public IBrush TagForeground => Palette.Text(Passed ? Tone.Ok : Tone.Err);
     public string Tag => Passed ? "Saved" : "Failed";
 }

@@ -69,7 +69,7 @@ public sealed class PlaceholdersViewModel : Observable, IJobTool, IToolFiles
             new("Top left", () => SetIdStamp(StampSlot.TopLeft)),
             new("Top right", () => SetIdStamp(StampSlot.TopRight)),
             new("Bottom left", () => SetIdStamp(StampSlot.BottomLeft)),
-            new("Bottom centre", () => SetIdStamp(StampSlot.BottomCenter)),
+            new("Bottom centre", () => SetIdStamp(StampSlot.BottomCentre)),
             new("Bottom right", () => SetIdStamp(StampSlot.BottomRight))
         ];
         // Called only after IdStampOptions is built, because SyncIdStamp returns early on an empty
@@ -124,7 +124,7 @@ public sealed class PlaceholdersViewModel : Observable, IJobTool, IToolFiles
 
         // Must stay in the same order as the IdStampOptions list built in the constructor, since
         // the two are matched by index: position 0 is Off, position 4 is Bottom centre.
-        StampSlot?[] values = [null, StampSlot.TopLeft, StampSlot.TopRight, StampSlot.BottomLeft, StampSlot.BottomCenter, StampSlot.BottomRight];
+        StampSlot?[] values = [null, StampSlot.TopLeft, StampSlot.TopRight, StampSlot.BottomLeft, StampSlot.BottomCentre, StampSlot.BottomRight];
         for (int i = 0; i < values.Length; i++)
         {
             IdStampOptions[i].IsSelected = values[i] == _idStamp;
@@ -582,9 +582,9 @@ public sealed class PlaceholdersViewModel : Observable, IJobTool, IToolFiles
         List<(PlaceholderRow Row, string Id)> before = Rows.Select(row => (row, row.DocumentId)).ToList();
         List<PlaceholderEntry> all = [];
         all.AddRange(Rows.Select(row => row.Entry));
-        // keepExisting is false, so every row may be given a new ID. The result is matched to Rows
+        // replace is true, so every row may be given a new ID. The result is matched to Rows
         // by index, so it must come back in the same order and with the same count.
-        IReadOnlyList<PlaceholderEntry> numbered = PlaceholderJob.NumberFrom([.. all], carry, keepExisting: false);
+        IReadOnlyList<PlaceholderEntry> numbered = PlaceholderJob.NumberFrom([.. all], carry, replace: true);
 
         int changed = 0;
         // Only rows whose ID actually differs are written and counted, so the toast reports real

@@ -163,7 +163,7 @@ public sealed class HomeViewModel : Observable
         Groups.Clear();
 
         // Bundle is the featured tool, shown in the banner.
-        Featured = Make("Bundle", "G.Book", JobTool.BuildBundle);
+        Featured = Make("Bundle", "G.Book", JobTool.Bundle);
 
         // Bundle is left out of the group's list and passed as Featured, so it is not added to
         // Tools by the loop below.
@@ -171,29 +171,29 @@ public sealed class HomeViewModel : Observable
             new[]
             {
                 Make("Compare", "G.Compare", JobTool.Compare),
-                Make("Cross-refs", "G.CrossRef", JobTool.IndexCrossRefs),
+                Make("Cross-refs", "G.CrossRef", JobTool.CrossRefs),
             })
         { Featured = Featured });
 
         Groups.Add(new ToolGroup("Discovery", "For producing documents: review them, number them, black out what is privileged, stand in for what is withheld, and link your list.",
             new[]
             {
-                Make("Check", "G.Search", JobTool.FindInDocuments),
-                Make("Stamp", "G.Stamp", JobTool.StampPages),
+                Make("Check", "G.Search", JobTool.Check),
+                Make("Stamp", "G.Stamp", JobTool.Bates),
                 Make("Redact", "G.Redact", JobTool.Redact),
                 Make("Placeholders", "G.Placeholder", JobTool.Placeholders),
-                Make("Link", "G.Link", JobTool.AddLinks),
+                Make("Link", "G.Link", JobTool.Link),
             }));
 
         Groups.Add(new ToolGroup("Make and fix PDFs", "For any document on its way somewhere: turn emails and spreadsheets into PDFs, then tidy, bookmark, search or shrink them.",
             new[]
             {
-                Make("Mail", "G.Mail", JobTool.MakeMailPdf),
-                Make("Sheets", "G.Table", JobTool.MakeTablePdf),
-                Make("Pages", "G.Pages", JobTool.OrderPages),
-                Make("Bookmarks", "G.Bookmark", JobTool.AddBookmarks),
-                Make("Searchable", "G.Searchable", JobTool.MakeSearchable),
-                Make("Shrink", "G.Shrink", JobTool.ShrinkPdf),
+                Make("Mail", "G.Mail", JobTool.Email),
+                Make("Sheets", "G.Table", JobTool.Excel),
+                Make("Pages", "G.Pages", JobTool.Pages),
+                Make("Bookmarks", "G.Bookmark", JobTool.Bookmarks),
+                Make("Searchable", "G.Searchable", JobTool.Searchable),
+                Make("Shrink", "G.Shrink", JobTool.Shrink),
             }));
 
         // Tools is the flat list of every grouped card, in group order.

@@ -12,7 +12,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Quabelio.Desktop.Conversion;
-using Quabelio.Desktop.Layout;
 using Quabelio.Desktop.Tools;
 using Quabelio.Engines.Workspace;
 
@@ -133,10 +132,10 @@ public sealed record OfficeRow(string Name, string UsedFor, bool Found)
       : OperatingSystem.IsWindows() ? "Not found" : "Windows only";
 
    /// <summary>Strong when the tool is here, softer when it is not, without a second string to look after.</summary>
-   public IBrush Foreground => Palette.Text(Found ? Tone.Info : Tone.Muted);
+   public IBrush Foreground => Palette.Text(Found ? Tone.Info : Tone.Info);
 
    /// <summary>The panel behind the words, so the state reads at a glance rather than only by squinting at the colour.</summary>
-   public IBrush Background => Palette.Surface(Found ? Tone.Info : Tone.Muted);
+   public IBrush Background => Palette.Surface(Found ? Tone.Info : Tone.Info);
 }
 
 public sealed record ShortcutRow(string Keys, string What);

@@ -243,7 +243,7 @@ public sealed class SettingsViewModel : Observable
         var changed = Defaults.Where(row => row.HasMine).Select(row => row.Tool).ToList();
         var what = (changed.Count > 0 ? "Your own defaults for " + Words.JoinWords(changed) + " are forgotten, so each starts as it came the next time it is opened. " : string.Empty)
             + "The sidebar, what Quabelio opens on and animations go back to how they came. Jobs, matters and bundle templates are kept.";
-        if (Dialogs is not null && !await Dialogs.ConfirmAsync("Put everything back to how it came?", what, "Put it back", destructive: false)) return;
+        if (Dialogs is not null && !await Dialogs.ConfirmAsync("Put everything back to how it came?", what, "Put it back", danger: false)) return;
         // Both the settings record and every tool's defaults are captured before anything is
         // forgotten, so Undo has something to put back.
         var before = _settings;
@@ -343,13 +343,13 @@ public sealed class SettingsViewModel : Observable
             var result = await LicenceClient.Create().RefreshAsync(AppVersion);
             // Quiet checks stay silent on anything but a current or expired answer, so a failed
             // network call on launch shows nothing.
-            if (!quietly || result.Outcome is CheckOutcome.Current or CheckOutcome.Expired)
-                _toast.Show(result.Line, tone: result.Outcome == CheckOutcome.Current ? Tone.Ok : Tone.Info, seconds: 8);
+            if (!quietly || result.Outcome is CheckOutcome.Renewed or CheckOutcome.Ended)
+                _toast.Show(result.Line, tone: result.Outcome == CheckOutcome.Renewed ? Tone.Ok : Tone.Info, seconds: 8);
         }
         finally { IsChecking = false; LicenceChanged(); }
         // Outside the finally, so the plan is not reloaded when the check throws; it loads
         // quietly, since CheckAsync has already spoken.
-        await Plan.LoadAsync(quiet: true);
+        await Plan.LoadAsync(afterCheck: true);
     }
 
     public event Action? LicenceUpdated;
@@ -374,7 +374,7 @@ public sealed class SettingsViewModel : Observable
         LicenceChanged();
         // On launch only a licence that has ended or is not valid is worth interrupting for, and
         // with a stronger tone than a manual check.
-        if (result.Outcome is CheckOutcome.Invalid or CheckOutcome.Expired)
+        if (result.Outcome is CheckOutcome.NotLicensed or CheckOutcome.Ended)
             _toast.Show(result.Line, tone: Tone.Warn, seconds: 12);
     }
 
@@ -386,7 +386,7 @@ public sealed class SettingsViewModel : Observable
         if (Dialogs is not null && !await Dialogs.ConfirmAsync(
             "Sign out of Quabelio on this computer?",
             "This frees its place on your account. Your files and saved work stay exactly where they are.",
-            "Sign out", destructive: false)) return;
+            "Sign out", danger: false)) return;
         await LicenceClient.Create().SignOutAsync();
         LicenceChanged();
         await Plan.LoadAsync();

@@ -332,8 +332,8 @@ public sealed class ShellViewModel : Observable
         if (quietly)
         {
             Toast.Show("Something went wrong in the background. Your work is saved.",
-                action: "Details",
-                onAction: () => ShowProblemAsync("Quabelio").Forget(),
+                actionLabel: "Details",
+                action: () => ShowProblemAsync("Quabelio").Forget(),
                 tone: Tone.Warn, seconds: 10);
             return;
         }
@@ -463,7 +463,7 @@ public sealed class ShellViewModel : Observable
         RemoveDraftCard(card.Draft.Tool);
 
         Toast.Show($"Let the unsaved work in {card.ToolName} go.",
-            action: "Undo", onAction: () =>
+            actionLabel: "Undo", action: () =>
             {
                 // The draft is put back into the store first, and then the card is rebuilt from
                 // the same Draft object.
@@ -1098,7 +1098,7 @@ public sealed class ShellViewModel : Observable
                 {
                     // The signed-in page is asked for only when the account says it is signed in.
                     // Any failure keeps the reminder's own link.
-                    var signedIn = await LicenceClient.Create().WebsiteLinkAsync(WebsitePage.SignedIn);
+                    var signedIn = await LicenceClient.Create().WebsiteLinkAsync(WebsitePage.Account);
                     link = signedIn;
                 }
                 catch (Exception error) when (error is LicenceRefusal or HttpRequestException

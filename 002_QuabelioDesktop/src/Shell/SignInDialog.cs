@@ -371,7 +371,7 @@ public sealed class SignInDialog : DialogModel
     {
         await Busy(async () =>
         {
-            string url = await _client().WebsiteLinkAsync(WebsitePage.Buy);
+            string url = await _client().WebsiteLinkAsync(WebsitePage.Checkout);
             await _openLink(url);
             _awayInBrowser = true;
         });
@@ -392,17 +392,17 @@ public sealed class SignInDialog : DialogModel
             CheckResult check = await _client().RefreshAsync(SettingsViewModel.AppVersion);
             switch (check.Outcome)
             {
-                case CheckOutcome.Valid:
+                case CheckOutcome.Renewed:
                     Changed = true;
                     // A valid outcome without an account answer is shown with an empty email, so
                     // Facts falls back to the typed email.
-                    Show(check.Account ?? new AccountAnswer(AccountState.Valid, string.Empty) { Licence = check.Status });
+                    Show(check.Account ?? new AccountAnswer(AccountState.Licensed, string.Empty) { Licence = check.Status });
                     break;
-                case CheckOutcome.Unregistered or CheckOutcome.Full:
+                case CheckOutcome.NotLicensed or CheckOutcome.Ended:
                     Changed = true;
-                    Show(check.Account ?? new AccountAnswer(AccountState.NoSeat, string.Empty));
+                    Show(check.Account ?? new AccountAnswer(AccountState.Full, string.Empty));
                     break;
-                case CheckOutcome.Signedout:
+                case CheckOutcome.SignedOut:
                     Changed = true;
                     // Signed out on the server goes back to the email step with the server's
                     // sentence as the problem.
@@ -445,13 +445,13 @@ public sealed class SignInDialog : DialogModel
         _answer = answer;
         // Only for a valid account with no plan does the licence's own line take the place of the
         // answer's line. The answer's line is the fallback when there is no licence.
-        _line = answer.State == AccountState.Valid && answer.Plan is null ? (answer.Licence?.Line ?? answer.Line) : answer.Line;
+        _line = answer.State == AccountState.Licensed && answer.Plan is null ? (answer.Licence?.Line ?? answer.Line) : answer.Line;
         Computers = [.. answer.Computers.Select(computer => new ComputerChoice(computer, this))];
         Raise(nameof(Computers));
         Step = answer.State switch
         {
-            AccountState.Valid => SignInStep.Licensed,
-            AccountState.Trial => SignInStep.Trial,
+            AccountState.Licensed => SignInStep.Licensed,
+            AccountState.CanTrial => SignInStep.Trial,
             AccountState.Waiting => SignInStep.Waiting,
             AccountState.Full => SignInStep.Full,
             _ => SignInStep.Ended,
@@ -493,13 +493,13 @@ public sealed class SignInDialog : DialogModel
                 CheckResult polled = await client.PollAsync(started.Poll, stopping.Token);
                 switch (polled.Outcome)
                 {
-                    case CheckOutcome.Valid:
+                    case CheckOutcome.Renewed:
                         Changed = true;
                         // The poll result carries no email, so it is read from the account saved
                         // on this computer. The email is empty if nothing is saved.
-                        Show(new AccountAnswer(AccountState.Valid, Quabelio.Engines.Licensing.LicenceAccount.Load()?.Email ?? string.Empty) { Licence = polled.Status });
+                        Show(new AccountAnswer(AccountState.Licensed, Quabelio.Engines.Licensing.LicenceAccount.Load()?.Email ?? string.Empty) { Licence = polled.Status });
                         return;
-                    case CheckOutcome.Pending:
+                    case CheckOutcome.Waiting:
                         break;
                     default:
                         Step = SignInStep.Email;

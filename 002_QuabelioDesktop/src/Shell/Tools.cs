@@ -14,72 +14,72 @@ public static class ToolCopy
     /// </summary>
     public static string Task(JobTool tool) => tool switch
     {
-        JobTool.CollatedBundle => "Court books, tender and hearing bundles",
-        JobTool.BundleDiff => "What changed between editions",
-        JobTool.BundleLinker => "Link submissions to the bundle",
-        JobTool.FolderExplorer => "Look over a folder first",
-        JobTool.BatesStamp => "Number and mark every page",
-        JobTool.Redactor => "Black out what must not be seen",
+        JobTool.Bundle => "Court books, tender and hearing bundles",
+        JobTool.Compare => "What changed between editions",
+        JobTool.CrossRefs => "Link submissions to the bundle",
+        JobTool.Check => "Look over a folder first",
+        JobTool.Bates => "Number and mark every page",
+        JobTool.Redact => "Black out what must not be seen",
         JobTool.Placeholders => "A page for each document withheld",
-        JobTool.SchedulePdf => "Link a list of documents",
-        JobTool.EmailToPdf => "Emails to PDF, attachments and all",
-        JobTool.SheetToPdf => "Spreadsheets to readable PDFs",
-        JobTool.PdfPages => "Fix up the pages of a PDF",
-        JobTool.PdfBookmarks => "Bookmarks a reader can follow",
-        JobTool.PdfOcr => "Make scans searchable",
-        JobTool.PdfShrink => "Make a large PDF smaller",
+        JobTool.Link => "Link a list of documents",
+        JobTool.Email => "Emails to PDF, attachments and all",
+        JobTool.Excel => "Spreadsheets to readable PDFs",
+        JobTool.Pages => "Fix up the pages of a PDF",
+        JobTool.Bookmarks => "Bookmarks a reader can follow",
+        JobTool.Searchable => "Make scans searchable",
+        JobTool.Shrink => "Make a large PDF smaller",
         _ => string.Empty
     };
 
     public static string Line(JobTool tool) => tool switch
     {
-        JobTool.CollatedBundle =>
+        JobTool.Bundle =>
             "Cover, index, dividers and page numbers in one PDF, every index line linked to its document and every page checked before you hand it up. Late inserts, withdrawn documents and court formats are built in.",
-        JobTool.BundleDiff =>
+        JobTool.Compare =>
             "Two editions side by side: what was added, removed, replaced or moved, and where every earlier page now sits.",
-        JobTool.BundleLinker =>
+        JobTool.CrossRefs =>
             "Every “CB 123” or “Tab 5” in your submissions, outline or chronology becomes a link to that page of the bundle.",
-        JobTool.FolderExplorer =>
+        JobTool.Check =>
             "Every file in a folder listed and sized up, with scans, duplicates, locked files and tracked changes flagged.",
-        JobTool.BatesStamp =>
+        JobTool.Bates =>
             "Production numbers, document IDs or page numbers on every page, with CONFIDENTIAL or a watermark when you need one.",
-        JobTool.Redactor =>
+        JobTool.Redact =>
             "Boxes you draw over what must not be seen: taken off the page, not covered over, and checked.",
         JobTool.Placeholders =>
             "A page standing in for each document not produced, saying which it is and why: privileged, withheld, native or too large.",
-        JobTool.SchedulePdf =>
+        JobTool.Link =>
             "Document IDs in a list of documents or a brief, in Word or Excel, become links that open each document.",
-        JobTool.EmailToPdf =>
+        JobTool.Email =>
             "Each email as a PDF with its sender, recipients, date and subject, followed by its attachments in order.",
-        JobTool.SheetToPdf =>
+        JobTool.Excel =>
             "Wide sheets laid out across pages rather than shrunk to nothing, with every sheet accounted for.",
-        JobTool.PdfPages =>
+        JobTool.Pages =>
             "Turn, remove, reorder, crop and straighten pages; split a PDF or join several. Word, PowerPoint and photos go in too.",
-        JobTool.PdfBookmarks =>
+        JobTool.Bookmarks =>
             "Keep a PDF’s own bookmarks, make them from its tab pages, import a list or type them in, then nest and check them.",
-        JobTool.PdfOcr =>
+        JobTool.Searchable =>
             "Scanned pages read by the text recognition built into Windows, so their words can be searched and copied.",
-        JobTool.PdfShrink =>
+        JobTool.Shrink =>
             "Pictures saved at a sensible size with the words untouched, and split into parts under an upload limit if needed.",
         _ => string.Empty
     };
 
     public static string Header(JobTool tool) => tool switch
     {
-        JobTool.CollatedBundle => "Build a court book, tender or hearing bundle, checked page by page",
-        JobTool.BundleDiff => "See what changed between two editions of a bundle",
-        JobTool.BundleLinker => "Turn the references in your submissions into links to the bundle",
-        JobTool.FolderExplorer => "Look over a folder before it goes anywhere. Files are only read",
-        JobTool.BatesStamp => "Number and mark every page of a production",
-        JobTool.Redactor => "Take privileged and personal details out of a PDF, for good",
+        JobTool.Bundle => "Build a court book, tender or hearing bundle, checked page by page",
+        JobTool.Compare => "See what changed between two editions of a bundle",
+        JobTool.CrossRefs => "Turn the references in your submissions into links to the bundle",
+        JobTool.Check => "Look over a folder before it goes anywhere. Files are only read",
+        JobTool.Bates => "Number and mark every page of a production",
+        JobTool.Redact => "Take privileged and personal details out of a PDF, for good",
         JobTool.Placeholders => "Make a page for each document that is not produced",
-        JobTool.SchedulePdf => "Turn the document IDs in a Word or Excel list into links",
-        JobTool.EmailToPdf => "Turn emails and their attachments into PDFs, in order",
-        JobTool.SheetToPdf => "Turn spreadsheets into PDFs you can read",
-        JobTool.PdfPages => "Turn, reorder, split and join the pages of PDFs",
-        JobTool.PdfBookmarks => "Give a PDF bookmarks a reader can find their way by",
-        JobTool.PdfOcr => "Make scanned PDFs searchable, on this computer",
-        JobTool.PdfShrink => "Make a large PDF smaller, or split it under an upload limit",
+        JobTool.Link => "Turn the document IDs in a Word or Excel list into links",
+        JobTool.Email => "Turn emails and their attachments into PDFs, in order",
+        JobTool.Excel => "Turn spreadsheets into PDFs you can read",
+        JobTool.Pages => "Turn, reorder, split and join the pages of PDFs",
+        JobTool.Bookmarks => "Give a PDF bookmarks a reader can find their way by",
+        JobTool.Searchable => "Make scanned PDFs searchable, on this computer",
+        JobTool.Shrink => "Make a large PDF smaller, or split it under an upload limit",
         _ => string.Empty
     };
 }

@@ -379,7 +379,7 @@ public sealed class YourPlan : Observable
 
     /// <summary>Open the website's billing page.</summary>
     public ICommand ManageBilling => new Act(() => OpenWebsiteAsync(WebsitePage.Billing));
-    public ICommand Buy => new Act(() => OpenWebsiteAsync(WebsitePage.Buy));
+    public ICommand Buy => new Act(() => OpenWebsiteAsync(WebsitePage.Checkout));
     public ICommand OpenAccount => new Act(() => OpenWebsiteAsync(WebsitePage.Account));
 
     private async Task OpenWebsiteAsync(WebsitePage page)

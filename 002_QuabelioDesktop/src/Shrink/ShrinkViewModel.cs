@@ -287,7 +287,7 @@ public sealed class ShrinkViewModel : FileToolViewModel<ShrinkSettings>, IToolFi
     }
 
     /// <summary>Describes a file for the window, by its size on disk.</summary>
-    protected override (string Summary, Tone Emphasis)? Describe(string path) =>
+    protected override (string Text, Tone Tone)? Describe(string path) =>
         (Size(new FileInfo(path).Length), Tone.Info);
 
     /// <summary>Makes one copy or more.</summary>

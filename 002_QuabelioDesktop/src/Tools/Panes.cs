@@ -8,6 +8,7 @@ using Avalonia.Media;
 using Avalonia.Layout;
 using Avalonia.Automation;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Quabelio.Desktop.Tools;
 

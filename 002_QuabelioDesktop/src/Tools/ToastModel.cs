@@ -229,7 +229,7 @@ public sealed class ToastModel : Observable
     /// </summary>
     public static System.TimeSpan? HowLong(Tone tone, bool hasAction, double seconds) => tone switch
     {
-        Tone.Warn or Tone.Error => null,
+        Tone.Warn or Tone.Err => null,
         _ => System.TimeSpan.FromSeconds(hasAction ? seconds : System.Math.Min(seconds, 4))
     };
 
