@@ -253,7 +253,7 @@ public static partial class CrossReferences
 
                 // Bookmarks are read flat, so nested tabs and annexures count as well. Only
                 // bookmarks that point into this document are considered.
-                if (pdf.TryGetBookmarks(out Bookmarks bookmarks, false))
+                if (pdf.TryGetBookmarks(out UglyToad.PdfPig.Outline.Bookmarks bookmarks, false))
                 {
                     foreach (DocumentBookmarkNode node in bookmarks.GetNodes().OfType<DocumentBookmarkNode>())
                     {

@@ -841,7 +841,7 @@ public sealed partial class BundleViewModel : Conversion.Observable, Shell.IJobT
             }
             // The picture is checked before it is stored. A bad file leaves the previous logo in
             // place and shows the reason for six seconds.
-            string problem = Watermark.PictureProblem(path);
+            string problem = Engines.Pdf.Watermark.PictureProblem(path);
             if (problem is not null)
             {
                 Toast.Show(problem, null, null, Conversion.Tone.Warn, seconds: 6);
@@ -873,7 +873,7 @@ public sealed partial class BundleViewModel : Conversion.Observable, Shell.IJobT
         if (!_applying)
         {
             WorkChanged?.Invoke();
-            RefreshTemplateState(persist: false);
+            RefreshTemplateState(false);
         }
     }
 
@@ -938,7 +938,7 @@ public sealed partial class BundleViewModel : Conversion.Observable, Shell.IJobT
                 return;
             }
             // Uses the same check as the logo, so the watermark accepts the same pictures.
-            string problem = Watermark.PictureProblem(path);
+            string problem = Engines.Pdf.Watermark.PictureProblem(path);
             if (problem is not null)
             {
                 Toast.Show(problem, null, null, Conversion.Tone.Warn, seconds: 6);
@@ -1021,7 +1021,7 @@ public sealed partial class BundleViewModel : Conversion.Observable, Shell.IJobT
                     // Copied out, since the temporary copy is removed once this
                     // page's work is done.
                     string kept = Path.Combine(
-                        Workspace.LocalStore.Folder("Own indexes"),
+                        Engines.Workspace.LocalStore.Folder("Own indexes"),
                         OutputFiles.SafeStem(Path.GetFileNameWithoutExtension(path), max: 120)
                             + " "
                             + Guid.NewGuid().ToString("N")[..6]

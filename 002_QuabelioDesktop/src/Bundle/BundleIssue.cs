@@ -6,7 +6,7 @@ namespace Quabelio.Desktop.Bundle;
 /// <summary>
 /// One thing the checker wants looked at before building, shown above the options panel.
 /// </summary>
-public sealed record BundleIssue(Flag Flag, string Text, string Fix)
+public sealed record BundleIssue(Flag Flag, string Text, string Fix = "")
 {
     /// <summary>
     /// Present only when there are two readings of what was asked for, and picking one is

@@ -65,7 +65,7 @@ public sealed class BundlePreviewModel : Observable
             _ = UpdateAsync();
         };
 
-        Topics = new Choices<Choice>(
+        Topics = new List<Choice>(
         [
             new Choice("Document", () => ShowTopic(PreviewTopic.Document)) { Tip = "The selected document: its divider, and its first page numbered as it will be." },
             new Choice("Cover", () => ShowTopic(PreviewTopic.Cover)) { Tip = "The cover, and any pages you add before the index." },
@@ -77,7 +77,7 @@ public sealed class BundlePreviewModel : Observable
         // ShowTopic relies on this too.
         Topics[(int)_topic].IsSelected = true;
 
-        Fits = new Choices<Choice>(
+        Fits = new List<Choice>(
         [
             new Choice("Width", () => SetWholePage(false)) { Tip = "Pages as wide as the preview." },
             new Choice("Page", () => SetWholePage(true)) { Tip = "Each page whole, to see it at a glance." },
@@ -414,8 +414,8 @@ public sealed class BundlePreviewModel : Observable
             PreviewTopic.Document => lines.FirstOrDefault(item => item.IsBlock || item.IsPage)?.Caption is { } caption
                 ? caption[(caption.IndexOf(':', StringComparison.Ordinal) + 1)..].Trim()
                 : string.Empty,
-            PreviewTopic.Book => _preview.Pages.Sum(page => page.Pages).Plural("page") + (_preview.VolumeCount > 1 ? $" in {_preview.VolumeCount} volumes" : string.Empty),
-            _ => pages.Plural("page"),
+            PreviewTopic.Book => Words.Plural(_preview.Pages.Sum(page => page.Pages), "page") + (_preview.VolumeCount > 1 ? $" in {_preview.VolumeCount} volumes" : string.Empty),
+            _ => Words.Plural(pages, "page"),
         };
         Raise(nameof(IsEmpty));
         _ = DrawAsync();
@@ -482,7 +482,7 @@ public sealed class BundlePreviewModel : Observable
 
     private static string Range(PreviewPage page)
     {
-        var count = page.Pages.Plural("page");
+        var count = Words.Plural(page.Pages, "page");
         if (page.Label is null)
         {
             return count + ", not numbered";

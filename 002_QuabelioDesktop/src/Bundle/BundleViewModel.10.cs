@@ -160,6 +160,13 @@ public sealed class DocumentRow : Observable
         return true;
     }
 
+    /// <summary>Takes the description, and the date where none is written, from what the document says about itself.</summary>
+    public void FromProperties(DocumentMetadata metadata)
+    {
+        if (metadata.Title is { } title) Title = title;
+        if (metadata.Date is { } date && _date.Trim().Length == 0) Date = date;
+    }
+
     public (string Title, string Date, string DocumentId, Dictionary<string, string> Fields) Snapshot() =>
         (_title, _date, _documentId, new Dictionary<string, string>(_fields));
 

@@ -79,7 +79,7 @@ namespace Quabelio.Desktop.Bundle;
         _templateName = _templates.All()
             .FirstOrDefault(template => JsonSerializer.Serialize(template.Options, LocalStore.Json) == Portable())
             ?.Name ?? _templateName;
-        RefreshTemplateState(refresh: false);
+        RefreshTemplateState(false);
         foreach (var savedSection in project.Sections)
         {
             var section = new SectionRow(this, savedSection.Title, savedSection.IsSubsection);
@@ -101,16 +101,14 @@ namespace Quabelio.Desktop.Bundle;
     /// <summary>Put the values from a CSV or spreadsheet into the documents they name.</summary>
     public ICommand FillFromSpreadsheet => new Act(async () =>
     {
-        var files = (await PickFilesAsync("Choose a CSV, a TSV or a spreadsheet", OpenOptions(ValueMatching.Suffixes)))
-            .Select(item => item.Name.Split('/').Last()).ToList();
-        foreach (var file in files)
-        {
-            var table = FileAs.ValueTable(file);
-            var dialog = new ValuesDialog(table, Keys(), CustomColumns().Select(column => column.Heading).ToList(), file);
-            // A cancelled dialog skips just that file; any later files are still offered.
-            if (!await dialog.Ask()) continue;
-            ApplyValues(dialog, file);
-        }
+        if (_host is null || Dialogs is null) return;
+        if (await _host.PickFileAsync("a CSV, a TSV or a spreadsheet", ["*.csv", "*.tsv", "*.xlsx"]) is not { } path) return;
+        var file = Words.FileName(path);
+        var dialog = new ValuesDialog(this, file, BundleValues.ReadTable(path));
+        await Dialogs.ShowAsync(dialog);
+        // A cancelled dialog fills in nothing.
+        if (!dialog.Confirmed) return;
+        ApplyValues(dialog, file);
     });
 
     /// <summary>Every document as the row the value matcher compares against.</summary>
@@ -158,14 +156,14 @@ namespace Quabelio.Desktop.Bundle;
         foreach (var row in match.UnmatchedRows)
             _importNotes.Add(new IssueRow(new Flag(Glyph.Warn, Tone.Warn, "Not matched"), $"{file}, {row}",
                 "Nothing was filled in from it. Check the value it is matched by."));
-        Changed(resetExports: true);
+        Changed(true);
         if (match.UnmatchedRows.Count > 0) DrawerOpen = true;
         Toast.Show($"Filled in {Words.Plural(filled, "document")} from {file}." +
             (match.UnmatchedRows.Count > 0 ? $" {Words.Plural(match.UnmatchedRows.Count, "row")} matched nothing; see Worth checking first." : string.Empty),
             "Undo", () =>
             {
                 foreach (var (row, snapshot) in before) row.Restore(snapshot);
-                Changed(resetExports: true);
+                Changed(true);
             }, Tone.Info);
     }
 
@@ -376,7 +374,7 @@ namespace Quabelio.Desktop.Bundle;
         // A shown row that has been taken out is cleared, so no removed row stays on show.
         if (_selected is not null && rows.Contains(_selected)) Deselect();
         RaisePicks();
-        Changed(resetExports: true);
+        Changed(true);
         Toast.Show($"Took {Words.Plural(rows.Count, "document")} out of the bundle. The files themselves are untouched.", "Undo", undo, Tone.Info);
     }
 
@@ -403,7 +401,7 @@ namespace Quabelio.Desktop.Bundle;
         // Each mover then goes into a gap its neighbour has already left, and the block keeps its
         // order.
         foreach (var mover in direction < 0 ? ordered : Enumerable.Reverse(ordered)) Step(mover, direction);
-        Changed(resetExports: true);
+        Changed(true);
         Revealing?.Invoke(direction < 0 ? ordered[0] : ordered[^1]);
     }
 
@@ -426,7 +424,7 @@ namespace Quabelio.Desktop.Bundle;
             Sections.FirstOrDefault(section => section.Documents.Contains(row))?.Documents.Remove(row);
             target.Documents.Add(row);
         }
-        Changed(resetExports: true);
+        Changed(true);
         Toast.Show($"Moved {(rows.Count == 1 ? $"“{rows[0].Title}”" : Words.Plural(rows.Count, "document"))} to {target.Name}.",
             "Undo", undo, Tone.Info);
         Revealing?.Invoke(rows[0]);
@@ -468,7 +466,7 @@ namespace Quabelio.Desktop.Bundle;
             // Each attachment row is removed from whichever section holds it now, since it may
             // have been moved away from the email.
             foreach (var row in here) Sections.FirstOrDefault(section => section.Documents.Contains(row))?.Documents.Remove(row);
-            Changed(resetExports: true);
+            Changed(true);
             Toast.Show(Words.Plural(here.Count, "attachment") + " " + (here.Count == 1 ? "goes" : "go") + " back in with the email.",
                 "Undo", () => { undo(); email.AttachmentsApart = true; }, Tone.Info);
             return;
@@ -489,7 +487,7 @@ namespace Quabelio.Desktop.Bundle;
         // No attachments known yet: they are found when the documents are checked.
         if (email.Attachments.Count == 0)
             StatusLine = $"The attachments of “{email.Title}” are listed under it once the documents are checked.";
-        if (added > 0) Changed(resetExports: true);
+        if (added > 0) Changed(true);
     }
 
     /// <summary>
@@ -506,7 +504,7 @@ namespace Quabelio.Desktop.Bundle;
         if (!isIn && row is not null)
         {
             Sections.FirstOrDefault(section => section.Documents.Contains(row))?.Documents.Remove(row);
-            Changed(resetExports: true);
+            Changed(true);
         }
     }
 

@@ -127,21 +127,14 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         // _isBusy stops a second pick or read from starting while one is still running. The
         // finally block always resets it, even on failure.
         if (_host is null || _isBusy) return;
-        PlatformFile[] chosen = await _host.PickPdfsAsync();
-        if (chosen.Length == 0) return;
+        if (await _host.PickNumberingAsync() is not { } path) return;
 
         _isBusy = true;
-        // The toast is tied to the host as a Window. This assumes the host is one.
-        Toast.Show((_host as Window)!, "Reading those numbers…", chosen[0].Name, Tone.Info, null);
+        Toast.Show("Reading those numbers… " + Words.FileName(path), tone: Tone.Info);
         try
         {
-            // Picked files with no local path are dropped without notice, so paths may be shorter
-            // than chosen or even empty.
-            string[] paths = chosen.Select(file => file.TryGetLocalPath()).Where(path => path is not null).Cast<string>().ToArray();
-            string name = chosen[0].Name;
-            // The numbers are read on a worker thread so the window stays responsive. The first
-            // file's name is passed on, as is the edition KeepNumbersLine shows.
-            FrozenNumbering? numbering = await Task.Run(() => BundleEngine.Fix(paths, name));
+            // The numbers are read on a worker thread so the window stays responsive.
+            FrozenNumbering? numbering = await Task.Run(() => FrozenNumbering.Load(path));
             // A null result is stored as it is, which leaves numbering afresh. The spreadsheet
             // route instead returns early on null.
             _keepNumbers = numbering;
@@ -155,7 +148,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         }
         catch (Exception error)
         {
-            Toast.Show((_host as Window)!, "Those numbers could not be kept", error.Message, Tone.Negative, 12);
+            Toast.Show("Those numbers could not be kept: " + error.Message, tone: Tone.Err, seconds: 12);
         }
         finally { _isBusy = false; }
     });
@@ -164,21 +157,18 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
     public ICommand KeepNumbersFromIndex => new Act(async () =>
     {
         if (_host is null || _isBusy) return;
-        PlatformFile[] chosen = await _host.PickFilesAsync(new ToolFileRules([ToolFileCategory.Excel], 1, "Choose the index spreadsheet the book was numbered from."));
-        if (chosen.Length == 0) return;
-        string? path = chosen[0].TryGetLocalPath();
-        if (path is null) return;
+        if (await _host.PickIndexAsync() is not { } path) return;
 
         _isBusy = true;
         try
         {
-            string name = chosen[0].Name;
-            FrozenNumbering? numbering = await Task.Run(() => IndexWorkbook.ContinuingFrom(path, name));
+            var options = Options();
+            FrozenNumbering? numbering = (await Task.Run(() => NumberingRecovery.FromIndexFile(path, options))).Numbering;
             // A null result means the spreadsheet's book starts at the beginning. The numbers kept
             // before are left as they were.
             if (numbering is null)
             {
-                Toast.Show((_host as Window)!, "That spreadsheet needs no continuing", "It only starts where its book starts. Add the book by its PDF, numbers and all, instead.", Tone.Info, 12);
+                Toast.Show("That spreadsheet needs no continuing: it only starts where its book starts. Add the book by its PDF, numbers and all, instead.", tone: Tone.Info, seconds: 12);
                 return;
             }
             _keepNumbers = numbering;
@@ -190,7 +180,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         }
         catch (Exception error)
         {
-            Toast.Show((_host as Window)!, "That spreadsheet could not be kept", error.Message, Tone.Negative, 12);
+            Toast.Show("That spreadsheet could not be kept: " + error.Message, tone: Tone.Err, seconds: 12);
         }
         finally { _isBusy = false; }
     });
@@ -332,9 +322,9 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
 
     public string Separator { get => _separator; set { if (Set(ref _separator, value ?? string.Empty)) RaiseNumbers(); } }
     /// <summary>What goes before the figure on a tab, or nothing at all.</summary>
-    public string TabPrefix { get => _tabPrefix; set { if (Set(ref _tabPrefix, value ?? string.Empty)) { Raise(nameof(TabExample)); Changed(clearIndex: true); } } }
+    public string TabPrefix { get => _tabPrefix; set { if (Set(ref _tabPrefix, value ?? string.Empty)) { Raise(nameof(TabExample)); Changed(true); } } }
     /// <summary>Where the first tab's figure is taken from, a whole number, which an appendix or an annexure packet wants higher than one.</summary>
-    public string FirstTab { get => _firstTab; set { if (Set(ref _firstTab, value ?? string.Empty)) { Raise(nameof(TabExample)); Raise(nameof(FirstTabIsBad)); Changed(clearIndex: true); } } }
+    public string FirstTab { get => _firstTab; set { if (Set(ref _firstTab, value ?? string.Empty)) { Raise(nameof(TabExample)); Raise(nameof(FirstTabIsBad)); Changed(true); } } }
     /// <summary>Whether the figure given cannot be used: not a whole number.</summary>
     public bool FirstTabIsBad => !int.TryParse(_firstTab, NumberStyles.None, CultureInfo.InvariantCulture, out int number) || number < 0;
     /// <summary>
@@ -507,8 +497,8 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
                 result.Add(kinds[index] switch
                 {
                     CoverLineKind.Name => CoverLine.Bold(lines[index], 12.5, gap + 2),
-                    CoverLineKind.Role => CoverLine.Quiet(lines[index], 10, gap, indent: true, trailingGap: 8),
-                    CoverLineKind.Join => CoverLine.Quiet(lines[index], 10, gap, trailingGap: 6),
+                    CoverLineKind.Role => CoverLine.Quiet(lines[index], 10, gap, italic: true, after: 8),
+                    CoverLineKind.Join => CoverLine.Quiet(lines[index], 10, gap, after: 6),
                     CoverLineKind.Detail => CoverLine.Quiet(lines[index], 9.5, gap),
                     _ => CoverLine.Regular(lines[index], 11.5, gap + 2),
                 });

@@ -216,7 +216,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             };
         })]);
 
-    public BundlePreviewModel Preview { get; } = new();
+    public BundlePreviewModel Preview { get; }
 
     /// <summary>What the preview draws now: the documents in bundle order, with the selected one marked.</summary>
     private PreviewRequest PreviewRequestNow()

@@ -123,7 +123,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         // The local copy is what each lambda captures, so every item acts on its own template.
         var chosen = template;
         return new TemplateItem(template, subline, ours, current, selected,
-                                choose: () =>
+                                select: () =>
         {
             // Chosen, not used: the panel below shows it, and "Use it" is what does.
             _pickerSelected = chosen.Name;
@@ -135,8 +135,24 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             }
             RaisePicked();
         },
-                                  use: () => UseTemplate(chosen));
+                                  apply: () => UseTemplate(chosen));
     }
+
+    /// <summary>Stands the picker on another group: a country, or your own or your firm's templates.</summary>
+    private void SwitchCountry(string country)
+    {
+        _pickerCountry = country;
+        FillPicker();
+    }
+
+    /// <summary>Whether every word of a search is in the template's name, court, region, country or description.</summary>
+    private static bool Matches(BundleTemplate template, IReadOnlyList<string> words) =>
+        words.All(word => new[] { template.Name, template.Court, template.Region, template.Country, template.Description }
+            .Any(part => part.Contains(word, StringComparison.CurrentCultureIgnoreCase)));
+
+    /// <summary>Where a template is from, under its name where the heading does not say it: its region and court.</summary>
+    private static string Subline(BundleTemplate template) =>
+        string.Join(" · ", new[] { template.Region, template.Court }.Where(part => part.Length > 0));
 
     private void RaisePicked()
     {
@@ -327,13 +343,13 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             if (!_applying)
             {
                 WorkChanged?.Invoke();
-                RefreshTemplateState(raiseWork: false);
+                RefreshTemplateState(false);
             }
         };
 
         // The default template is applied before the baseline is taken, so starting up never
         // counts as unsaved work.
-        ApplyTemplate(_templates.Default, firstApply: true);
+        ApplyTemplate(_templates.Default, quietly: true);
         RefreshTemplates();
         // The baseline is taken again here because applying and refreshing may have raised changes
         // that left it behind.
@@ -464,7 +480,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
                     section.Documents.Add(row);
                 Sections.Add(section);
             }
-            Changed(recheck: true);
+            Changed(true);
         };
     }
 
@@ -480,7 +496,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         // The snapshot is taken before the step, so undo returns to the order before the move.
         Toast.Remember($"Moved “{row.Title}”", OrderSnapshot());
         Step(row, direction);
-        Changed(recheck: true);
+        Changed(true);
     }
 
     /// <summary>Whether the row has anywhere to go.</summary>
@@ -569,7 +585,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         foreach (var row in moving)
             target.Documents.Insert(Math.Clamp(index++, 0, target.Documents.Count), row);
 
-        Changed(recheck: true);
+        Changed(true);
     }
 
     /// <summary>A section dropped at another place in the list.</summary>
@@ -579,7 +595,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         {
             Toast.Remember($"Moved the section “{section.Title}”", OrderSnapshot());
             ListMoves.MoveTo(Sections, section, index);
-            Changed(recheck: true);
+            Changed(true);
         }
     }
 
@@ -605,7 +621,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
                 Select(next, showIt: false);
         }
 
-        Changed(recheck: true);
+        Changed(true);
         Toast.Show($"Took “{row.Title}” out of the bundle. The file itself is untouched.", "Undo",
                    () =>
                    {
@@ -617,7 +633,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
                        // removal.
                        section.Documents.Insert(Math.Min(position, section.Documents.Count), row);
                        Select(row, showIt: false);
-                       Changed(recheck: true);
+                       Changed(true);
                    }, Tone.Info, 6);
     }
 
@@ -631,7 +647,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         {
             Toast.Remember($"Moved the section “{section.Title}”", OrderSnapshot());
             Sections.Move(from, to);
-            Changed(recheck: true);
+            Changed(true);
         }
     }
 

@@ -145,8 +145,8 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             // check fails. Warnings stay among the findings.
             _blocking = [.. result.Findings.Where(finding => finding.Severity >= Quabelio.Domain.IssueSeverity.Error).Select(finding => finding.Text)];
             StatusLine = result.CanBuild
-                ? $"Checked: {result.Included.Plural("document")} ready, {result.DocumentPages.ToString(CultureInfo.InvariantCulture)} pages of documents."
-                : UndecidedCount.Plural("document")
+                ? $"Checked: {Words.Plural(result.Included, "document")} ready, {result.DocumentPages.ToString(CultureInfo.InvariantCulture)} pages of documents."
+                : Words.Plural(UndecidedCount, "document")
                     + " cannot go in as " + (UndecidedCount == 1 ? "it is" : "they are")
                     + ". Each needs a decision before the bundle is built.";
 
@@ -342,9 +342,9 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         ResultHeadline = !result.Valid
             ? "The bundle was written but failed its own checks, so it was not given its final name."
             : result.OutputPaths.Count <= 1
-                ? $"{Words.FileName(result.OutputPath)} is built: {result.Pages.Plural("page")}, and it passed every check."
-                : $"The bundle is built in {result.OutputPaths.Count.ToString(CultureInfo.InvariantCulture)} volumes: {result.Pages.Plural("page")}, and every volume passed every check.";
-        ResultDetail = $"All {result.Entries.Count.Plural("document")} are accounted for: {included.ToString(CultureInfo.InvariantCulture)} in the bundle"
+                ? $"{Words.FileName(result.OutputPath)} is built: {Words.Plural(result.Pages, "page")}, and it passed every check."
+                : $"The bundle is built in {result.OutputPaths.Count.ToString(CultureInfo.InvariantCulture)} volumes: {Words.Plural(result.Pages, "page")}, and every volume passed every check.";
+        ResultDetail = $"All {Words.Plural(result.Entries.Count, "document")} are accounted for: {included.ToString(CultureInfo.InvariantCulture)} in the bundle"
             + (placeholders > 0 ? ", " + placeholders.ToString(CultureInfo.InvariantCulture) + " as placeholder pages" : string.Empty)
             + (omitted > 0 ? ", " + omitted.ToString(CultureInfo.InvariantCulture) + " left out by you" : string.Empty)
             + (withdrawn > 0 ? ", " + withdrawn.ToString(CultureInfo.InvariantCulture) + " withdrawn" : string.Empty)
@@ -356,9 +356,9 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         var separate = result.SeparateFolder;
         SeparateLine = separate is null
             ? string.Empty
-            : result.SeparateFiles.Plural("separate PDF") + " in “" + Words.FileName(separate) + "”"
+            : Words.Plural(result.SeparateFiles, "separate PDF") + " in “" + Words.FileName(separate) + "”"
                 + (result.SeparateProblems.Count > 0
-                    ? "; " + result.SeparateProblems.Count.Plural("problem") + ", listed below."
+                    ? "; " + Words.Plural(result.SeparateProblems.Count, "problem") + ", listed below."
                     : ".")
                 + (_linkFiles
                     ? " Open them in Adobe Acrobat Reader to follow the links from the index: Microsoft Edge and web browsers don’t follow links from one PDF to another."
@@ -404,7 +404,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         // The listener is optional. The summary records success only when the bundle passed its
         // checks.
         RunFinished?.Invoke(new(DateTimeOffset.Now, result.Valid
-            ? "Built, " + result.Pages.Plural("page") + (result.OutputPaths.Count > 1 ? $" in {result.OutputPaths.Count} volumes" : string.Empty)
+            ? "Built, " + Words.Plural(result.Pages, "page") + (result.OutputPaths.Count > 1 ? $" in {result.OutputPaths.Count} volumes" : string.Empty)
             : "Built, but failed its checks", _outputFolderPath, result.Valid));
     }
 

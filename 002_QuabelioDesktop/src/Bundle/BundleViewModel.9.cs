@@ -16,13 +16,13 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
 {
     private void OnUserDefaultChanged(string? name)
     {
-        // Ignores changes raised while the tab is being set up or input is being restored.
-        if (_tabInit || _restoringInput || name is null) return;
-        if (_templates.All.FirstOrDefault(x => x.Name == name)?.Source != TemplateSource.Saved) return;
+        // Ignores changes raised while settings are being applied or restored.
+        if (_applying || name is null) return;
+        if (_templates.All().FirstOrDefault(x => x.Name == name)?.Source != TemplateSource.Saved) return;
         // Once the saving question has been answered, it is not asked again.
-        if (Preferences.Shared.Read(BundleViewModel.AskedDefaultSaving) == "1") return;
+        if (Engines.Workspace.DefaultSettings.Exists(BundleViewModel.AskedDefaultSaving)) return;
 
-        var saved = _templates.Get(name);
+        var saved = _templates.Find(name);
         if (saved is null) return;
 
         Toast.Show($"{name} is yours. Save it so it stays yours after the next update.",

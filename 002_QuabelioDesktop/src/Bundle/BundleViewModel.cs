@@ -278,7 +278,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         DocumentMetadata[] spoken = new DocumentMetadata[rows.Count];
         Progress = new ImportProgress(rows.Count, "Reading each document’s own description…");
         // The properties of every file are read in parallel off the UI thread.
-        await Task.Run(() => Parallel.For(0, rows.Count, index => read[index] = DocumentMetadata.Read(rows[index].Item.SourcePath)));
+        await Task.Run(() => Parallel.For(0, rows.Count, index => read[index] = DocumentMetadata.Read(rows[index].SourcePath)));
 
         // First pages, but only of documents whose own properties said nothing.
         int[] passages = System.Linq.Enumerable.Range(0, rows.Count).Where(index => !read[index].HasDetail).ToArray();
@@ -288,7 +288,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             int counted = 0;
             await Task.Run(() => Parallel.ForEach(passages, index =>
             {
-                spoken[index] = DocumentMetadata.FromContent(TextLayer.FirstPage(rows[index].Item.SourcePath));
+                spoken[index] = DocumentMetadata.FromContent(TextLayer.FirstPage(rows[index].SourcePath));
                 // Workers finish in any order, so the done count is kept with an atomic increment
                 // rather than taken from the index.
                 Interlocked.Increment(ref counted);
@@ -302,7 +302,6 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         // Clearing Progress before the loop ends the progress display whichever branches ran.
         Progress = null;
         int detailed = 0;
-        BookDivider[] dividers = Sections.Where(section => section.Choice.Divider is not null).Select(section => section.Choice.Divider).ToArray();
         for (int index = 0; index < rows.Count; index++)
         {
             // This stops the loop if it ever runs past the number of documents that were read.
@@ -316,11 +315,6 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             // title, is not applied here.
             if (own.Title is not null && !own.OwnDetail && own.Title != rows[index].Title)
             {
-                // A document that a divider falls inside is left as it is.
-                if (dividers.Any(divider => rows[index].Item.PageOffset <= divider.PageOffset && rows[index].Item.PageOffset + rows[index].Item.PageCount > divider.PageOffset))
-                {
-                    continue;
-                }
                 // Only a blank title is filled from properties. Anything typed stays.
                 if (!IsBlank(rows[index].Title))
                 {
@@ -338,8 +332,8 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             DocumentMetadata spoke = spoken[index];
             // First-page text is used only while the row still shows the file's own name, and
             // never for the placeholder source names listed.
-            if (spoke.Title is not null && rows[index].Title == rows[index].Item.Name
-                && rows[index].Item.SourcePath is not ("Cover sheet" or ("blank page" or "This document")))
+            if (spoke.Title is not null && rows[index].Title == BundleNaming.Describe(rows[index].SourcePath).Title
+                && rows[index].SourcePath is not ("Cover sheet" or ("blank page" or "This document")))
             {
                 rows[index].FromProperties(spoke);
                 detailed++;
@@ -744,20 +738,16 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             return;
         }
 
-        IReadOnlyList<string> picked = await _host.PickDocumentsAsync([new JsonFileType("Bundle templates")], "Import template");
-        if (picked.Count == 0)
+        if (await _host.PickTemplateAsync() is not { } picked)
         {
             return;
         }
 
         try
         {
-            string text = await File.ReadAllTextAsync(picked[0]);
-            BundleTemplate incoming = JsonSerializer.Deserialize<BundleTemplate>(text, LocalStore.Json)
-                                      ?? throw new InvalidOperationException("The file held nothing readable.");
             // An imported template lands in the local store. The name the store returns is used,
             // as on save.
-            BundleTemplate saved = _templates.Save(incoming.Name, incoming.Settings, incoming.Description, incoming.Sections);
+            BundleTemplate saved = _templates.Import(picked);
             _templateName = saved.Name;
             RefreshTemplateState(snapshot: true);
             RefreshTemplates();
@@ -777,13 +767,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             return;
         }
 
-        string path = await _host.PickSaveAsync(new SaveFileOptions
-        {
-            SuggestedFileName = OutputFiles.SafeStem(_templateName, 120) + ".quabelio.json",
-            Filters = [new JsonFileType("Bundle templates")],
-            Filter = "*.quabelio.json",
-            Title = "Export template",
-        });
+        string path = await _host.PickSaveTemplateAsync(OutputFiles.SafeStem(_templateName, 120) + BundleTemplate.Extension);
         if (path is null)
         {
             return;
@@ -793,13 +777,13 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
         {
             // Only the portable settings, name, description and sections are written. Nothing
             // about this project's documents goes into the file.
-            string json = JsonSerializer.Serialize(BundleTemplate.Portable(Options()) with
+            new BundleTemplate
             {
                 Name = _templateName,
+                Options = BundleTemplate.Portable(Options()),
                 Description = _templates.Find(_templateName)?.Description ?? string.Empty,
                 Sections = _templates.Find(_templateName)?.Sections ?? [],
-            }, LocalStore.Json);
-            await File.WriteAllTextAsync(path, json);
+            }.Write(path);
             Toast.Show(Words.FileName(path) + " is ready to share, with the books in it left out.", null, null, Tone.Ok);
         }
         catch (Exception ex)

@@ -22,7 +22,7 @@ public sealed record CoverLine(string Text, double Size, FontWeight Weight, Font
     /// Quiet lines alone carry space after them, and italic is optional so one factory covers
     /// small, italic and detail looks.
     /// </summary>
-    public static CoverLine Quiet(string text, double size, double top, bool italic, double after)
+    public static CoverLine Quiet(string text, double size, double top, bool italic = false, double after = 0)
         => new(text, size, FontWeight.Normal, italic ? FontStyle.Italic : FontStyle.Normal,
                true, new Thickness(0, top, 0, after));
 }

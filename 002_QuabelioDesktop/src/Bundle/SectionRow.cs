@@ -43,7 +43,7 @@ public sealed class SectionRow : Observable
                 Raise(nameof(Indent));
                 // structure is false: becoming a sub-section changes how the section is shown, not
                 // which documents are in it.
-                Owner.Changed(structure: false);
+                Owner.Changed(false);
             }
         }
     }
@@ -115,7 +115,7 @@ public sealed class SectionRow : Observable
         set => Set(ref _dragging, value);
     }
 
-    public string CountLine => Documents.Count.Plural("document");
+    public string CountLine => Words.Plural(Documents.Count, "document");
 
     public string CountShort => Documents.Count.ToString(CultureInfo.InvariantCulture);
 
