@@ -129,7 +129,8 @@ public static class PdfRenderer
         {
             using var page = Reader(scale).GetPageReader(index);
             int width = page.GetPageWidth(), height = page.GetPageHeight();
-            var pixels = page.GetImage(RenderFlags.RenderAnnotations);
+            // No flags: with RenderAnnotations, Docnet sets up a form-fill environment that PDFium later reads after it is freed.
+            var pixels = page.GetImage();
             // PDFium leaves the paper clear; it is laid on white here.
             for (var at = 0; at + 3 < pixels.Length; at += 4)
             {

@@ -20,9 +20,9 @@ public sealed partial class CheckView : UserControl
         // The "on" class follows IsSelected, giving the highlighted look while the option is
         // selected.
         button.BindClass("on", new Binding("IsSelected"), null);
-        button.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
+        button.Bind(Button.CommandProperty, new Binding("Choose"));
         button.Bind(ContentControl.ContentProperty, new Binding("Label"));
-        button.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+        button.Bind(ToolTip.TipProperty, new Binding("Tip"));
         return button;
     });
 }

@@ -1,5 +1,6 @@
 using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -12,10 +13,15 @@ public sealed partial class CheckView : UserControl
     public CheckView()
     {
         InitializeComponent();
+        // The filter buttons, chips, chip panel and fact lines are built by the builders beside this constructor.
+        DataTemplates.Add(ChoiceTemplate);
+        DataTemplates.Add(new FuncDataTemplate<Chip>((_, _) => BuildDropChip()));
+        DataTemplates.Add(new FuncDataTemplate<FactLine>((_, _) => BuildMetaRow()));
+        Resources["ChipsPanel"] = new FuncTemplate<Panel?>(BuildDropChips);
         DataContextChanged += (_, _) =>
         {
             if (DataContext is not CheckViewModel model) return;
-            var host = new ToolHost(this, "Files", "*");
+            var host = new ToolHost(this, "Files", ["*"]);
             model.Attach(host);
             model.PickFolder = host.PickFolderAsync;
             AddHandler(DragDrop.DropEvent, async (_, e) =>

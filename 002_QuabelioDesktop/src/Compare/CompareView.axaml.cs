@@ -10,12 +10,6 @@ namespace Quabelio.Desktop.Compare;
 
 public sealed partial class CompareView : UserControl
 {
-    /// <summary>
-    /// Builds the view from its markup; the change list's row template lives in code so the rows
-    /// can bind to ChangeRow by property name.
-    /// </summary>
-    public CompareView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>One line of the change list: the change as a tinted pill, the document with its note, then tabs and pages.</summary>
     internal static FuncDataTemplate<ChangeRow> ChangeRowTemplate { get; } = new((_, _) => new Border
     {

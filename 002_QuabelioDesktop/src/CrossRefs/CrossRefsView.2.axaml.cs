@@ -12,6 +12,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Quabelio.Desktop.Shell;
 using Quabelio.Desktop.Tools;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Quabelio.Desktop.CrossRefs;
 
@@ -146,7 +147,7 @@ public sealed partial class CrossRefsView : UserControl
         [!SaveFolderBox.FolderProperty] = new Binding(name + "Folder"),
         Placeholder = placeholder,
         [!SaveFolderBox.ActionProperty] = new Binding(name + "Action"),
-        [!SaveFolderBox.CommandProperty] = new Binding("Pick" + name + "Command"),
+        [!SaveFolderBox.CommandProperty] = new Binding("Choose" + name),
         [!InputElement.IsEnabledProperty] = new Binding("IsIdle"),
     };
 
@@ -186,7 +187,7 @@ public sealed partial class CrossRefsView : UserControl
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("Subtitle"),
+                            [!TextBlock.TextProperty] = new Binding("JobLine"),
                             Classes = { "small" },
                             FontSize = 12.5,
                             LineHeight = 16,
@@ -195,7 +196,7 @@ public sealed partial class CrossRefsView : UserControl
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("Progress"),
+                            [!TextBlock.TextProperty] = new Binding("BusyLine"),
                             FontSize = 12.5,
                             LineHeight = 16,
                             Foreground = Resource("SelectedText") as IBrush,
@@ -232,7 +233,7 @@ public sealed partial class CrossRefsView : UserControl
                                     // This button sets no IsEnabled binding, but its whole panel
                                     // is hidden while busy, so it can only be clicked when idle.
                                     Classes = { "bare", "btn" },
-                                    [!Button.CommandProperty] = new Binding("AddFilesCommand"),
+                                    [!Button.CommandProperty] = new Binding("AddFiles"),
                                     Content = new StackPanel
                                     {
                                         Orientation = Orientation.Horizontal,
@@ -245,14 +246,14 @@ public sealed partial class CrossRefsView : UserControl
                                 },
                                 new SendToButton
                                 {
-                                    [!SendToButton.FilesProperty] = new Binding("OutputFiles"),
+                                    [!SendToButton.FilesProperty] = new Binding("MadeFiles"),
                                     Targets = "Bundle Pages",
-                                    [!Visual.IsVisibleProperty] = new Binding("HasOutput"),
+                                    [!Visual.IsVisibleProperty] = new Binding("HasMade"),
                                 },
                                 new SaveProgressButton
                                 {
-                                    [!StyledElement.DataContextProperty] = new Binding("SaveProgress"),
-                                    [!Visual.IsVisibleProperty] = new Binding("DataContext.SaveProgress")
+                                    [!StyledElement.DataContextProperty] = new Binding("Session"),
+                                    [!Visual.IsVisibleProperty] = new Binding("DataContext.Session")
                                     {
                                         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(CrossRefsView) },
                                         Converter = ObjectConverters.IsNotNull,
@@ -264,7 +265,7 @@ public sealed partial class CrossRefsView : UserControl
                         new Button
                         {
                             Classes = { "bare", "btn", "primary" },
-                            [!Button.CommandProperty] = new Binding("RunCommand"),
+                            [!Button.CommandProperty] = new Binding("Run"),
                             [!InputElement.IsEnabledProperty] = new Binding("CanRun"),
                             Content = new StackPanel
                             {
@@ -308,8 +309,8 @@ public sealed partial class CrossRefsView : UserControl
                     Children =
                     {
                         new TextBlock { Classes = { "mhead" }, Text = "SETTINGS" },
-                        MenuButton("G.Star", MenuLabel("Make these my defaults"), "SaveDefaultsCommand"),
-                        MenuButton("G.Sparkle", MenuLabel("Back to how the program came"), "RestoreDefaultsCommand"),
+                        MenuButton("G.Star", MenuLabel("Make these my defaults"), "SaveDefaults"),
+                        MenuButton("G.Sparkle", MenuLabel("Back to how the program came"), "UseOriginalDefaults"),
                         new Border { Classes = { "msep" } },
                         new TextBlock { Classes = { "mhead" }, Text = "THE BUNDLE ITSELF" },
                         MenuButton("G.Book", new StackPanel
@@ -320,9 +321,9 @@ public sealed partial class CrossRefsView : UserControl
                                 new TextBlock { Text = "Link references inside the bundle" },
                                 Note("“CB 123” in an affidavit, “annexure JL-3”: links within a new copy of the bundle"),
                             },
-                        }, "LinkBundleCommand", "CanLinkBundle"),
+                        }, "AddBundleItself", "HasBook"),
                         new Border { Classes = { "msep" } },
-                        MenuButton("G.Trash", MenuLabel("Clear the list"), "ClearListCommand", "HasFiles", "danger"),
+                        MenuButton("G.Trash", MenuLabel("Clear the list"), "Clear", "HasRows", "danger"),
                     },
                 },
             },
@@ -357,13 +358,13 @@ public sealed partial class CrossRefsView : UserControl
             new Border
             {
                 [DockPanel.DockProperty] = Dock.Top,
-                [!Visual.IsVisibleProperty] = new Binding("HasFiles"),
+                [!Visual.IsVisibleProperty] = new Binding("HasRows"),
                 BorderBrush = Resource("Line") as IBrush,
                 BorderThickness = new Thickness(0, 0, 0, 1),
                 Padding = new Thickness(20, 10, 20, 10),
                 Child = new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("CountLabel")
+                    [!TextBlock.TextProperty] = new Binding("RowCount")
                     {
                         StringFormat = "{0} in the list. Each is only read; what is made is a new file.",
                     },
@@ -374,10 +375,10 @@ public sealed partial class CrossRefsView : UserControl
             new ScrollViewer
             {
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-                [!Visual.IsVisibleProperty] = new Binding("HasFiles"),
+                [!Visual.IsVisibleProperty] = new Binding("HasRows"),
                 Content = new ItemsControl
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("Files"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("Rows"),
                     ItemTemplate = new FuncDataTemplate<FileRow>((_, _) => BuildFileRow()),
                 },
             },
@@ -431,7 +432,7 @@ public sealed partial class CrossRefsView : UserControl
             new Button
             {
                 Classes = { "bare", "btn", "primary" },
-                [!Button.CommandProperty] = new Binding("AddFilesCommand"),
+                [!Button.CommandProperty] = new Binding("AddFiles"),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 6, 0, 0),
                 Content = new StackPanel
@@ -506,7 +507,7 @@ public sealed partial class CrossRefsView : UserControl
         Spacing = 8,
         Children =
         {
-            FileBox("THE BUNDLE", "G.Book", "Bundle", "Choose a file"),
+            FileBox("THE BUNDLE", "G.Book", "Book", "Choose a file"),
             Note("The bundle PDF, or all of its volumes together. Pages are found by the numbers the bundle shows, so late inserts like 45A are found too. Where each volume starts again at 1, write the volume first: “CB 2/345”."),
         },
     };
@@ -524,25 +525,25 @@ public sealed partial class CrossRefsView : UserControl
             new TextBox
             {
                 Classes = { "field" },
-                [!TextBox.TextProperty] = new Binding("BundlePrefix"),
+                [!TextBox.TextProperty] = new Binding("Prefixes"),
                 PlaceholderText = "CB",
             },
             Note("What comes before the page number: CB finds “CB 123”, “CB123”, “[CB:45]”, “CB 12–15” and, with a volume, “CB 2/345” or “[CB 2:345]”. Several can be given, such as CB, AB."),
             new CheckBox
             {
                 Content = "Also link “Tab 5” to where tab 5 starts",
-                [!ToggleButton.IsCheckedProperty] = new Binding("LinkTabs"),
+                [!ToggleButton.IsCheckedProperty] = new Binding("Tabs"),
             },
             new TextBlock
             {
                 Classes = { "meta" },
                 TextWrapping = TextWrapping.Wrap,
-                [!TextBlock.TextProperty] = new Binding("TabsNote"),
-                [!Visual.IsVisibleProperty] = new Binding("LinkTabs"),
+                [!TextBlock.TextProperty] = new Binding("TabsLine"),
+                [!Visual.IsVisibleProperty] = new Binding("Tabs"),
             },
             new CheckBox
             {
-                [!ToggleButton.IsCheckedProperty] = new Binding("LinkPlainPages"),
+                [!ToggleButton.IsCheckedProperty] = new Binding("PlainPages"),
                 [ToolTip.TipProperty] = "Only when the document refers to the bundle without a prefix: a page number may otherwise be another document’s.",
                 Content = new TextBlock
                 {
@@ -563,21 +564,21 @@ public sealed partial class CrossRefsView : UserControl
         Spacing = 8,
         Children =
         {
-            FileBox("ANOTHER BUNDLE, IF ANY", "G.Book", "OtherBundle", "Such as the authorities"),
+            FileBox("ANOTHER BUNDLE, IF ANY", "G.Book", "OtherBook", "Such as the authorities"),
             new StackPanel
             {
                 Spacing = 8,
-                [!Visual.IsVisibleProperty] = new Binding("HasOtherBundle"),
+                [!Visual.IsVisibleProperty] = new Binding("HasOtherBook"),
                 Children =
                 {
                     new TextBlock { Classes = { "caption2" }, Text = "ITS REFERENCES LOOK LIKE" },
                     new TextBox
                     {
                         Classes = { "field" },
-                        [!TextBox.TextProperty] = new Binding("OtherPrefix"),
+                        [!TextBox.TextProperty] = new Binding("OtherPrefixes"),
                         PlaceholderText = "JBA",
                     },
-                    SmallButton("Stop using it", "ClearOtherBundleCommand"),
+                    SmallButton("Stop using it", "RemoveOtherBook"),
                 },
             },
             Note("Each bundle has its own prefix: CB goes to the court book, JBA to the authorities. A reference with a prefix neither has is listed, never sent to the wrong bundle."),
@@ -594,8 +595,8 @@ public sealed partial class CrossRefsView : UserControl
         Spacing = 8,
         Children =
         {
-            FileBox("WRITTEN TO AN EARLIER EDITION?", "G.Compare", "Changes", "Choose the changes Compare saved"),
-            SmallButton("Link references as they read", "ClearChangesCommand", "HasChanges"),
+            FileBox("WRITTEN TO AN EARLIER EDITION?", "G.Compare", "Concordance", "Choose the changes Compare saved"),
+            SmallButton("Link references as they read", "RemoveConcordance", "HasConcordance"),
             Note("If the submissions cite the earlier edition, choose the workbook Compare saved (“… changes since the earlier edition.xlsx”). Each reference is linked to where its page is now, and those that moved or are gone are listed."),
         },
     };
@@ -614,14 +615,13 @@ public sealed partial class CrossRefsView : UserControl
                 // Unlike the FileBox choosers, this box binds no file name or action, only a
                 // folder. Its placeholder also comes from the view model instead of a fixed
                 // string.
-                [!SaveFolderBox.FolderProperty] = new Binding("SaveFolder"),
-                [!SaveFolderBox.PlaceholderProperty] = new Binding("SaveFolderPlaceholder"),
-                [!SaveFolderBox.CommandProperty] = new Binding("PickSaveFolderCommand"),
+                [!SaveFolderBox.FolderProperty] = new Binding("OutputFolder"),
+                [!SaveFolderBox.CommandProperty] = new Binding("ChooseFolder"),
                 [!InputElement.IsEnabledProperty] = new Binding("IsIdle"),
             },
             new CheckBox
             {
-                [!ToggleButton.IsCheckedProperty] = new Binding("CopyBundle"),
+                [!ToggleButton.IsCheckedProperty] = new Binding("KeepTogether"),
                 Content = new TextBlock
                 {
                     Text = "Put a copy of the bundle in the save folder too, so the two travel together",
@@ -632,7 +632,7 @@ public sealed partial class CrossRefsView : UserControl
             {
                 Classes = { "meta" },
                 TextWrapping = TextWrapping.Wrap,
-                [!TextBlock.TextProperty] = new Binding("CopyBundleNote"),
+                [!TextBlock.TextProperty] = new Binding("LinksLine"),
             },
             Note("Every link is followed and checked before you see the result. References that need a look are listed and saved as a workbook beside the linked copy."),
             new TextBlock

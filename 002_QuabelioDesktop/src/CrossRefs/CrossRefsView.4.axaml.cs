@@ -49,7 +49,7 @@ namespace Quabelio.Desktop.CrossRefs
             titles.Children.Add(name);
 
             var details = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-            details.Bind(TextBlock.TextProperty, new Binding("Detail"));
+            details.Bind(TextBlock.TextProperty, new Binding("Folder"));
             details.Classes.Add("meta");
             titles.Children.Add(details);
 
@@ -71,7 +71,7 @@ namespace Quabelio.Desktop.CrossRefs
                 LineHeight = 15,
                 FontWeight = FontWeight.SemiBold
             };
-            status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            status.Bind(TextBlock.TextProperty, new Binding("Status"));
             status.Bind(TextBlock.ForegroundProperty, new Binding("StatusForeground"));
             pill.Child = status;
 
@@ -80,10 +80,10 @@ namespace Quabelio.Desktop.CrossRefs
             show.Classes.Add("bare");
             show.Classes.Add("btn");
             show.Classes.Add("sm");
-            show.Bind(Button.CommandProperty, new Binding("ShowInFolderCommand"));
-            // The reveal button is hidden, not just disabled, while CanShow is false, so the
+            show.Bind(Button.CommandProperty, new Binding("ShowOutput"));
+            // The reveal button is hidden, not just disabled, while HasOutput is false, so the
             // header keeps no empty slot beyond the column spacing.
-            show.Bind(Visual.IsVisibleProperty, new Binding("CanShow"));
+            show.Bind(Visual.IsVisibleProperty, new Binding("HasOutput"));
             header.Children.Add(show);
 
             var showContent = new StackPanel { Orientation = Orientation.Horizontal };
@@ -104,7 +104,7 @@ namespace Quabelio.Desktop.CrossRefs
             remove.Classes.Add("bare");
             remove.Classes.Add("icon");
             remove.Classes.Add("danger");
-            remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+            remove.Bind(Button.CommandProperty, new Binding("Remove"));
             // The tooltip and the automation name carry the same text because the button shows
             // only an icon.
             ToolTip.SetTip(remove, "Take it off the list");
@@ -130,18 +130,18 @@ namespace Quabelio.Desktop.CrossRefs
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
                 Margin = new Thickness(0, 2, 0, 0)
             };
-            // The scroller is hidden while HasResults is false, so a row without results shows no
+            // The scroller is hidden while HasLines is false, so a row without results shows no
             // blank gap under the header.
-            resultsScroller.Bind(Visual.IsVisibleProperty, new Binding("HasResults"));
+            resultsScroller.Bind(Visual.IsVisibleProperty, new Binding("HasLines"));
             body.Children.Add(resultsScroller);
 
-            // Each ResultLine item gets a fresh control tree from BuildResultLine; the template
+            // Each ResultLine item gets a fresh control tree from BuildLineBlock; the template
             // ignores the item argument, so the built line must bind to its own DataContext.
             var results = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<ResultLine>((_, _) => BuildResultLine())
+                ItemTemplate = new FuncDataTemplate<ResultLine>((_, _) => BuildLineBlock())
             };
-            results.Bind(ItemsControl.ItemsSourceProperty, new Binding("Results"));
+            results.Bind(ItemsControl.ItemsSourceProperty, new Binding("Lines"));
             resultsScroller.Content = results;
 
             return row;

@@ -8,19 +8,12 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Quabelio.Domain;
-using Quabelio.Engines.Cita;
-using Quabelio.Engines.Notation;
 using Quabelio.Desktop;
 
 namespace Quabelio.Desktop.Links;
 
 public sealed partial class LinkView : UserControl, ILinkHost
 {
-    public LinkView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one filter chip as a bare button whose visuals all come from bindings, so its
     /// DataContext must expose IsActive, IsEmpty, Command, Brush, Label and Count.
@@ -32,9 +25,9 @@ public sealed partial class LinkView : UserControl, ILinkHost
         button.Classes.Add("filter");
         // The "on" and "empty" classes follow the bound booleans, so styles can change the chip's
         // look without rebuilding it.
-        button.BindClass("on", new Binding("IsActive"), null);
+        button.BindClass("on", new Binding("IsSelected"), null);
         button.BindClass("empty", new Binding("IsEmpty"), null);
-        button.Bind(Button.CommandProperty, new Binding("Command"));
+        button.Bind(Button.CommandProperty, new Binding("Choose"));
         // Right and bottom margins only, so chips laid out in a wrapping row keep 6px gaps without
         // padding the leading edge.
         button.Margin = new Thickness(0, 0, 6, 6);
@@ -52,7 +45,7 @@ public sealed partial class LinkView : UserControl, ILinkHost
             Height = 7,
             VerticalAlignment = VerticalAlignment.Center
         };
-        dot.Bind(Shape.FillProperty, new Binding("Brush"));
+        dot.Bind(Shape.FillProperty, new Binding("Dot"));
         panel.Children.Add(dot);
 
         var label = new TextBlock

@@ -13,8 +13,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Quabelio.Domain;
 using Quabelio.Engines;
-using ApplicationDomain = Quabelio.Domain.Application;
-using ApplicationStatus = Quabelio.Domain.ApplicationStatus;
 
 namespace Quabelio.Desktop.Links;
 
@@ -33,7 +31,7 @@ public sealed partial class LinkView : UserControl, ILinkHost
             TextWrapping = TextWrapping.Wrap
         };
         note.Bind(TextBlock.TextProperty, new Binding("Text"));
-        note.Bind(TextBlock.ForegroundProperty, new Binding("Brush"));
+        note.Bind(TextBlock.ForegroundProperty, new Binding("Foreground"));
         return note;
     }
 
@@ -81,7 +79,7 @@ public sealed partial class LinkView : UserControl, ILinkHost
         };
         Grid.SetColumn(meta, 2);
         meta.Classes.Add("meta");
-        meta.Bind(TextBlock.TextProperty, new Binding("Meta"));
+        meta.Bind(TextBlock.TextProperty, new Binding("Place"));
         row.Children.Add(meta);
 
         return row;
@@ -98,8 +96,8 @@ public sealed partial class LinkView : UserControl, ILinkHost
         button.Classes.Add("filter");
         // Adds the "on" class while IsActive is true and removes it when false, so styles
         // targeting .filter.on highlight the active filter.
-        button.BindClass("on", new Binding("IsActive"), null);
-        button.Bind(Button.CommandProperty, new Binding("Command"));
+        button.BindClass("on", new Binding("IsSelected"), null);
+        button.Bind(Button.CommandProperty, new Binding("Choose"));
 
         var content = new StackPanel
         {

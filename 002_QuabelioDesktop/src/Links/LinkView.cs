@@ -16,7 +16,7 @@ public sealed partial class LinkView : UserControl, ILinkHost
     public LinkView()
     {
         InitializeComponent();
-        this.CloseOnClick();
+        Menus.CloseOnClick(this);
 
         DataContextChanged += (_, _) =>
         {

@@ -46,6 +46,9 @@ public sealed class LineFilter : Observable
         }
     }
 
+    /// <summary>No cells are behind it.</summary>
+    public bool IsEmpty => _count == 0;
+
     /// <summary>It is the one chosen right now.</summary>
     public bool IsSelected { get => _isSelected; set => Set(ref _isSelected, value); }
 

@@ -114,7 +114,7 @@ public sealed partial class ShellWindow : Window
         Model.Dialogs.PropertyChanged += (_, change) =>
         {
             // A newly shown dialog pops in.
-            if (change.PropertyName == nameof(DialogService.Current) && Model.Dialogs.Current is not null)
+            if (change.PropertyName == nameof(Tools.DialogHost.Current) && Model.Dialogs.Current is not null)
             {
                 if (this.FindControl<ContentControl>("DialogHost") is { } host)
                 {

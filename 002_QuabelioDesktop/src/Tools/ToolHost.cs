@@ -13,7 +13,7 @@ namespace Quabelio.Desktop.Tools;
 //   once. Not the product layer: it only picks files and folders and reports,
 //   which is desktop presentation. A workflow is handed the host and never
 //   opens a window of its own.
-public sealed class ToolHost(Control owner, string title, string[] patterns) : IConversionHost
+public sealed class ToolHost(Control owner, string title, params string[] patterns) : IConversionHost
 {
     /// <summary>
     /// Looked up on each use, because a control has no top level until it is attached. Calling a
