@@ -2,8 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Quabelio.Desktop.Controls;
-using Quabelio.Desktop.Themes;
 
 namespace Quabelio.Desktop;
 

@@ -15,6 +15,9 @@ public static class DocumentTypes
     public static IReadOnlyList<string> AllExtensions { get; } =
         [.. PdfExtensions, .. WordExtensions, .. ExcelExtensions, .. PowerPointExtensions, .. EmailExtensions, .. ImageExtensions];
 
+    /// <summary>Every extension a bundle or page job takes, as file-picker patterns ("*.pdf").</summary>
+    public static IReadOnlyList<string> PickerPatterns { get; } = [.. AllExtensions.Select(extension => "*" + extension)];
+
     /// <summary>Whether the path ends in one of the extensions.</summary>
     public static bool Is(IEnumerable<string> extensions, string path) =>
         extensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);

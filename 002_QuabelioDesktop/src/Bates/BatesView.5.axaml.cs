@@ -11,8 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using Quabelio.Desktop.Nav;
-using Quabelio.Desktop.Services;
 
 namespace Quabelio.Desktop.Bates;
 
@@ -20,8 +18,7 @@ public sealed partial class BatesView : UserControl, IBatesHost
 {
     /// <summary>
     /// Each template ignores its data item and builds a fresh button; the bindings resolve against
-    /// the item through DataContext, so any item exposing IsSelected, SelectCommand and Title
-    /// works.
+    /// the item through DataContext, so any item exposing IsSelected, Choose and Label works.
     /// </summary>
     private static readonly FuncDataTemplate<object> SegmentTemplate =
         new((_, _) => BuildSegmentButton());
@@ -42,8 +39,8 @@ public sealed partial class BatesView : UserControl, IBatesHost
         button.Classes.Add("seg");
         // The "on" class follows IsSelected, so styles can highlight the selected item.
         button.BindClass("on", new Binding("IsSelected"), null);
-        button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
-        button.Bind(ContentControl.ContentProperty, new Binding("Title"));
+        button.Bind(Button.CommandProperty, new Binding("Choose"));
+        button.Bind(ContentControl.ContentProperty, new Binding("Label"));
         return button;
     }
 

@@ -60,12 +60,12 @@ public sealed partial class BatesView : UserControl, IBatesHost
             CornerRadius = new CornerRadius(2),
             BoxShadow = BoxShadows.Parse("0 1 2 0 #1A101828, 0 8 24 -4 #1F101828"),
         };
-        // Fill with bound Width and Height forces the bitmap to exactly ThumbWidth by ThumbHeight,
+        // Fill with bound Width and Height forces the bitmap to exactly Width by Height,
         // so those values alone set the aspect ratio.
         var image = new Image { Stretch = Stretch.Fill };
-        image.Bind(Image.SourceProperty, new Binding("Thumbnail"));
-        image.Bind(Layoutable.WidthProperty, new Binding("ThumbWidth"));
-        image.Bind(Layoutable.HeightProperty, new Binding("ThumbHeight"));
+        image.Bind(Image.SourceProperty, new Binding("Image"));
+        image.Bind(Layoutable.WidthProperty, new Binding("Width"));
+        image.Bind(Layoutable.HeightProperty, new Binding("Height"));
         frame.Child = image;
         panel.Children.Add(frame);
 
@@ -86,7 +86,7 @@ public sealed partial class BatesView : UserControl, IBatesHost
             TextWrapping = TextWrapping.Wrap,
         };
         line.Bind(TextBlock.TextProperty, new Binding("Text"));
-        line.Bind(TextBlock.ForegroundProperty, new Binding("Brush"));
+        line.Bind(TextBlock.ForegroundProperty, new Binding("Foreground"));
         return line;
     }
 }

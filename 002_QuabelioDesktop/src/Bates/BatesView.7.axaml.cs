@@ -23,8 +23,8 @@ namespace Quabelio.Desktop.Bates
                 FontWeight = FontWeight.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
-            badgeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeForeground"));
+            badgeText.Bind(TextBlock.TextProperty, new Binding("Tag"));
+            badgeText.Bind(TextBlock.ForegroundProperty, new Binding("TagForeground"));
 
             var badge = new Border
             {
@@ -34,14 +34,14 @@ namespace Quabelio.Desktop.Bates
                 VerticalAlignment = VerticalAlignment.Top,
                 Child = badgeText
             };
-            badge.Bind(Border.BackgroundProperty, new Binding("BadgeBackground"));
+            badge.Bind(Border.BackgroundProperty, new Binding("TagBackground"));
 
             var title = new TextBlock
             {
                 FontWeight = FontWeight.SemiBold,
                 TextWrapping = TextWrapping.Wrap
             };
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Name"));
 
             var lines = new ItemsControl
             {
@@ -112,7 +112,7 @@ namespace Quabelio.Desktop.Bates
             message.Bind(TextBlock.TextProperty, new Binding("Text"));
 
             var meta = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            meta.Bind(TextBlock.TextProperty, new Binding("Meta"));
+            meta.Bind(TextBlock.TextProperty, new Binding("Fix"));
             meta.Classes.Add("meta");
 
             var body = new StackPanel();

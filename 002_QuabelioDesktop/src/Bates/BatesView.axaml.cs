@@ -1,8 +1,11 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
+using Quabelio.Desktop.Bundle;
+using Quabelio.Desktop.Conversion;
 using Quabelio.Desktop.Tools;
 using Quabelio.Engines;
 using System.IO;
@@ -21,6 +24,16 @@ public sealed partial class BatesView : UserControl, IBatesHost
         _sheets = new ToolHost(this, "Spreadsheet (CSV, Excel or Word table)", ["*.csv", "*.xlsx", "*.docx"]);
 
         Menus.CloseOnClick(this);
+        // The stamp slots, preview pages, flags, result cards, check lines, swatches and choices
+        // are built by the builders beside this constructor.
+        DataTemplates.Add(new FuncDataTemplate<SlotModel>((_, _) => MakeSlotCell()));
+        DataTemplates.Add(new FuncDataTemplate<BatesPreviewPage>((_, _) => BuildPageThumb()));
+        DataTemplates.Add(new FuncDataTemplate<IssueRow>((_, _) => BuildFlagRow()));
+        DataTemplates.Add(new FuncDataTemplate<ResultRow>((_, _) => BuildResultCard()));
+        DataTemplates.Add(new FuncDataTemplate<LegendLine>((_, _) => BuildNoteLine()));
+        DataTemplates.Add(new FuncDataTemplate<Swatch>((_, _) => ItemTemplates.BuildSwatch()));
+        Resources["Segment"] = SegmentTemplate;
+        Resources["FontRow"] = new FuncDataTemplate<Choice>((_, _) => ItemTemplates.BuildOptionRow());
 
         DataContextChanged += (_, _) =>
         {
@@ -157,7 +170,7 @@ public sealed partial class BatesView : UserControl, IBatesHost
 
     public async Task<string?> PickPictureAsync()
         => (await _sheets.PickAsync("a picture for the watermark (PNG or JPEG)",
-            ["*.png", "*.jpg", "*.jpeg"]))
+            ["*.png", "*.jpg", "*.jpeg"], false))
             .FirstOrDefault();
 
     public async Task<string?> PickFolderAsync(string title)

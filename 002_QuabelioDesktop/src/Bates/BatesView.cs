@@ -22,27 +22,27 @@ public sealed partial class BatesView : UserControl, IBatesHost
         var btn = new Button();
         btn.Classes.Add("bare");
         btn.Classes.Add("slotbtn");
-        btn.BindClass("on", new Binding { Path = nameof(RowVm.IsOn), Mode = BindingMode.OneWay }, null!);
-        btn.BindClass("picked", new Binding { Path = nameof(RowVm.IsPicked), Mode = BindingMode.OneWay }, null!);
-        btn.Bind(Button.CommandProperty, new Binding { Path = nameof(RowVm.SelectCommand) });
+        btn.BindClass("on", new Binding { Path = nameof(SlotModel.IsOn), Mode = BindingMode.OneWay }, null!);
+        btn.BindClass("picked", new Binding { Path = nameof(SlotModel.IsPicked), Mode = BindingMode.OneWay }, null!);
+        btn.Bind(Button.CommandProperty, new Binding { Path = nameof(SlotModel.Pick) });
 
         // Panel stacks both children in the same space; only one is ever visible, since the label
         // shows while IsOn and the mark shows while it is not.
         var overlay = new Panel();
         var name = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding { Path = nameof(RowVm.Label) },
-            [!Visual.IsVisibleProperty] = new Binding { Path = nameof(RowVm.IsOn), Mode = BindingMode.OneWay },
+            [!TextBlock.TextProperty] = new Binding { Path = nameof(SlotModel.Name) },
+            [!Visual.IsVisibleProperty] = new Binding { Path = nameof(SlotModel.IsOn), Mode = BindingMode.OneWay },
             FontSize = 8.5, FontWeight = FontWeight.Bold,
-            [!TextBlock.ForegroundProperty] = new Binding { Path = nameof(RowVm.ForegroundBrush) },
+            [!TextBlock.ForegroundProperty] = new Binding { Path = nameof(SlotModel.Brush) },
             // No wrap — ellipsize so a long value can't widen the slot. The full value is in the cell's tooltip.
             TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
         };
         // The label may be trimmed, so screen readers and the tooltip both get the full
         // DisplayValue.
-        btn.Bind(AutomationProperties.NameProperty, new Binding { Path = nameof(RowVm.DisplayValue) });
-        btn.Bind(ToolTip.TipProperty, new Binding { Path = nameof(RowVm.DisplayValue) });
+        btn.Bind(AutomationProperties.NameProperty, new Binding { Path = nameof(SlotModel.Example) });
+        btn.Bind(ToolTip.TipProperty, new Binding { Path = nameof(SlotModel.Example) });
         var remove = new Avalonia.Controls.Shapes.Path
         {
             Data = (Avalonia.Media.Geometry?)this.FindResource("G.Plus"),
@@ -52,7 +52,7 @@ public sealed partial class BatesView : UserControl, IBatesHost
             RenderTransform = new Avalonia.Media.ScaleTransform(0.8, 0.8)
         };
         // Not inverts IsOn, so the mark appears only on an off slot.
-        remove.Bind(Visual.IsVisibleProperty, new Binding { Path = nameof(RowVm.IsOn), Mode = BindingMode.OneWay,
+        remove.Bind(Visual.IsVisibleProperty, new Binding { Path = nameof(SlotModel.IsOn), Mode = BindingMode.OneWay,
             Converter = BoolConverters.Not });
         overlay.Children.Add(name);
         overlay.Children.Add(remove);

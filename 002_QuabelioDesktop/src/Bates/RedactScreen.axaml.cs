@@ -18,7 +18,7 @@ public sealed partial class BatesView : UserControl, IBatesHost
 			Button button = new Button();
 			button.Classes.Add("bare");
 			button.Classes.Add("mi");
-			button.Bind(Button.CommandProperty, new Binding("Pick"));
+			button.Bind(Button.CommandProperty, new Binding("Choose"));
 
 			Grid grid = new Grid();
 			grid.ColumnDefinitions = new ColumnDefinitions
@@ -45,9 +45,9 @@ public sealed partial class BatesView : UserControl, IBatesHost
 			// resource changes after the row is built.
 			mark.Bind(Avalonia.Controls.Shapes.Path.DataProperty, mark.GetResourceObservable("G.Check"));
 			mark.Bind(Avalonia.Controls.Shapes.Shape.StrokeProperty, mark.GetResourceObservable("Accent"));
-			// The check mark is hidden unless the item's "On" is true; column 1 is Auto width, so
+			// The check mark is hidden unless the item's "IsSelected" is true; column 1 is Auto width, so
 			// the hidden mark takes no room.
-			mark.Bind(Visual.IsVisibleProperty, new Binding("On"));
+			mark.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
 			grid.Children.Add(mark);
 
 			return button;
@@ -59,10 +59,10 @@ public sealed partial class BatesView : UserControl, IBatesHost
 			button.Classes.Add("bare");
 			button.Classes.Add("swatch");
 			button.Classes.Add("big");
-			// The "on" class follows the item's "On" value, letting styles mark the chosen swatch.
-			button.BindClass("on", new Binding("On"), null);
-			button.Bind(TemplatedControl.BackgroundProperty, new Binding("Fill"));
-			button.Bind(Button.CommandProperty, new Binding("Pick"));
+			// The "on" class follows the item's "IsSelected" value, letting styles mark the chosen swatch.
+			button.BindClass("on", new Binding("IsSelected"), null);
+			button.Bind(TemplatedControl.BackgroundProperty, new Binding("Brush"));
+			button.Bind(Button.CommandProperty, new Binding("Choose"));
 			// Name feeds both the tooltip and the automation name, since the swatch shows only a
 			// fill and no text.
 			button.Bind(ToolTip.TipProperty, new Binding("Name"));
@@ -75,8 +75,8 @@ public sealed partial class BatesView : UserControl, IBatesHost
 			Button button = new Button();
 			button.Classes.Add("bare");
 			button.Classes.Add("tile");
-			button.BindClass("on", new Binding("On"), null);
-			button.Bind(Button.CommandProperty, new Binding("Pick"));
+			button.BindClass("on", new Binding("IsSelected"), null);
+			button.Bind(Button.CommandProperty, new Binding("Choose"));
 			button.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
 
 			Grid grid = new Grid();
@@ -98,7 +98,7 @@ public sealed partial class BatesView : UserControl, IBatesHost
 
 			TextBlock meta = new TextBlock();
 			meta.Classes.Add("meta");
-			meta.Bind(TextBlock.TextProperty, new Binding("Hint"));
+			meta.Bind(TextBlock.TextProperty, new Binding("Tip"));
 			meta.TextWrapping = TextWrapping.Wrap;
 			stackPanel.Children.Add(meta);
 

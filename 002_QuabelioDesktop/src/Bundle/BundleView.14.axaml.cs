@@ -28,7 +28,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
             TextWrapping = TextWrapping.Wrap
         };
         text.Bind(TextBlock.TextProperty, new Binding("Text"));
-        text.Bind(TextBlock.ForegroundProperty, new Binding("Brush"));
+        text.Bind(TextBlock.ForegroundProperty, new Binding("Foreground"));
         return text;
     }
 
@@ -60,8 +60,8 @@ public sealed partial class BundleView : UserControl, IBundleHost
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
-        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeForeground"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Tag"));
+        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("TagForeground"));
 
         var badge = new Border
         {
@@ -71,7 +71,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
             VerticalAlignment = VerticalAlignment.Top,
             Child = badgeText
         };
-        badge.Bind(Border.BackgroundProperty, new Binding("BadgeBackground"));
+        badge.Bind(Border.BackgroundProperty, new Binding("TagBackground"));
         grid.Children.Add(badge);
 
         var details = new StackPanel { Spacing = 3 };
@@ -83,7 +83,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         details.Children.Add(title);
 
         var lines = new ItemsControl
@@ -109,7 +109,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
             TextWrapping = TextWrapping.Wrap
         };
         text.Bind(TextBlock.TextProperty, new Binding("Text"));
-        text.Bind(TextBlock.ForegroundProperty, new Binding("Brush"));
+        text.Bind(TextBlock.ForegroundProperty, new Binding("Foreground"));
         return text;
     }
 }

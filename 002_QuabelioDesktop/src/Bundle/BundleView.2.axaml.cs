@@ -133,7 +133,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
             }
         }, RoutingStrategies.Tunnel);
 
-        model.RevealRow = row => list.ContainerFromItem(row)?.BringIntoView();
+        model.Revealing += row => list.ContainerFromItem(row)?.BringIntoView();
     }
 
     /// <summary>
@@ -159,7 +159,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
         // A drag sets a deliberate width that the next resize honours.
         splitter.DragCompleted += (_, _) => _previewWidth = column.ActualWidth;
 
-        model.Preview.RevealItem = item => pages.ContainerFromItem(item)?.BringIntoView();
+        model.Preview.Reveal += item => pages.ContainerFromItem(item)?.BringIntoView();
 
         model.PropertyChanged += (_, change) =>
         {

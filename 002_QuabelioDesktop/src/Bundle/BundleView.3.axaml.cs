@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
@@ -16,7 +17,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
 {
     /// <summary>
     /// Builds one document row as a card of badge, name and row buttons; its bindings resolve
-    /// against the row's data context, so the item must expose Name, FullPath and the three command
+    /// against the row's data context, so the item must expose Name, Path and the three command
     /// properties.
     /// </summary>
     private Control BuildDocumentRow()
@@ -59,7 +60,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
         title.VerticalAlignment = VerticalAlignment.Center;
         title.TextTrimming = TextTrimming.CharacterEllipsis;
         // The name may be cut short, so the tooltip carries the full path.
-        title.Bind(ToolTip.TipProperty, new Binding("FullPath"));
+        title.Bind(ToolTip.TipProperty, new Binding("Path"));
         grid.Children.Add(title);
 
         StackPanel tools = new StackPanel();
@@ -67,9 +68,9 @@ public sealed partial class BundleView : UserControl, IBundleHost
         tools.Classes.Add("rowtools");
         tools.Orientation = Orientation.Horizontal;
         tools.Spacing = 2.0;
-        tools.Children.Add(BuildRowTool("MoveUpCommand", "Earlier", "IconUp", false));
-        tools.Children.Add(BuildRowTool("MoveDownCommand", "Later", "IconDown", false));
-        tools.Children.Add(BuildRowTool("RemoveCommand", "Take it off", "IconClose", true));
+        tools.Children.Add(BuildRowTool("Up", "Earlier", "IconUp", false));
+        tools.Children.Add(BuildRowTool("Down", "Later", "IconDown", false));
+        tools.Children.Add(BuildRowTool("Remove", "Take it off", "IconClose", true));
         grid.Children.Add(tools);
 
         return rowHost;

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -61,7 +62,7 @@ namespace Quabelio.Desktop.Bundle
             var heading = new TextBox { PlaceholderText = "No heading: these sit above the sections" };
             Grid.SetColumn(heading, 2);
             heading.Classes.Add("heading");
-            heading.Bind(TextBox.TextProperty, new Binding("Heading"));
+            heading.Bind(TextBox.TextProperty, new Binding("Title"));
             grid.Children.Add(heading);
 
             var count = new Border
@@ -71,9 +72,9 @@ namespace Quabelio.Desktop.Bundle
             };
             Grid.SetColumn(count, 3);
             count.Classes.Add("countchip");
-            count.Bind(ToolTip.TipProperty, new Binding("CountTip"));
+            count.Bind(ToolTip.TipProperty, new Binding("CountLine"));
             var countText = new TextBlock();
-            countText.Bind(TextBlock.TextProperty, new Binding("CountLabel"));
+            countText.Bind(TextBlock.TextProperty, new Binding("CountShort"));
             count.Child = countText;
             grid.Children.Add(count);
 
@@ -107,12 +108,12 @@ namespace Quabelio.Desktop.Bundle
             flyout.FlyoutPresenterClasses.Add("menu");
 
             var subsectionTitle = new TextBlock();
-            subsectionTitle.Bind(TextBlock.TextProperty, new Binding("SubsectionTitle"));
+            subsectionTitle.Bind(TextBlock.TextProperty, new Binding("SubsectionLine"));
             var subsection = MenuItem("G.Indent", subsectionTitle,
                                       "A.1, A.2 … under its section, with its own bookmark and index heading");
-            // AddSubsectionCommand and the other commands resolve against the row's data context,
+            // ToggleSubsection and the other commands resolve against the row's data context,
             // not against this view.
-            subsection.Bind(Button.CommandProperty, new Binding("AddSubsectionCommand"));
+            subsection.Bind(Button.CommandProperty, new Binding("ToggleSubsection"));
             items.Children.Add(subsection);
 
             items.Children.Add(MenuSeparator());
@@ -139,7 +140,7 @@ namespace Quabelio.Desktop.Bundle
             var remove = MenuItem("G.Trash", new TextBlock { Text = "Remove the heading" },
                                   "Its documents join the section before. You can undo it.");
             remove.Classes.Add("danger");
-            remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+            remove.Bind(Button.CommandProperty, new Binding("Remove"));
             remove.Bind(Visual.IsVisibleProperty, new Binding("CanRemove"));
             items.Children.Add(remove);
 
@@ -188,8 +189,8 @@ namespace Quabelio.Desktop.Bundle
         static Button SortItem(string key, string title, string note)
         {
             var item = MenuItem("G.Sort", new TextBlock { Text = title }, note);
-            item.Bind(Button.CommandProperty, new Binding("SortCommand"));
-            // Every sort entry shares SortCommand; only this key ("description", "name", "id" or
+            item.Bind(Button.CommandProperty, new Binding("SortBy"));
+            // Every sort entry shares SortBy; only this key ("description", "name", "id" or
             // "date") tells them apart.
             item.CommandParameter = key;
             return item;

@@ -15,21 +15,21 @@ public sealed partial class BundleView : UserControl, IBundleHost
     // for documents without a page image.
     private Panel BuildDocTile()
     {
-        // The three children share one cell and overlap. The view model's ShowHeading,
-        // HasThumbnail and IsTextCard flags decide which of them show.
+        // The three children share one cell and overlap. The item's IsHeading,
+        // IsPage and IsBlock flags decide which of them show.
         var root = new Panel();
-        root.Bind(Layoutable.WidthProperty, new Binding("TileWidth"));
+        root.Bind(Layoutable.WidthProperty, new Binding("ItemWidth"));
 
         var heading = new TextBlock();
         root.Children.Add(heading);
-        heading.Bind(Visual.IsVisibleProperty, new Binding("ShowHeading"));
+        heading.Bind(Visual.IsVisibleProperty, new Binding("IsHeading"));
         heading.Classes.Add("rubric");
         heading.Bind(TextBlock.TextProperty, new Binding("Name"));
         heading.Margin = new Thickness(2, 6, 0, 0);
 
         var thumbStack = new StackPanel();
         root.Children.Add(thumbStack);
-        thumbStack.Bind(Visual.IsVisibleProperty, new Binding("HasThumbnail"));
+        thumbStack.Bind(Visual.IsVisibleProperty, new Binding("IsPage"));
         thumbStack.Spacing = 6;
 
         var frame = new Border();
@@ -52,24 +52,24 @@ public sealed partial class BundleView : UserControl, IBundleHost
         // not jump when the image appears.
         var placeholder = new Border();
         page.Children.Add(placeholder);
-        placeholder.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
-        placeholder.Bind(Layoutable.WidthProperty, new Binding("TileWidth"));
-        placeholder.Bind(Layoutable.HeightProperty, new Binding("TileHeight"));
+        placeholder.Bind(Visual.IsVisibleProperty, new Binding("IsDrawing"));
+        placeholder.Bind(Layoutable.WidthProperty, new Binding("ItemWidth"));
+        placeholder.Bind(Layoutable.HeightProperty, new Binding("ReservedHeight"));
 
         var image = new Image();
         page.Children.Add(image);
-        image.Bind(Image.SourceProperty, new Binding("Thumbnail"));
-        // Fill stretches the bitmap to exactly ImageWidth by ImageHeight. This keeps the highlight
+        image.Bind(Image.SourceProperty, new Binding("Image"));
+        // Fill stretches the bitmap to exactly DisplayWidth by DisplayHeight. This keeps the highlight
         // box lined up with the drawn page, though the image distorts if those sizes don't match
         // the bitmap's aspect ratio.
         image.Stretch = Stretch.Fill;
-        image.Bind(Visual.IsVisibleProperty, new Binding("IsLoaded"));
-        image.Bind(Layoutable.WidthProperty, new Binding("ImageWidth"));
-        image.Bind(Layoutable.HeightProperty, new Binding("ImageHeight"));
+        image.Bind(Visual.IsVisibleProperty, new Binding("HasImage"));
+        image.Bind(Layoutable.WidthProperty, new Binding("DisplayWidth"));
+        image.Bind(Layoutable.HeightProperty, new Binding("DisplayHeight"));
 
         // The canvas sits in the same panel as the image, so the Highlight coordinates are
-        // measured from the page's top-left corner in the same units as ImageWidth and
-        // ImageHeight.
+        // measured from the page's top-left corner in the same units as DisplayWidth and
+        // DisplayHeight.
         var overlay = new Canvas();
         page.Children.Add(overlay);
         // Without this, the highlight would take pointer input meant for the thumbnail.
@@ -94,8 +94,8 @@ public sealed partial class BundleView : UserControl, IBundleHost
         thumbStack.Children.Add(wideCaption);
         wideCaption.ColumnDefinitions = new ColumnDefinitions("*,Auto");
         wideCaption.ColumnSpacing = 8;
-        // Negating IsNarrow makes exactly one of the two captions visible at a time.
-        wideCaption.Bind(Visual.IsVisibleProperty, new Binding("!IsNarrow"));
+        // Negating IsThumbnail makes exactly one of the two captions visible at a time.
+        wideCaption.Bind(Visual.IsVisibleProperty, new Binding("!IsThumbnail"));
 
         var wideName = new TextBlock();
         wideCaption.Children.Add(wideName);
@@ -118,7 +118,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
 
         var pillText = new TextBlock();
         pill.Child = pillText;
-        pillText.Bind(TextBlock.TextProperty, new Binding("PageLabel"));
+        pillText.Bind(TextBlock.TextProperty, new Binding("Label"));
         pillText.FontSize = 11;
         pillText.LineHeight = 15;
         pillText.FontWeight = FontWeight.SemiBold;
@@ -127,7 +127,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
         // Narrow caption: name stacked above the page label.
         var narrowCaption = new StackPanel();
         thumbStack.Children.Add(narrowCaption);
-        narrowCaption.Bind(Visual.IsVisibleProperty, new Binding("IsNarrow"));
+        narrowCaption.Bind(Visual.IsVisibleProperty, new Binding("IsThumbnail"));
         narrowCaption.Spacing = 1;
 
         var narrowName = new TextBlock();
@@ -142,7 +142,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
 
         var narrowPage = new TextBlock();
         narrowCaption.Children.Add(narrowPage);
-        narrowPage.Bind(TextBlock.TextProperty, new Binding("PageLabel"));
+        narrowPage.Bind(TextBlock.TextProperty, new Binding("Label"));
         narrowPage.FontSize = 10.5;
         narrowPage.FontWeight = FontWeight.SemiBold;
         narrowPage.Foreground = this.FindResource("Text2") as IBrush;
@@ -150,16 +150,16 @@ public sealed partial class BundleView : UserControl, IBundleHost
         // Text card for documents without a page image.
         var select = new Button();
         root.Children.Add(select);
-        select.Bind(Visual.IsVisibleProperty, new Binding("IsTextCard"));
+        select.Bind(Visual.IsVisibleProperty, new Binding("IsBlock"));
         select.Classes.Add("bare");
-        select.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        select.Bind(Button.CommandProperty, new Binding("Open"));
         select.HorizontalAlignment = HorizontalAlignment.Stretch;
         select.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         ToolTip.SetTip(select, "Select this document");
 
         var card = new Border();
         select.Content = card;
-        card.Bind(Layoutable.HeightProperty, new Binding("CardHeight"));
+        card.Bind(Layoutable.HeightProperty, new Binding("BlockHeight"));
         card.Background = Brushes.White;
         card.BorderBrush = new ImmutableSolidColorBrush(0xFFDCE0E9);
         card.BorderThickness = new Thickness(1);
@@ -177,18 +177,18 @@ public sealed partial class BundleView : UserControl, IBundleHost
         var kind = new TextBlock();
         cardDock.Children.Add(kind);
         DockPanel.SetDock(kind, Dock.Top);
-        kind.Bind(TextBlock.TextProperty, new Binding("Kind"));
+        kind.Bind(TextBlock.TextProperty, new Binding("Tab"));
         kind.Classes.Add("rubric");
         kind.FontSize = 10;
         kind.LetterSpacing = 1;
         kind.Margin = new Thickness(0, 0, 0, 4);
         // Hiding an empty kind also drops its 4-pixel bottom margin.
-        kind.Bind(Visual.IsVisibleProperty, new Binding("Kind") { Converter = StringConverters.IsNotNullOrEmpty });
+        kind.Bind(Visual.IsVisibleProperty, new Binding("Tab") { Converter = StringConverters.IsNotNullOrEmpty });
 
         var cardPage = new TextBlock();
         cardDock.Children.Add(cardPage);
         DockPanel.SetDock(cardPage, Dock.Bottom);
-        cardPage.Bind(TextBlock.TextProperty, new Binding("PageLabel"));
+        cardPage.Bind(TextBlock.TextProperty, new Binding("Label"));
         cardPage.FontSize = 11;
         cardPage.LineHeight = 15;
         cardPage.TextWrapping = TextWrapping.Wrap;
@@ -200,12 +200,12 @@ public sealed partial class BundleView : UserControl, IBundleHost
         // kind and page blocks. Adding it earlier would push the page label out of the bottom
         // slot.
         cardDock.Children.Add(excerpt);
-        excerpt.Bind(TextBlock.TextProperty, new Binding("Excerpt"));
+        excerpt.Bind(TextBlock.TextProperty, new Binding("Name"));
         excerpt.FontSize = 12.5;
         excerpt.LineHeight = 17;
         excerpt.FontWeight = FontWeight.SemiBold;
         excerpt.TextWrapping = TextWrapping.Wrap;
-        // CardHeight fixes the card height, so the excerpt is capped at five lines and ends in an
+        // BlockHeight fixes the card height, so the excerpt is capped at five lines and ends in an
         // ellipsis rather than overflowing.
         excerpt.MaxLines = 5;
         excerpt.TextTrimming = TextTrimming.CharacterEllipsis;

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -36,14 +37,14 @@ public sealed partial class BundleView : UserControl, IBundleHost
         keyCell.Children.Add(keySwitch);
         keySwitch.Classes.Add("bare");
         keySwitch.Classes.Add("sw");
-        // BindClass toggles the "on" class with IsKey, so the knob style follows the bound row;
+        // BindClass toggles the "on" class with Show, so the knob style follows the bound row;
         // the null! passes no value for the remaining parameter.
-        keySwitch.BindClass("on", new Binding("IsKey"), null!);
-        keySwitch.Bind(Button.CommandProperty, new Binding("ToggleKeyCommand"));
-        // The switch and the lock share one 38-wide cell, so exactly one should show: CanToggleKey
-        // and IsLocked are expected to be opposites on the row.
-        keySwitch.Bind(IsVisibleProperty, new Binding("CanToggleKey"));
-        keySwitch.Bind(AutomationProperties.NameProperty, new Binding("KeyToggleName"));
+        keySwitch.BindClass("on", new Binding("Show"), null!);
+        keySwitch.Bind(Button.CommandProperty, new Binding("Toggle"));
+        // The switch and the lock share one 38-wide cell, so exactly one should show: CanHide
+        // and IsDescription are expected to be opposites on the row.
+        keySwitch.Bind(IsVisibleProperty, new Binding("CanHide"));
+        keySwitch.Bind(AutomationProperties.NameProperty, new Binding("SpokenName"));
         var knob = new Border();
         knob.Classes.Add("knob");
         keySwitch.Content = knob;
@@ -55,7 +56,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
         // FindResource returns null when the key is missing, and the "as" cast leaves Data null,
         // so the lock then draws nothing instead of throwing.
         lockIcon.Data = this.FindResource("G.Lock") as Geometry;
-        lockIcon.Bind(IsVisibleProperty, new Binding("IsLocked"));
+        lockIcon.Bind(IsVisibleProperty, new Binding("IsDescription"));
         lockIcon.HorizontalAlignment = HorizontalAlignment.Center;
         ToolTip.SetTip(lockIcon, "Always in the index");
 
@@ -67,16 +68,16 @@ public sealed partial class BundleView : UserControl, IBundleHost
         name.VerticalAlignment = VerticalAlignment.Center;
         name.TextTrimming = TextTrimming.CharacterEllipsis;
         name.FontWeight = FontWeight.SemiBold;
-        // The name and the pill sit in the same grid column and split on IsOwn, so only one of
+        // The name and the pill sit in the same grid column and split on IsCustom, so only one of
         // them is ever visible.
-        name.Bind(IsVisibleProperty, new Binding("!IsOwn"));
+        name.Bind(IsVisibleProperty, new Binding("!IsCustom"));
 
         var pillStack = new StackPanel();
         grid.Children.Add(pillStack);
         Grid.SetColumn(pillStack, 1);
         pillStack.Orientation = Orientation.Horizontal;
         pillStack.Spacing = 6;
-        pillStack.Bind(IsVisibleProperty, new Binding("IsOwn"));
+        pillStack.Bind(IsVisibleProperty, new Binding("IsCustom"));
         pillStack.VerticalAlignment = VerticalAlignment.Center;
         var pill = new Border();
         pillStack.Children.Add(pill);
@@ -91,7 +92,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
         Grid.SetColumn(heading, 2);
         heading.Classes.Add("inline");
         heading.Classes.Add("boxed");
-        heading.Bind(TextBox.TextProperty, new Binding("Heading"));
+        heading.Bind(TextBox.TextProperty, new Binding("Label"));
         heading.PlaceholderText = "Heading";
         heading.FontSize = 12;
 
@@ -103,14 +104,14 @@ public sealed partial class BundleView : UserControl, IBundleHost
         tools.Orientation = Orientation.Horizontal;
         // The tools column collapses to zero width for columns that are not the user's own,
         // because the Auto column measures only visible children.
-        tools.Bind(IsVisibleProperty, new Binding("IsOwn"));
+        tools.Bind(IsVisibleProperty, new Binding("IsCustom"));
 
         var remove = new Button();
         tools.Children.Add(remove);
         remove.Classes.Add("bare");
         remove.Classes.Add("icon");
         remove.Classes.Add("danger");
-        remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+        remove.Bind(Button.CommandProperty, new Binding("Remove"));
         ToolTip.SetTip(remove, "Remove this column and its values (you can undo)");
         remove.Content = new Path { Data = this.FindResource("IconClose") as Geometry };
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -39,6 +40,14 @@ public sealed partial class BundleView : UserControl, IBundleHost
     public BundleView()
     {
         AvaloniaXamlLoader.Load(this);
+        // The list, preview, index-table and result rows are built by the builders beside this constructor.
+        DataTemplates.Add(new FuncDataTemplate<SectionRow>((_, _) => BuildSectionRow()));
+        DataTemplates.Add(new FuncDataTemplate<DocumentRow>((_, _) => BuildPageRow()));
+        DataTemplates.Add(new FuncDataTemplate<PreviewItem>((_, _) => BuildDocTile()));
+        DataTemplates.Add(new FuncDataTemplate<ExtraRow>((_, _) => BuildDocumentRow()));
+        DataTemplates.Add(new FuncDataTemplate<IndexColumnRow>((_, _) => BuildColumnRow()));
+        DataTemplates.Add(new FuncDataTemplate<Conversion.ResultRow>((_, _) => BuildResultCard()));
+        DataTemplates.Add(new FuncDataTemplate<LegendLine>((_, _) => BuildNoteLine()));
 
         _documents = new(this, "Documents", DocumentPatterns);
         _index = new(this, "Index (CSV, Excel or Word)", "*.csv", "*.xlsx", "*.docx");
@@ -109,9 +118,9 @@ public sealed partial class BundleView : UserControl, IBundleHost
         var column = panes.ColumnDefinitions[3];
         model.Preview.PropertyChanged += (_, y) =>
         {
-            if (y.PropertyName != nameof(PreviewViewModel.Ready)) return;
+            if (y.PropertyName != nameof(BundlePreviewModel.IsUpdating)) return;
 
-            if (model.Preview.Ready)
+            if (!model.Preview.IsUpdating)
             {
                 // A width of zero means the splitter was never moved, so the column keeps its
                 // layout width.
@@ -138,13 +147,13 @@ public sealed partial class BundleView : UserControl, IBundleHost
             if (top >= 0 && top < scroll.Viewport.Height) inViewport();
         }
 
-        model.Preview.Reveal += page => keepPlace(page.Index, () => scroll.MoveTo(this, page));
+        model.Preview.Reveal += page => keepPlace(model.Preview.Items.IndexOf(page), () => pages.ContainerFromItem(page)?.BringIntoView());
 
         model.PropertyChanged += (_, y) =>
         {
             // A change of letter is re-arranged so the pages pick up the new labels without a new
             // preview.
-            if (y.PropertyName == nameof(BundleViewModel.Letter)) pages.InvalidateArrange();
+            if (y.PropertyName == nameof(BundleViewModel.Prefix)) pages.InvalidateArrange();
         };
 
         // Handled events are included so focus inside the index table or editor still opens the
@@ -376,12 +385,12 @@ public sealed partial class BundleView : UserControl, IBundleHost
         // The empty-list link closes the flyout before going to the templates page, so it does not
         // stay open over that page.
         if (empty is not null && button is not null)
-            empty.Click += (_, _) => { button.Flyout?.Hide(); this.Presenter()?.ShowTemplatesPage(); };
+            empty.Click += (_, _) => { button.Flyout?.Hide(); (TopLevel.GetTopLevel(this)?.DataContext as Shell.ShellViewModel)?.ShowSettings.Execute(null); };
 
         if (button?.Flyout is Flyout flyout)
         {
             // The search starts fresh each time the picker opens.
-            flyout.Opened += (_, _) => DataContext.As<BundleViewModel>()?.ClearTemplateSearch();
+            flyout.Opened += (_, _) => (DataContext as BundleViewModel)?.ClearTemplateSearch.Execute(null);
 
             // A double-click in the picker loads the chosen template and closes it.
             if (flyout.Content is Control content)
@@ -390,10 +399,10 @@ public sealed partial class BundleView : UserControl, IBundleHost
                 {
                     // The flyout closes only when a template can be loaded, so a double-click on
                     // empty space leaves it open.
-                    if (DataContext is BundleViewModel model && model.CanLoadTemplate)
+                    if (DataContext is BundleViewModel model && model.HasPicked)
                     {
-                        if (model.LoadTemplateCommand.CanExecute(null))
-                            model.LoadTemplateCommand.Execute(null);
+                        if (model.UsePicked.CanExecute(null))
+                            model.UsePicked.Execute(null);
                         flyout.Hide();
                     }
                 }, RoutingStrategies.Direct | RoutingStrategies.Bubble);

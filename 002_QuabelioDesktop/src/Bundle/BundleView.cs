@@ -28,13 +28,13 @@ public sealed partial class BundleView : UserControl, IBundleHost
 		var row = new Panel { Classes = { "rowhost", "dragitem", "draggroup-host" } };
 		row.BindClass("selected", RowBinding("IsSelected"), null);
 		row.BindClass("dragging", RowBinding("IsDragging"), null);
-		row.Bind(Layoutable.MarginProperty, RowBinding("RowMargin"));
+		row.Bind(Layoutable.MarginProperty, RowBinding("ListIndent"));
 
 		var sheet = new Button { Classes = { "bare", "sheet" } };
 		row.Children.Add(sheet);
 		sheet.BindClass("selected", RowBinding("IsSelected"), null);
 		sheet.BindClass("picked", RowBinding("IsPicked"), null);
-		sheet.Bind(Button.CommandProperty, RowBinding("SelectCommand"));
+		sheet.Bind(Button.CommandProperty, RowBinding("Choose"));
 		sheet.Padding = new Thickness(4, 7, 8, 7);
 
 		var grid = new Grid
@@ -52,7 +52,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
 		Grid.SetColumn(badge, 1);
 		badge.Bind(Border.BackgroundProperty, RowBinding("Badge.Background"));
 		var badgeText = new TextBlock();
-		badgeText.Bind(TextBlock.TextProperty, RowBinding("Badge.Text"));
+		badgeText.Bind(TextBlock.TextProperty, RowBinding("Badge.Label"));
 		badgeText.Bind(TextBlock.ForegroundProperty, RowBinding("Badge.Foreground"));
 		badge.Child = badgeText;
 		grid.Children.Add(badge);
@@ -71,7 +71,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
 			Classes = { "name" },
 		};
 		title.Bind(TextBlock.TextProperty, RowBinding("Title"));
-		title.BindClass("struck", RowBinding("IsStruck"), null);
+		title.BindClass("struck", RowBinding("IsWithdrawn"), null);
 		// The tooltip repeats the title so text cut off after two lines can still be read in full.
 		title.Bind(ToolTip.TipProperty, RowBinding("Title"));
 		text.Children.Add(title);
@@ -80,7 +80,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
 		var metaRun = new Run();
 		metaRun.Bind(Run.TextProperty, RowBinding("Meta"));
 		meta.Inlines!.Add(metaRun);
-		var warningBinding = RowBinding("Warning");
+		var warningBinding = RowBinding("Unresolved");
 		// The separator sits inside the format, so it appears with the warning and not on its own.
 		warningBinding.StringFormat = " · {0}";
 		var warningRun = new Run
@@ -111,9 +111,9 @@ public sealed partial class BundleView : UserControl, IBundleHost
 			VerticalAlignment = VerticalAlignment.Center,
 		};
 		Grid.SetColumn(tools, 4);
-		tools.Children.Add(RowTool("MoveUpCommand", "Move it up one place (Alt+Up)", "IconUp", danger: false));
-		tools.Children.Add(RowTool("MoveDownCommand", "Move it down one place (Alt+Down)", "IconDown", danger: false));
-		tools.Children.Add(RowTool("RemoveCommand", "Take it out of the bundle (you can undo)", "IconClose", danger: true));
+		tools.Children.Add(RowTool("Up", "Move it up one place (Alt+Up)", "IconUp", danger: false));
+		tools.Children.Add(RowTool("Down", "Move it down one place (Alt+Down)", "IconDown", danger: false));
+		tools.Children.Add(RowTool("Remove", "Take it out of the bundle (you can undo)", "IconClose", danger: true));
 		grid.Children.Add(tools);
 
 		var accent = new Border

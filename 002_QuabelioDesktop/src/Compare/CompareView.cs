@@ -12,6 +12,7 @@ public sealed partial class CompareView : UserControl
     public CompareView()
     {
         InitializeComponent();
+        DataTemplates.Add(ChangeRowTemplate);
         // The tool host is built only when the data context is a CompareViewModel; any other
         // context leaves the view without file picking or drop handling.
         DataContextChanged += delegate

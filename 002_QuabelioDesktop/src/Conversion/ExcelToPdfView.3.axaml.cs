@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Quabelio.Engines.Conversion;
 using ShapePath = Avalonia.Controls.Shapes.Path;
 
 namespace Quabelio.Desktop.Conversion;
@@ -28,7 +27,7 @@ public sealed partial class ExcelToPdfView : UserControl
         row.Classes.Add("bare");
         row.Classes.Add("sheet");
         row.BindClass("selected", new Binding("IsSelected"), null);
-        row.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        row.Bind(Button.CommandProperty, new Binding("Choose"));
 
         var grid = new Grid
         {
@@ -44,9 +43,9 @@ public sealed partial class ExcelToPdfView : UserControl
         tick.Classes.Add("bare");
         tick.Classes.Add("tick");
         tick.BindClass("on", new Binding("IsIncluded"), null);
-        tick.Bind(Button.CommandProperty, new Binding("ToggleIncludedCommand"));
+        tick.Bind(Button.CommandProperty, new Binding("ToggleIncluded"));
         // When CanToggle is false the tick is disabled, but the row itself can still be selected.
-        tick.Bind(InputElement.IsEnabledProperty, new Binding("CanToggle"));
+        tick.Bind(InputElement.IsEnabledProperty, new Binding("CanConvert"));
         ToolTip.SetTip(tick, "Include this sheet");
 
         // The 16 by 16 canvas is scaled down by the Viewbox to 11 by 11, so the path geometry is
@@ -87,7 +86,7 @@ public sealed partial class ExcelToPdfView : UserControl
         };
         texts.Children.Add(meta);
         meta.Classes.Add("meta");
-        meta.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        meta.Bind(TextBlock.TextProperty, new Binding("Meta"));
 
         var flags = new ItemsControl { VerticalAlignment = VerticalAlignment.Center };
         grid.Children.Add(flags);
@@ -120,7 +119,7 @@ public sealed partial class ExcelToPdfView : UserControl
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(28, 4, 14, 12),
         };
-        note.Bind(TextBlock.TextProperty, new Binding("Warning"));
+        note.Bind(TextBlock.TextProperty, new Binding("Text"));
         note.Classes.Add("small");
         return note;
     }

@@ -1,10 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.VisualTree;
-using Quabelio.Domain.Engines.Office.References;
 using Quabelio.Desktop.Tools;
 
 namespace Quabelio.Desktop.Conversion;
@@ -44,6 +44,11 @@ public sealed partial class ExcelToPdfView :
     public ExcelToPdfView()
     {
         InitializeComponent();
+        // The workbook, sheet, failure and ladder rows are built by the builders beside this constructor.
+        DataTemplates.Add(new FuncDataTemplate<WorkbookRow>((_, _) => BuildFileRow()));
+        DataTemplates.Add(new FuncDataTemplate<SheetRow>((_, _) => BuildSheetRow()));
+        DataTemplates.Add(new FuncDataTemplate<FailureLine>((_, _) => BuildNote()));
+        DataTemplates.Add(new FuncDataTemplate<RungRow>((_, _) => BuildOptionRow()));
 
         DataContextChanged += (_, _) =>
         {
@@ -70,13 +75,13 @@ public sealed partial class ExcelToPdfView :
     /// <summary>
     /// The option behind an enabled button marked with the "peek" class, or null.
     /// </summary>
-    static ConversionViewModel.Option? Peekable(Button? button) =>
+    static Option? Peekable(Button? button) =>
         button is
         {
             IsEffectivelyEnabled: true
         }
         && button.Classes.Contains("peek")
-        && button.DataContext is ConversionViewModel.Option option
+        && button.DataContext is Option option
         ? option
         : null;
 }

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
@@ -8,8 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using Quabelio.Desktop.Core;
-using Quabelio.Desktop.Viewer;
 using Quabelio.Domain;
 using Quabelio.Engines;
 
@@ -17,11 +16,6 @@ namespace Quabelio.Desktop.Conversion;
 
 public sealed partial class ExcelToPdfView : UserControl
 {
-    public ExcelToPdfView()
-    {
-        InitializeComponent();
-    }
-
     // Row shown for each workbook in the list.
     private Control BuildFileRow()
     {
@@ -46,7 +40,7 @@ public sealed partial class ExcelToPdfView : UserControl
         chevron.RenderTransform = rotate;
 
         var badgeText = new TextBlock();
-        badgeText.Bind(TextBlock.TextProperty, new Binding("Badge.Text"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Badge.Label"));
         badgeText.Bind(TextBlock.ForegroundProperty, new Binding("Badge.Foreground"));
 
         var badge = new Border { Child = badgeText };
@@ -61,7 +55,7 @@ public sealed partial class ExcelToPdfView : UserControl
         };
         nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
         // The name may be trimmed, so the tooltip shows the full path.
-        nameText.Bind(ToolTip.TipProperty, new Binding("FullPath"));
+        nameText.Bind(ToolTip.TipProperty, new Binding("SourcePath"));
 
         var metaText = new TextBlock
         {
@@ -69,7 +63,7 @@ public sealed partial class ExcelToPdfView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         metaText.Classes.Add("meta");
-        metaText.Bind(TextBlock.TextProperty, new Binding("Details"));
+        metaText.Bind(TextBlock.TextProperty, new Binding("Meta"));
 
         var info = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(info, 2);
@@ -82,9 +76,9 @@ public sealed partial class ExcelToPdfView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(flag, 3);
-        flag.Bind(ContentControl.ContentProperty, new Binding("Flag"));
+        flag.Bind(ContentControl.ContentProperty, new Binding("LockFlag"));
         // The flag is hidden whenever HasFlag is false, whatever Flag holds.
-        flag.Bind(Visual.IsVisibleProperty, new Binding("HasFlag"));
+        flag.Bind(Visual.IsVisibleProperty, new Binding("HasLockFlag"));
 
         var removeButton = new Button
         {
@@ -93,7 +87,7 @@ public sealed partial class ExcelToPdfView : UserControl
         removeButton.Classes.Add("bare");
         removeButton.Classes.Add("icon");
         removeButton.Classes.Add("danger");
-        removeButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+        removeButton.Bind(Button.CommandProperty, new Binding("Remove"));
         ToolTip.SetTip(removeButton, "Take it off the list (you can undo)");
 
         var tools = new StackPanel
@@ -123,7 +117,7 @@ public sealed partial class ExcelToPdfView : UserControl
         rowButton.Classes.Add("book");
         // The whole row is one button, so a click anywhere on it runs the item's ToggleCommand.
         // The remove button sits inside this button and binds its own command.
-        rowButton.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
+        rowButton.Bind(Button.CommandProperty, new Binding("Toggle"));
 
         var host = new Panel();
         host.Classes.Add("rowhost");

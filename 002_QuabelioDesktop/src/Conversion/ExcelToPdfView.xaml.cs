@@ -15,8 +15,8 @@ namespace Quabelio.Desktop.Conversion;
 public sealed partial class ExcelToPdfView : UserControl
 {
     /// <summary>
-    /// Builds one option row, bound by path to its data context: IsFirst, IsOn, Order, Title,
-    /// Detail, MoveUp, MoveDown and Toggle must exist there, or the bindings stay empty.
+    /// Builds one option row, bound by path to its data context (a RungRow): IsFirst, IsOn, Number,
+    /// Label, Note, Earlier, Later and Switch must exist there, or the bindings stay empty.
     /// </summary>
     private static Control BuildOptionRow()
     {
@@ -70,7 +70,7 @@ public sealed partial class ExcelToPdfView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        order.Bind(TextBlock.TextProperty, new Binding("Order"));
+        order.Bind(TextBlock.TextProperty, new Binding("Number"));
         order.Bind(TextBlock.ForegroundProperty, order.GetResourceObservable("Text2"));
         badge.Child = order;
         grid.Children.Add(badge);
@@ -78,10 +78,10 @@ public sealed partial class ExcelToPdfView : UserControl
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(text, 1);
         var title = new TextBlock();
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Label"));
         text.Children.Add(title);
         var detail = new TextBlock { Classes = { "meta" }, LineHeight = 14 };
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Note"));
         text.Children.Add(detail);
         grid.Children.Add(text);
 
@@ -92,8 +92,8 @@ public sealed partial class ExcelToPdfView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(moves, 2);
-        moves.Children.Add(BuildMoveButton("MoveUp", "Try earlier", "IconUp"));
-        moves.Children.Add(BuildMoveButton("MoveDown", "Try later", "IconDown"));
+        moves.Children.Add(BuildMoveButton("Earlier", "Try earlier", "IconUp"));
+        moves.Children.Add(BuildMoveButton("Later", "Try later", "IconDown"));
         grid.Children.Add(moves);
 
         var toggle = new Button
@@ -103,11 +103,11 @@ public sealed partial class ExcelToPdfView : UserControl
             Content = new Border { Classes = { "knob" } }
         };
         Grid.SetColumn(toggle, 3);
-        // Switching DataContext to Toggle makes IsOn, Command and Label on the next lines resolve
-        // against Toggle, not against the row. So the switch's "on" state comes from Toggle.IsOn.
-        toggle.Bind(StyledElement.DataContextProperty, new Binding("Toggle"));
-        toggle.BindClass("on", new Binding("IsOn"), null);
-        toggle.Bind(Button.CommandProperty, new Binding("Command"));
+        // Switching DataContext to Switch makes IsSelected, Choose and Label on the next lines resolve
+        // against Switch, not against the row. So the switch's "on" state comes from Switch.IsSelected.
+        toggle.Bind(StyledElement.DataContextProperty, new Binding("Switch"));
+        toggle.BindClass("on", new Binding("IsSelected"), null);
+        toggle.Bind(Button.CommandProperty, new Binding("Choose"));
         toggle.Bind(AutomationProperties.NameProperty, new Binding("Label"));
         grid.Children.Add(toggle);
 
@@ -117,11 +117,11 @@ public sealed partial class ExcelToPdfView : UserControl
     private static Button BuildMoveButton(string actionPath, string tip, string iconKey)
     {
         var button = new Button { Classes = { "bare", "move", "peek" } };
-        // Each move button binds to its own action object. Command and CanExecute are read from
+        // Each move button binds to its own action object. Choose and IsEnabled are read from
         // that object, so a move that cannot run shows as disabled.
         button.Bind(StyledElement.DataContextProperty, new Binding(actionPath));
-        button.Bind(Button.CommandProperty, new Binding("Command"));
-        button.Bind(InputElement.IsEnabledProperty, new Binding("CanExecute"));
+        button.Bind(Button.CommandProperty, new Binding("Choose"));
+        button.Bind(InputElement.IsEnabledProperty, new Binding("IsEnabled"));
         ToolTip.SetTip(button, tip);
 
         var icon = new Path

@@ -32,7 +32,7 @@ public sealed partial class CrossRefsView : UserControl
     private void InitializeComponent()
     {
         DragDrop.SetAllowDrop(this, true);
-        Resources.AddDeferred("Seg", _ => BuildSegmentResource());
+        ((ResourceDictionary)Resources).AddDeferred("Seg", _ => BuildSegmentResource());
 
         Styles.Add(new Style(x => x.OfType<Border>().Class("filerow"))
         {

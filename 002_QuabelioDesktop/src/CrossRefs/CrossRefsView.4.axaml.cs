@@ -5,10 +5,12 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Threading;
 using Avalonia.Media;
 using Quabelio.Desktop.Conversion;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Quabelio.Desktop.CrossRefs
 {

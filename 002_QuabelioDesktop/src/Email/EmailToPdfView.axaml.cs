@@ -2,6 +2,7 @@ namespace Quabelio.Desktop.Email;
 
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Quabelio.Desktop.Tools;
 
 public sealed partial class EmailToPdfView : UserControl
@@ -11,6 +12,8 @@ public sealed partial class EmailToPdfView : UserControl
     public EmailToPdfView()
     {
         this.InitializeComponent();
+        // The email rows are built by BuildFileRow.
+        this.DataTemplates.Add(new FuncDataTemplate<EmailRow>((_, _) => this.BuildFileRow()));
 
         this.DataContextChanged += (_, _) =>
         {

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
@@ -16,8 +17,6 @@ namespace Quabelio.Desktop.Email;
 /// with a per-file remove button.
 /// </summary>
 public sealed partial class EmailToPdfView : UserControl {
-    public EmailToPdfView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// One row of the file list: kind badge, name and meta line, optional
     /// flag, a remove button, and an accent bar while the row is selected.

@@ -13,6 +13,7 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Quabelio.Domain;
 using Quabelio.Engines;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Quabelio.Desktop.Links;
 

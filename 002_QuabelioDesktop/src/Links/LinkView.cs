@@ -1,9 +1,11 @@
 using System.ComponentModel;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
+using Quabelio.Desktop.Bundle;
 using Quabelio.Desktop.Tools;
 
 namespace Quabelio.Desktop.Links;
@@ -17,6 +19,11 @@ public sealed partial class LinkView : UserControl, ILinkHost
     {
         InitializeComponent();
         Menus.CloseOnClick(this);
+        // The filter pills, check lines, written rows and notes are built by the builders beside this constructor.
+        DataTemplates.Add(new FuncDataTemplate<LineFilter>((_, _) => BuildFilterChip()));
+        DataTemplates.Add(new FuncDataTemplate<LegendLine>((_, _) => BuildNoteText()));
+        DataTemplates.Add(new FuncDataTemplate<WrittenRow>((_, _) => BuildLinkRow()));
+        Resources["NoteLine"] = new FuncDataTemplate<string>((_, _) => BuildWrappedText());
 
         DataContextChanged += (_, _) =>
         {

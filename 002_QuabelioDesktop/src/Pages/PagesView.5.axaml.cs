@@ -32,8 +32,8 @@ public sealed partial class PagesView : UserControl
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
-        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeForeground"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Tag"));
+        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("TagForeground"));
 
         var badge = new Border
         {
@@ -43,14 +43,14 @@ public sealed partial class PagesView : UserControl
             VerticalAlignment = VerticalAlignment.Top,
             Child = badgeText
         };
-        badge.Bind(Border.BackgroundProperty, new Binding("BadgeBackground"));
+        badge.Bind(Border.BackgroundProperty, new Binding("TagBackground"));
 
         var title = new TextBlock
         {
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
 
         var summary = new TextBlock
         {
@@ -59,7 +59,7 @@ public sealed partial class PagesView : UserControl
             TextWrapping = TextWrapping.Wrap
         };
         summary.Classes.Add("small");
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("Detail"));
 
         var text = new StackPanel { Spacing = 2 };
         // Column 1 is the star column, so title and summary take the width left after the badge
@@ -112,11 +112,11 @@ public sealed partial class PagesView : UserControl
             LineHeight = 17,
             TextWrapping = TextWrapping.Wrap
         };
-        message.Bind(TextBlock.TextProperty, new Binding("Message"));
+        message.Bind(TextBlock.TextProperty, new Binding("Text"));
 
         var detail = new TextBlock { TextWrapping = TextWrapping.Wrap };
         detail.Classes.Add("meta");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Fix"));
 
         var text = new StackPanel();
         Grid.SetColumn(text, 1);

@@ -16,12 +16,12 @@ public sealed partial class PagesView : UserControl
         var button = new Button();
         button.Classes.Add("bare");
         button.Classes.Add("seg");
-        // BindClass toggles the "on" class from the bound IsOn value, so the highlight follows the
+        // BindClass toggles the "on" class from the bound IsSelected value, so the highlight follows the
         // choice without code; the null! argument is passed where the call takes an anchor.
-        button.BindClass("on", new Binding("IsOn"), null!);
-        button.Bind(Button.CommandProperty, new Binding("Command"));
+        button.BindClass("on", new Binding("IsSelected"), null!);
+        button.Bind(Button.CommandProperty, new Binding("Choose"));
         button.Bind(ContentControl.ContentProperty, new Binding("Label"));
-        button.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+        button.Bind(ToolTip.TipProperty, new Binding("Tip"));
         return button;
     });
 }

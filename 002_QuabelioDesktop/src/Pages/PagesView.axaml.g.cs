@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Quabelio.Desktop.Pages
 {
@@ -43,7 +44,7 @@ namespace Quabelio.Desktop.Pages
                 grid.Children.Add(tile);
                 Grid.SetColumn(tile, 1);
                 tile.Classes.Add("tile");
-                tile.BindClass("chosen", new Binding("IsChosen"), null);
+                tile.BindClass("chosen", new Binding("IsSelected"), null);
                 tile.BindClass("focused", new Binding("IsFocused"), null);
                 tile.AddHandler(InputElement.TappedEvent, view.OnTileTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
                 tile.AddHandler(InputElement.DoubleTappedEvent, view.OnTileDoubleTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
@@ -54,20 +55,20 @@ namespace Quabelio.Desktop.Pages
 
                 var frame = new Panel();
                 stack.Children.Add(frame);
-                frame.Bind(Layoutable.WidthProperty, new Binding("TileWidth"));
-                frame.Bind(Layoutable.HeightProperty, new Binding("TileHeight"));
+                frame.Bind(Layoutable.WidthProperty, new Binding("SlotWidth"));
+                frame.Bind(Layoutable.HeightProperty, new Binding("SlotHeight"));
 
                 var turner = new LayoutTransformControl();
                 frame.Children.Add(turner);
                 turner.HorizontalAlignment = HorizontalAlignment.Center;
                 turner.VerticalAlignment = VerticalAlignment.Center;
-                turner.Bind(LayoutTransformControl.LayoutTransformProperty, new Binding("Rotation") { Converter = PageConverters.Turn });
+                turner.Bind(LayoutTransformControl.LayoutTransformProperty, new Binding("Turn") { Converter = PageConverters.Turn });
 
                 var sheet = new Border();
                 turner.Child = sheet;
                 sheet.Classes.Add("sheetpic");
-                sheet.Bind(Layoutable.WidthProperty, new Binding("SheetWidth"));
-                sheet.Bind(Layoutable.HeightProperty, new Binding("SheetHeight"));
+                sheet.Bind(Layoutable.WidthProperty, new Binding("BoxWidth"));
+                sheet.Bind(Layoutable.HeightProperty, new Binding("BoxHeight"));
 
                 var clip = new Panel();
                 sheet.Child = clip;
@@ -75,21 +76,21 @@ namespace Quabelio.Desktop.Pages
 
                 var content = new Panel();
                 clip.Children.Add(content);
-                content.Bind(Visual.RenderTransformProperty, new Binding("ContentRotation") { Converter = PageConverters.Turn });
+                content.Bind(Visual.RenderTransformProperty, new Binding("Straighten") { Converter = PageConverters.Turn });
 
                 var picture = new Image();
                 content.Children.Add(picture);
-                picture.Bind(Image.SourceProperty, new Binding("Thumbnail"));
+                picture.Bind(Image.SourceProperty, new Binding("Image"));
                 picture.Stretch = Stretch.Fill;
-                picture.Bind(Visual.IsVisibleProperty, new Binding("HasThumbnail"));
+                picture.Bind(Visual.IsVisibleProperty, new Binding("HasImage"));
 
                 var mask = new Border();
                 content.Children.Add(mask);
                 mask.BorderBrush = new ImmutableSolidColorBrush(uint.MaxValue);
-                mask.Bind(Border.BorderThicknessProperty, new Binding("MaskThickness"));
+                mask.Bind(Border.BorderThicknessProperty, new Binding("CleanEdges"));
                 mask.Margin = new Thickness(-80d, -80d, -80d, -80d);
-                mask.Bind(Visual.IsVisibleProperty, new Binding("HasMask"));
-                mask.Bind(Visual.RenderTransformProperty, new Binding("MaskRotation") { Converter = PageConverters.Turn });
+                mask.Bind(Visual.IsVisibleProperty, new Binding("HasCleanEdges"));
+                mask.Bind(Visual.RenderTransformProperty, new Binding("CleanLean") { Converter = PageConverters.Turn });
 
                 var blank = new TextBlock();
                 clip.Children.Add(blank);
@@ -102,7 +103,7 @@ namespace Quabelio.Desktop.Pages
 
                 var veil = new Border();
                 clip.Children.Add(veil);
-                veil.Bind(Visual.IsVisibleProperty, new Binding("IsRendering"));
+                veil.Bind(Visual.IsVisibleProperty, new Binding("Waiting"));
                 veil.Background = new ImmutableSolidColorBrush(4294441211U);
 
                 var cut = new Border();
@@ -124,7 +125,7 @@ namespace Quabelio.Desktop.Pages
                 var tick = new Border();
                 frame.Children.Add(tick);
                 tick.Classes.Add("picktick");
-                tick.Bind(Visual.IsVisibleProperty, new Binding("IsChosen"));
+                tick.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
                 tick.HorizontalAlignment = HorizontalAlignment.Right;
                 tick.VerticalAlignment = VerticalAlignment.Top;
                 tick.Margin = new Thickness(0d, -4d, -4d, 0d);
@@ -152,7 +153,7 @@ namespace Quabelio.Desktop.Pages
 
                 var title = new TextBlock();
                 captions.Children.Add(title);
-                title.Bind(TextBlock.TextProperty, new Binding("Title"));
+                title.Bind(TextBlock.TextProperty, new Binding("Number"));
                 title.FontSize = 12.5d;
                 title.LineHeight = 16d;
                 title.FontWeight = FontWeight.SemiBold;
@@ -164,8 +165,8 @@ namespace Quabelio.Desktop.Pages
 
                 var subtitle = new TextBlock();
                 captions.Children.Add(subtitle);
-                subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
-                subtitle.Bind(Visual.IsVisibleProperty, new Binding("HasSubtitle"));
+                subtitle.Bind(TextBlock.TextProperty, new Binding("TurnLabel"));
+                subtitle.Bind(Visual.IsVisibleProperty, new Binding("IsTurned"));
                 subtitle.FontSize = 10.5d;
                 subtitle.LineHeight = 13d;
                 subtitle.Foreground = new ImmutableSolidColorBrush(4287250367U);
@@ -173,14 +174,14 @@ namespace Quabelio.Desktop.Pages
 
                 var fileName = new TextBlock();
                 captions.Children.Add(fileName);
-                fileName.Bind(TextBlock.TextProperty, new Binding("FileName"));
-                fileName.Bind(Visual.IsVisibleProperty, new Binding("HasFileName"));
+                fileName.Bind(TextBlock.TextProperty, new Binding("Origin"));
+                fileName.Bind(Visual.IsVisibleProperty, new Binding("HasOrigin"));
                 fileName.FontSize = 10.5d;
                 fileName.LineHeight = 13d;
                 fileName.Foreground = new ImmutableSolidColorBrush(4288193203U);
                 fileName.HorizontalAlignment = HorizontalAlignment.Center;
                 fileName.TextTrimming = TextTrimming.CharacterEllipsis;
-                fileName.Bind(Layoutable.MaxWidthProperty, new Binding("TileWidth"));
+                fileName.Bind(Layoutable.MaxWidthProperty, new Binding("SlotWidth"));
 
                 return grid;
             }

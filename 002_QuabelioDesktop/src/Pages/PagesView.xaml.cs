@@ -1,9 +1,11 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.VisualTree;
 using Quabelio.Engines;
+using Quabelio.Desktop.Conversion;
 using Quabelio.Desktop.Tools;
 using System;
 using System.Collections.Generic;
@@ -24,6 +26,15 @@ public sealed partial class PagesView : UserControl
     public PagesView()
     {
         AvaloniaXamlLoader.Load(this);
+        // The page tiles are built by the tile template beside this view, the flag rows and
+        // written files by its builders; the crop and insert-pages dialogs show in the window's
+        // dialog overlay, outside this view.
+        var tiles = new TileBuilder(this);
+        DataTemplates.Add(new FuncDataTemplate<PageTile>((_, _) => (Control)XamlClosure_30.Build_7(tiles)));
+        DataTemplates.Add(new FuncDataTemplate<IssueRow>((_, _) => BuildFlagRow()));
+        DataTemplates.Add(new FuncDataTemplate<WrittenLine>((_, _) => BuildNoteCard()));
+        Resources["Choice"] = ChoiceTemplate;
+        PagesDialogViews.Register();
         // Tunnel and handledEventsToo, so a press, move or release is seen even when a tile or
         // button inside has already handled it.
         AddHandler(PointerPressedEvent, OnPressed, RoutingStrategies.Tunnel, true);
@@ -201,7 +212,7 @@ public sealed partial class PagesView : UserControl
         {
             // The first half of a double tap has toggled the page; this tap
             // only decides where it goes, so put that back.
-            model.Tap(tile, extend: false);
+            model.Tap(tile, range: false);
             model.View(tile);
             e.Handled = true;
         }
@@ -352,7 +363,7 @@ public sealed partial class PagesView : UserControl
         if (DataContext is PagesViewModel model)
         {
             // Shift extends the choice from the last tapped page rather than toggling one page.
-            model.Tap(tile, extend: e.KeyModifiers.HasFlag(KeyModifiers.Shift));
+            model.Tap(tile, range: e.KeyModifiers.HasFlag(KeyModifiers.Shift));
 
             // The list's own keys - the arrows, very much - go to whatever has
             // the focus, and a tile click leaves it on the window.

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
@@ -6,6 +7,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 using Quabelio.Desktop.Tools;
 
 namespace Quabelio.Desktop.Redact;
@@ -43,7 +45,7 @@ public sealed partial class RedactView : UserControl
             Padding = new Avalonia.Thickness(0),
         };
         select.Classes.Add("bare");
-        select.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        select.Bind(Button.CommandProperty, new Binding("Go"));
 
         var title = new TextBlock
         {
@@ -51,16 +53,16 @@ public sealed partial class RedactView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Label"));
+        title.Bind(TextBlock.TextProperty, new Binding("Heading"));
         // The brush is looked up from this view's resources when the row is built. The cast gives
         // null if the key resolves to nothing, and the text block then keeps its default
         // foreground.
         title.Foreground = (IBrush?)this.FindResource("Ink");
 
         var placeRun = new Run();
-        placeRun.Bind(Run.TextProperty, new Binding("PlaceText"));
+        placeRun.Bind(Run.TextProperty, new Binding("PageLabel"));
         var kindRun = new Run();
-        kindRun.Bind(Run.TextProperty, new Binding("KindText"));
+        kindRun.Bind(Run.TextProperty, new Binding("SizeLine"));
 
         var meta = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         meta.Classes.Add("meta");
@@ -80,7 +82,7 @@ public sealed partial class RedactView : UserControl
         remove.Classes.Add("bare");
         remove.Classes.Add("icon");
         remove.Classes.Add("danger");
-        remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+        remove.Bind(Button.CommandProperty, new Binding("Remove"));
         ToolTip.SetTip(remove, "Take this box away");
         AutomationProperties.SetName(remove, "Take this box away");
         remove.Content = new Path { Data = (Geometry?)this.FindResource("IconClose") };
@@ -118,7 +120,7 @@ public sealed partial class RedactView : UserControl
             FontSize = 11.5,
             TextWrapping = TextWrapping.Wrap,
         };
-        groundText.Bind(TextBlock.TextProperty, new Binding("GroundText"));
+        groundText.Bind(TextBlock.TextProperty, new Binding("GroundLine"));
         // The "needs" class is present only while NeedsGround is true, letting styles flag a box
         // that still lacks a ground.
         groundText.BindClass("needs", new Binding("NeedsGround"), null);
@@ -146,17 +148,16 @@ public sealed partial class RedactView : UserControl
         var useShared = new Button { Content = new TextBlock { Text = "What every box says" } };
         useShared.Classes.Add("bare");
         useShared.Classes.Add("mi");
-        useShared.Bind(Button.CommandProperty, new Binding("UseSharedTextCommand"));
+        useShared.Bind(Button.CommandProperty, new Binding("PrintSame"));
 
         var ownCaption = new TextBlock();
-        ownCaption.Bind(TextBlock.TextProperty, new Binding("OwnTextCaption"));
+        ownCaption.Bind(TextBlock.TextProperty, new Binding("PrintCodeLabel"));
         var useOwn = new Button { Content = ownCaption };
         useOwn.Classes.Add("bare");
         useOwn.Classes.Add("mi");
-        useOwn.Bind(Button.CommandProperty, new Binding("UseOwnTextCommand"));
-        // This choice is disabled while the box has no text of its own, so it cannot be picked
-        // empty.
-        useOwn.Bind(Button.IsEnabledProperty, new Binding("HasOwnText"));
+        useOwn.Bind(Button.CommandProperty, new Binding("PrintCode"));
+        // This choice is disabled while the box has no code, so it cannot be picked empty.
+        useOwn.Bind(Button.IsEnabledProperty, new Binding("HasCode"));
 
         // Plain black only changes what is printed on the box. The box's ground still goes into
         // the schedule.
@@ -168,7 +169,7 @@ public sealed partial class RedactView : UserControl
         var printNothing = new Button { Content = nothingContent };
         printNothing.Classes.Add("bare");
         printNothing.Classes.Add("mi");
-        printNothing.Bind(Button.CommandProperty, new Binding("PrintNothingCommand"));
+        printNothing.Bind(Button.CommandProperty, new Binding("PrintNothing"));
 
         var printedMenu = new StackPanel();
         printedMenu.Children.Add(printedHead);
@@ -178,7 +179,7 @@ public sealed partial class RedactView : UserControl
         printed.Flyout = MenuFlyout(printedMenu);
 
         var printedText = new TextBlock { FontSize = 11.5 };
-        printedText.Bind(TextBlock.TextProperty, new Binding("PrintedText"));
+        printedText.Bind(TextBlock.TextProperty, new Binding("LabelLine"));
 
         var printedContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         printedContent.Children.Add(printedText);
@@ -218,5 +219,20 @@ public sealed partial class RedactView : UserControl
             glyph.Classes.Add("sm");
             return glyph;
         }
+    }
+
+    /// <summary>One ground in a box's menu: its name, with its code as the tip. Choosing it gives the box that ground.</summary>
+    private static Control BuildGroundChoice(Choice choice)
+    {
+        var button = new Button
+        {
+            Content = choice.Label,
+            Command = choice.Choose,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+        };
+        button.Classes.Add("bare");
+        button.Classes.Add("mi");
+        ToolTip.SetTip(button, choice.Tip);
+        return button;
     }
 }

@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Quabelio.Desktop.Tools;
@@ -16,6 +17,15 @@ namespace Quabelio.Desktop.Redact
         public RedactView()
         {
             InitializeComponent();
+            // The box rows, document rows and choices are built by the builders beside this constructor.
+            DataTemplates.Add(new FuncDataTemplate<MarkRow>((_, _) => BuildBoxRow()));
+            Resources["DocumentRow"] = DocumentRowTemplate;
+            Resources["Choice"] = ChoiceTemplate;
+            // The page tells the model what is drawn, picked and moved on it, and how sharp it is shown.
+            Sheet.Drawn += area => (DataContext as RedactViewModel)?.Drawn(area);
+            Sheet.Picked += tag => (DataContext as RedactViewModel)?.Picked(tag);
+            Sheet.Moved += (tag, area) => (DataContext as RedactViewModel)?.Moved(tag, area);
+            Sheet.Wanted += scale => (DataContext as RedactViewModel)?.Wanted(scale);
 
             // The model is attached to a tool host once it arrives as the DataContext; a second host
             // accepts file drops on the whole tool body while the model is idle.

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
@@ -5,6 +6,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 using Quabelio.Desktop.Tools;
 
 namespace Quabelio.Desktop.Redact;
@@ -21,7 +23,7 @@ public sealed partial class RedactView : UserControl
 
     /// <summary>
     /// Built fresh for every Choice item; the item's DataContext is the Choice, so the bindings
-    /// resolve against its IsSelected, Select, Label and Hint.
+    /// resolve against its IsSelected, Choose, Label and Tip.
     /// </summary>
     private static Control BuildChoiceButton()
     {
@@ -31,21 +33,21 @@ public sealed partial class RedactView : UserControl
         // The "on" class follows IsSelected, letting styles mark the chosen segment without a
         // separate toggle control.
         button.BindClass("on", new Binding("IsSelected"), null);
-        button.Bind(Button.CommandProperty, new Binding("Select"));
+        button.Bind(Button.CommandProperty, new Binding("Choose"));
         button.Bind(ContentControl.ContentProperty, new Binding("Label"));
-        button.Bind(ToolTip.TipProperty, new Binding("Hint"));
+        button.Bind(ToolTip.TipProperty, new Binding("Tip"));
         return button;
     }
 
     /// <summary>
     /// The template accepts any item type; its bindings only work when the item exposes Name,
-    /// Detail, Status, StatusBrush, HasStatus, Path, Select and Remove.
+    /// CountLine, Outcome, OutcomeBrush, HasOutcome, Path, Choose and Remove.
     /// </summary>
     private static Control BuildDocumentRow()
     {
         var row = new Border();
         row.Classes.Add("docrow");
-        row.BindClass("on", new Binding("IsSelected"), null);
+        row.BindClass("on", new Binding("IsCurrent"), null);
 
         // Star column lets the open button fill the row while the Auto column keeps the remove
         // button at its own width.
@@ -56,7 +58,7 @@ public sealed partial class RedactView : UserControl
         };
         row.Child = grid;
 
-        // Stretch and zero padding make the whole text area one click target for Select.
+        // Stretch and zero padding make the whole text area one click target for Choose.
         var open = new Button
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -64,7 +66,7 @@ public sealed partial class RedactView : UserControl
             Padding = new Avalonia.Thickness(0),
         };
         open.Classes.Add("bare");
-        open.Bind(Button.CommandProperty, new Binding("Select"));
+        open.Bind(Button.CommandProperty, new Binding("Choose"));
         open.Bind(ToolTip.TipProperty, new Binding("Path"));
         grid.Children.Add(open);
 
@@ -84,15 +86,15 @@ public sealed partial class RedactView : UserControl
 
         var detail = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         detail.Classes.Add("meta");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("CountLine"));
         text.Children.Add(detail);
 
         var status = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         status.Classes.Add("meta");
-        status.Bind(TextBlock.TextProperty, new Binding("Status"));
-        status.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
-        // The status line is hidden when HasStatus is false so it takes no height.
-        status.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("HasStatus"));
+        status.Bind(TextBlock.TextProperty, new Binding("Outcome"));
+        status.Bind(TextBlock.ForegroundProperty, new Binding("OutcomeBrush"));
+        // The status line is hidden when HasOutcome is false so it takes no height.
+        status.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("HasOutcome"));
         text.Children.Add(status);
 
         var remove = new Button { VerticalAlignment = VerticalAlignment.Center };

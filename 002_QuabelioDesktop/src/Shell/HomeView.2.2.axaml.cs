@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Quabelio.Desktop.ViewModels;
 using Quabelio.Domain;
 
 namespace Quabelio.Desktop.Shell;

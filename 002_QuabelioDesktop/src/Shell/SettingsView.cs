@@ -18,7 +18,7 @@ using Quabelio.Engines.Workspace;
 public sealed partial class SettingsView : UserControl
 {
    // A shortcut row: its keys in a keycap in a fixed-width first column, what they do beside it.
-   private static readonly FuncDataTemplate<ShortcutRow> ShortcutRowTemplate = new((_, _) => new Grid
+   public static readonly FuncDataTemplate<ShortcutRow> ShortcutRowTemplate = new((_, _) => new Grid
    {
       ColumnDefinitions = new ColumnDefinitions("118,*"),
       ColumnSpacing = 12,

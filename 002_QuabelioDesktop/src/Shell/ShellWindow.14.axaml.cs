@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Quabelio.Desktop.Shell;
 
@@ -104,36 +105,41 @@ public sealed partial class ShellWindow : Window
         /// <summary>
         /// Each call builds a new view, so every use of a template gets its own instance.
         /// </summary>
+        public static Control Home() => new HomeView();
+
         public static Control Jobs() => new JobsView();
 
-        public static Control ExcelToPdf() => new Quabelio.Desktop.Conversion.ExcelToPdfView();
+        public static Control ExcelToPdf() => Pending("ExcelToPdf"); // PENDING view: new Quabelio.Desktop.Conversion.ExcelToPdfView()
 
-        public static Control EmailToPdf() => new Quabelio.Desktop.Email.EmailToPdfView();
+        public static Control EmailToPdf() => Pending("EmailToPdf"); // PENDING view: new Quabelio.Desktop.Email.EmailToPdfView()
 
-        public static Control Bundle() => new Quabelio.Desktop.Bundle.BundleView();
+        public static Control Bundle() => Pending("Bundle"); // PENDING view: new Quabelio.Desktop.Bundle.BundleView()
 
-        public static Control Bates() => new Quabelio.Desktop.Bates.BatesView();
+        public static Control Bates() => Pending("Bates"); // PENDING view: new Quabelio.Desktop.Bates.BatesView()
 
         public static Control Links() => new Quabelio.Desktop.Links.LinkView();
 
-        public static Control Pages() => new Quabelio.Desktop.Pages.PagesView();
+        public static Control Pages() => Pending("Pages"); // PENDING view: new Quabelio.Desktop.Pages.PagesView()
 
         public static Control Check() => new Quabelio.Desktop.Check.CheckView();
 
         public static Control Placeholders() => new Quabelio.Desktop.Placeholders.PlaceholdersView();
 
-        public static Control Bookmarks() => new Quabelio.Desktop.Bookmarks.BookmarksView();
+        public static Control Bookmarks() => Pending("Bookmarks"); // PENDING view: new Quabelio.Desktop.Bookmarks.BookmarksView()
 
-        public static Control MakeSearchable() => new Quabelio.Desktop.MakeSearchable.SearchableView();
+        public static Control MakeSearchable() => Pending("MakeSearchable"); // PENDING view: new Quabelio.Desktop.MakeSearchable.SearchableView()
 
-        public static Control Shrink() => new Quabelio.Desktop.Shrink.ShrinkView();
+        public static Control Shrink() => Pending("Shrink"); // PENDING view: new Quabelio.Desktop.Shrink.ShrinkView()
 
         public static Control CrossRefs() => new Quabelio.Desktop.CrossRefs.CrossRefsView();
 
         public static Control Compare() => new Quabelio.Desktop.Compare.CompareView();
 
-        public static Control Redact() => new Quabelio.Desktop.Redact.RedactView();
+        public static Control Redact() => Pending("Redact"); // PENDING view: new Quabelio.Desktop.Redact.RedactView()
 
         public static Control Settings() => new SettingsView();
+
+        // PENDING: stands for a tool view not yet in the build.
+        private static Control Pending(string name) => new TextBlock { Text = name + " (view not yet built)", Margin = new Thickness(24) };
     }
 }

@@ -51,14 +51,14 @@ public sealed partial class ShellWindow : Window
                 sign.PropertyChanged += (_, change) =>
                 {
                     // Refocus after a failure message so the user can retype at once.
-                    if (change.PropertyName == nameof(SignInDialog.FailureDetail))
+                    if (change.PropertyName == nameof(SignInDialog.Problem))
                         Dispatcher.UIThread.Post(FocusFirstDialogField, DispatcherPriority.Background);
                 };
 
             if (Model.Dialogs.Current is SaveJobDialog save)
                 save.PropertyChanged += (_, change) =>
                 {
-                    if (change.PropertyName == nameof(SaveJobDialog.CollisionDetail))
+                    if (change.PropertyName == nameof(SaveJobDialog.AddingMatter))
                         Dispatcher.UIThread.Post(FocusFirstDialogField, DispatcherPriority.Background);
                 };
         }

@@ -17,7 +17,7 @@ public sealed partial class ShellWindow : Window
         if (v.GetVisualAncestors().OfType<Button>().Any(b => b.IsEffectivelyVisible && b.IsEnabled)) return;
         // Clicks inside the new-matter box keep its focus.
         if (v.GetVisualAncestors().OfType<TextBox>().Any(t => t.Name == "NewMatterBox")) return;
-        FocusManager?.ClearFocus();
+        FocusManager?.Focus(null);
     }
 
     void WatchRailMore(Border more, ScrollViewer railScroll)
@@ -51,7 +51,7 @@ public sealed partial class ShellWindow : Window
         save.PropertyChanged += (_, dialogChange) =>
         {
             if (dialogChange.PropertyName == "AddingMatter" && save.AddingMatter)
-                Dispatcher.UIThread.Post(FocusNewMatterBox, DispatcherPriority.Background);
+                Dispatcher.UIThread.Post(FocusDialogContent, DispatcherPriority.Background);
         };
     }
 

@@ -54,8 +54,7 @@ public sealed partial class ShellWindow : Window
             {
                 // The "more" hint is checked again on every scroll and layout, since both change
                 // what lies below the fold.
-                railScroll.ScrollChanged += (_, _) => ShowMore(more, railScroll);
-                railScroll.LayoutUpdated += (_, _) => ShowMore(more, railScroll);
+                WatchRailMore(more, railScroll);
                 // A smaller window shortens the panel and shrinks what the rail promises to fit.
                 railScroll.SizeChanged += (_, e) =>
                 {
@@ -121,28 +120,15 @@ public sealed partial class ShellWindow : Window
                     Tools.Motion.Play(host, "Pop");
                 }
                 // After the dialog has been measured and arranged.
-                Dispatcher.UIThread.Post(ApplyDialogDefaults, DispatcherPriority.Background);
+                Dispatcher.UIThread.Post(FocusFirstDialogField, DispatcherPriority.Background);
                 switch (Model.Dialogs.Current)
                 {
+                    // A dialog that changes its question moves the focus to its new box.
                     case SignInDialog signIn:
-                        // A dialog that changes its question is laid out afresh, so its defaults
-                        // are applied again.
-                        signIn.PropertyChanged += (_, p) =>
-                        {
-                            if (p.PropertyName == nameof(SignInDialog.Ask))
-                            {
-                                ApplyDialogDefaults();
-                            }
-                        };
+                        WatchSignIn(signIn);
                         break;
                     case SaveJobDialog save:
-                        save.PropertyChanged += (_, p) =>
-                        {
-                            if (p.PropertyName == nameof(SaveJobDialog.Ask))
-                            {
-                                ApplyDialogDefaults();
-                            }
-                        };
+                        WatchSave(save);
                         break;
                 }
             }

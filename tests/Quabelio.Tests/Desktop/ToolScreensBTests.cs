@@ -1,0 +1,101 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Quabelio.Desktop.Check;
+using Quabelio.Desktop.Compare;
+using Quabelio.Desktop.CrossRefs;
+using Quabelio.Desktop.Links;
+using Quabelio.Desktop.Tools;
+using Quabelio.Engines;
+using Quabelio.Engines.Licensing;
+using static Quabelio.Tests.Desktop.DesktopTestApp;
+
+namespace Quabelio.Tests.Desktop;
+
+/// <summary>Check, Compare, Cross-refs and Link in a window: two files added as a drop adds them, then Run with no licence.</summary>
+public class ToolScreensBTests
+{
+    /// <summary>The view in a window with its model; the texts it shows.</summary>
+    private static Func<List<string>> Show(Control view, object model)
+    {
+        view.DataContext = model;
+        new Window { Width = 1200, Height = 800, Content = view }.Show();
+        return () => [.. view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text ?? string.Empty)];
+    }
+
+    private static void NoLicence()
+    {
+        Licence.Remove();
+        LicenceGate.SignIn = _ => { };
+    }
+
+    [AvaloniaFact]
+    public async Task Check_lists_two_files_and_clean_copies_wait_for_sign_in()
+    {
+        var folder = TestFiles.Folder();
+        var model = new CheckViewModel();
+        var texts = Show(new CheckView(), model);
+
+        await model.AddAsync([TestFiles.TextPdf(Path.Combine(folder, "Letter.pdf"), "A letter"), TestFiles.TextPdf(Path.Combine(folder, "Invoice.pdf"), "An invoice")]);
+        await Until(() => texts().Contains("Invoice.pdf"));
+        Assert.Contains("Letter.pdf", texts());
+
+        NoLicence();
+        await model.CleanAllAsync();
+        Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
+    }
+
+    [AvaloniaFact]
+    public async Task Compare_takes_two_editions_and_its_run_waits_for_sign_in()
+    {
+        var model = new CompareViewModel();
+        var texts = Show(new CompareView(), model);
+
+        await model.DropAsync([TestFiles.TextPdf(Path.Combine(TestFiles.Folder(), "Court book.pdf"), "Tab 1"), TestFiles.TextPdf(Path.Combine(TestFiles.Folder(), "Court book v2.pdf"), "Tab 1")]);
+        await Until(() => texts().Contains("Court book v2.pdf"));
+        Assert.Contains("Court book.pdf", texts());
+
+        NoLicence();
+        model.Run.Execute(null);
+        Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
+        Assert.False(model.HasResult);
+    }
+
+    [AvaloniaFact]
+    public async Task Cross_refs_layout_in_code_shows_the_files_and_settings_of_its_model()
+    {
+        var folder = TestFiles.Folder();
+        var model = new CrossRefsViewModel();
+        var texts = Show(new CrossRefsView(), model);
+
+        await model.AddPathsAsync([TestFiles.TextPdf(Path.Combine(folder, "Submissions.pdf"), "See CB 12"), TestFiles.TextPdf(Path.Combine(folder, "Chronology.pdf"), "CB 3")]);
+        await Until(() => texts().Contains("Chronology.pdf"));
+
+        // The rows, the count, the run label and the save folder come through the paths the layout binds.
+        Assert.Contains("Submissions.pdf", texts());
+        Assert.Contains("2 in the list. Each is only read; what is made is a new file.", texts());
+        Assert.Contains("Link 2", texts());
+        Assert.Contains(Path.Combine(folder, "Linked"), texts());
+    }
+
+    [AvaloniaFact]
+    public async Task Link_takes_a_document_and_its_file_checks_the_ID_and_waits_for_sign_in()
+    {
+        var folder = TestFiles.Folder();
+        var document = Path.Combine(folder, "index.docx");
+        Directory.CreateDirectory(Path.Combine(folder, "docs"));
+        SimpleDocx.Write(document, "Index", "Index of documents", ["ID", "Document"], [["HGL.001.0001", "Statement of claim"]]);
+        var model = new LinkViewModel();
+        var texts = Show(new LinkView(), model);
+
+        await model.AddPathsAsync([document, TestFiles.TextPdf(Path.Combine(folder, "docs", "HGL.001.0001.pdf"), "Claim")]);
+        await Until(() => model.HasCheck);
+        Assert.Contains("Every ID in the document has its file", texts());
+        Assert.Contains("HGL.001.0001", texts());
+
+        NoLicence();
+        model.Link.Execute(null);
+        Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
+        Assert.False(File.Exists(model.OutputPath));
+    }
+}
