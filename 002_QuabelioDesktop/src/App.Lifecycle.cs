@@ -54,10 +54,10 @@ public sealed partial class App : Application
 					Failures.Report(e.Exception);
 				};
 				if (Program.ReportPath is { Length: > 0 } report) shell.LoadExcelReport(report);
-				// Only one start path runs: an explicit project and sheet open once the window is
+				// Only one start path runs: an explicit tool and path open once the window is
 				// shown, and settings decide the start only when neither that nor a report path
 				// was given.
-				if (Program.OpenWith is (var project, var sheet)) shell.Opened += (_, _) => Failures.Forget(shell.OpenWithAsync(project, sheet));
+				if (Program.OpenWith is (var tool, var path)) shell.Opened += (_, _) => Failures.Forget(shell.OpenWithAsync(tool, path));
 				else if (Program.ReportPath is not { Length: > 0 }) shell.Model.StartWhereSettingsSay();
 				main = shell;
 			}

@@ -15,9 +15,9 @@ internal static class Program
     public static bool IsLifecycleVerification { get; private set; }
     public static string? ReportPath { get; private set; }
     /// <summary>
-    /// Null unless both paths follow --open.
+    /// Null unless a tool and a path follow --open.
     /// </summary>
-    public static (string Original, string Edited)? OpenWith { get; private set; }
+    public static (string Tool, string Path)? OpenWith { get; private set; }
     public static string? CaptureFolder { get; private set; }
     public static bool ShowGallery { get; private set; }
 
@@ -59,9 +59,9 @@ internal static class Program
         // later see the disposable folder.
         if (isolatedData is not null)
             Environment.SetEnvironmentVariable("QUABELIO_DATA_FOLDER", isolatedData);
-        // An original and an edited document open directly: `--open <original> <edited>`.
+        // A tool opens directly with a file or folder: `--open <tool> <path>`.
         int open = Array.IndexOf(args, "--open");
-        // Both paths must be present; a lone --open or one with only one path is ignored.
+        // Both values must be present; a lone --open or one with only the tool is ignored.
         if (open >= 0 && open + 2 < args.Length)
             OpenWith = (args[open + 1], args[open + 2]);
         // Scratch files older than a day are cleared in the background without waiting, so startup

@@ -109,17 +109,17 @@ public sealed partial class ShellWindow : Window
 
         public static Control Jobs() => new JobsView();
 
-        public static Control ExcelToPdf() => Pending("ExcelToPdf"); // PENDING view: new Quabelio.Desktop.Conversion.ExcelToPdfView()
+        public static Control ExcelToPdf() => new Quabelio.Desktop.Conversion.ExcelToPdfView();
 
-        public static Control EmailToPdf() => Pending("EmailToPdf"); // PENDING view: new Quabelio.Desktop.Email.EmailToPdfView()
+        public static Control EmailToPdf() => new Quabelio.Desktop.Email.EmailToPdfView();
 
-        public static Control Bundle() => Pending("Bundle"); // PENDING view: new Quabelio.Desktop.Bundle.BundleView()
+        public static Control Bundle() => new Quabelio.Desktop.Bundle.BundleView();
 
-        public static Control Bates() => Pending("Bates"); // PENDING view: new Quabelio.Desktop.Bates.BatesView()
+        public static Control Bates() => new Quabelio.Desktop.Bates.BatesView();
 
         public static Control Links() => new Quabelio.Desktop.Links.LinkView();
 
-        public static Control Pages() => Pending("Pages"); // PENDING view: new Quabelio.Desktop.Pages.PagesView()
+        public static Control Pages() => new Quabelio.Desktop.Pages.PagesView();
 
         public static Control Check() => new Quabelio.Desktop.Check.CheckView();
 
@@ -135,7 +135,7 @@ public sealed partial class ShellWindow : Window
 
         public static Control Compare() => new Quabelio.Desktop.Compare.CompareView();
 
-        public static Control Redact() => Pending("Redact"); // PENDING view: new Quabelio.Desktop.Redact.RedactView()
+        public static Control Redact() => new Quabelio.Desktop.Redact.RedactView();
 
         public static Control Settings() => new SettingsView();
 

@@ -1,5 +1,4 @@
 using Quabelio.Desktop.Shell;
-using Quabelio.Domain.Matters;
 
 namespace Quabelio.Desktop.Shell
 {

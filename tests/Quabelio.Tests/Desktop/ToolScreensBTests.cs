@@ -89,9 +89,8 @@ public class ToolScreensBTests
         var texts = Show(new LinkView(), model);
 
         await model.AddPathsAsync([document, TestFiles.TextPdf(Path.Combine(folder, "docs", "HGL.001.0001.pdf"), "Claim")]);
-        await Until(() => model.HasCheck);
+        await Until(() => texts().Contains("HGL.001.0001"));
         Assert.Contains("Every ID in the document has its file", texts());
-        Assert.Contains("HGL.001.0001", texts());
 
         NoLicence();
         model.Link.Execute(null);
