@@ -1,5 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using Quabelio.Desktop.Check;
 using Quabelio.Desktop.Compare;
@@ -12,7 +15,7 @@ using static Quabelio.Tests.Desktop.DesktopTestApp;
 
 namespace Quabelio.Tests.Desktop;
 
-/// <summary>Check, Compare, Cross-refs and Link in a window: two files added as a drop adds them, then Run with no licence.</summary>
+/// <summary>Check, Compare, Cross-refs and Link in a window: two files dropped on each, then Run with no licence.</summary>
 public class ToolScreensBTests
 {
     /// <summary>The view in a window with its model; the texts it shows.</summary>
@@ -21,6 +24,19 @@ public class ToolScreensBTests
         view.DataContext = model;
         new Window { Width = 1200, Height = 800, Content = view }.Show();
         return () => [.. view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text ?? string.Empty)];
+    }
+
+    /// <summary>Drags the files over the view and drops them, on a control inside it, as a file manager does.</summary>
+    private static async Task Drop(Control view, params string[] paths)
+    {
+        var files = new DataTransfer();
+        foreach (var path in paths)
+            files.Add(DataTransferItem.CreateFile((await TopLevel.GetTopLevel(view)!.StorageProvider.TryGetFileFromPathAsync(path))!));
+        var inside = view.GetVisualDescendants().OfType<TextBlock>().First();
+        var over = new DragEventArgs(DragDrop.DragOverEvent, files, inside, new Point(5, 5), KeyModifiers.None);
+        inside.RaiseEvent(over);
+        Assert.Equal(DragDropEffects.Copy, over.DragEffects);
+        inside.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, files, inside, new Point(5, 5), KeyModifiers.None));
     }
 
     private static void NoLicence()
@@ -34,9 +50,10 @@ public class ToolScreensBTests
     {
         var folder = TestFiles.Folder();
         var model = new CheckViewModel();
-        var texts = Show(new CheckView(), model);
+        var view = new CheckView();
+        var texts = Show(view, model);
 
-        await model.AddAsync([TestFiles.TextPdf(Path.Combine(folder, "Letter.pdf"), "A letter"), TestFiles.TextPdf(Path.Combine(folder, "Invoice.pdf"), "An invoice")]);
+        await Drop(view, [TestFiles.TextPdf(Path.Combine(folder, "Letter.pdf"), "A letter"), TestFiles.TextPdf(Path.Combine(folder, "Invoice.pdf"), "An invoice")]);
         await Until(() => texts().Contains("Invoice.pdf"));
         Assert.Contains("Letter.pdf", texts());
 
@@ -49,9 +66,10 @@ public class ToolScreensBTests
     public async Task Compare_takes_two_editions_and_its_run_waits_for_sign_in()
     {
         var model = new CompareViewModel();
-        var texts = Show(new CompareView(), model);
+        var view = new CompareView();
+        var texts = Show(view, model);
 
-        await model.DropAsync([TestFiles.TextPdf(Path.Combine(TestFiles.Folder(), "Court book.pdf"), "Tab 1"), TestFiles.TextPdf(Path.Combine(TestFiles.Folder(), "Court book v2.pdf"), "Tab 1")]);
+        await Drop(view, [TestFiles.TextPdf(Path.Combine(TestFiles.Folder(), "Court book.pdf"), "Tab 1"), TestFiles.TextPdf(Path.Combine(TestFiles.Folder(), "Court book v2.pdf"), "Tab 1")]);
         await Until(() => texts().Contains("Court book v2.pdf"));
         Assert.Contains("Court book.pdf", texts());
 
@@ -66,9 +84,10 @@ public class ToolScreensBTests
     {
         var folder = TestFiles.Folder();
         var model = new CrossRefsViewModel();
-        var texts = Show(new CrossRefsView(), model);
+        var view = new CrossRefsView();
+        var texts = Show(view, model);
 
-        await model.AddPathsAsync([TestFiles.TextPdf(Path.Combine(folder, "Submissions.pdf"), "See CB 12"), TestFiles.TextPdf(Path.Combine(folder, "Chronology.pdf"), "CB 3")]);
+        await Drop(view, [TestFiles.TextPdf(Path.Combine(folder, "Submissions.pdf"), "See CB 12"), TestFiles.TextPdf(Path.Combine(folder, "Chronology.pdf"), "CB 3")]);
         await Until(() => texts().Contains("Chronology.pdf"));
 
         // The rows, the count, the run label and the save folder come through the paths the layout binds.
@@ -86,9 +105,10 @@ public class ToolScreensBTests
         Directory.CreateDirectory(Path.Combine(folder, "docs"));
         SimpleDocx.Write(document, "Index", "Index of documents", ["ID", "Document"], [["HGL.001.0001", "Statement of claim"]]);
         var model = new LinkViewModel();
-        var texts = Show(new LinkView(), model);
+        var view = new LinkView();
+        var texts = Show(view, model);
 
-        await model.AddPathsAsync([document, TestFiles.TextPdf(Path.Combine(folder, "docs", "HGL.001.0001.pdf"), "Claim")]);
+        await Drop(view, [document, TestFiles.TextPdf(Path.Combine(folder, "docs", "HGL.001.0001.pdf"), "Claim")]);
         await Until(() => texts().Contains("HGL.001.0001"));
         Assert.Contains("Every ID in the document has its file", texts());
 
