@@ -23,8 +23,8 @@ public class EmailTests
         return path;
     }
 
-    /// <summary>The host the runner starts: this program's host modes, as Program.Main answers them.</summary>
-    internal static string Host => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "OfficeHost.exe" : "OfficeHost");
+    /// <summary>The host the runner starts: the desktop program itself, whose Main serves the host modes first.</summary>
+    internal static string Host => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "Quabelio.Desktop.exe" : "Quabelio.Desktop");
 
     [Fact]
     public void An_eml_is_read_into_its_page_with_its_header_and_attachment()
