@@ -23,21 +23,17 @@ namespace Quabelio.Desktop.Bookmarks;
 
 public sealed partial class BookmarksView : UserControl
 {
-    public BookmarksView()
-    {
-    }
-
     /// <summary>
     /// The templates ignore their arguments and build fresh controls each call, and values arrive
     /// only through bindings.
     /// </summary>
-    internal static readonly IDataTemplate CheckRowTemplate =
+    public static readonly IDataTemplate CheckRowTemplate =
         new FuncDataTemplate<object>((_, _) => BuildCheckRow());
 
-    internal static readonly IDataTemplate ResultCardTemplate =
+    public static readonly IDataTemplate ResultCardTemplate =
         new FuncDataTemplate<object>((_, _) => BuildResultCard());
 
-    internal static readonly IDataTemplate ResultLineTemplate =
+    public static readonly IDataTemplate ResultLineTemplate =
         new FuncDataTemplate<ResultLine>((_, _) => BuildResultLine());
 
     private static Control BuildCheckRow()
@@ -109,9 +105,9 @@ public sealed partial class BookmarksView : UserControl
             CornerRadius = new CornerRadius(999),
             VerticalAlignment = VerticalAlignment.Top,
         };
-        // Badge colours and text come from BadgeBackground, BadgeText and BadgeForeground on the
+        // Badge colours and text come from TagBackground, Tag and TagForeground on the
         // card's item, so the status colour is chosen by the data, not by this layout.
-        badge.Bind(Border.BackgroundProperty, new Binding("BadgeBackground"));
+        badge.Bind(Border.BackgroundProperty, new Binding("TagBackground"));
 
         var badgeText = new TextBlock
         {
@@ -120,8 +116,8 @@ public sealed partial class BookmarksView : UserControl
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
-        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeForeground"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Tag"));
+        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("TagForeground"));
         badge.Child = badgeText;
         grid.Children.Add(badge);
 
@@ -133,7 +129,7 @@ public sealed partial class BookmarksView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         body.Children.Add(title);
 
         // Each card's Lines render through ResultLineTemplate, which binds Text and Foreground per

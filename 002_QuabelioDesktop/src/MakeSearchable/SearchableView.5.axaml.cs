@@ -15,23 +15,21 @@ public sealed partial class SearchableView : UserControl
     /// Shared by every card: the bindings resolve against each item's DataContext, so one static
     /// template serves all result lines.
     /// </summary>
-    internal static readonly IDataTemplate ResultLineTemplate =
+    public static readonly IDataTemplate ResultLineTemplate =
         new FuncDataTemplate<ResultLine>((_, _) => BuildResultLineText());
 
     /// <summary>
-    /// Typed as object, so any item is accepted; the card's bindings look up StatusLabel, Title,
+    /// Typed as object, so any item is accepted; the card's bindings look up Tag, Name,
     /// Lines and the rest by name on whatever item it gets.
     /// </summary>
-    internal static readonly IDataTemplate ResultCardTemplate =
+    public static readonly IDataTemplate ResultCardTemplate =
         new FuncDataTemplate<object>((_, _) => BuildResultCard());
-
-    public SearchableView() => InitializeComponent();
 
     private static Control BuildResultLineText() =>
         new TextBlock
         {
             [!TextBlock.TextProperty] = new Binding("Text"),
-            [!TextBlock.ForegroundProperty] = new Binding("Brush"),
+            [!TextBlock.ForegroundProperty] = new Binding("Foreground"),
             FontSize = 12,
             LineHeight = 17,
             TextWrapping = TextWrapping.Wrap
@@ -68,15 +66,15 @@ public sealed partial class SearchableView : UserControl
             Height = 20,
             Padding = new Thickness(9, 0, 9, 0),
             CornerRadius = new CornerRadius(999),
-            [!Border.BackgroundProperty] = new Binding("StatusBackground"),
+            [!Border.BackgroundProperty] = new Binding("TagBackground"),
             VerticalAlignment = VerticalAlignment.Top,
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("StatusLabel"),
+                [!TextBlock.TextProperty] = new Binding("Tag"),
                 FontSize = 11,
                 LineHeight = 14,
                 FontWeight = FontWeight.SemiBold,
-                [!TextBlock.ForegroundProperty] = new Binding("StatusForeground"),
+                [!TextBlock.ForegroundProperty] = new Binding("TagForeground"),
                 VerticalAlignment = VerticalAlignment.Center
             }
         };
@@ -88,7 +86,7 @@ public sealed partial class SearchableView : UserControl
 
         details.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Title"),
+            [!TextBlock.TextProperty] = new Binding("Name"),
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap
         });

@@ -22,8 +22,8 @@ public sealed partial class ShrinkView : UserControl
 
             // Drops are refused while the model is not idle.
             host.AcceptDrops(
-                canAccept: () => model.IsIdle,
-                processList: model.AddFilesAsync);
+                idle: () => model.IsIdle,
+                add: model.AddFilesAsync);
         };
     }
 }
