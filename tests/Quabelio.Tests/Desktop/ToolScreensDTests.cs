@@ -1,0 +1,122 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
+using MimeKit;
+using Quabelio.Desktop.Bundle;
+using Quabelio.Desktop.Conversion;
+using Quabelio.Desktop.Email;
+using Quabelio.Desktop.Tools;
+using Quabelio.Engines;
+using Quabelio.Engines.Excel;
+using Quabelio.Engines.Licensing;
+using Quabelio.Tests.Engines;
+using static Quabelio.Tests.Desktop.DesktopTestApp;
+
+namespace Quabelio.Tests.Desktop;
+
+/// <summary>Bundle, Emails and Spreadsheets in a window: two files dropped on each, then Run with no licence.</summary>
+public class ToolScreensDTests
+{
+    /// <summary>The view in a window with its model; the texts it shows.</summary>
+    private static Func<List<string>> Show(Control view, object model)
+    {
+        Licence.Remove();
+        LicenceGate.SignIn = _ => { };
+        view.DataContext = model;
+        new Window { Width = 1400, Height = 900, Content = view }.Show();
+        return () => [.. view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text ?? string.Empty)];
+    }
+
+    /// <summary>Drags the files over the view and drops them, as a file manager does.</summary>
+    private static async Task Drop(Control view, params string[] paths)
+    {
+        var files = new DataTransfer();
+        foreach (var path in paths)
+            files.Add(DataTransferItem.CreateFile((await TopLevel.GetTopLevel(view)!.StorageProvider.TryGetFileFromPathAsync(path))!));
+        var inside = view.GetVisualDescendants().OfType<TextBlock>().First();
+        var over = new DragEventArgs(DragDrop.DragOverEvent, files, inside, new Point(5, 5), KeyModifiers.None);
+        inside.RaiseEvent(over);
+        Assert.Equal(DragDropEffects.Copy, over.DragEffects);
+        inside.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, files, inside, new Point(5, 5), KeyModifiers.None));
+    }
+
+    private static string Eml(string folder, string name, string subject)
+    {
+        var message = new MimeMessage { Subject = subject };
+        message.From.Add(new MailboxAddress("Ann Smith", "ann@example.com"));
+        message.Body = new TextPart("plain") { Text = "See attached." };
+        var path = Path.Combine(folder, name);
+        message.WriteTo(path);
+        return path;
+    }
+
+    [AvaloniaFact]
+    public async Task Bundle_lists_two_documents_draws_their_pages_and_waits_for_sign_in_to_build()
+    {
+        var folder = TestFiles.Folder();
+        var model = new BundleViewModel();
+        var view = new BundleView();
+        var texts = Show(view, model);
+
+        await Drop(view, TestFiles.TextPdf(Path.Combine(folder, "Claim.pdf"), "Claim", "Page two"), TestFiles.TextPdf(Path.Combine(folder, "Defence.pdf"), "Defence"));
+        await Until(() => texts().Contains("Defence"));
+        Assert.Contains("Claim", texts());
+
+        // "All pages": every page of the bundle, drawn.
+        model.Preview.Topics[^1].Choose.Execute(null);
+        await Until(() => model.Preview.Items.Count(item => item.IsPage) >= 3 && model.Preview.Items.Where(item => item.IsPage).All(item => item.HasImage));
+        var pictures = view.FindControl<ItemsControl>("PreviewPages")!.GetVisualDescendants().OfType<Image>().Count(image => image.IsEffectivelyVisible && image.Source is not null);
+        Assert.Equal(model.Preview.Items.Count(item => item.IsPage), pictures);
+
+        model.Build.Execute(null);
+        Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
+        Assert.False(model.ShowingResults);
+    }
+
+    [AvaloniaFact]
+    public async Task Emails_lists_two_emails_by_subject_and_waits_for_sign_in_to_convert()
+    {
+        var folder = TestFiles.Folder();
+        var model = new EmailViewModel();
+        var view = new EmailToPdfView();
+        var texts = Show(view, model);
+
+        await Drop(view, Eml(folder, "figures.eml", "Quarterly figures"), Eml(folder, "reply.eml", "Re: Quarterly figures"));
+        await Until(() => texts().Contains("Re: Quarterly figures"));
+        Assert.Contains("Quarterly figures", texts());
+
+        model.Convert.Execute(null);
+        Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
+        Assert.Empty(Directory.GetFiles(folder, "*.pdf", SearchOption.AllDirectories));
+    }
+
+    [AvaloniaFact]
+    public async Task Spreadsheets_wait_for_sign_in_to_read_two_workbooks_and_list_them_as_needing_Excel()
+    {
+        Assert.SkipWhen(OperatingSystem.IsWindows(), "On Windows the host answers with Excel itself.");
+        var folder = TestFiles.Folder();
+        string[] books = [Path.Combine(folder, "figures.xlsx"), Path.Combine(folder, "costs.xlsx")];
+        foreach (var book in books)
+            SimpleXlsx.Write(book, new XlsxSheet("Sheet1", [10], [["Total", 42.0]]));
+        var model = new ConversionViewModel();
+        var view = new ExcelToPdfView();
+        var texts = Show(view, model);
+
+        // Reading a workbook is a job: with no licence the drop stops at the gate.
+        await Drop(view, books);
+        await Until(() => model.Toast.IsOpen);
+        Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
+        Assert.Empty(model.Workbooks);
+
+        // What the read gives once signed in: the program's own host answers, and the list takes its report.
+        using var runner = new IsolatedExcelRunner(EmailTests.Host, true);
+        model.Append(await new ExcelConversionJob(runner).RunAsync(books, TestFiles.Folder("inspect"), ConversionPresets.CreateCourtBook(),
+            inspectOnly: true, cancellationToken: TestContext.Current.CancellationToken));
+        await Until(() => texts().Contains("costs.xlsx"));
+        Assert.Contains("figures.xlsx", texts());
+        Assert.Contains("figures.xlsx — Conversion with Office requires Windows.", texts());
+    }
+}
