@@ -83,6 +83,8 @@ public sealed partial class BundleView : UserControl, IBundleHost
 		var warningBinding = RowBinding("Unresolved");
 		// The separator sits inside the format, so it appears with the warning and not on its own.
 		warningBinding.StringFormat = " · {0}";
+		// With no warning the run stays empty, rather than showing the separator alone.
+		warningBinding.TargetNullValue = string.Empty;
 		var warningRun = new Run
 		{
 			Foreground = new ImmutableSolidColorBrush(0xFFB42D55U),

@@ -59,11 +59,12 @@ public class ToolScreensDTests
         var folder = TestFiles.Folder();
         var model = new BundleViewModel();
         var view = new BundleView();
-        var texts = Show(view, model);
+        Show(view, model);
 
         await Drop(view, TestFiles.TextPdf(Path.Combine(folder, "Claim.pdf"), "Claim", "Page two"), TestFiles.TextPdf(Path.Combine(folder, "Defence.pdf"), "Defence"));
-        await Until(() => texts().Contains("Defence"));
-        Assert.Contains("Claim", texts());
+        var list = view.FindControl<ItemsControl>("DocList")!;
+        await Until(() => list.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "Defence"));
+        Assert.Contains(list.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "Claim");
 
         // "All pages": every page of the bundle, drawn.
         model.Preview.Topics[^1].Choose.Execute(null);
