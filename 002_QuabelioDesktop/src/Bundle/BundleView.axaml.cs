@@ -151,8 +151,8 @@ public sealed partial class BundleView : UserControl, IBundleHost
 
         model.PropertyChanged += (_, y) =>
         {
-            // A change of letter is re-arranged so the pages pick up the new labels without a new
-            // preview.
+            // A change of the letters before the page numbers is re-arranged so the pages pick up
+            // the new labels without a new preview.
             if (y.PropertyName == nameof(BundleViewModel.Prefix)) pages.InvalidateArrange();
         };
 
