@@ -125,11 +125,11 @@ public sealed partial class ShellWindow : Window
 
         public static Control Placeholders() => new Quabelio.Desktop.Placeholders.PlaceholdersView();
 
-        public static Control Bookmarks() => Pending("Bookmarks"); // PENDING view: new Quabelio.Desktop.Bookmarks.BookmarksView()
+        public static Control Bookmarks() => new Quabelio.Desktop.Bookmarks.BookmarksView();
 
-        public static Control MakeSearchable() => Pending("MakeSearchable"); // PENDING view: new Quabelio.Desktop.MakeSearchable.SearchableView()
+        public static Control MakeSearchable() => new Quabelio.Desktop.MakeSearchable.SearchableView();
 
-        public static Control Shrink() => Pending("Shrink"); // PENDING view: new Quabelio.Desktop.Shrink.ShrinkView()
+        public static Control Shrink() => new Quabelio.Desktop.Shrink.ShrinkView();
 
         public static Control CrossRefs() => new Quabelio.Desktop.CrossRefs.CrossRefsView();
 
