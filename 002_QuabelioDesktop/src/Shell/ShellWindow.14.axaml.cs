@@ -138,8 +138,5 @@ public sealed partial class ShellWindow : Window
         public static Control Redact() => new Quabelio.Desktop.Redact.RedactView();
 
         public static Control Settings() => new SettingsView();
-
-        // PENDING: stands for a tool view not yet in the build.
-        private static Control Pending(string name) => new TextBlock { Text = name + " (view not yet built)", Margin = new Thickness(24) };
     }
 }
