@@ -1,4 +1,10 @@
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
+using Quabelio.Desktop.Tools;
+using Quabelio.Engines.Licensing;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 
@@ -20,5 +26,33 @@ public static class DesktopTestApp
         {
             await Task.Delay(50);
         }
+    }
+
+    /// <summary>No licence on file, and nobody to sign in.</summary>
+    public static void NoLicence()
+    {
+        Licence.Remove();
+        LicenceGate.SignIn = _ => { };
+    }
+
+    /// <summary>The view in a window with its model; the texts it shows.</summary>
+    public static Func<List<string>> Show(Control view, object model)
+    {
+        view.DataContext = model;
+        new Window { Width = 1400, Height = 900, Content = view }.Show();
+        return () => [.. view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text ?? string.Empty)];
+    }
+
+    /// <summary>Drags the files over the view and drops them, on a control inside it, as a file manager does.</summary>
+    public static async Task Drop(Control view, params string[] paths)
+    {
+        var files = new DataTransfer();
+        foreach (var path in paths)
+            files.Add(DataTransferItem.CreateFile((await TopLevel.GetTopLevel(view)!.StorageProvider.TryGetFileFromPathAsync(path))!));
+        var inside = view.GetVisualDescendants().OfType<TextBlock>().First();
+        var over = new DragEventArgs(DragDrop.DragOverEvent, files, inside, new Point(5, 5), KeyModifiers.None);
+        inside.RaiseEvent(over);
+        Assert.Equal(DragDropEffects.Copy, over.DragEffects);
+        inside.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, files, inside, new Point(5, 5), KeyModifiers.None));
     }
 }

@@ -18,33 +18,6 @@ namespace Quabelio.Tests.Desktop;
 /// <summary>Check, Compare, Cross-refs and Link in a window: two files dropped on each, then Run with no licence.</summary>
 public class ToolScreensBTests
 {
-    /// <summary>The view in a window with its model; the texts it shows.</summary>
-    private static Func<List<string>> Show(Control view, object model)
-    {
-        view.DataContext = model;
-        new Window { Width = 1200, Height = 800, Content = view }.Show();
-        return () => [.. view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text ?? string.Empty)];
-    }
-
-    /// <summary>Drags the files over the view and drops them, on a control inside it, as a file manager does.</summary>
-    private static async Task Drop(Control view, params string[] paths)
-    {
-        var files = new DataTransfer();
-        foreach (var path in paths)
-            files.Add(DataTransferItem.CreateFile((await TopLevel.GetTopLevel(view)!.StorageProvider.TryGetFileFromPathAsync(path))!));
-        var inside = view.GetVisualDescendants().OfType<TextBlock>().First();
-        var over = new DragEventArgs(DragDrop.DragOverEvent, files, inside, new Point(5, 5), KeyModifiers.None);
-        inside.RaiseEvent(over);
-        Assert.Equal(DragDropEffects.Copy, over.DragEffects);
-        inside.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, files, inside, new Point(5, 5), KeyModifiers.None));
-    }
-
-    private static void NoLicence()
-    {
-        Licence.Remove();
-        LicenceGate.SignIn = _ => { };
-    }
-
     [AvaloniaFact]
     public async Task Check_lists_two_files_and_clean_copies_wait_for_sign_in()
     {

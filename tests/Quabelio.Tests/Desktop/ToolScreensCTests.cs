@@ -31,12 +31,6 @@ public class ToolScreensCTests
         return [TestFiles.TextPdf(Path.Combine(folder, "Claim.pdf"), "Claim", "Page two"), TestFiles.TextPdf(Path.Combine(folder, "Defence.pdf"), "Defence")];
     }
 
-    private static void NoLicence()
-    {
-        Licence.Remove();
-        LicenceGate.SignIn = _ => { };
-    }
-
     /// <summary>Where a control is in its window, at the given share of its width and height.</summary>
     private static Point At(Visual control, Window window, double across, double down) =>
         control.TranslatePoint(new Point(control.Bounds.Width * across, control.Bounds.Height * down), window)!.Value;

@@ -20,29 +20,6 @@ namespace Quabelio.Tests.Desktop;
 /// <summary>Bundle, Emails and Spreadsheets in a window: two files dropped on each, then Run with no licence.</summary>
 public class ToolScreensDTests
 {
-    /// <summary>The view in a window with its model; the texts it shows.</summary>
-    private static Func<List<string>> Show(Control view, object model)
-    {
-        Licence.Remove();
-        LicenceGate.SignIn = _ => { };
-        view.DataContext = model;
-        new Window { Width = 1400, Height = 900, Content = view }.Show();
-        return () => [.. view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text ?? string.Empty)];
-    }
-
-    /// <summary>Drags the files over the view and drops them, as a file manager does.</summary>
-    private static async Task Drop(Control view, params string[] paths)
-    {
-        var files = new DataTransfer();
-        foreach (var path in paths)
-            files.Add(DataTransferItem.CreateFile((await TopLevel.GetTopLevel(view)!.StorageProvider.TryGetFileFromPathAsync(path))!));
-        var inside = view.GetVisualDescendants().OfType<TextBlock>().First();
-        var over = new DragEventArgs(DragDrop.DragOverEvent, files, inside, new Point(5, 5), KeyModifiers.None);
-        inside.RaiseEvent(over);
-        Assert.Equal(DragDropEffects.Copy, over.DragEffects);
-        inside.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, files, inside, new Point(5, 5), KeyModifiers.None));
-    }
-
     private static string Eml(string folder, string name, string subject)
     {
         var message = new MimeMessage { Subject = subject };
@@ -59,6 +36,7 @@ public class ToolScreensDTests
         var folder = TestFiles.Folder();
         var model = new BundleViewModel();
         var view = new BundleView();
+        NoLicence();
         Show(view, model);
 
         await Drop(view, TestFiles.TextPdf(Path.Combine(folder, "Claim.pdf"), "Claim", "Page two"), TestFiles.TextPdf(Path.Combine(folder, "Defence.pdf"), "Defence"));
@@ -83,6 +61,7 @@ public class ToolScreensDTests
         var folder = TestFiles.Folder();
         var model = new EmailViewModel();
         var view = new EmailToPdfView();
+        NoLicence();
         var texts = Show(view, model);
 
         await Drop(view, Eml(folder, "figures.eml", "Quarterly figures"), Eml(folder, "reply.eml", "Re: Quarterly figures"));
@@ -104,6 +83,7 @@ public class ToolScreensDTests
             SimpleXlsx.Write(book, new XlsxSheet("Sheet1", [10], [["Total", 42.0]]));
         var model = new ConversionViewModel();
         var view = new ExcelToPdfView();
+        NoLicence();
         var texts = Show(view, model);
 
         // Reading a workbook is a job: with no licence the drop stops at the gate.
