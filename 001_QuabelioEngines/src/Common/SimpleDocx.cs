@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Security;
 using System.Text;
 
 namespace Quabelio.Engines;
@@ -22,7 +21,7 @@ public static class SimpleDocx
             writer.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>\n" + xml);
         }
         static string Run(string text, bool bold) =>
-            $"<w:r>{(bold ? "<w:rPr><w:b/></w:rPr>" : "")}<w:t xml:space=\"preserve\">{Escape(text)}</w:t></w:r>";
+            $"<w:r>{(bold ? "<w:rPr><w:b/></w:rPr>" : "")}<w:t xml:space=\"preserve\">{SimpleXlsx.Escape(text)}</w:t></w:r>";
         static string Paragraph(string text, bool bold, string more = "") =>
             $"<w:p><w:pPr>{more}</w:pPr>{Run(text, bold)}</w:p>";
         static string Row(IEnumerable<string> cells, bool header) =>
@@ -55,7 +54,4 @@ public static class SimpleDocx
             + "<Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/>"
             + "</Types>");
     }
-
-    private static string Escape(string text) =>
-        SecurityElement.Escape(new string([.. text.Where(c => c is '\t' or '\n' or '\r' || c >= ' ')])) ?? "";
 }

@@ -146,6 +146,7 @@ public static class SimpleXlsx
         return unique;
     }
 
-    private static string Escape(string text) =>
+    /// <summary>Text made safe for XML, with the control characters XML cannot hold dropped.</summary>
+    internal static string Escape(string text) =>
         SecurityElement.Escape(new string([.. text.Where(c => c is '\t' or '\n' or '\r' || c >= ' ')])) ?? "";
 }

@@ -158,14 +158,8 @@ public static partial class ExcelWorkbookConverter
             Inspection = inspection,
             Issues = [.. issues, failure],
             SourceSha256Before = hashBefore,
-            SourceSha256After = SafeHash(sourcePath),
+            SourceSha256After = PowerPoint.PowerPointConverter.SafeHash(sourcePath),
         };
-
-    private static string? SafeHash(string path)
-    {
-        try { return FileHash.Sha256(path); }
-        catch (IOException) { return null; }
-    }
 
     /// <summary>
     /// How many of the used range's rows, or columns, are hidden. One that cannot be read counts

@@ -257,7 +257,7 @@ public static class PowerPointConverter
     }
 
     /// <summary>The source actually hashed before it is reported; never a constant.</summary>
-    private static string? SafeHash(string path)
+    internal static string? SafeHash(string path)
     {
         try { return FileHash.Sha256(path); }
         catch (IOException) { return null; }

@@ -403,7 +403,7 @@ public sealed class CrossRefsViewModel : FileToolViewModel<CrossRefSettings>, IT
     }
 
     protected override string? Refuse(string path) =>
-        MadePdf.IsPdf(path) || DocumentTypes.Is(DocumentTypes.WordExtensions, path)
+        DocumentTypes.IsPdf(path) || DocumentTypes.Is(DocumentTypes.WordExtensions, path)
             ? null
             : "it is not a PDF or a Word document";
 
@@ -422,7 +422,7 @@ public sealed class CrossRefsViewModel : FileToolViewModel<CrossRefSettings>, IT
         string? named = null;
         try
         {
-            if (!MadePdf.IsPdf(path))
+            if (!DocumentTypes.IsPdf(path))
             {
                 progress.Report("Making a PDF with Word");
                 made = await MadePdf.MakeAsync(path, cancellationToken);

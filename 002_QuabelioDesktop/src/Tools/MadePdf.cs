@@ -27,10 +27,6 @@ public sealed class MadePdf : IDisposable
     /// <summary>Whether the PDF was made.</summary>
     public bool IsMade => Problem is null;
 
-    /// <summary>Whether the file is a PDF already, by its extension.</summary>
-    public static bool IsPdf(string path) =>
-        string.Equals(System.IO.Path.GetExtension(path), ".pdf", StringComparison.OrdinalIgnoreCase);
-
     /// <summary>Makes the document into a PDF with Word. With no runner (Word runs on Windows only) it
     /// says Word is needed.</summary>
     public static async Task<MadePdf> MakeAsync(string path, CancellationToken cancel)
