@@ -160,8 +160,8 @@ public sealed class BatesJob(IOfficeRunner office)
         ArgumentNullException.ThrowIfNull(planned);
         ArgumentNullException.ThrowIfNull(options);
         var covered = new List<StampClash>();
-        // Only boxed stamps placed where needed can cover words.
-        if (options.Placement != StampPlacement.MarginWhereNeeded || options.Stamps.All(stamp => stamp.Box == StampBox.None)) { return covered; }
+        // Only boxed stamps placed over the page can cover words.
+        if (options.Placement != StampPlacement.Overlay || options.Stamps.All(stamp => stamp.Box == StampBox.None)) { return covered; }
         foreach (var document in planned.Where(document => document.CanStamp))
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -238,8 +238,8 @@ public sealed class BatesJob(IOfficeRunner office)
         // The text of the numbering stamp on a page, or nothing when no stamp carries the numbering.
         string StampAt(IReadOnlyList<string> texts) => numbering is int at ? texts.ElementAtOrDefault(at) ?? string.Empty : string.Empty;
 
-        // Boxed stamps placed where needed may cover words, so the pages they cover are found.
-        var unify = options.Placement == StampPlacement.MarginWhereNeeded && options.Stamps.Any(stamp => stamp.Box != StampBox.None);
+        // Boxed stamps placed over the page may cover words, so the pages they cover are found.
+        var unify = options.Placement == StampPlacement.Overlay && options.Stamps.Any(stamp => stamp.Box != StampBox.None);
 
         foreach (var document in planned)
         {

@@ -80,4 +80,23 @@ public class BatesTests
         var stamp = words.Single(word => word.Text == "ABC000001").BoundingBox;
         Assert.All(words.Where(word => word.Text != "ABC000001"), word => Assert.True(word.BoundingBox.Bottom > stamp.Top));
     }
+
+    [Fact]
+    public async Task A_boxed_stamp_over_the_page_lists_the_page_it_covers_and_making_room_lists_none()
+    {
+        var folder = TestFiles.Folder();
+        var (job, prepared, documents) = await Prepared(Footed(Path.Combine(folder, "Statement.pdf")), TestFiles.TextPdf(Path.Combine(folder, "Clear.pdf"), "nothing near the foot"));
+        var boxed = new BatesOptions { Stamps = [new StampSpec { Box = StampBox.White }], Placement = StampPlacement.Overlay };
+
+        Assert.Equal([new StampClash(1, 1, StampSlot.BottomRight)], BatesJob.FindCovered(prepared, BatesJob.Plan(prepared, documents, boxed), boxed, TestContext.Current.CancellationToken));
+        var result = job.Stamp(prepared, documents, boxed, Path.Combine(folder, "Stamped"));
+        Assert.Equal([[1], []], result.Documents.Select(document => document.Covered));
+        Assert.Equal(["Yes", ""], Quabelio.Engines.Links.Linker.Grid(result.LogPath!, "Pages").Rows.Skip(1).Select(row => row[^1]));
+        var csv = job.Stamp(prepared, documents, boxed with { Log = LogFormat.Csv }, Path.Combine(folder, "As CSV"));
+        Assert.Equal("1", File.ReadAllLines(csv.LogPath!)[1].Split(',')[13]);
+
+        var roomy = job.Stamp(prepared, documents, boxed with { Placement = StampPlacement.MarginWhereNeeded }, Path.Combine(folder, "Roomy"));
+        Assert.Equal([1], roomy.Documents[0].Shrunk);
+        Assert.All(roomy.Documents, document => Assert.Empty(document.Covered));
+    }
 }
