@@ -40,9 +40,9 @@ public sealed record CrossReferenceResult
 public sealed record CrossReferenceProblem(int Page, string Reference, ReferenceIssue Issue, string Problem, bool Linked = false)
 {
     /// <summary>
-    /// Issue zero is the no-problem case, so the line leaves out the problem text.
+    /// With no problem text to give, the line leaves out the parenthesis.
     /// </summary>
-    public string Line => Issue == 0
+    public string Line => string.IsNullOrEmpty(Problem)
         ? $"page {Page.ToString(CultureInfo.InvariantCulture)}: {Reference}"
         : $"page {Page.ToString(CultureInfo.InvariantCulture)}: {Reference} ({Problem})";
 }

@@ -39,6 +39,10 @@ public class CrossReferenceTests
         Assert.Equal(Path.Combine(folder, "Linked", "Submission (linked) - references to check.xlsx"), result.ReportPath);
         var rows = Linker.Grid(result.ReportPath!, "References to check").Rows;
         Assert.Equal("CB 99", Assert.Single(rows.Skip(1))[2]);
+        var unlinked = Assert.Single(result.Problems, problem => !problem.Linked);
+        Assert.Equal($"page 1: CB 99 ({unlinked.Problem})", unlinked.Line);
+        Assert.NotEmpty(unlinked.Problem);
+        Assert.Equal([unlinked.Line], result.Unresolved);
     }
 
     [Fact]
