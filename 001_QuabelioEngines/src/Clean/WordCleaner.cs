@@ -105,8 +105,11 @@ public static class WordCleaner
             string name = element.Name.LocalName;
             if (Inserted.Contains(name))
             {
-                // An insertion stays as it reads now, no longer marked.
-                element.ReplaceWith(element.Nodes());
+                // An insertion stays as it reads now, no longer marked. Its nodes are moved, not
+                // copied, so a change found inside it is the one left in the document.
+                var kept = element.Nodes().ToList();
+                kept.ForEach(node => node.Remove());
+                element.ReplaceWith(kept);
             }
             else if (Deleted.Contains(name))
             {

@@ -11,7 +11,7 @@ public class InspectTests
 {
     const string Main = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
 
-    /// <summary>A .docx whose one paragraph has an insertion and a deletion tracked.</summary>
+    /// <summary>A .docx whose one paragraph has an insertion and a deletion tracked, and an insertion another reviewer partly deleted.</summary>
     static string TrackedDocx(string path)
     {
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
@@ -24,7 +24,8 @@ public class InspectTests
         Part("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>");
         Part("word/document.xml", $"<w:document xmlns:w=\"{Main}\"><w:body><w:p><w:r><w:t xml:space=\"preserve\">Kept </w:t></w:r>"
             + "<w:ins w:id=\"1\" w:author=\"A. Writer\"><w:r><w:t>added</w:t></w:r></w:ins>"
-            + "<w:del w:id=\"2\" w:author=\"A. Writer\"><w:r><w:delText>removed</w:delText></w:r></w:del></w:p></w:body></w:document>");
+            + "<w:del w:id=\"2\" w:author=\"A. Writer\"><w:r><w:delText>removed</w:delText></w:r></w:del>"
+            + "<w:ins w:id=\"3\" w:author=\"A. Writer\"><w:r><w:t>also</w:t></w:r><w:del w:id=\"4\" w:author=\"B. Reader\"><w:r><w:delText>withdrawn</w:delText></w:r></w:del></w:ins></w:p></w:body></w:document>");
         return path;
     }
 
@@ -85,12 +86,14 @@ public class InspectTests
         var result = WordCleaner.Clean(draft, Path.Combine(folder, "Clean copies"), new CleanOptions());
 
         Assert.True(result.Cleaned, result.Problem + string.Join(" ", result.Failures));
-        Assert.Equal(2, result.ChangesAccepted);
+        Assert.Equal(4, result.ChangesAccepted);
         Assert.False(Inventory.Inspect(result.OutputPath!, folder).TrackedChanges);
         using var zip = ZipFile.OpenRead(result.OutputPath!);
         var body = new StreamReader(zip.GetEntry("word/document.xml")!.Open()).ReadToEnd();
         Assert.Contains("added", body);
+        Assert.Contains("also", body);
         Assert.DoesNotContain("removed", body);
+        Assert.DoesNotContain("withdrawn", body);
         Assert.True(Inventory.Inspect(draft, folder).TrackedChanges);
     }
 }
