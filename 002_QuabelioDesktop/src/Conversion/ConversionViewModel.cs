@@ -86,7 +86,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
         PutSettings(DefaultSettings.Load<ExcelSettingsRecord>("excel") ?? new ExcelSettingsRecord(), "your defaults"));
 
     public ICommand UseOriginalDefaults => new Act(() =>
-        PutSettings(ExcelSettingsRecord.From(new Rules()), "how the program came"));
+        PutSettings(new ExcelSettingsRecord(), "how the program came"));
 
     // ── job ──
 

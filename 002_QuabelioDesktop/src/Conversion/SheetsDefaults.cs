@@ -22,9 +22,9 @@ public static class SheetsDefaults
     public static Rules Load()
     {
         var rules = new Rules();
-        // Rules starts at its own defaults and only saved values override them, so when no
-        // settings record is stored the tool still runs on those defaults.
-        DefaultSettings.Load<ExcelSettingsRecord>("excel")?.ApplyTo(rules);
+        // With no settings record stored, a new record's own defaults apply, so the tool still
+        // runs on those defaults.
+        (DefaultSettings.Load<ExcelSettingsRecord>("excel") ?? new ExcelSettingsRecord()).ApplyTo(rules);
         return rules;
     }
 

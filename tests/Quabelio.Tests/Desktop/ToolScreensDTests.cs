@@ -100,4 +100,13 @@ public class ToolScreensDTests
         Assert.Contains("figures.xlsx", texts());
         Assert.Contains("figures.xlsx — Conversion with Office requires Windows.", texts());
     }
+
+    [AvaloniaFact]
+    public void With_nothing_saved_Sheets_start_from_the_settings_records_own_defaults()
+    {
+        var texts = Show(new ExcelToPdfView(), new ConversionViewModel());
+
+        Assert.Contains("Smallest size kept: 60", texts());
+        Assert.Empty(SheetsDefaults.SpreadsheetRules().policy.Validate());
+    }
 }
