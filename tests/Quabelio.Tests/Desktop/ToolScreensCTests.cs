@@ -40,12 +40,16 @@ public class ToolScreensCTests
     {
         var model = new BatesViewModel();
         var view = new BatesView();
-        Show(view, model);
+        var window = Show(view, model);
 
         await model.AddPathsAsync(TwoPdfs());
         await Until(() => model.PreviewPages.Count > 0);
         Assert.Equal(2, view.FindControl<ItemsControl>("RowList")!.GetRealizedContainers().Count());
         Assert.All(model.PreviewPages, page => Assert.NotNull(page.Image));
+
+        window.UpdateLayout();
+        window.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && Equals(button.Content, "From the file names")).Command!.Execute(null);
+        Assert.Equal(["Claim", "Defence"], model.Rows.Select(row => row.DocumentId));
 
         NoLicence();
         model.KindCards[0].Choose.Execute(null);
