@@ -31,6 +31,21 @@ public class ShellTests
         Assert.Equal(Tool.Check, shell.Model.Current);
         Assert.Contains(shell.GetVisualDescendants().OfType<CheckView>(), view => view.IsEffectivelyVisible);
         Assert.False(home.IsEffectivelyVisible);
+
+        // Home's example button opens Bundle, where the example is built.
+        DesktopTestApp.NoLicence();
+        shell.Model.Current = Tool.Home;
+        Button? Example() => home.GetVisualDescendants().OfType<Button>().SingleOrDefault(button => button.Content is "Try an example bundle" && button.IsEffectivelyVisible);
+        await DesktopTestApp.Until(() => Example() is not null);
+        Example()!.Command!.Execute(null);
+        Assert.Equal(Tool.BuildBundle, shell.Model.Current);
+
+        // Settings: with no licence, neither Manage billing nor the team part is shown.
+        shell.Model.Current = Tool.Settings;
+        await DesktopTestApp.Until(() => shell.GetVisualDescendants().OfType<SettingsView>().Any(view => view.IsEffectivelyVisible));
+        var shown = shell.GetVisualDescendants().OfType<SettingsView>().Single().GetVisualDescendants().OfType<Control>().Where(control => control.IsEffectivelyVisible).ToList();
+        Assert.Contains(shown, control => control is Button { Content: "Check now" });
+        Assert.DoesNotContain(shown, control => control is Button { Content: "Manage billing" } or TextBlock { Text: "Your team" });
         shell.Close();
     }
 }

@@ -32,6 +32,13 @@ public class ToolScreensATests
         Press(window, "Make 2 placeholders");
 
         AssertSignInAndNothingMade(model.Toast, folder, 2);
+
+        // The More menu puts the settings back to how the program came.
+        model.Organisation = "Hartley LLP";
+        var more = window.GetVisualDescendants().OfType<Button>().Single(button => ToolTip.GetTip(button) is "More");
+        more.Flyout!.ShowAt(more);
+        Press((Control)((Flyout)more.Flyout).Content!, "Back to how the program came");
+        Assert.Equal(string.Empty, model.Organisation);
     }
 
     [AvaloniaFact]
@@ -91,7 +98,7 @@ public class ToolScreensATests
     }
 
     /// <summary>Clicks the enabled button whose text is the label, as a person would.</summary>
-    private static void Press(Window window, string label)
+    private static void Press(Control window, string label)
     {
         window.UpdateLayout();
         var button = window.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && button.IsEffectivelyEnabled

@@ -89,5 +89,11 @@ public class ToolScreensBTests
         model.Link.Execute(null);
         Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
         Assert.False(File.Exists(model.OutputPath));
+
+        // "Back to my defaults", with none saved, is how Link came.
+        model.MatchCase = true;
+        view.GetVisualDescendants().OfType<Button>().Single(button => button.Content is "Back to my defaults").Command!.Execute(null);
+        Assert.False(model.MatchCase);
+        Assert.Equal("Back to your defaults.", model.Toast.Message);
     }
 }

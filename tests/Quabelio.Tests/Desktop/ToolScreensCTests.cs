@@ -80,6 +80,15 @@ public class ToolScreensCTests
         NoLicence();
         model.Run.Execute(null);
         Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
+
+        // The More menu's "Clear the list" takes the PDFs and their boxes out, undoably.
+        var more = view.GetVisualDescendants().OfType<Button>().Single(button => ToolTip.GetTip(button) is "More");
+        more.Flyout!.ShowAt(more);
+        Dispatcher.UIThread.RunJobs();
+        ((Control)((Flyout)more.Flyout).Content!).GetVisualDescendants().OfType<Button>()
+            .Single(button => button.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "Clear the list")).Command!.Execute(null);
+        await Until(() => model.NoSource);
+        Assert.StartsWith("Started again", model.Toast.Message);
     }
 
     [AvaloniaFact]
