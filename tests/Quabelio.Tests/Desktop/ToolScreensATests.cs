@@ -35,7 +35,7 @@ public class ToolScreensATests
 
         // The More menu puts the settings back to how the program came.
         model.Organisation = "Hartley LLP";
-        var more = window.GetVisualDescendants().OfType<Button>().Single(button => ToolTip.GetTip(button) is "More");
+        var more = window.GetVisualDescendants().OfType<Button>().Single(button => button.Content is "More");
         more.Flyout!.ShowAt(more);
         Press((Control)((Flyout)more.Flyout).Content!, "Back to how the program came");
         Assert.Equal(string.Empty, model.Organisation);

@@ -82,7 +82,7 @@ public class ToolScreensCTests
         Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
 
         // The More menu's "Clear the list" takes the PDFs and their boxes out, undoably.
-        var more = view.GetVisualDescendants().OfType<Button>().Single(button => ToolTip.GetTip(button) is "More");
+        var more = view.GetVisualDescendants().OfType<Button>().Single(button => button.Content is "More");
         more.Flyout!.ShowAt(more);
         Dispatcher.UIThread.RunJobs();
         ((Control)((Flyout)more.Flyout).Content!).GetVisualDescendants().OfType<Button>()
