@@ -32,7 +32,7 @@ public class ShellTests
         Assert.Contains(shell.GetVisualDescendants().OfType<CheckView>(), view => view.IsEffectivelyVisible);
         Assert.False(home.IsEffectivelyVisible);
 
-        // Home's example button opens Bundle, where the example is built.
+        // Home's example button opens Bundle for its example.
         DesktopTestApp.NoLicence();
         shell.Model.Current = Tool.Home;
         Button? Example() => home.GetVisualDescendants().OfType<Button>().SingleOrDefault(button => button.Content is "Try an example bundle" && button.IsEffectivelyVisible);
