@@ -32,13 +32,16 @@ public class ShellTests
         Assert.Contains(shell.GetVisualDescendants().OfType<CheckView>(), view => view.IsEffectivelyVisible);
         Assert.False(home.IsEffectivelyVisible);
 
-        // Home's example button opens Bundle for its example.
+        // Home's example button opens Bundle with the example's documents, and its build stops at the licence gate.
         DesktopTestApp.NoLicence();
         shell.Model.Current = Tool.Home;
         Button? Example() => home.GetVisualDescendants().OfType<Button>().SingleOrDefault(button => button.Content is "Try an example bundle" && button.IsEffectivelyVisible);
         await DesktopTestApp.Until(() => Example() is not null);
         Example()!.Command!.Execute(null);
         Assert.Equal(Tool.BuildBundle, shell.Model.Current);
+        await DesktopTestApp.Until(() => shell.Model.Toast.IsOpen);
+        Assert.StartsWith("Sign in to Quabelio first", shell.Model.Toast.Message);
+        Assert.Equal(3, shell.Model.Bundle.Documents.Count());
 
         // Settings: with no licence, neither Manage billing nor the team part is shown.
         shell.Model.Current = Tool.Settings;
