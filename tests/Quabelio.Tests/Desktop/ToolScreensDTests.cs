@@ -53,6 +53,13 @@ public class ToolScreensDTests
         model.Build.Execute(null);
         Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
         Assert.False(model.ShowingResults);
+
+        // The basket: the document picked moves down past the other.
+        Assert.Equal(["Claim", "Defence"], model.Documents.Select(row => row.Title));
+        model.Choose(model.Documents.First(row => row.Title == "Claim"));
+        view.UpdateLayout();
+        view.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && button.Content as string == "Move down").Command!.Execute(null);
+        Assert.Equal(["Defence", "Claim"], model.Documents.Select(row => row.Title));
     }
 
     [AvaloniaFact]
