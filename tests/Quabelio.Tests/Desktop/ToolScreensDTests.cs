@@ -30,6 +30,10 @@ public class ToolScreensDTests
         return path;
     }
 
+    /// <summary>Presses the shown button whose text is the label.</summary>
+    private static void Press(Control view, string label)
+        => view.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && button.Content as string == label).Command!.Execute(null);
+
     [AvaloniaFact]
     public async Task Bundle_lists_two_documents_draws_their_pages_and_waits_for_sign_in_to_build()
     {
@@ -75,6 +79,14 @@ public class ToolScreensDTests
         await Until(() => texts().Contains("Re: Quarterly figures"));
         Assert.Contains("Quarterly figures", texts());
 
+        // A copy under another name: the duplicates line leaves the later copy out.
+        var copy = Path.Combine(folder, "figures copy.eml");
+        File.Copy(Path.Combine(folder, "figures.eml"), copy);
+        await Drop(view, copy);
+        await Until(() => model.HasDuplicates);
+        Press(view, "Leave out the later copies");
+        Assert.Equal(["figures.eml", "reply.eml"], model.Emails.Select(row => Path.GetFileName(row.SourcePath)));
+
         model.Convert.Execute(null);
         Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
         Assert.Empty(Directory.GetFiles(folder, "*.pdf", SearchOption.AllDirectories));
@@ -106,6 +118,10 @@ public class ToolScreensDTests
         await Until(() => texts().Contains("costs.xlsx"));
         Assert.Contains("figures.xlsx", texts());
         Assert.Contains("figures.xlsx — Conversion with Office requires Windows.", texts());
+
+        // The filter above the list: neither workbook could be read here, so "Adjusted" leaves both out.
+        Press(view, "Adjusted");
+        Assert.Empty(model.Tree);
     }
 
     [AvaloniaFact]
