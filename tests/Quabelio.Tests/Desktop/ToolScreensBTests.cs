@@ -18,6 +18,13 @@ namespace Quabelio.Tests.Desktop;
 /// <summary>Check, Compare, Cross-refs and Link in a window: two files dropped on each, then Run with no licence.</summary>
 public class ToolScreensBTests
 {
+    /// <summary>Presses the shown button whose text is the label.</summary>
+    private static void Press(Control view, string label)
+    {
+        var button = view.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && button.Content as string == label);
+        button.Command!.Execute(button.CommandParameter);
+    }
+
     [AvaloniaFact]
     public async Task Check_lists_two_files_and_clean_copies_wait_for_sign_in()
     {
@@ -29,6 +36,11 @@ public class ToolScreensBTests
         await Drop(view, [TestFiles.TextPdf(Path.Combine(folder, "Letter.pdf"), "A letter"), TestFiles.TextPdf(Path.Combine(folder, "Invoice.pdf"), "An invoice")]);
         await Until(() => texts().Contains("Invoice.pdf"));
         Assert.Contains("Letter.pdf", texts());
+
+        // The sort buttons: the file name's, pressed twice, puts the list in falling order.
+        Press(view, "FILE");
+        Press(view, "FILE  ↑");
+        Assert.Equal(["Letter.pdf", "Invoice.pdf"], model.Rows.Select(row => row.Name));
 
         NoLicence();
         await model.CleanAllAsync();
