@@ -107,6 +107,10 @@ public class ToolScreensCTests
         window.MouseUp(At(tile, window, 0.5, 0.5), MouseButton.Left);
         Assert.Equal("Page 1 chosen", model.ChosenLine);
 
+        // The page pictures' slider draws the tiles larger.
+        view.GetVisualDescendants().OfType<Slider>().Single().Value = 2;
+        Assert.Equal(256, model.Tiles[0].SlotWidth);
+
         NoLicence();
         await model.SaveAsync();
         Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
