@@ -43,6 +43,15 @@ public static class DesktopTestApp
         return () => [.. view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text ?? string.Empty)];
     }
 
+    /// <summary>Presses the shown, enabled button whose text (or a menu item's last line) is the label, inside the control.</summary>
+    public static void Press(Control inside, string label)
+    {
+        inside.UpdateLayout();
+        var button = inside.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && button.IsEffectivelyEnabled
+            && (button.Content as string ?? (button.Content as Visual)?.GetVisualDescendants().OfType<TextBlock>().LastOrDefault()?.Text) == label);
+        button.Command!.Execute(button.CommandParameter);
+    }
+
     /// <summary>Drags the files over the view and drops them, on a control inside it, as a file manager does.</summary>
     public static async Task Drop(Control view, params string[] paths)
     {

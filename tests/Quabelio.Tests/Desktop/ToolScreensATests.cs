@@ -98,13 +98,6 @@ public class ToolScreensATests
     }
 
     /// <summary>Clicks the enabled button whose text is the label, as a person would.</summary>
-    private static void Press(Control window, string label)
-    {
-        window.UpdateLayout();
-        var button = window.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && button.IsEffectivelyEnabled
-            && (button.Content as string ?? (button.Content as Visual)?.GetVisualDescendants().OfType<TextBlock>().LastOrDefault()?.Text) == label);
-        button.Command!.Execute(null);
-    }
 
     private static void AssertSignInAndNothingMade(ToastModel toast, string folder, int files)
     {

@@ -18,13 +18,6 @@ namespace Quabelio.Tests.Desktop;
 /// <summary>Check, Compare, Cross-refs and Link in a window: two files dropped on each, then Run with no licence.</summary>
 public class ToolScreensBTests
 {
-    /// <summary>Presses the shown button whose text is the label.</summary>
-    private static void Press(Control view, string label)
-    {
-        var button = view.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && button.Content as string == label);
-        button.Command!.Execute(button.CommandParameter);
-    }
-
     [AvaloniaFact]
     public async Task Check_lists_two_files_and_clean_copies_wait_for_sign_in()
     {
@@ -104,7 +97,7 @@ public class ToolScreensBTests
 
         // "Back to my defaults", with none saved, is how Link came.
         model.MatchCase = true;
-        view.GetVisualDescendants().OfType<Button>().Single(button => button.Content is "Back to my defaults").Command!.Execute(null);
+        Press(view, "Back to my defaults");
         Assert.False(model.MatchCase);
         Assert.Equal("Back to your defaults.", model.Toast.Message);
     }

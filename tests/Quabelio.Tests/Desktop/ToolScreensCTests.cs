@@ -40,15 +40,14 @@ public class ToolScreensCTests
     {
         var model = new BatesViewModel();
         var view = new BatesView();
-        var window = Show(view, model);
+        Show(view, model);
 
         await model.AddPathsAsync(TwoPdfs());
         await Until(() => model.PreviewPages.Count > 0);
         Assert.Equal(2, view.FindControl<ItemsControl>("RowList")!.GetRealizedContainers().Count());
         Assert.All(model.PreviewPages, page => Assert.NotNull(page.Image));
 
-        window.UpdateLayout();
-        window.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && Equals(button.Content, "From the file names")).Command!.Execute(null);
+        Press(view, "From the file names");
         Assert.Equal(["Claim", "Defence"], model.Rows.Select(row => row.DocumentId));
 
         NoLicence();
@@ -85,8 +84,7 @@ public class ToolScreensCTests
         var more = view.GetVisualDescendants().OfType<Button>().Single(button => button.Content is "More");
         more.Flyout!.ShowAt(more);
         Dispatcher.UIThread.RunJobs();
-        ((Control)((Flyout)more.Flyout).Content!).GetVisualDescendants().OfType<Button>()
-            .Single(button => button.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "Clear the list")).Command!.Execute(null);
+        Press((Control)((Flyout)more.Flyout).Content!, "Clear the list");
         await Until(() => model.NoSource);
         Assert.StartsWith("Started again", model.Toast.Message);
     }

@@ -30,10 +30,6 @@ public class ToolScreensDTests
         return path;
     }
 
-    /// <summary>Presses the shown button whose text is the label.</summary>
-    private static void Press(Control view, string label)
-        => view.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && button.Content as string == label).Command!.Execute(null);
-
     [AvaloniaFact]
     public async Task Bundle_lists_two_documents_draws_their_pages_and_waits_for_sign_in_to_build()
     {
@@ -61,8 +57,7 @@ public class ToolScreensDTests
         // The basket: the document picked moves down past the other.
         Assert.Equal(["Claim", "Defence"], model.Documents.Select(row => row.Title));
         model.Choose(model.Documents.First(row => row.Title == "Claim"));
-        view.UpdateLayout();
-        view.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && button.Content as string == "Move down").Command!.Execute(null);
+        Press(view, "Move down");
         Assert.Equal(["Defence", "Claim"], model.Documents.Select(row => row.Title));
     }
 
