@@ -36,9 +36,9 @@ public sealed class CoverLookRow
                 IsSelected = kind is CoverLineKind.Role,
                 Tip = "A party’s part: small italic, under the name",
             },
-            new Choice("Small", () => choose(text, CoverLineKind.Detail))
+            new Choice("Small", () => choose(text, CoverLineKind.Join))
             {
-                IsSelected = kind is CoverLineKind.Detail,
+                IsSelected = kind is CoverLineKind.Join,
                 Tip = "“and”, “v”: small, between the parties",
             },
             new Choice("Detail", () => choose(text, CoverLineKind.Detail))

@@ -36,6 +36,10 @@ public sealed partial class ShellWindow : Window
             dialog.Close(false);
             e.Handled = true;
         }
+        else
+        {
+            On_ShortcutKey(a, e);
+        }
     }
 
     private void On_PropertyChanged(object? a, System.ComponentModel.PropertyChangedEventArgs change)

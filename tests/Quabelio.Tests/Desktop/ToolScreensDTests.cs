@@ -59,6 +59,11 @@ public class ToolScreensDTests
         model.Choose(model.Documents.First(row => row.Title == "Claim"));
         Press(view, "Move down");
         Assert.Equal(["Defence", "Claim"], model.Documents.Select(row => row.Title));
+
+        // The cover's "Small" look makes a line a joining line, lit alone.
+        model.CoverBottom = "Acme Ltd\nFiled on 1 May 2026";
+        model.CoverLookRows[1].Looks.Single(look => look.Label == "Small").Choose.Execute(null);
+        Assert.Equal(["Small"], model.CoverLookRows[1].Looks.Where(look => look.IsSelected).Select(look => look.Label));
     }
 
     [AvaloniaFact]
