@@ -59,6 +59,13 @@ public class ToolScreensDTests
         model.Choose(model.Documents.First(row => row.Title == "Claim"));
         Press(view, "Move down");
         Assert.Equal(["Defence", "Claim"], model.Documents.Select(row => row.Title));
+
+        // The chosen document withdrawn through its box; the index also made in Excel through the Export tab's switch.
+        view.GetVisualDescendants().OfType<CheckBox>().Single(box => box.IsEffectivelyVisible && box.Content as string == "Withdrawn").IsChecked = true;
+        Assert.True(model.Selected!.IsWithdrawn);
+        Press(view, "Export");
+        Press(view, "Excel");
+        Assert.True(model.IndexFilesOn);
     }
 
     [AvaloniaFact]
