@@ -64,6 +64,13 @@ public class ToolScreensDTests
         model.CoverBottom = "Acme Ltd\nFiled on 1 May 2026";
         model.CoverLookRows[1].Looks.Single(look => look.Label == "Small").Choose.Execute(null);
         Assert.Equal(["Small"], model.CoverLookRows[1].Looks.Where(look => look.IsSelected).Select(look => look.Label));
+
+        // The chosen document withdrawn through its box; the index also made in Excel through the Export tab's switch.
+        view.GetVisualDescendants().OfType<CheckBox>().Single(box => box.IsEffectivelyVisible && box.Content as string == "Withdrawn").IsChecked = true;
+        Assert.True(model.Selected!.IsWithdrawn);
+        Press(view, "Export");
+        Press(view, "Excel");
+        Assert.True(model.IndexFilesOn);
     }
 
     [AvaloniaFact]
