@@ -108,8 +108,9 @@ public class ToolScreensDTests
 
         // What the read gives once signed in: the program's own host answers, and the list takes its report.
         using var runner = new IsolatedExcelRunner(EmailTests.Host, true);
-        model.Append(await new ExcelConversionJob(runner).RunAsync(books, TestFiles.Folder("inspect"), ConversionPresets.CreateCourtBook(),
-            inspectOnly: true, cancellationToken: TestContext.Current.CancellationToken));
+        var read = await new ExcelConversionJob(runner).RunAsync(books, TestFiles.Folder("inspect"), ConversionPresets.CreateCourtBook(),
+            inspectOnly: true, cancellationToken: TestContext.Current.CancellationToken);
+        model.Append(read);
         await Until(() => texts().Contains("costs.xlsx"));
         Assert.Contains("figures.xlsx", texts());
         Assert.Contains("figures.xlsx — Conversion with Office requires Windows.", texts());
@@ -117,6 +118,19 @@ public class ToolScreensDTests
         // The filter above the list: neither workbook could be read here, so "Adjusted" leaves both out.
         Press(view, "Adjusted");
         Assert.Empty(model.Tree);
+
+        // The same read as Excel on Windows answers it, kept in a report and opened again (--report): its sheet is chosen,
+        // and the chosen sheet's own Landscape sets it by hand.
+        var sheet = new SheetInspection { Name = "Summary", Index = 1, IsVisible = true, IsVeryHidden = false, IsEmpty = false, UsedRangeAddress = "$A$1:$H$20",
+            UsedWidthPoints = 400, UsedHeightPoints = 300, RowCount = 20, ColumnCount = 8, SmallestFontPoints = 10, HiddenRowCount = 0, HiddenColumnCount = 0,
+            ChartCount = 0, ShapeCount = 0, HasMergedCells = false, PrintArea = "", PrintTitleRows = "", PrintTitleColumns = "", IsProtected = false };
+        var kept = Path.Combine(folder, "report.json");
+        File.WriteAllText(kept, ConversionJson.Serialise(read with { Items = [read.Items[0] with { Inspection = new WorkbookInspection
+            { Path = books[0], Sha256 = "", Sheets = [sheet], HasMacros = false, HasExternalLinks = false, IsWorkbookProtected = false } }] }));
+        Assert.Null(model.LoadReportFile(kept));
+        await Until(() => texts().Contains("SUMMARY ONLY"));
+        Press(view.GetVisualDescendants().OfType<ItemsControl>().Single(list => list.ItemsSource == model.ByHandOrientation), "Landscape");
+        Assert.True(model.SelectedIsByHand);
     }
 
     [AvaloniaFact]
