@@ -50,6 +50,11 @@ public class ToolScreensCTests
         Press(view, "From the file names");
         Assert.Equal(["Claim", "Defence"], model.Rows.Select(row => row.DocumentId));
 
+        // A page-number stamp's own field: counted through them all.
+        model.KindCards.Single(card => card.Kind == StampKind.PageNumber).Choose.Execute(null);
+        Press(view, "Through them all");
+        Assert.Equal("Page {n} of {total}", model.Picked.Text);
+
         NoLicence();
         model.KindCards[0].Choose.Execute(null);
         model.Stamp.Execute(null);
