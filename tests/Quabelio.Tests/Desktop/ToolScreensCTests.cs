@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using PdfSharp.Pdf.IO;
 using Quabelio.Desktop.Bates;
 using Quabelio.Desktop.Pages;
 using Quabelio.Desktop.Redact;
@@ -101,7 +102,14 @@ public class ToolScreensCTests
         var view = new PagesView();
         var window = Show(view, model);
 
-        await model.AddPathsAsync(TwoPdfs());
+        var pdfs = TwoPdfs();
+        using (var document = PdfReader.Open(pdfs[0], PdfDocumentOpenMode.Modify))
+        {
+            document.Outlines.Add("Claim", document.Pages[0]);
+            document.Outlines.Add("Page two", document.Pages[1]);
+            document.Save(pdfs[0]);
+        }
+        await model.AddPathsAsync(pdfs);
         await Until(() => model.Tiles.Count == 2 && model.Tiles.All(tile => tile.HasImage));
         Assert.Equal(2, model.Documents.Count);
         Dispatcher.UIThread.RunJobs();
@@ -113,6 +121,11 @@ public class ToolScreensCTests
         // The page pictures' slider draws the tiles larger.
         view.GetVisualDescendants().OfType<Slider>().Single().Value = 2;
         Assert.Equal(256, model.Tiles[0].SlotWidth);
+
+        // Split at bookmarks: the top level cuts the document where its second bookmark points.
+        Press(view, "Top level");
+        Assert.True(model.HasSplits);
+        Assert.StartsWith("Split into 2 files at its bookmarks", model.Toast.Message);
 
         NoLicence();
         await model.SaveAsync();
