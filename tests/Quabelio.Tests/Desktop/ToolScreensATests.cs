@@ -33,6 +33,12 @@ public class ToolScreensATests
 
         AssertSignInAndNothingMade(model.Toast, folder, 2);
 
+        // The chosen row's Family box keeps what is typed on the row.
+        model.Rows[0].Choose.Execute(null);
+        window.UpdateLayout();
+        window.GetVisualDescendants().OfType<TextBox>().Single(box => box.PlaceholderText == "Family" && box.IsEffectivelyVisible).Text = "Smith emails";
+        Assert.Equal("Smith emails", model.Rows[0].Family);
+
         // The More menu puts the settings back to how the program came.
         model.Organisation = "Hartley LLP";
         var more = window.GetVisualDescendants().OfType<Button>().Single(button => button.Content is "More");
