@@ -50,5 +50,17 @@ public class ShellTests
         Assert.Contains(shown, control => control is Button { Content: "Check now" });
         Assert.DoesNotContain(shown, control => control is Button { Content: "Manage billing" } or TextBlock { Text: "Your team" });
         shell.Close();
+
+        // The example was left unsaved, so the next start offers it on Home; its card's ✕ lets it go.
+        var next = new ShellWindow();
+        next.Model.StartWhereSettingsSay();
+        next.Show();
+        Button? Dismiss() => next.GetVisualDescendants().OfType<HomeView>().SelectMany(view => view.GetVisualDescendants()).OfType<Button>()
+            .SingleOrDefault(button => ToolTip.GetTip(button) is "Let the unsaved work in Bundle go" && button.IsEffectivelyVisible);
+        await DesktopTestApp.Until(() => Dismiss() is not null);
+        Assert.Single(next.Model.Home.Unsaved);
+        Dismiss()!.Command!.Execute(null);
+        Assert.Empty(next.Model.Home.Unsaved);
+        next.Close();
     }
 }
