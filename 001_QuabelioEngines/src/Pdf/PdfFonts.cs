@@ -5,7 +5,7 @@ namespace Quabelio.Engines.Pdf;
 
 /// <summary>
 /// Fonts for the pages Quabelio draws. PDFsharp finds no fonts by itself off Windows, so every
-/// family is served from the machine's own font files: Arial where it is, else a look-alike.
+/// family is served from the machine's own font files: Arial, Times New Roman or Courier New where they are, else a look-alike.
 /// </summary>
 public static class PdfFonts
 {
@@ -58,6 +58,23 @@ public static class PdfFonts
             ["arialbi.ttf", "LiberationSans-BoldItalic.ttf", "DejaVuSans-BoldOblique.ttf"],
         ];
 
+        // The same for Times New Roman and Courier New, so a stamp set in either looks it.
+        private static readonly string[][] SerifFaces =
+        [
+            ["times.ttf", "LiberationSerif-Regular.ttf", "DejaVuSerif.ttf"],
+            ["timesbd.ttf", "LiberationSerif-Bold.ttf", "DejaVuSerif-Bold.ttf"],
+            ["timesi.ttf", "LiberationSerif-Italic.ttf", "DejaVuSerif-Italic.ttf"],
+            ["timesbi.ttf", "LiberationSerif-BoldItalic.ttf", "DejaVuSerif-BoldItalic.ttf"],
+        ];
+
+        private static readonly string[][] MonoFaces =
+        [
+            ["cour.ttf", "LiberationMono-Regular.ttf", "DejaVuSansMono.ttf"],
+            ["courbd.ttf", "LiberationMono-Bold.ttf", "DejaVuSansMono-Bold.ttf"],
+            ["couri.ttf", "LiberationMono-Italic.ttf", "DejaVuSansMono-Oblique.ttf"],
+            ["courbi.ttf", "LiberationMono-BoldItalic.ttf", "DejaVuSansMono-BoldOblique.ttf"],
+        ];
+
         private readonly Dictionary<string, string> _files = new(StringComparer.OrdinalIgnoreCase);
 
         public SystemFonts()
@@ -70,7 +87,10 @@ public static class PdfFonts
         public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic)
         {
             var face = (bold ? 1 : 0) + (italic ? 2 : 0);
-            var found = Faces[face].FirstOrDefault(_files.ContainsKey) ?? Faces[0].FirstOrDefault(_files.ContainsKey);
+            var faces = familyName.StartsWith("Times", StringComparison.OrdinalIgnoreCase) ? SerifFaces
+                : familyName.StartsWith("Courier", StringComparison.OrdinalIgnoreCase) ? MonoFaces : Faces;
+            var found = faces[face].FirstOrDefault(_files.ContainsKey) ?? faces[0].FirstOrDefault(_files.ContainsKey)
+                ?? Faces[face].FirstOrDefault(_files.ContainsKey) ?? Faces[0].FirstOrDefault(_files.ContainsKey);
             return found is null ? null : new FontResolverInfo(found);
         }
 
