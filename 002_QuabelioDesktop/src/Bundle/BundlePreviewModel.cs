@@ -372,6 +372,8 @@ public sealed class BundlePreviewModel : Observable
                 Items[index].PdfIndex = lines[index].PdfIndex;
                 Items[index].IsCurrent = lines[index].IsCurrent;
                 Items[index].Areas = lines[index].Areas;
+                // The page itself may have changed (its number, stamp or turn), so it is drawn again.
+                Items[index].Image = null;
             }
         }
         else

@@ -50,6 +50,12 @@ public class ToolScreensDTests
         var pictures = view.FindControl<ItemsControl>("PreviewPages")!.GetVisualDescendants().OfType<Image>().Count(image => image.IsEffectivelyVisible && image.Source is not null);
         Assert.Equal(model.Preview.Items.Count(item => item.IsPage), pictures);
 
+        // A number moved on the Numbers tab: the pages are drawn again, not left with the old pictures.
+        var drawn = model.Preview.Items.First(item => item.IsPage).Image;
+        model.PositionSpots.Single(spot => spot.Label == "Top left").Choose.Execute(null);
+        await Until(() => model.Preview.Items.First(item => item.IsPage).Image is { } image && image != drawn);
+        Assert.NotSame(drawn, model.Preview.Items.First(item => item.IsPage).Image);
+
         model.Build.Execute(null);
         Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
         Assert.False(model.ShowingResults);
