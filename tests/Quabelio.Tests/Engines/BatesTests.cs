@@ -45,6 +45,22 @@ public class BatesTests
     }
 
     [Fact]
+    public async Task Stamps_set_in_Arial_Times_New_Roman_and_Courier_New_are_printed_in_three_faces()
+    {
+        var folder = TestFiles.Folder();
+        var (job, prepared, documents) = await Prepared(TestFiles.TextPdf(Path.Combine(folder, "a.pdf"), "one"));
+        StampSpec Set(StampSlot slot, string font) => new() { Slot = slot, Text = font.Split(' ')[0], Font = font };
+
+        var result = job.Stamp(prepared, documents, new BatesOptions { Stamps = [Set(StampSlot.TopLeft, "Arial"), Set(StampSlot.TopCentre, "Times New Roman"),
+            Set(StampSlot.TopRight, "Courier New")] }, Path.Combine(folder, "Stamped"));
+
+        Assert.True(result.Valid, string.Join(" ", result.Failures));
+        using var stamped = PdfDocument.Open(result.Documents[0].OutputPath);
+        var words = stamped.GetPage(1).GetWords().ToList();
+        Assert.Equal(3, new[] { "Arial", "Times", "Courier" }.Select(text => words.Single(word => word.Text == text).Letters[0].FontName).Distinct().Count());
+    }
+
+    [Fact]
     public async Task Combined_the_stamped_copies_are_one_pdf_bookmarked_by_document()
     {
         var folder = TestFiles.Folder();
