@@ -334,7 +334,9 @@ public sealed class DocumentRow : Observable
                 nameof(NeedsDecision),
                 nameof(Problem),
                 nameof(Facts),
-                nameof(HasFacts)
+                nameof(HasFacts),
+                nameof(PagesHint),
+                nameof(HasPagesHint)
             })
             {
                 Raise(name);

@@ -37,7 +37,7 @@ public class ToolScreensDTests
         var model = new BundleViewModel();
         var view = new BundleView();
         NoLicence();
-        Show(view, model);
+        var texts = Show(view, model);
 
         await Drop(view, TestFiles.TextPdf(Path.Combine(folder, "Claim.pdf"), "Claim", "Page two"), TestFiles.TextPdf(Path.Combine(folder, "Defence.pdf"), "Defence"));
         var list = view.FindControl<ItemsControl>("DocList")!;
@@ -65,6 +65,14 @@ public class ToolScreensDTests
         model.Choose(model.Documents.First(row => row.Title == "Claim"));
         Press(view, "Move down");
         Assert.Equal(["Defence", "Claim"], model.Documents.Select(row => row.Title));
+
+        // Pages typed for the chosen document: the reminder to check shows, and is gone once Check has read it again.
+        const string reminder = "Check the documents to see these pages in the preview and the numbers.";
+        view.GetVisualDescendants().OfType<TextBox>().Single(box => box.IsEffectivelyVisible && box.PlaceholderText == "Empty for all of them, or such as 1-3, 5").Text = "1";
+        Assert.Contains(reminder, texts());
+        Press(view, "Check");
+        await Until(() => model.Selected!.Prepared is not null);
+        Assert.DoesNotContain(reminder, texts());
 
         // The cover's "Small" look makes a line a joining line, lit alone.
         model.CoverBottom = "Acme Ltd\nFiled on 1 May 2026";
