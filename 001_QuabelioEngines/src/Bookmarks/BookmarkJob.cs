@@ -42,7 +42,7 @@ public static class BookmarkJob
         {
             sha256 = FileHash.Sha256(path);
         }
-        catch (IOException error)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
             return new BookmarkSource { Path = path, Problem = "It could not be read: " + error.Message };
         }
