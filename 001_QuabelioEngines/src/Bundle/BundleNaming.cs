@@ -14,7 +14,7 @@ public static partial class BundleNaming
     /// A reference of capital letters and digits leading a file name, followed
     /// by the title the document was given.
     /// </summary>
-    [GeneratedRegex(@"^(?<id>[A-Z]{2,8}(?:[._-]?\d{3,})(?:[._-]\d{2,})*)(?<rest>(?:[\s_–—-].*)?)$")]
+    [GeneratedRegex(@"^(?<id>[A-Z]{2,8}(?:[._-]?\d{3,})(?:[._-](?!\d{4}[-._ ]?\d{2}[-._ ]?\d{2}(?:$|[\s\-_.–,]))\d{2,})*)(?<rest>(?:[\s_–—-].*)?)$")]
     private static partial Regex LeadingDocumentId();
 
     public static BundleItem Describe(string path)
