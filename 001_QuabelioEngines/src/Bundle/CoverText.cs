@@ -45,7 +45,7 @@ public static class CoverText
             // Plurals are reduced: "parties" to "party", "respondents" to "respondent"; an entry
             // already in the list is left whole.
             string singular = role.EndsWith("ies", StringComparison.OrdinalIgnoreCase)
-                ? role[..^3] + "y" : role.EndsWith('s') && !RoleWords.Contains(role) ? role[..^1] : role;
+                ? role[..^3] + "y" : role.EndsWith("s", StringComparison.OrdinalIgnoreCase) && !RoleWords.Contains(role) ? role[..^1] : role;
             if (!RoleWords.Contains(singular) && !RoleWords.Contains(role)) return false;
         }
         return true;
