@@ -31,6 +31,10 @@ public sealed record FrozenNumbering
     // diff. A property missing from a file keeps its empty default.
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
+    // Keys written with either separator, in the form the directory helper returns.
+    private static string Separated(string key) =>
+        key.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
+
     /// <summary>The longest common directory of the keys' folders. Keys
     /// with no folder are left out, and if none has one the result is
     /// empty.</summary>
@@ -124,15 +128,15 @@ public sealed record FrozenNumbering
             // The remainder keeps its leading separator. With oldRoot "old/set", the key
             // "old/set/x.pdf" gives "/x.pdf", and the new key "new/set/x.pdf" under newRoot
             // "new/set" gives the same "/x.pdf".
-            var byRelativePath = free.Where(key => key.StartsWith(oldRoot, StringComparison.OrdinalIgnoreCase))
-                .GroupBy(key => key.Substring(oldRoot.Length), StringComparer.OrdinalIgnoreCase)
+            var byRelativePath = free.Where(key => Separated(key).StartsWith(oldRoot, StringComparison.OrdinalIgnoreCase))
+                .GroupBy(key => Separated(key).Substring(oldRoot.Length), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First(),
                     StringComparer.OrdinalIgnoreCase);
 
             foreach ((string key, string _) in arrivals.ToList())
             {
-                if (key.StartsWith(newRoot, StringComparison.OrdinalIgnoreCase)
-                    && byRelativePath.TryGetValue(key.Substring(newRoot.Length), out string? old)
+                if (Separated(key).StartsWith(newRoot, StringComparison.OrdinalIgnoreCase)
+                    && byRelativePath.TryGetValue(Separated(key).Substring(newRoot.Length), out string? old)
                     && Claim(old) is { } identity)
                 {
                     renamed[identity] = key;
