@@ -97,6 +97,11 @@ public static partial class EmailHtml
                         // counted as blocked.
                         if (attribute.Name.StartsWith("on", StringComparison.OrdinalIgnoreCase))
                             continue;
+                        if (attribute.Id == HtmlAttributeId.Style)
+                        {
+                            writer.WriteAttribute(attribute.Name, CleanCss(attribute.Value ?? string.Empty, ref blocked));
+                            continue;
+                        }
                         if (IsSafe(attribute.Name, attribute.Value))
                             writer.WriteAttribute(attribute);
                         else blocked++;
@@ -178,7 +183,10 @@ public static partial class EmailHtml
                     }
                     // Links pass unless they run script; fetching attributes pass only when
                     // relative.
-                    if (!IsSafe(attribute.Name, value))
+                    // An SVG image element fetches its href on its own, so it is checked as a source.
+                    string checkedAs = context.TagName.Equals("image", StringComparison.OrdinalIgnoreCase)
+                        && Following.Contains(attribute.Name) ? "src" : attribute.Name;
+                    if (!IsSafe(checkedAs, value))
                     {
                         blocked++;
                         if (context.TagId == HtmlTagId.Image && attribute.Id == HtmlAttributeId.Src)
