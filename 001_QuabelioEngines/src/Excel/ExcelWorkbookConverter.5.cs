@@ -132,7 +132,8 @@ public static partial class ExcelWorkbookConverter
         // Rows are refitted only after wrapping, so wrapped text gets the height it needs instead
         // of being clipped to one line.
         if (unified + wrapped > 0)
-            TrySet(() => sheet.UsedRange.Rows.AutoFit());
+            // xlCellTypeVisible (12), area by area: fitting a hidden row would give it a height and show it again.
+            TrySet(() => { foreach (dynamic area in sheet.UsedRange.SpecialCells(12).Areas) area.Rows.AutoFit(); });
 
         if (wrapped > 0)
             issues.Add(new SerialisableIssue("XL-COLUMNS-WRAPPED",
