@@ -33,7 +33,8 @@ public static class WorkbookLocks
             // A file shorter than eight bytes reads fewer bytes and is reported as not encrypted.
             return stream.Read(head) == 8 && head.SequenceEqual(OleMagic);
         }
-        catch (IOException)
+        catch (Exception exception) when (exception is IOException
+            or UnauthorizedAccessException)
         {
             // A file that cannot be opened or read is reported as not encrypted rather than
             // failing the caller.
@@ -86,7 +87,7 @@ public static class WorkbookLocks
                     StringComparison.Ordinal);
         }
         catch (Exception exception) when (exception is IOException
-            or InvalidDataException)
+            or InvalidDataException or UnauthorizedAccessException)
         {
             // A damaged package or one that cannot be read is treated as carrying no password to
             // modify.
