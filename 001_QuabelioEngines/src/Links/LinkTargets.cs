@@ -171,8 +171,8 @@ public sealed partial class LinkTargets
 
     /// <summary>
     /// The two numbers a name's stem presents as a first and last, or null when it does
-    /// not. Both sides carry a head with a letter, the same width, and the second is the
-    /// later, so a phone number or a date never reads as a run.
+    /// not. The first side carries a head with a letter, both the same width, and the second
+    /// is the later, so a phone number or a date never reads as a run.
     /// </summary>
     private static NumberRange? RangeOf(string stem, string path)
     {
@@ -183,12 +183,12 @@ public sealed partial class LinkTargets
         {
             return null;
         }
-        // Both ends must share head, tail and width, so IMG_0426-0504 is a run, while
+        // Both ends must share tail and width, and head unless the second leaves it out, so IMG_0426-0504 is a run, while
         // IMG_0426-DSC_0504 is not, and neither is 0504-0426.
         if (!head.Any(char.IsLetter)
             || digits != secondDigits
             || last < first
-            || !string.Equals(head, secondHead, StringComparison.OrdinalIgnoreCase)
+            || secondHead.Length > 0 && !string.Equals(head, secondHead, StringComparison.OrdinalIgnoreCase)
             || !string.Equals(tail, secondTail, StringComparison.OrdinalIgnoreCase))
         {
             return null;
