@@ -113,7 +113,7 @@ public static class PdfMetadataScrub
         // The object header must follow a newline and have generation 0. An object that starts any
         // other way is not found, and nothing is blanked for it.
         string header = "\n" + number.ToString(CultureInfo.InvariantCulture) + " 0 obj";
-        int start = text.IndexOf(header, StringComparison.Ordinal);
+        int start = text.LastIndexOf(header, StringComparison.Ordinal);
         if (start < 0)
         {
             return null;
