@@ -268,6 +268,31 @@ internal static class RasterImages
                         }
                     }
                 }
+                else if (predictor == 2 && bits == 16)
+                {
+                    // The same at 16 bits: each sample is read and written in the file's byte order.
+                    var littleSamples = tags.ContainsKey(-1);
+                    for (var row = 0; row < rows; row++)
+                    {
+                        var at = row * stride;
+                        for (var i = samples; i < width * samples; i++)
+                        {
+                            var spot = raw.AsSpan(at + i * 2, 2);
+                            var before = raw.AsSpan(at + (i - samples) * 2, 2);
+                            var value = unchecked((ushort)(littleSamples
+                                ? BinaryPrimitives.ReadUInt16LittleEndian(spot) + BinaryPrimitives.ReadUInt16LittleEndian(before)
+                                : BinaryPrimitives.ReadUInt16BigEndian(spot) + BinaryPrimitives.ReadUInt16BigEndian(before)));
+                            if (littleSamples)
+                            {
+                                BinaryPrimitives.WriteUInt16LittleEndian(spot, value);
+                            }
+                            else
+                            {
+                                BinaryPrimitives.WriteUInt16BigEndian(spot, value);
+                            }
+                        }
+                    }
+                }
                 // A piece that reaches past the page's edge is cut back to what the page shows.
                 if (visibleWidth < width || visibleRows < rows)
                 {
