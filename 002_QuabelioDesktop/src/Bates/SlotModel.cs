@@ -284,7 +284,7 @@ public sealed class SlotModel : Observable
 
     // ----- what it prints -----
 
-    public string Text { get => _text; set { if (Set(ref _text, value ?? string.Empty)) { Raise(nameof(IsOn)); Raise(nameof(Example)); Raise(nameof(Unknown)); Raise(nameof(HasUnknown)); Raise(nameof(Headline)); Owner.ChangedSoon(); } } }
+    public string Text { get => _text; set { if (Set(ref _text, value ?? string.Empty)) { Raise(nameof(IsOn)); Raise(nameof(Example)); Raise(nameof(Unknown)); Raise(nameof(HasUnknown)); Raise(nameof(UnknownLine)); Raise(nameof(Headline)); Owner.ChangedSoon(); } } }
     public bool IsOn => _text.Trim().Length > 0;
 
     public string Font { get => _font; set { if (Set(ref _font, value)) { Raise(nameof(LookLine)); Owner.Changed(); } } }
@@ -388,7 +388,7 @@ public sealed class SlotModel : Observable
         foreach (string property in new[]
                  {
                      nameof(Headline), nameof(Text), nameof(IsOn), nameof(Font), nameof(Size), nameof(SizeText), nameof(Bold), nameof(Colour), nameof(Brush), nameof(Box),
-                     nameof(Example), nameof(Unknown), nameof(HasUnknown), nameof(LookLine), nameof(ColourName), nameof(BoxName)
+                     nameof(Example), nameof(Unknown), nameof(HasUnknown), nameof(UnknownLine), nameof(LookLine), nameof(ColourName), nameof(BoxName)
                  })
         {
             Raise(property);
