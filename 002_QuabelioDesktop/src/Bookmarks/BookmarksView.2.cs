@@ -99,8 +99,8 @@ namespace Quabelio.Desktop.Bookmarks {
             var pageBox = new TextBox();
             pagePanel.Children.Add(pageBox);
             pageBox.Classes.Add("inline");
-            // Page number is edited as text through PageEdit.
-            pageBox.Bind(TextBox.TextProperty, new Binding("PageEdit"));
+            // Page number is edited as text through PageText.
+            pageBox.Bind(TextBox.TextProperty, new Binding("PageText"));
             pageBox.Width = 46;
             pageBox.HorizontalContentAlignment = HorizontalAlignment.Right;
 
@@ -116,7 +116,7 @@ namespace Quabelio.Desktop.Bookmarks {
             remove.Classes.Add("bare");
             remove.Classes.Add("icon");
             remove.Classes.Add("danger");
-            remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+            remove.Bind(Button.CommandProperty, new Binding("Remove"));
             ToolTip.SetTip(remove, "Take it out (you can undo)");
 
             var icon = new Path();
