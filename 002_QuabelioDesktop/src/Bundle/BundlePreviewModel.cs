@@ -288,10 +288,11 @@ public sealed class BundlePreviewModel : Observable
         foreach (var item in Items)
         {
             Size(item);
+            // The old picture is dropped so the page is drawn again at the new size and sharpness.
+            item.Image = null;
         }
 
-        // Only pages without a picture are drawn, so after a resize the old pictures stay until
-        // they are replaced.
+        // Only pages without a picture are drawn, so every page is drawn again here.
         _ = DrawAsync();
     }
 
