@@ -37,6 +37,9 @@ public sealed partial class BundleView : UserControl, IBundleHost
 
     private double _previewWidth;
 
+    // Removes what the current view model's wiring added to the controls.
+    private readonly List<Action> _unwire = [];
+
     public BundleView()
     {
         AvaloniaXamlLoader.Load(this);
@@ -67,6 +70,8 @@ public sealed partial class BundleView : UserControl, IBundleHost
         // same controls.
         DataContextChanged += (_, _) =>
         {
+            foreach (var undo in _unwire) undo();
+            _unwire.Clear();
             if (DataContext is not BundleViewModel model) return;
             // An empty string stands in when the process path is unknown, so the model always gets
             // a string.
@@ -77,14 +82,14 @@ public sealed partial class BundleView : UserControl, IBundleHost
 
             // A drag over the bundle tab is for a document, so it says "no" while the list is
             // busy or when nothing in it is a file.
-            AddHandler(DragDrop.DragOverEvent, (_, e) =>
+            Hook(this, DragDrop.DragOverEvent, (_, e) =>
             {
                 // TryGetFiles may be null, which counts as no files.
                 e.DragEffects = model.IsIdle && (e.DataTransfer.TryGetFiles() ?? []).Length > 0
                     ? DragDropEffects.Copy
                     : DragDropEffects.None;
             });
-            AddHandler(DragDrop.DropEvent, (_, e) =>
+            Hook(this, DragDrop.DropEvent, (_, e) =>
             {
                 var items = e.DataTransfer.TryGetFiles();
                 if (items is null) return;
@@ -158,10 +163,10 @@ public sealed partial class BundleView : UserControl, IBundleHost
 
         // Handled events are included so focus inside the index table or editor still opens the
         // editor when a child control has already taken the event.
-        this.FindControl<Border>("IndexTable")!.AddHandler(InputElement.GotFocusEvent, (_, e) =>
+        Hook(this.FindControl<Border>("IndexTable")!, InputElement.GotFocusEvent, (_, e) =>
             OpenEditor(model, e, panes, editor), RoutingStrategies.Direct | RoutingStrategies.Bubble, true);
 
-        editor.AddHandler(InputElement.GotFocusEvent, (_, e) => OpenEditor(model, e, panes, editor),
+        Hook(editor, InputElement.GotFocusEvent, (_, e) => OpenEditor(model, e, panes, editor),
             RoutingStrategies.Direct | RoutingStrategies.Bubble, true);
     }
 
@@ -175,7 +180,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
         new DragReorder(list, this.FindControl<Canvas>("DragLayer")!,
             this.FindControl<ContentControl>("Ghost")!,
             this.FindControl<Border>("DropLine")!,
-            this.FindControl<ScrollViewer>("DocScroll")!, () => model.IsIdle, (item, spot) =>
+            this.FindControl<ScrollViewer>("DocScroll")!, () => ReferenceEquals(DataContext, model) && model.IsIdle, (item, spot) =>
             {
                 // Only document rows are handled by this callback; sections move through the next
                 // one.
@@ -237,13 +242,13 @@ public sealed partial class BundleView : UserControl, IBundleHost
 
         // Tunnel with handled events included, so the modifiers are recorded before any row button
         // sees the click and marks it handled.
-        list.AddHandler(InputElement.PointerPressedEvent, (_, e) =>
+        Hook(list, InputElement.PointerPressedEvent, (_, e) =>
             model.ClickWith(
                 e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta),
                 e.KeyModifiers.HasFlag(KeyModifiers.Shift)),
             RoutingStrategies.Tunnel, true);
 
-        panel.AddHandler(InputElement.KeyDownEvent, (_, e) =>
+        Hook(panel, InputElement.KeyDownEvent, (_, e) =>
         {
             // A text box keeps its own Delete, Escape and arrow keys, and nothing is moved or
             // taken out while the list is busy or empty.
@@ -298,6 +303,15 @@ public sealed partial class BundleView : UserControl, IBundleHost
 
         (container.GetVisualDescendants().OfType<Button>().FirstOrDefault() as InputElement)
             ?.Focus(NavigationMethod.Unspecified);
+    }
+
+    /// Adds the handler and records how to take it off again when the view model changes.
+    private void Hook<T>(Interactive target, RoutedEvent<T> routed, EventHandler<T> handler,
+        RoutingStrategies routes = RoutingStrategies.Direct | RoutingStrategies.Bubble, bool handledToo = false)
+        where T : RoutedEventArgs
+    {
+        target.AddHandler(routed, handler, routes, handledToo);
+        _unwire.Add(() => target.RemoveHandler(routed, handler));
     }
 
     // -- Dialogs -----------------------------------------------------------------------------
