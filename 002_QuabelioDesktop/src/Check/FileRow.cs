@@ -164,10 +164,9 @@ public sealed class FileRow : Observable
 
     /// <summary>
     /// Names raised by Update so bindings re-read them. Every property that derives from Facts and
-    /// is bound must be listed, or it keeps showing the old file's value. Name, Type, Pages, Size,
-    /// Modified and Who are not listed.
+    /// is bound must be listed, or it keeps showing the old file's value.
     /// </summary>
-    private static readonly string[] Shown = ["Facts", "Chips", "HasChips", "IsFlagged", "Details"];
+    private static readonly string[] Shown = ["Facts", "Name", "Folder", "Badge", "Type", "Pages", "Size", "Modified", "Who", "Chips", "HasChips", "IsFlagged", "Details"];
 
     private static Tone ToneOf(string flag)
     {
