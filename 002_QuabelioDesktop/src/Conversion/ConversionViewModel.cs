@@ -791,6 +791,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
         var sheets = new List<SheetChoice>();
         sheets.AddRange(from sheet in AllSheets
                         where _rules.LeftOut.Contains(sheet) || _rules.Overrides.ContainsKey(sheet)
+                            || (!sheet.Sheet.IsVisible && !sheet.Sheet.IsEmpty)
                         select new SheetChoice(sheet.Workbook.SourcePath, sheet.Name, _rules.Overrides.GetValueOrDefault(sheet), _rules.LeftOut.Contains(sheet)));
         return Job.ToState(new ExcelState(files, settings, sheets, _outputFolderPath));
     }
@@ -816,6 +817,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
                     && row.Name == choice.Sheet);
                 if (sheet is null) continue;
                 if (choice.LeftOut) rules.LeftOut.Add(sheet);
+                else rules.LeftOut.Remove(sheet);
                 if (choice.ByHand is { } arrangement) rules.Overrides[sheet] = arrangement;
             }
         });
