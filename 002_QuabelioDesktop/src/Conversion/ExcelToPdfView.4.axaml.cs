@@ -36,7 +36,7 @@ public sealed partial class ExcelToPdfView : UserControl
         new("bshcgio.png", "SVG", TargetFormat.Svg),
     };
 
-    public void SetExcelToolboxPageContext(ExcelToolboxComponentSelectionArgs? args) => ApplyConverterState();
+    public void SetExcelToolboxPageContext(ExcelToolboxComponentSelectionArgs? args) => ApplyConverterState(args);
 
     /// <summary>
     /// Resolves the correct IConverter for the current view context and updates
@@ -47,11 +47,12 @@ public sealed partial class ExcelToPdfView : UserControl
     ///   - Test PDF button clicked (sets _useTestPdfConverter)
     ///   - Real source file selected (_sourceFilePath set by Browse / drag-drop)
     /// </summary>
-    internal void ApplyConverterState()
+    internal void ApplyConverterState() => ApplyConverterState(PageContext.SelectedArgs);
+
+    private void ApplyConverterState(ExcelToolboxComponentSelectionArgs? args)
     {
         // With no selection args, both names fall back to empty, giving a section key that is not
         // in PdfOpenableKeys and the non-openable branch.
-        var args = PageContext.SelectedArgs;
         var isBridge = string.Equals(args?.CategoryName, "Bridge", StringComparison.OrdinalIgnoreCase);
         var sectionKey = isBridge
             ? BridgeSectionKey
