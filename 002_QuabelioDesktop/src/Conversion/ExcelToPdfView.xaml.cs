@@ -47,7 +47,7 @@ public sealed partial class ExcelToPdfView : UserControl
             CornerRadius = new CornerRadius(999),
             VerticalAlignment = VerticalAlignment.Center
         };
-        badge.Bind(Border.BackgroundProperty, badge.GetResourceObservable("Track"));
+        badge.Bind(Border.BackgroundProperty, badge.GetResourceObservable("Track"), BindingPriority.Style);
         badge.BindClass("on", new Binding("IsOn"), null);
         // A style set on the badge itself overrides the Track resource binding only while the
         // badge has the "on" class. Removing that class brings the resource brush back.
@@ -71,7 +71,7 @@ public sealed partial class ExcelToPdfView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         order.Bind(TextBlock.TextProperty, new Binding("Number"));
-        order.Bind(TextBlock.ForegroundProperty, order.GetResourceObservable("Text2"));
+        order.Bind(TextBlock.ForegroundProperty, order.GetResourceObservable("Text2"), BindingPriority.Style);
         badge.Child = order;
         grid.Children.Add(badge);
 
