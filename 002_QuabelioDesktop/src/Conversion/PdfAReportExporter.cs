@@ -91,8 +91,8 @@ public static class PdfAReportExporter
 
         foreach (var section in sections)
         {
-            // A new page starts only between sections, once less than 120 points remain.
-            // DrawWrappedText draws every line of a section whatever the box height.
+            // A new section starts on a new page once less than 120 points remain.
+            // Within a section, a new page starts when the next line would reach the footer area.
             if (y > page.Height - 120)
             {
                 page = document.AddPage();
@@ -106,8 +106,23 @@ public static class PdfAReportExporter
             graphics.DrawString(section.Title, labelFont, XBrushes.Black, new XRect(margin, y, panelWidth, 16), XStringFormats.TopLeft);
             y += 16;
 
-            var height = DrawWrappedText(graphics, section.Body, bodyFont, XBrushes.Black, new XRect(margin, y, panelWidth, page.Height - y - margin));
-            y += height + 12;
+            var lines = (section.Body ?? string.Empty).Replace("\r", string.Empty).Split('\n')
+                .SelectMany(raw => WrapLine(raw, bodyFont, graphics, panelWidth)).ToList();
+            foreach (var line in lines)
+            {
+                if (y + 14 > page.Height - margin - 14)
+                {
+                    page = document.AddPage();
+                    page.Size = PdfSharp.PageSize.A4;
+                    graphics.Dispose();
+                    graphics = XGraphics.FromPdfPage(page);
+                    y = margin;
+                }
+
+                y += DrawWrappedText(graphics, line, bodyFont, XBrushes.Black, new XRect(margin, y, panelWidth, page.Height - y - margin));
+            }
+
+            y += 12;
         }
 
         // Drawn through the current graphics, so the footer appears only on the last page.
