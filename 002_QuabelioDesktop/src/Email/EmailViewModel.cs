@@ -1047,7 +1047,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
                 name + " could not be split into emails: " + FileProblems.Describe(exception),
                 "The emails are saved in a folder beside the mailbox, so that folder must be one you can save in. " +
                 "Copy the mailbox somewhere you can, and add it from there."), Folder: null, About: path));
-            return null;
+            return Array.Empty<string>();
         }
     }
 
