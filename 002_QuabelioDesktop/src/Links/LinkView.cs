@@ -14,6 +14,7 @@ namespace Quabelio.Desktop.Links;
 public sealed partial class LinkView : UserControl, ILinkHost
 {
     private AreaPicker _picker;
+    private LinkViewModel _model;
 
     public LinkView()
     {
@@ -27,44 +28,49 @@ public sealed partial class LinkView : UserControl, ILinkHost
 
         DataContextChanged += (_, _) =>
         {
+            if (_model is not null) _model.PropertyChanged -= ModelChanged;
+            _model = DataContext as LinkViewModel;
             if (DataContext is not LinkViewModel model) return;
             model.Attach(this);
             // The picker can be replaced after attach, so the grid hooks follow each new one.
-            model.PropertyChanged += (_, change) =>
-            {
-                if (change.PropertyName == nameof(LinkViewModel.Picker)) Watch(model.Picker);
-            };
-
-            // files can be dragged onto the tool
-
-            AddHandler(DragDrop.DragOverEvent, (_, drag) =>
-                drag.DragEffects = model.IsIdle && !model.IsPicking
-                                   && (drag.DataTransfer.TryGetFiles()?.Length ?? 0) > 0
-                    ? DragDropEffects.Copy
-                    : DragDropEffects.None,
-                RoutingStrategies.Direct | RoutingStrategies.Bubble);
-
-            AddHandler(DragDrop.DropEvent, async (_, drop) =>
-                {
-                    try
-                    {
-                        var files = drop.DataTransfer.TryGetFiles();
-                        // Idle is checked again on drop because the tool may have become busy
-                        // since the drag-over showed Copy.
-                        if (files is null || !model.IsIdle) return;
-                        // Dropped items with no local path are skipped, so the list may be empty.
-                        await model.AddPathsAsync(
-                            [.. files.Select(file => file.TryGetLocalPath()).OfType<string>()]);
-                    }
-                    catch (Exception failure)
-                    {
-                        // The drop handler is async and nothing awaits it, so failures are
-                        // reported here instead of escaping the event.
-                        Failures.Report(failure);
-                    }
-                },
-                RoutingStrategies.Direct | RoutingStrategies.Bubble);
+            model.PropertyChanged += ModelChanged;
         };
+
+        // files can be dragged onto the tool
+
+        AddHandler(DragDrop.DragOverEvent, (_, drag) =>
+            drag.DragEffects = _model is { IsIdle: true, IsPicking: false }
+                               && (drag.DataTransfer.TryGetFiles()?.Length ?? 0) > 0
+                ? DragDropEffects.Copy
+                : DragDropEffects.None,
+            RoutingStrategies.Direct | RoutingStrategies.Bubble);
+
+        AddHandler(DragDrop.DropEvent, async (_, drop) =>
+            {
+                try
+                {
+                    var model = _model;
+                    var files = drop.DataTransfer.TryGetFiles();
+                    // Idle is checked again on drop because the tool may have become busy
+                    // since the drag-over showed Copy.
+                    if (files is null || model is null || !model.IsIdle) return;
+                    // Dropped items with no local path are skipped, so the list may be empty.
+                    await model.AddPathsAsync(
+                        [.. files.Select(file => file.TryGetLocalPath()).OfType<string>()]);
+                }
+                catch (Exception failure)
+                {
+                    // The drop handler is async and nothing awaits it, so failures are
+                    // reported here instead of escaping the event.
+                    Failures.Report(failure);
+                }
+            },
+            RoutingStrategies.Direct | RoutingStrategies.Bubble);
+    }
+
+    private void ModelChanged(object sender, PropertyChangedEventArgs change)
+    {
+        if (change.PropertyName == nameof(LinkViewModel.Picker) && _model is not null) Watch(_model.Picker);
     }
 
     // the grid reveals the cell a picked row names; a new pick or grid
