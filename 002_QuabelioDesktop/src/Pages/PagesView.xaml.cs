@@ -282,6 +282,8 @@ public sealed partial class PagesView : UserControl
     void OnPressed(object? sender, PointerPressedEventArgs e)
     {
         _pressedTile = null;
+        // A flag left over from a drag released away from its own tile never met its tap.
+        _suppressTap = false;
         // Any press other than a left press clears the pending tile, so a later move cannot start
         // a drag.
         if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
