@@ -270,7 +270,7 @@ public sealed partial class HomeView : UserControl, INotifyPropertyChanged
 
     /// <summary>The Control Deck hero mark, twice life-size: the same shield chassis as the tiles, carrying the
     /// pipeline-dot tile.</summary>
-    private static Control StirlingPlusPlusGlyph() => GlyphTile(115, 66,
+    private static Control StirlingPlusPlusGlyph() => GlyphTile(115, 1.45,
         new DropShadowEffect { OffsetY = 5, BlurRadius = 18, Opacity = 0.45, Color = Avalonia.Media.Color.Parse("#312E9E") }, () =>
         {
             // The badge is a 54×54 visual tree scaled 1.45× within its 115-dp tile, so this 16-dp path scales with it.
