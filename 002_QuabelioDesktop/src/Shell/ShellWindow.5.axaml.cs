@@ -81,7 +81,7 @@ public sealed partial class ShellWindow : Window
                                                             {
                                                                 Path = new CompiledBindingPathBuilder()
                                                                     .Property(new ClrPropertyInfo(
-                                                                        "Heading", obj => ((ShellWindow)obj).Heading,
+                                                                        "Heading", obj => ((Dialog)obj).Heading,
                                                                         null, typeof(string)),
                                                                         PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
                                                             },
