@@ -1,3 +1,4 @@
+using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -30,8 +31,17 @@ public sealed partial class ShellWindow : Window
         // Restart the countdown so inactivity counts from when the window is shown.
         Quabelio.Desktop.Auth.SessionTimeout.Reset();
         // Post queues the logout on the UI thread, whichever thread raises Elapsed.
-        Quabelio.Desktop.Auth.SessionTimeout.Elapsed += (_, _) =>
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => _vm.LogoutCommand.Execute(null));
+        Quabelio.Desktop.Auth.SessionTimeout.Elapsed -= OnSessionTimeoutElapsed;
+        Quabelio.Desktop.Auth.SessionTimeout.Elapsed += OnSessionTimeoutElapsed;
+    }
+
+    private void OnSessionTimeoutElapsed(object? sender, EventArgs e) =>
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => _vm.LogoutCommand.Execute(null));
+
+    protected override void OnClosed(EventArgs e)
+    {
+        Quabelio.Desktop.Auth.SessionTimeout.Elapsed -= OnSessionTimeoutElapsed;
+        base.OnClosed(e);
     }
 
     private static Button CreateSegmentButton()
