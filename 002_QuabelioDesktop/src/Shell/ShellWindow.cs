@@ -100,16 +100,6 @@ public sealed partial class ShellWindow : Window
                 Model.Settings.RememberWindow(spot with { Maximised = WindowState == WindowState.Maximized });
             }
         };
-        // Tunnel routing lets the window see Enter before the focused control does, so a focused
-        // field or button in the dialog never gets it.
-        AddHandler(KeyDownEvent, (_, e) =>
-        {
-            if (e.Key == Avalonia.Input.Key.Enter && Model.Dialogs.Current is { } dialog)
-            {
-                dialog.Close(false);   // Enter answers the open dialog with false
-                e.Handled = true;
-            }
-        }, RoutingStrategies.Tunnel);
         Model.Dialogs.PropertyChanged += (_, change) =>
         {
             // A newly shown dialog pops in.
