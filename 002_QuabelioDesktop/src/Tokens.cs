@@ -17,8 +17,8 @@ public static class DesignTokenCatalog
     /// copies every entry into application resources under its key, so a key removed or renamed
     /// here disappears from every style that looks it up. Values keep their runtime types (Color,
     /// brush, double, Thickness, CornerRadius, BoxShadows, TimeSpan, string) because consumers cast
-    /// them directly. Every "Color." entry also produces a derived "Brush." resource, so no entry
-    /// here may use a key that one of those derived names would overwrite.
+    /// them directly. Every "Color." entry also produces a derived "Brush." resource unless an
+    /// entry here already defines that name, in which case the entry is kept.
     /// </summary>
     public static readonly IReadOnlyList<DesignToken> All =
     [
@@ -229,15 +229,17 @@ public static class DesignTokenCatalog
         // Validation runs before anything is written, so a bad catalogue throws without producing
         // a partial dictionary.
         Validate();
-        // Later assignments replace earlier ones with the same key, so the derived brushes and the
-        // accent overrides below win over any catalogue entry sharing their name.
+        // Later assignments replace earlier ones with the same key, so the accent overrides below
+        // win over any catalogue entry sharing their name; derived brushes never replace one.
         ResourceDictionary resources = new();
         foreach (DesignToken token in All)
             resources[token.Key] = token.Value;
-        // Each colour token also gets a solid brush: the first six characters, "Color.", are
+        // Each colour token whose brush name is not already a catalogue key also gets a solid
+        // brush: the first six characters, "Color.", are
         // dropped and "Brush." is prefixed, so "Color.Text.Primary" becomes "Brush.Text.Primary".
         // The cast assumes every "Color." value is a Color and throws otherwise.
-        foreach (DesignToken token in All.Where(token => token.Key.StartsWith("Color.", StringComparison.Ordinal)))
+        foreach (DesignToken token in All.Where(token => token.Key.StartsWith("Color.", StringComparison.Ordinal)
+            && !All.Any(other => string.Equals(other.Key, "Brush." + token.Key[6..], StringComparison.Ordinal))))
             resources["Brush." + token.Key[6..]] = new SolidColorBrush((Color)token.Value);
         // Single throws if the accent key is absent; Validate has already ruled out it appearing
         // twice.
