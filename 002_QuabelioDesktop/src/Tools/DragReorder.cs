@@ -83,8 +83,12 @@ public sealed class DragReorder
         root.AddHandler(InputElement.PointerPressedEvent, Pressed, RoutingStrategies.Tunnel, handledEventsToo: true);
         root.AddHandler(InputElement.PointerMovedEvent, Moved, RoutingStrategies.Tunnel, handledEventsToo: true);
         root.AddHandler(InputElement.PointerReleasedEvent, Released, RoutingStrategies.Tunnel, handledEventsToo: true);
-        // When pointer capture is lost the drag is aborted and the ghost cleared.
-        root.AddHandler(InputElement.PointerCaptureLostEvent, (_, _) => Cancel(), RoutingStrategies.Bubble, handledEventsToo: true);
+        // When the root loses pointer capture the drag is aborted and the ghost cleared; a child
+        // losing capture to the root as the drag begins is ignored.
+        root.AddHandler(InputElement.PointerCaptureLostEvent, (_, e) =>
+        {
+            if (!_active || ReferenceEquals(e.Source, _root)) Cancel();
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
         // Escape cancels an active drag.
         root.AddHandler(InputElement.KeyDownEvent, (_, e) =>
         {
