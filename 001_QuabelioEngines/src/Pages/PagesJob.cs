@@ -177,7 +177,7 @@ public static class PagesJob
         {
             sha256 = FileHash.Sha256(path);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             return new PagesSource { Path = path, Problem = "It could not be read: " + ex.Message };
         }
