@@ -1,9 +1,13 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Quabelio.Desktop.Check;
+using Quabelio.Desktop.Pages;
 using Quabelio.Desktop.Shell;
+using Quabelio.Engines.Licensing;
 
 namespace Quabelio.Tests.Desktop;
 
@@ -62,5 +66,28 @@ public class ShellTests
         Dismiss()!.Command!.Execute(null);
         Assert.Empty(next.Model.Home.Unsaved);
         next.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Enter_in_the_password_box_of_a_locked_file_unlocks_it_as_its_Unlock_button_does()
+    {
+        // As Pages asks for a locked PDF's password, in the shell's dialog overlay; the start's own sign-in offer counts as made.
+        LicenceAccount.MarkOffered();
+        var shell = new ShellWindow();
+        shell.Show();
+        PasswordDialog.Register();
+        var dialog = new PasswordDialog("Claim.pdf", string.Empty);
+        var shown = shell.Model.Dialogs.ShowAsync(dialog);
+        TextBox? Box() => shell.GetVisualDescendants().OfType<TextBox>().SingleOrDefault(box => box.Name == "PasswordBox" && box.IsEffectivelyVisible);
+        await DesktopTestApp.Until(() => Box() is not null);
+        Box()!.Text = "secret";
+        Box()!.Focus();
+
+        shell.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+
+        await DesktopTestApp.Until(() => shown.IsCompleted);
+        Assert.True(dialog.Confirmed);
+        Assert.Equal("secret", dialog.Password);
+        shell.Close();
     }
 }
