@@ -56,6 +56,12 @@ public class ToolScreensDTests
         await Until(() => model.Preview.Items.First(item => item.IsPage).Image is { } image && image != drawn);
         Assert.NotSame(drawn, model.Preview.Items.First(item => item.IsPage).Image);
 
+        // Whole pages instead of the preview's width: the pages are drawn again at the new size.
+        drawn = model.Preview.Items.First(item => item.IsPage).Image;
+        model.Preview.Fits[1].Choose.Execute(null);
+        await Until(() => model.Preview.Items.First(item => item.IsPage).Image is { } image && image != drawn);
+        Assert.NotSame(drawn, model.Preview.Items.First(item => item.IsPage).Image);
+
         model.Build.Execute(null);
         Assert.StartsWith("Sign in to Quabelio first", model.Toast.Message);
         Assert.False(model.ShowingResults);
