@@ -96,6 +96,16 @@ public class BundleTests
     }
 
     [Fact]
+    public void A_file_name_with_a_reference_then_a_date_gives_the_reference_the_date_and_the_title()
+    {
+        var item = BundleNaming.Describe("ABC-123_2024-05-01 Letter to the court.pdf");
+
+        Assert.Equal("ABC-123", item.DocumentId);
+        Assert.Equal("1 May 2024", item.Date);
+        Assert.Equal("Letter to the court", item.Title);
+    }
+
+    [Fact]
     public async Task A_builtin_template_sets_what_the_cover_and_the_page_numbers_say()
     {
         var options = BuiltinTemplates.All.Single(template => template.Name == BuiltinTemplates.UsFourthCircuit).Options;
