@@ -78,6 +78,15 @@ public class LinkTests
     }
 
     [Fact]
+    public void A_camera_run_named_by_its_two_ends_carries_every_number_between_them()
+    {
+        var folder = TestFiles.Folder("links");
+        var run = TestFiles.TextPdf(Path.Combine(folder, "IMG_0426-0504.pdf"), "Photographs");
+
+        Assert.Equal((run, 25), LinkTargets.From([run]).Within("IMG_0450"));
+    }
+
+    [Fact]
     public void Linking_refuses_an_older_Word_file_and_writing_over_the_original()
     {
         var (folder, targets) = Documents();
