@@ -5,7 +5,7 @@ namespace Quabelio.Desktop.Pages;
 
 public sealed partial class PagesView : UserControl
 {
-    /// <summary>What the tile template (XamlClosure_30.Build_7) asks of its host: this view, whose handlers its tiles report taps to.</summary>
+    /// <summary>What the tile template (TileTemplate.Build) asks of its host: this view, whose handlers its tiles report taps to.</summary>
     private sealed class TileBuilder(PagesView view) : IServiceProvider, IRootObjectProvider
     {
         public object RootObject => view;

@@ -15,9 +15,9 @@ namespace Quabelio.Desktop.Pages
 {
     public sealed partial class PagesView : global::Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_30
+        private partial class TileTemplate
         {
-            public static object Build_7(IServiceProvider provider)
+            public static object Build(IServiceProvider provider)
             {
                 var rootProvider = (IRootObjectProvider)provider.GetService(typeof(IRootObjectProvider))!;
                 var view = (PagesView)rootProvider.RootObject;

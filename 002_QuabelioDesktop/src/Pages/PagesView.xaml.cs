@@ -30,7 +30,7 @@ public sealed partial class PagesView : UserControl
         // written files by its builders; the crop and insert-pages dialogs show in the window's
         // dialog overlay, outside this view.
         var tiles = new TileBuilder(this);
-        DataTemplates.Add(new FuncDataTemplate<PageTile>((_, _) => (Control)XamlClosure_30.Build_7(tiles)));
+        DataTemplates.Add(new FuncDataTemplate<PageTile>((_, _) => (Control)TileTemplate.Build(tiles)));
         DataTemplates.Add(new FuncDataTemplate<IssueRow>((_, _) => BuildFlagRow()));
         DataTemplates.Add(new FuncDataTemplate<WrittenLine>((_, _) => BuildNoteCard()));
         Resources["Choice"] = ChoiceTemplate;
