@@ -80,7 +80,7 @@ public sealed record StampedDocument
     /// </summary>
     public string? OutputSha256 { get; init; } = "";        // of what was written
     /// What the imprint protocol did, so the exchange letter can report it
-    /// transparently (issue #125). Covered: uncovered pages the GC second
+    /// transparently. Covered: uncovered pages the GC second
     /// pass numbered. SetAside: coded result, the file never leaves the pile.
     public IReadOnlyList<int> Covered { get; init; } = Array.Empty<int>();
     public string? SetAside { get; init; }
