@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Quabelio.Desktop.Email;
-
-public sealed partial class EmailToPdfView : UserControl
-{
-}

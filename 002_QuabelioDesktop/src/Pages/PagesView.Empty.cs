@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Quabelio.Desktop.Pages;
-
-public sealed partial class PagesView : UserControl
-{
-}

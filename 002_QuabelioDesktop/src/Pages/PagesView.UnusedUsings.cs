@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
-using Quabelio.Domain;
-
-namespace Quabelio.Desktop.Pages;
-
-public sealed partial class PagesView : UserControl
-{}

@@ -1,9 +1,0 @@
-using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-
-namespace Quabelio.Desktop.Shrink;
-
-public sealed partial class ShrinkView : UserControl
-{
-}
