@@ -102,7 +102,7 @@ public static partial class ExcelWorkbookConverter
                 }
                 catch
                 {
-                    // One bad column never fails the conversion (ADR-0010).
+                    // One bad column never fails the conversion.
                 }
                 finally
                 {
