@@ -163,10 +163,10 @@ public sealed partial class BatesView : UserControl, IBatesHost
     }
 
     public Task<IReadOnlyList<string>> PickDocumentsAsync()
-        => _documents.PickSpreadsheetsAsync();
+        => _documents.PickFilesAsync();
 
     public async Task<string?> PickSpreadsheetAsync()
-        => (await _sheets.PickSpreadsheetsAsync()).FirstOrDefault();
+        => (await _sheets.PickFilesAsync()).FirstOrDefault();
 
     public async Task<string?> PickPictureAsync()
         => (await _sheets.PickAsync("a picture for the watermark (PNG or JPEG)",

@@ -160,7 +160,7 @@ public sealed class BookmarksViewModel : Observable, IJobTool, IToolFiles
     public ICommand OpenPdf => new Act(async () =>
     {
         if (_isBusy || _pdfs is null) return;
-        var picked = await _pdfs.PickSpreadsheetsAsync();
+        var picked = await _pdfs.PickFilesAsync();
         if (picked is not null && picked.Count > 0) await AddAsync(picked);
     });
 
@@ -451,7 +451,7 @@ public sealed class BookmarksViewModel : Observable, IJobTool, IToolFiles
     public ICommand ImportList => new Act(async () =>
     {
         if (_source is null || _lists is null) return;
-        var picked = await _lists.PickSpreadsheetsAsync();
+        var picked = await _lists.PickFilesAsync();
         if (picked is null || picked.Count == 0) return;
 
         var import = await Task.Run(() => BookmarkJob.Import(picked[0], _source.Pages));

@@ -317,7 +317,7 @@ public sealed partial class BundleView : UserControl, IBundleHost
     // -- Dialogs -----------------------------------------------------------------------------
 
     public async Task<string?> PickTemplateAsync() =>
-        (await _templateFiles.PickSpreadsheetsAsync()).FirstOrDefault();
+        (await _templateFiles.PickFilesAsync()).FirstOrDefault();
 
     public async Task<string?> PickSaveTemplateAsync(string suggestedName)
     {
@@ -337,12 +337,12 @@ public sealed partial class BundleView : UserControl, IBundleHost
         return file?.TryGetLocalPath();
     }
 
-    public Task<IReadOnlyList<string>> PickDocumentsAsync() => _documents.PickSpreadsheetsAsync();
+    public Task<IReadOnlyList<string>> PickDocumentsAsync() => _documents.PickFilesAsync();
 
     public async Task<string?> PickIndexAsync() =>
-        (await _index.PickSpreadsheetsAsync()).FirstOrDefault();
+        (await _index.PickFilesAsync()).FirstOrDefault();
 
-    public Task<IReadOnlyList<string>> PickPdfsAsync() => _pdfs.PickSpreadsheetsAsync();
+    public Task<IReadOnlyList<string>> PickPdfsAsync() => _pdfs.PickFilesAsync();
 
     /// <summary>
     /// Shares the PDF picker's host, but asks with its own words and kinds, for one file only.
@@ -352,10 +352,10 @@ public sealed partial class BundleView : UserControl, IBundleHost
 
     /// The earlier edition's numbering, and nothing that is not one.
     public async Task<string?> PickNumberingAsync() =>
-        (await _numbering.PickSpreadsheetsAsync()).FirstOrDefault();
+        (await _numbering.PickFilesAsync()).FirstOrDefault();
 
     public async Task<string?> PickBundleFileAsync() =>
-        (await _bundles.PickSpreadsheetsAsync()).FirstOrDefault();
+        (await _bundles.PickFilesAsync()).FirstOrDefault();
 
     public async Task<string?> PickSaveBundleAsync(string suggestedName)
     {

@@ -220,7 +220,7 @@ public sealed class CheckViewModel : Observable, IJobTool, IToolFiles, IInventor
     public ICommand AddFiles => new Act(async () =>
     {
         if (_isBusy || _host is null) return;
-        var files = await _host.PickSpreadsheetsAsync();
+        var files = await _host.PickFilesAsync();
         await AddAsync(files);
     });
 

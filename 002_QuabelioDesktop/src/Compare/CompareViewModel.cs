@@ -61,7 +61,7 @@ public sealed class CompareViewModel : Observable, IJobTool, IToolFiles
     private async Task ChooseAsync(bool earlier)
     {
         if (_picker is null || _busy) return;
-        var files = await _picker.PickSpreadsheetsAsync();
+        var files = await _picker.PickFilesAsync();
         if (files.Count == 0) return;
         var edition = Edition(files);
         if (edition is null) return;

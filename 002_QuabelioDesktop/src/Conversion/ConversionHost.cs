@@ -12,7 +12,7 @@ namespace Quabelio.Desktop.Conversion
         /// <summary>
         /// A list rather than a nullable value, so a cancelled pick has no null to return.
         /// </summary>
-        Task<IReadOnlyList<string>> PickSpreadsheetsAsync();
+        Task<IReadOnlyList<string>> PickFilesAsync();
 
         /// <summary>A folder of spreadsheets.</summary>
         Task<string?> PickFolderAsync();

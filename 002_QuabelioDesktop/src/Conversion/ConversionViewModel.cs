@@ -478,7 +478,7 @@ public sealed class ConversionViewModel : Observable, IJobTool, IToolFiles
     public async Task AddFilesAsync()
     {
         if (_host is null || _isBusy) return;
-        var paths = await _host.PickSpreadsheetsAsync();
+        var paths = await _host.PickFilesAsync();
         await AddPathsAsync(paths);
     }
 

@@ -95,7 +95,7 @@ public sealed class CrossRefsViewModel : FileToolViewModel<CrossRefSettings>, IT
         {
             return;
         }
-        var chosen = await _bookPicker.PickSpreadsheetsAsync();
+        var chosen = await _bookPicker.PickFilesAsync();
         if (chosen.Count > 0)
         {
             SetBook(chosen);
@@ -149,7 +149,7 @@ public sealed class CrossRefsViewModel : FileToolViewModel<CrossRefSettings>, IT
         {
             return;
         }
-        var chosen = await _bookPicker.PickSpreadsheetsAsync();
+        var chosen = await _bookPicker.PickFilesAsync();
         if (chosen.Count > 0)
         {
             SetOtherBook(chosen);

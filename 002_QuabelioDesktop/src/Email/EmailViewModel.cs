@@ -713,7 +713,7 @@ public sealed class EmailViewModel : Observable, IJobTool, IToolFiles
 
         // This host picker is the one used for adding emails here; AddPathsAsync then sets aside
         // anything that is not an email or mailbox.
-        IReadOnlyList<string> paths = await _host.PickSpreadsheetsAsync();
+        IReadOnlyList<string> paths = await _host.PickFilesAsync();
         await AddPathsAsync(paths);
     });
 

@@ -558,7 +558,7 @@ public sealed class PagesViewModel : Observable, IJobTool, IToolFiles
     public ICommand AddFiles => new Act(async () =>
     {
         if (_host is not null && !_isBusy)
-            await AddPathsAsync(await _host.PickSpreadsheetsAsync());
+            await AddPathsAsync(await _host.PickFilesAsync());
     });
 
     /// <summary>Reads and adds files: what the prompt and dropping files onto the tool both do.</summary>
@@ -1256,7 +1256,7 @@ public sealed class PagesViewModel : Observable, IJobTool, IToolFiles
     public ICommand InsertFrom => new Act(async () =>
     {
         if (_host is null || _isBusy || _selected?.Plan is not { } plan || Dialogs is null) return;
-        var picked = await _host.PickSpreadsheetsAsync();
+        var picked = await _host.PickFilesAsync();
         if (picked.Count is 0) return;
 
         IsBusy = true;

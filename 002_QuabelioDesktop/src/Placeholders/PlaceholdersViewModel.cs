@@ -354,7 +354,7 @@ public sealed class PlaceholdersViewModel : Observable, IJobTool, IToolFiles
     {
         if (!_isBusy && _files is not null)
         {
-            await AddFilesAsync(await _files.PickSpreadsheetsAsync());
+            await AddFilesAsync(await _files.PickFilesAsync());
         }
     });
 
@@ -398,7 +398,7 @@ public sealed class PlaceholdersViewModel : Observable, IJobTool, IToolFiles
     /// <summary>The list of placeholders an earlier run wrote, back in, with every reason and why kept.</summary>
     public ICommand ImportList => new Act(async () =>
     {
-        if (!_isBusy && _lists is not null && await _lists.PickSpreadsheetsAsync() is { Count: > 0 } picked)
+        if (!_isBusy && _lists is not null && await _lists.PickFilesAsync() is { Count: > 0 } picked)
         {
             await ImportAsync(picked[0]);
         }
@@ -516,7 +516,7 @@ public sealed class PlaceholdersViewModel : Observable, IJobTool, IToolFiles
             return;
         }
 
-        IReadOnlyList<string>? picked = await _lists.PickSpreadsheetsAsync();
+        IReadOnlyList<string>? picked = await _lists.PickFilesAsync();
         if (picked is not { Count: > 0 })
         {
             return;

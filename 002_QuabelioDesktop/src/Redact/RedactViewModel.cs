@@ -188,7 +188,7 @@ public sealed class RedactViewModel : Observable, IJobTool, IToolFiles
             return;
         }
 
-        var paths = await _host.PickSpreadsheetsAsync();
+        var paths = await _host.PickFilesAsync();
         if (paths.Count > 0)
         {
             await AddPathsAsync(paths);

@@ -220,7 +220,7 @@ public abstract class FileToolViewModel<TSettings>: Observable, IJobTool
         {
             return;
         }
-        var picked = await _host.PickSpreadsheetsAsync();
+        var picked = await _host.PickFilesAsync();
         await AddFilesAsync(picked);
     });
 

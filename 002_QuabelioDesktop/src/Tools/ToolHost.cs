@@ -32,7 +32,7 @@ public sealed class ToolHost(Control owner, string title, params string[] patter
     /// Uses the host's own title and patterns. Picked items with no local path, such as some
     /// sandboxed or remote ones, are silently dropped.
     /// </summary>
-    public async Task<IReadOnlyList<string>> PickSpreadsheetsAsync()
+    public async Task<IReadOnlyList<string>> PickFilesAsync()
     {
         var files = await Top.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
