@@ -23,8 +23,8 @@ public sealed partial class BatesView : UserControl, IBatesHost
 			Grid grid = new Grid();
 			grid.ColumnDefinitions = new ColumnDefinitions
 			{
-				new ColumnDefinition(new GridLength(1.0, GridUnitType.Star)),
-				new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto))
+				new ColumnDefinition(GridLength.Star),
+				new ColumnDefinition(GridLength.Auto)
 			};
 			button.Content = grid;
 
@@ -82,8 +82,8 @@ public sealed partial class BatesView : UserControl, IBatesHost
 			Grid grid = new Grid();
 			grid.ColumnDefinitions = new ColumnDefinitions
 			{
-				new ColumnDefinition(new GridLength(1.0, GridUnitType.Star)),
-				new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto))
+				new ColumnDefinition(GridLength.Star),
+				new ColumnDefinition(GridLength.Auto)
 			};
 			button.Content = grid;
 

@@ -45,7 +45,7 @@ public sealed partial class LinkView : UserControl, ILinkHost
             ColumnDefinitions = new ColumnDefinitions
             {
                 new ColumnDefinition(new GridLength(170, GridUnitType.Pixel)),
-                new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                new ColumnDefinition(GridLength.Star),
                 new ColumnDefinition(new GridLength(190, GridUnitType.Pixel))
             },
             ColumnSpacing = 12,

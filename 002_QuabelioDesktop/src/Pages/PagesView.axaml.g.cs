@@ -26,8 +26,8 @@ namespace Quabelio.Desktop.Pages
                 {
                     ColumnDefinitions = new ColumnDefinitions
                     {
-                        new ColumnDefinition(new GridLength(0d, GridUnitType.Auto)),
-                        new ColumnDefinition(new GridLength(1d, GridUnitType.Star))
+                        new ColumnDefinition(GridLength.Auto),
+                        new ColumnDefinition(GridLength.Star)
                     }
                 };
 
