@@ -11,7 +11,7 @@ using UglyToad.PdfPig.Outline.Destinations;
 namespace Quabelio.Engines.Bundle;
 
 /// <summary>
-/// The output, read back and checked (ADR 0002): page count, one page number at
+/// The output, read back and checked: page count, one page number at
 /// each label's spot in margin text, the bookmarks the plan promised, those
 /// bookmarks pointing at the right pages, and every link the plan put in the
 /// index working and pointing at the right page. A PDF that has ten pages where
@@ -42,7 +42,7 @@ internal static class BundleValidator
 
         confirmed.Add($"{labels.Count} pages, as planned.");
 
-        // ADR 0019: the page label is what a reader's page box shows, so it
+        // The page label is what a reader's page box shows, so it
         // must match the number stamped on the page.
         if (options.PageLabels && options.NumberPages && labels.Any(label => label != null))
         {
@@ -116,7 +116,7 @@ internal static class BundleValidator
         if (stamped > 0 && strayNumbers.Count == 0)
             confirmed.Add(stamped.ToString(CultureInfo.InvariantCulture) + " page numbers read back from the pages, each in its place and inside the page.");
 
-        // Bookmark per section header (ADR 0002 step 4, ADR 0006): the outline
+        // Bookmark per section header: the outline
         // holds what was planned, each bookmark on the right page.
         var found = new List<(string Title, int Page, int Depth)>();
         if (document.TryGetBookmarks(out var outline, false))
@@ -137,7 +137,7 @@ internal static class BundleValidator
         if (found.Count == bookmarks.Count && wrong.Count == 0)
             confirmed.Add(bookmarks.Count.ToString(CultureInfo.InvariantCulture) + " bookmarks, each going to the right page.");
 
-        // Links in the index (ADR 0009, ADR 0013): every document's line links
+        // Links in the index: every document's line links
         // to where that document starts, in running order.
         if (links.Count > 0 || linksFound.Count > 0)
         {
@@ -156,7 +156,7 @@ internal static class BundleValidator
             }
         }
 
-        // ADR 0017: a row that names a volume other than this one gets a link
+        // A row that names a volume other than this one gets a link
         // to that volume's file and page. Both sides are sorted, so which
         // links there are is compared, not their order.
         if (remote.Count > 0 || remoteFound.Count > 0)
@@ -216,7 +216,7 @@ internal static class BundleValidator
             !string.IsNullOrWhiteSpace(letter.Value) &&
             Math.Abs(letter.PointSize - options.NumberSize) < 0.6 &&
             InNumberBox(letter.BoundingBox, options, width, height)).ToList();
-        // Found means arrived (ADR 0020): the last letters of the line equal
+        // Found means arrived: the last letters of the line equal
         // the number's, with nothing after them.
         var tail = line.Skip(Math.Max(0, line.Count - letters.Length)).ToList();
         // The match is on the end of the line, so another number sitting before it in the same

@@ -1,6 +1,6 @@
 namespace Quabelio.Engines.Bundle;
 
-/// <summary>What matched and what did not (ADR 0002 step 3: never guessed).</summary>
+/// <summary>What matched and what did not: never guessed.</summary>
 public sealed record ValueMatch(
     IReadOnlyDictionary<int, int> RowOfDocument,
     IReadOnlyList<string> UnmatchedRows,

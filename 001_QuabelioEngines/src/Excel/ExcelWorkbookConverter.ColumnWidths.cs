@@ -8,7 +8,7 @@ public static partial class ExcelWorkbookConverter
     // COLUMN WIDTH
     //
     // Left alone, a column takes the default width and anything longer is
-    // cut off at the edge of the page (US-4).
+    // cut off at the edge of the page.
     // ------------------------------------------------------------------
 
     private static bool ApplyColumnWidths(dynamic sheet, ExcelConversionSettings settings,
@@ -64,7 +64,7 @@ public static partial class ExcelWorkbookConverter
                     var wrap = ExcelInterop.TryBool(() => column.WrapText);
 
                     // A form answer box must not be stretched to fit the sentence
-                    // the applicant typed into it (US-4: that would print 200 lines).
+                    // the applicant typed into it: that would print 200 lines.
                     if (wrap == true || (settings.ColumnWidths == ColumnWidthPolicy.WidenOverflowingNumbers &&
                                  !hashed.Contains(c)))
                         continue;
