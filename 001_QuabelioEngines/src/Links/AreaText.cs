@@ -43,10 +43,10 @@ public static class AreaText
 
         // A range that starts at row 1 and runs to int.MaxValue covers every row, so it prints as
         // a column band such as B:D. This is tested before the row band, so the whole sheet prints
-        // as A:XFD-style columns.
+        // as A:XFD, the last column Excel has.
         if (top <= 1 && bottom == int.MaxValue)
         {
-            return Column(left) + ":" + Column(right);
+            return Column(left) + ":" + Column(Math.Min(right, 16384));
         }
         if (left <= 1 && right == int.MaxValue)
         {

@@ -87,6 +87,10 @@ public class LinkTests
     }
 
     [Fact]
+    public void A_whole_sheet_area_is_written_to_the_last_column_Excel_has() =>
+        Assert.Equal("A:XFD", AreaText.Format(1, 1, int.MaxValue, int.MaxValue));
+
+    [Fact]
     public void Linking_refuses_an_older_Word_file_and_writing_over_the_original()
     {
         var (folder, targets) = Documents();
