@@ -102,9 +102,8 @@ public sealed record OperationResult
             return OperationStatus.PendingDecision;
         }
 
-        // Only Warning severity lowers success here; Error issues on non-failed inputs still give
-        // Succeeded.
-        if (inputs.Any(input => input.Issues.Any(issue => issue.Severity == IssueSeverity.Warning)))
+        // A Warning, or an Error on an input that was not failed, lowers success here.
+        if (inputs.Any(input => input.Issues.Any(issue => issue.Severity is IssueSeverity.Warning or IssueSeverity.Error)))
         {
             return OperationStatus.SucceededWithWarnings;
         }

@@ -1,5 +1,6 @@
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using Quabelio.Domain;
 using Quabelio.Engines.Licensing;
 using Quabelio.Engines.Pdf;
 using Quabelio.Engines.Workspace;
@@ -32,6 +33,15 @@ public class CoreTests
         File.WriteAllText(forged, "{\"licensedTo\":\"Me\",\"expires\":\"2099-01-01\"}");
         Assert.NotEqual(LicenceState.Valid, Licence.Add(forged).State);
         Assert.Equal(LicenceState.None, Licence.Current().State);
+    }
+
+    [Fact]
+    public void An_error_on_a_produced_input_lowers_the_run_to_succeeded_with_warnings()
+    {
+        var input = new OperationInputResult(Guid.NewGuid(), InputDisposition.Produced, ["out.pdf"],
+            [new OperationIssue("EML-TOO-MANY-ATTACHMENTS", IssueSeverity.Error, "The rest were not extracted.")]);
+
+        Assert.Equal(OperationStatus.SucceededWithWarnings, OperationResult.Create(Guid.NewGuid(), DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, [input]).Status);
     }
 
     [Fact]
