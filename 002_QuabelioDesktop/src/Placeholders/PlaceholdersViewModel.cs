@@ -582,9 +582,9 @@ public sealed class PlaceholdersViewModel : Observable, IJobTool, IToolFiles
         List<(PlaceholderRow Row, string Id)> before = Rows.Select(row => (row, row.DocumentId)).ToList();
         List<PlaceholderEntry> all = [];
         all.AddRange(Rows.Select(row => row.Entry));
-        // replace is true, so every row may be given a new ID. The result is matched to Rows
+        // replace is false, so only rows with no ID are given one. The result is matched to Rows
         // by index, so it must come back in the same order and with the same count.
-        IReadOnlyList<PlaceholderEntry> numbered = PlaceholderJob.NumberFrom([.. all], carry, replace: true);
+        IReadOnlyList<PlaceholderEntry> numbered = PlaceholderJob.NumberFrom([.. all], carry, replace: false);
 
         int changed = 0;
         // Only rows whose ID actually differs are written and counted, so the toast reports real

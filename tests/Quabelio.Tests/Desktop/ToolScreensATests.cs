@@ -8,6 +8,7 @@ using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Quabelio.Desktop.Bookmarks;
+using Quabelio.Desktop.Conversion;
 using Quabelio.Desktop.Placeholders;
 using Quabelio.Desktop.Shrink;
 using Quabelio.Desktop.Tools;
@@ -33,6 +34,15 @@ public class ToolScreensATests
 
         AssertSignInAndNothingMade(model.Toast, folder, 2);
 
+        // Numbering from a production log keeps the ID a row has, and numbers the blank one on from the log's last.
+        var log = Path.Combine(folder, "log.csv");
+        File.WriteAllText(log, "Last stamp\nABC-0042\n");
+        model.Attach(new Picks(log), new Picks(log));
+        model.Rows[0].DocumentId = "KEEP-1";
+        model.NumberFromLog.Execute(null);
+        await Until(() => model.Rows[1].DocumentId.Length > 0);
+        Assert.Equal(["KEEP-1", "ABC-0043"], model.Rows.Select(row => row.DocumentId));
+
         // The chosen row's Family box keeps what is typed on the row.
         model.Rows[0].Choose.Execute(null);
         window.UpdateLayout();
@@ -45,6 +55,14 @@ public class ToolScreensATests
         more.Flyout!.ShowAt(more);
         Press((Control)((Flyout)more.Flyout).Content!, "Back to how the program came");
         Assert.Equal(string.Empty, model.Organisation);
+    }
+
+    /// <summary>A host whose picker answers with the one path.</summary>
+    private sealed class Picks(string path) : IConversionHost
+    {
+        public Task<IReadOnlyList<string>> PickFilesAsync() => Task.FromResult<IReadOnlyList<string>>([path]);
+        public Task<string?> PickFolderAsync() => Task.FromResult<string?>(null);
+        public Task OpenFolderAsync(string folder) => Task.CompletedTask;
     }
 
     [AvaloniaFact]
