@@ -190,14 +190,16 @@ public sealed class JobSession : Observable
         _restoring = true;
         try
         {
+            // The session points at the job only once its work is back, so a restore that throws
+            // leaves it pointing where it did and the stored job is not written over.
+            if (job.State is { } state) { await _tool.RestoreStateAsync(state); }
+            else { _tool.Reset(); }
             _job = job;
             _deleted = null;
             // An opened job already exists in the store, so if it disappears later that is read as
             // a deletion, not as a first write.
             _written = true;
             _savedAt = job.Saved;
-            if (job.State is { } state) { await _tool.RestoreStateAsync(state); }
-            else { _tool.Reset(); }
         }
         finally { _restoring = false; RaiseAll(); }
         // Runs only after a restore that did not throw, so a failed open leaves the draft in

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -8,6 +9,7 @@ using Quabelio.Desktop.Check;
 using Quabelio.Desktop.Pages;
 using Quabelio.Desktop.Shell;
 using Quabelio.Engines.Licensing;
+using Quabelio.Engines.Workspace;
 
 namespace Quabelio.Tests.Desktop;
 
@@ -89,5 +91,18 @@ public class ShellTests
         Assert.True(dialog.Confirmed);
         Assert.Equal("secret", dialog.Password);
         shell.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_job_whose_work_cannot_be_put_back_is_not_taken_as_the_tools_job()
+    {
+        LicenceAccount.MarkOffered();
+        var shell = new ShellViewModel();
+        var job = shell.Store.Save(new Job { Id = Job.NewId(), Name = "Editions", Tool = JobTool.Compare, State = JsonDocument.Parse("5").RootElement });
+
+        await Assert.ThrowsAnyAsync<JsonException>(() => shell.OpenJobAsync(job));
+
+        // Compare's next write goes to a draft, not over the stored job.
+        Assert.Null(shell.CompareSession.Job);
     }
 }
