@@ -515,14 +515,14 @@ public sealed class SignInDialog : DialogModel
                 Problem = "The code ran out before it was confirmed. Try again.";
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (stopping.IsCancellationRequested)
         {
             // Asked to stop - there is no sign-in to report.
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            // A connection failure here is caught by this block, not by Busy, since the browser
-            // path does not run inside Busy.
+            // A connection failure or a request that timed out is caught by this block, not by
+            // Busy, since the browser path does not run inside Busy.
             Step = SignInStep.Email;
             Problem = $"Could not reach getsudex.example: {FileProblems.Describe(ex)}";
         }

@@ -65,6 +65,29 @@ public class SignInTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task A_browser_sign_in_whose_service_never_answers_says_it_could_not_reach_it()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            var address = new Uri($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/");
+            var client = new LicenceClient(new HttpClient { BaseAddress = address, Timeout = TimeSpan.FromMilliseconds(300) });
+            var dialog = new SignInDialog(SignInReason.Settings, () => client, _ => Task.CompletedTask);
+
+            dialog.BrowserInstead.Execute(null);
+
+            await DesktopTestApp.Until(() => dialog.HasProblem);
+            Assert.StartsWith("Could not reach", dialog.Problem);
+            Assert.True(dialog.IsEmail);
+        }
+        finally
+        {
+            silent.Stop();
+        }
+    }
+
     private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
