@@ -315,8 +315,9 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             // title, is not applied here.
             if (own.Title is not null && !own.OwnDetail && own.Title != rows[index].Title)
             {
-                // Only a blank title is filled from properties. Anything typed stays.
-                if (!IsBlank(rows[index].Title))
+                // Only a blank title, or one still showing the file name, is filled from
+                // properties. Anything typed stays.
+                if (!IsBlank(rows[index].Title) && rows[index].Title != BundleNaming.Describe(rows[index].SourcePath).Title)
                 {
                     // Replacing a label someone wrote is not this button's to do.
                     continue;
@@ -328,11 +329,12 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             }
 
             // When the document said nothing for itself, what the first page says is filled in
-            // where the row still shows the file name.
+            // where the row still shows the file name. A document whose properties gave a date
+            // but no title had no first page read, so there is nothing here for it.
             DocumentMetadata spoke = spoken[index];
             // First-page text is used only while the row still shows the file's own name, and
             // never for the placeholder source names listed.
-            if (spoke.Title is not null && rows[index].Title == BundleNaming.Describe(rows[index].SourcePath).Title
+            if (spoke?.Title is not null && rows[index].Title == BundleNaming.Describe(rows[index].SourcePath).Title
                 && rows[index].SourcePath is not ("Cover sheet" or ("blank page" or "This document")))
             {
                 rows[index].FromProperties(spoke);
@@ -701,7 +703,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             RefreshTemplates();
             Toast.Show("Saved as “" + _templateName + "”. Bundles from now on start from it.", null, null, Tone.Ok);
         }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or ArgumentException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException or ArgumentException)
         {
             Toast.Show(ex is IOException or UnauthorizedAccessException ? "The template could not be saved: " + FileProblems.Describe(ex) : ex.Message, null, null, Tone.Err);
         }
@@ -813,7 +815,7 @@ public sealed partial class BundleViewModel : Observable, IJobTool, IToolFiles
             _templateName = saved.Name;
             RaiseTemplate();
         }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or ArgumentException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException or ArgumentException)
         {
             Toast.Show(ex is IOException or UnauthorizedAccessException ? "The template could not be saved: " + FileProblems.Describe(ex) : ex.Message, null, null, Tone.Err);
         }

@@ -5,11 +5,13 @@ using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using MimeKit;
+using PdfSharp.Pdf.IO;
 using Quabelio.Desktop.Bundle;
 using Quabelio.Desktop.Conversion;
 using Quabelio.Desktop.Email;
 using Quabelio.Desktop.Tools;
 using Quabelio.Engines;
+using Quabelio.Engines.Bundle;
 using Quabelio.Engines.Excel;
 using Quabelio.Engines.Licensing;
 using Quabelio.Tests.Engines;
@@ -163,6 +165,51 @@ public class ToolScreensDTests
         await Until(() => texts().Contains("SUMMARY ONLY"));
         Press(view.GetVisualDescendants().OfType<ItemsControl>().Single(list => list.ItemsSource == model.ByHandOrientation), "Landscape");
         Assert.True(model.SelectedIsByHand);
+    }
+
+    /// <summary>Answers each question with the next of its names, and yes to every confirmation.</summary>
+    private sealed class Answers(params string[] names) : IDialogs
+    {
+        private readonly Queue<string> _names = new(names);
+        public Task<bool> ConfirmAsync(string title, string text, string confirm, bool danger = false) => Task.FromResult(true);
+        public Task<string?> AskAsync(string title, string text, string initial, string placeholder, string confirm) => Task.FromResult<string?>(_names.Dequeue());
+        public Task ShowAsync(DialogModel dialog) => Task.CompletedTask;
+    }
+
+    [AvaloniaFact]
+    public async Task Bundle_fills_titles_from_the_documents_and_says_when_a_template_cannot_be_written()
+    {
+        var folder = TestFiles.Folder();
+        var statement = TestFiles.TextPdf(Path.Combine(folder, "ws.pdf"), "Statement");
+        using (var document = PdfReader.Open(statement))
+        {
+            document.Info.Title = "Witness statement of Ann Smith";
+            document.Save(statement);
+        }
+        var templates = new TemplateStore(TestFiles.Folder("templates"));
+        var model = new BundleViewModel(templates: templates) { Dialogs = new Answers("Trial bundle", "Court book", "Trial bundle") };
+        var view = new BundleView();
+        Show(view, model);
+        await Drop(view, statement, TestFiles.TextPdf(Path.Combine(folder, "Claim.pdf"), "Particulars of claim"));
+        await Until(() => model.Documents.Count() == 2);
+
+        // The row still showing its file name takes its properties' title; the other has none and keeps its name.
+        model.FillFromDocuments.Execute(null);
+        await Until(() => model.Toast.Message.StartsWith("Filled in"));
+        Assert.StartsWith("Filled in from metadata in 1 document of 2", model.Toast.Message);
+        Assert.Equal(["Witness statement of Ann Smith", "Claim"], model.Documents.Select(row => row.Title));
+
+        // A template file that cannot be written is said, when saving one and when renaming a saved one onto it.
+        Directory.CreateDirectory(Path.Combine(templates.Folder, "Trial bundle" + BundleTemplate.Extension + ".saving"));
+        model.SaveAsTemplate.Execute(null);
+        await Until(() => model.Toast.Message.StartsWith("The template could not be saved"));
+        Assert.StartsWith("The template could not be saved", model.Toast.Message);
+        model.SaveAsTemplate.Execute(null);
+        await Until(() => model.Toast.Message.StartsWith("Saved as"));
+        model.RenameTemplate.Execute(null);
+        await Until(() => model.Toast.Message.StartsWith("The template could not be saved"));
+        Assert.StartsWith("The template could not be saved", model.Toast.Message);
+        Assert.Equal("Court book", model.TemplateName);
     }
 
     [AvaloniaFact]
