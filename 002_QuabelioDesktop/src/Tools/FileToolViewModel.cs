@@ -212,7 +212,7 @@ public abstract class FileToolViewModel<TSettings>: Observable, IJobTool
 
     // --- Files ---
 
-    /// <summary>Choose spreadsheets to add.</summary>
+    /// <summary>Choose files to add, in the host's own picker.</summary>
     public ICommand AddFiles => new Act(async () =>
     {
         // Picking files is ignored before a shell is attached and during a run.
